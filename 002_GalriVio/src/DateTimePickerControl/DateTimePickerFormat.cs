@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+
+namespace DateTimePickerControl
+{
+	public enum DateTimePickerFormat
+	{
+		Long,
+		Short
+	}
+}

@@ -1,0 +1,4 @@
+namespace GalriVio
+{
+	public delegate void ResizeEvent();
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Xml;
+using System.IO;
+using System.Collections.Specialized;
+
+namespace Quamelor
+{
+    public class DeviceIDLoginModule : LoginModule
+    {
+
+        public DeviceIDLoginModule(LoginModule module)
+            : base(module)
+        { }
+
+        private static XmlDocument _devicesDoc = null;
+        private static XmlDocument devicesDoc
+        {
+            get
+            {
+                if (_devicesDoc == null)
+                {
+                    try
+                    {
+                        _devicesDoc = new XmlDocument();
+                        _devicesDoc.Load(Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config"));
+                    }
+                    catch (Exception)
+                    {
+                        _devicesDoc = new XmlDocument();
+                        _devicesDoc.LoadXml("<devices></devices>");
+                    }
+                }
+                return _devicesDoc;
+            }
+        }
+        private static void SaveDevicesDoc()
+        {
+            if (_devicesDoc != null)
+            {
+                _devicesDoc.Save(Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config"));
+            }
+        }
+        private static XmlNode FindDeviceNode(string deviceID)
+        {
+            string id = deviceID.Trim();
+            foreach (XmlNode deviceNode in devicesDoc.DocumentElement.SelectNodes("device"))
+            {
+                XmlAttribute idAtt = deviceNode.Attributes["id"];
+                if (idAtt != null && idAtt.Value == id)
+                    return deviceNode;
+            }
+            return null;
+        }
+        public static bool CanAutoAddDevice
+        {
+            get
+            {
+                return MobileAdminSettings.Instance.GetRegBoolValue("DeviceIDAutoAdd", false);
+            }
+            set
+            {
+                MobileAdminSettings.Instance.SetRegBoolValue("DeviceIDAutoAdd", value);
+            }
+        }
+        public static StringCollection DeviceIDList
+        {
+            get
+            {
+                StringCollection list = new StringCollection();
+                foreach (XmlNode deviceNode in devicesDoc.DocumentElement.SelectNodes("device"))
+                {
+                    list.Add(deviceNode.Attributes["id"].Value);
+                }
+                return list;
+            }
+        }
+        
+        public static void RemoveDeviceID(string deviceID)
+        {
+            XmlNode deviceNode = FindDeviceNode(deviceID);
+            if (deviceNode != null)
+            {
+                devicesDoc.DocumentElement.RemoveChild(deviceNode);
+                SaveDevicesDoc();
+            }
+        }
+       
+        public static bool AddDeviceID(string deviceID)
+        {
+            XmlNode deviceNode = FindDeviceNode(deviceID);
+            if (deviceNode == null)
+            {
+                if (CanAutoAddDevice)
+                {
+
+                    deviceNode = devicesDoc.CreateElement("device");
+                    XmlAttribute idAtt = devicesDoc.CreateAttribute("id");
+                    idAtt.Value = deviceID.Trim();
+                    deviceNode.Attributes.Append(idAtt);
+                    devicesDoc.DocumentElement.AppendChild(deviceNode);
+
+                    SaveDevicesDoc();
+                    return true;
+                }
+                else
+                    return false;
+            }
+            else
+                return true;
+        }
+
+        public static bool SetDeviceIDs(params string[] deviceIDs)
+        {
+            foreach (XmlNode deviceNode in devicesDoc.DocumentElement.SelectNodes("device"))
+            {
+                devicesDoc.DocumentElement.RemoveChild(deviceNode);
+            }
+
+            foreach (string deviceID in deviceIDs)
+            {
+                XmlNode deviceNode = devicesDoc.CreateElement("device");
+                XmlAttribute idAtt = devicesDoc.CreateAttribute("id");
+                idAtt.Value = deviceID.Trim();
+                deviceNode.Attributes.Append(idAtt);
+                devicesDoc.DocumentElement.AppendChild(deviceNode);
+            }
+
+            SaveDevicesDoc();
+            return true;
+        }
+                
+        public static bool IsValidDeviceID(string deviceID)
+        {
+            XmlNode deviceNode = FindDeviceNode(deviceID);
+            if (deviceNode != null)
+                return true;
+            else
+                return false;
+        }
+                
+        public override bool Authenticate()
+        {
+            _devicesDoc = null; //reload
+            
+            // check for DeviceID header
+            string deviceID = context.Request.Headers["id"];
+            if (deviceID != null)
+            {
+                if (IsValidDeviceID(deviceID) || AddDeviceID(deviceID))
+                {
+                    UserIDs[ModuleID] = deviceID;
+                    return SubAuthenticate(true);
+                }
+                else
+                {
+                    exitApp(context.Response, "You are not authorized to access Mobile Admin from this device");
+                    return SubAuthenticate(false);
+                }
+            }
+            else
+            {
+                popupError(context.Response, "Unable to read device ID");
+                return SubAuthenticate(false);
+            }
+        }
+        public override string ModuleID { get { return null; } }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections;
+
+namespace Quamelor
+{
+	public class ManagedServerGroupList : ArrayList
+	{
+		public ManagedServerGroupList() 
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Collections;
+
+namespace Quamelor
+{
+	public class ManagedServerInfoList : ArrayList
+	{
+		public ManagedServerInfoList() 
+		{
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using System.Web;
+using System.Net;
+using System.Net.Sockets;
+using System.IO;
+
+namespace Quamelor.MobileAdmin
+{
+    public class Http : IHttpHandler
+    {
+        public virtual void ProcessRequest(HttpContext context)
+        {
+
+            HttpResponse response = context.Response;
+
+            // HTML write the request form...
+            response.Write("<html>" +
+               "<form method=post valign=top>"
+               + "<table><tr><td>URL:</td>"
+               + "<td><input type=text name=url value=\"" +
+               HttpUtility.HtmlEncode(context.Request.Form["url"]) + "\" size=100></td></tr>"
+               + "<tr><td>Method:</td><td><input type=text name=method value=\"" +
+               HttpUtility.HtmlEncode(context.Request.Form["method"]) + "\"></td></tr>"
+               + "<tr><td>Headers:</td><td><textarea name=headers rows=6 cols=50>" +
+               HttpUtility.HtmlEncode(context.Request.Form["headers"]) + "</textarea></td></tr>"
+               + "<tr><td>Body:</td><td><textarea name=body rows=6 cols=50>" +
+               HttpUtility.HtmlEncode(context.Request.Form["body"]) + "</textarea></td></tr>"
+               + "<tr><td></td><td><input type=submit></td></tr>"
+               + "</table></form></html>");
+
+            // If we're doing a POST...
+            if (context.Request.HttpMethod == "POST")
+            {
+                // Create a new HttpWebRequest object
+                HttpWebRequest myHttpWebRequest =
+                   (HttpWebRequest)WebRequest.Create(context.Request.Form["url"]);
+
+                // Set the method of the request
+                myHttpWebRequest.Method = context.Request.Form["method"];
+
+                // Get the HttpWebResponse
+                HttpWebResponse myHttpWebResponse =
+                   (HttpWebResponse)myHttpWebRequest.GetResponse();
+
+                context.Response.Write("<br/>");
+                context.Response.Write(HttpUtility.HtmlEncode(myHttpWebResponse.StatusCode + " " + myHttpWebResponse.StatusDescription));
+
+                // Clean up
+                myHttpWebResponse.Close();
+            }
+        }
+
+        public bool IsReusable
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Threading;
+using System.Management;
+
+namespace Quamelor.MobileAdmin
+{
+	/// <summary>
+	/// Stops a service if it is running, then starts it on a worker thread; Done and Success report
+	/// the outcome.
+	/// </summary>
+	public class ServiceRestarter
+	{
+		private string serviceName;
+		private WMIPage manager;
+		private bool success = false;
+		private bool done = false;
+		public ServiceRestarter(string serviceName, WMIPage manager)
+		{
+			this.serviceName = serviceName;
+			this.manager = manager;
+		}
+
+		public bool Success
+		{
+			get { return success; }
+		}
+
+		public bool Done
+		{
+			get { return done; }
+		}
+
+		public void AsyncRestartService()
+		{
+			Thread t = new Thread(new ThreadStart(Work));
+			t.Start();
+		}
+
+		public void RestartService(TimeSpan waitTime)
+		{
+			Thread t = new Thread(new ThreadStart(Work));
+			t.Start();
+			// Join returns after waitTime even if the worker is still running, so callers must
+			// check Done before relying on Success.
+			t.Join(waitTime);
+		}
+
+		private void Work()
+		{
+			try
+			{
+				// A service that is not found leaves Success false, and Done is still set by
+				// finally.
+				ManagementObject service = manager.GetManagementObject("select * from Win32_Service where Name = '"+ServiceManager.EscapeWql(this.serviceName)+"'");
+				if (service != null)
+				{
+					bool started = (bool) service["Started"];
+
+					if (started)
+					{
+						// Stop Service
+						if ((uint) service.InvokeMethod("StopService",null) == 0)
+						{
+							Thread.Sleep(3000);
+							started = (bool) service["Started"];
+							// Polls every 3 seconds with no time limit, so a service that never
+							// stops keeps this thread alive indefinitely.
+							while (started)
+							{
+								Thread.Sleep(3000);
+								service = manager.GetManagementObject("select * from Win32_Service where Name = '"+ServiceManager.EscapeWql(this.serviceName)+"'");
+								started = (bool) service["Started"];
+							}
+						}
+						else
+						{
+							return;
+						}
+					}
+                    // Start Service
+					if ((uint) service.InvokeMethod("StartService",null) == 0)
+					{
+						Thread.Sleep(3000);
+						started = (bool) service["Started"];
+						// Success is set only after the re-fetched object reports Started; as with
+						// the stop loop there is no time limit.
+						while (!(started))
+						{
+							Thread.Sleep(3000);
+							service = manager.GetManagementObject("select * from Win32_Service where Name = '"+ServiceManager.EscapeWql(this.serviceName)+"'");
+							started = (bool) service["Started"];
+						}
+						success = true;
+						return;
+					}
+				}
+			}
+			finally
+			{
+				done = true;
+			}
+
+		}}
+}
