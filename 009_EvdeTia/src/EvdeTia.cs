@@ -74,7 +74,7 @@ namespace EvdeTia
 
 					commandLine = new string[]{"/LogFile="+strAssembly+".InstallLog"};
 
-					ai = new AssemblyInstaller(strAssembly,commandLine);
+					ai = new RunInstallerAssemblyInstaller(strAssembly,commandLine);
 					ai.UseNewContext = true;
 
 					try
@@ -137,7 +137,7 @@ namespace EvdeTia
 					commandLine2 = new string[]{"/LogFile="+strAssembly+".InstallLog"};
 					fi = new FileInfo(strAssembly);
 
-					ai = new AssemblyInstaller(strAssembly,commandLine2);
+					ai = new RunInstallerAssemblyInstaller(strAssembly,commandLine2);
 					ai.Context = new InstallContext(strAssembly+@".InstallLog",commandLine);
 					ai.Context.Parameters.Add("assemblypath",fi.FullName);
 					ai.UseNewContext = false;
