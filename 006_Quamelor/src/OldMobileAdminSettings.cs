@@ -77,7 +77,7 @@ namespace Quamelor {
             }
         }
 
-        private byte[] GetBase64DecodedValue(byte[] encodedValue) {
+        internal static byte[] GetBase64DecodedValue(byte[] encodedValue) {
             FromBase64Transform		fromBase64 = new FromBase64Transform();
             MemoryStream			msOut	   = new MemoryStream();
             CryptoStream			cs		   = new CryptoStream(msOut, fromBase64, CryptoStreamMode.Write);
@@ -88,7 +88,7 @@ namespace Quamelor {
             return msOut.ToArray();
         }
 
-        private byte[] GetBase64EncodedValue(byte[] value) {
+        internal static byte[] GetBase64EncodedValue(byte[] value) {
             ToBase64Transform		toBase64 = new ToBase64Transform();
             MemoryStream			msOut	   = new MemoryStream();
             CryptoStream			cs		   = new CryptoStream(msOut, toBase64, CryptoStreamMode.Write);
@@ -99,7 +99,7 @@ namespace Quamelor {
             return msOut.ToArray();
         }
 
-        private string Encode(string value, PaddingMode paddingMode) {
+        internal static string Encode(string value, PaddingMode paddingMode) {
             DESCryptoServiceProvider	desx	   = new DESCryptoServiceProvider();
             desx.Mode								= CipherMode.CBC;
             desx.Padding							= paddingMode;
@@ -115,7 +115,7 @@ namespace Quamelor {
 			return Encoding.Default.GetString(encodedBytes);
         }
 
-        private string Decode(string value, PaddingMode paddingMode) {
+        internal static string Decode(string value, PaddingMode paddingMode) {
             DESCryptoServiceProvider	desx	   = new DESCryptoServiceProvider();
             desx.Mode								= CipherMode.CBC;
             desx.Padding							= paddingMode;
@@ -169,9 +169,9 @@ namespace Quamelor {
             }
         }
 
-        byte[] key { get { return GetBase64DecodedValue(Encoding.ASCII.GetBytes("snyifDAXNus=")); } }
+        static byte[] key { get { return GetBase64DecodedValue(Encoding.ASCII.GetBytes("snyifDAXNus=")); } }
 
-        byte[] iv { get { return GetBase64DecodedValue(Encoding.ASCII.GetBytes("gbpe3VUiJd8=")); } }
+        static byte[] iv { get { return GetBase64DecodedValue(Encoding.ASCII.GetBytes("gbpe3VUiJd8=")); } }
 
         public void Refresh() {
             rDoc = null;

@@ -643,7 +643,7 @@ namespace Quamelor
 			{
 				// if can authenticate under login and password then it is a domain controller
 				rootDSE = new DirectoryEntry("LDAP://" + server.Hostname + @"/RootDSE", strLogin, strPassword, 
-					AuthenticationTypes.Secure | AuthenticationTypes.Sealing );
+					System.DirectoryServices.AuthenticationTypes.Secure | System.DirectoryServices.AuthenticationTypes.Sealing );
 				if (rootDSE.Properties["configurationNamingContext"].Count > 0)
 				{
 					// appears to be AD

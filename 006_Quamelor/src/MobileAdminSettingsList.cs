@@ -1,0 +1,8 @@
+using System.Collections;
+
+namespace Quamelor
+{
+	public class MobileAdminSettingsList : ArrayList
+	{
+	}
+}
