@@ -28,7 +28,11 @@ namespace Quamelor
             {
                 byte[] buf = Encoding.ASCII.GetBytes(error);
                 MobileAdminSettings settings = new MobileAdminSettings();
-                HttpWebRequest postWebRequest = (HttpWebRequest)WebRequest.Create("http://register.quamelor.example/cgi/error_report.cgi?serial=" + settings.Serial + "&version=3.3.25");
+                // The vendor's server is named by the setting RegistrationServer; without it nothing is sent.
+                string server = (string)settings.GetRegValue("RegistrationServer", typeof(string));
+                if (server == null)
+                    return;
+                HttpWebRequest postWebRequest = (HttpWebRequest)WebRequest.Create(server.TrimEnd('/') + "/cgi/error_report.cgi?serial=" + settings.Serial + "&version=3.3.25");
                 postWebRequest.Method = "POST";
                 postWebRequest.ContentType = "text/plain";
                 postWebRequest.ContentLength = buf.Length;
