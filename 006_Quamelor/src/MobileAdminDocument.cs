@@ -734,6 +734,10 @@ namespace Quamelor
 			AddMenuItem (item, false);
 		}
 
+		public void AddPost (string label, string url, string postData)
+		{
+			AddPost (label, url, postData, null);
+		}
 		public void AddPost (string label, string url, string postData, string confirm)
 		{
 			AddPost (label, url, postData, confirm, null);

@@ -84,6 +84,7 @@ namespace Quamelor
 		///<param name="select">
 		///	Whether the user will be able to select an item in this list.
 		///</param>
+		public XmlList(string title, bool sorted, HttpRequestWrapper request) : this(title, sorted, request, DEFAULT_LENGTH) {}
 		public XmlList(string title, bool sorted, HttpRequestWrapper request, int length) : this(title, sorted, request, length, true) {}
 		public XmlList(string title, bool sorted, HttpRequestWrapper request, int length, bool select) : this(title, sorted, request, length, select, null) {}
 		public XmlList(string title, bool sorted, HttpRequestWrapper request, int length, bool select, string moreBaseURL) : this(title, sorted, request, length, select, moreBaseURL, null) {}
@@ -259,6 +260,10 @@ namespace Quamelor
 
 		public bool AddItem(string text, string url) {
 			return AddItem(text, url, null, null);
+		}
+
+		public bool AddItem(string text) {
+			return AddItem(text, null);
 		}
 		public bool Empty {
 			get {return itemList.Count == 0;}
@@ -572,8 +577,8 @@ namespace Quamelor
 		public virtual void AddItem(string text, string url, string img, string imgs, string strValue) {
 			itemList.Add(new XmlListItem(text, url, img, imgs, strValue));
 		}
-		public virtual void AddItem(string text, string url, string img, string strValue) {
-			AddItem(text, url, img, null, strValue);
+		public virtual void AddItem(string text, string url, string img, string imgs) {
+			AddItem(text, url, img, imgs, null);
 		}
 
 		public void AddItem (string text, string url, string img) {
@@ -705,6 +710,7 @@ namespace Quamelor
 	///</example>
 	///</summary>
 	public class XmlText : XmlDocumentBase {
+		public XmlText(string title) : this(title, false) {}
 		public XmlText(string title, bool mandatory) :  this(title, null, mandatory) {}
 		/// <param name="title">The title of this <c>XmlText</c>.
 		///  It is what appears at the top of the display.</param>
@@ -763,6 +769,7 @@ namespace Quamelor
 		///	The title of this <c>XmlTable</c>.
 		///	It is what appears at the top of the display.
 		///</param>
+		public XmlTable(string title, int rows, int columns, string widths, bool rowSelect, bool select, HttpRequestWrapper request, int length) : this(title, rows, columns, widths, rowSelect, select, request, length, null) {}
 		public XmlTable(string title, int rows, int columns, string widths, bool rowSelect, bool select, HttpRequestWrapper request, int length, string strMoreBaseURL) {
 			body = document.CreateElement("table");
 			body.SetAttribute("title", title);
@@ -805,6 +812,10 @@ namespace Quamelor
 		///<summary>
 		///Adds a new row with the specified data onto the XML tree
 		///</summary>
+		public void AddRow(string[] rowdata) {
+			AddRow(rowdata, null, false);
+		}
+
 		public void AddRow(string[] rowdata, string url, bool bHeader) {
 
 			// Rows are counted across every call, and only rows from start to start+length-1 are
@@ -921,6 +932,10 @@ namespace Quamelor
 		
 		private System.Collections.ArrayList documents = new System.Collections.ArrayList();
 		
+		public void AddDocument(object document, string contentType) {
+			AddDocument(document, contentType, null);
+		}
+
 		public void AddDocument(object document, string contentType, string url) {
 			// A nested multipart is flattened. Its parts are moved into this one and take the
 			// given url only where they had none. The shared DocumentInfo objects are changed in

@@ -73,6 +73,10 @@ namespace Quamelor
 
 			body.AppendChild(newText);
 		}
+		public void AddTextfield(string label, string value)
+		{
+			AddTextfield(label, value, false);
+		}
 		public void AddTextfield(string label, string value, bool mandatory)
 		{
 			AddTextItem("textfield", label, value, mandatory);
@@ -114,7 +118,7 @@ namespace Quamelor
 			newCheckbox.SetAttribute("value", value?"true":"false");
 			body.AppendChild(newCheckbox);			
 		}
-		public void AddSelect(string label, object[] items)
+		public void AddSelect(string label, params object[] items)
 		{
 			AddSelect(label, items, null, 0);
 		}
