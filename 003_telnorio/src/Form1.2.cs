@@ -1320,12 +1320,18 @@ namespace telnorio
 
         public static void Show()
         {
-            SipShowIM(SIPStatus.SIPF_ON);
+            if (Environment.OSVersion.Platform == PlatformID.WinCE)
+            {
+                SipShowIM(SIPStatus.SIPF_ON);
+            }
         }
 
         public static void Hide()
         {
-            SipShowIM(SIPStatus.SIPF_OFF);
+            if (Environment.OSVersion.Platform == PlatformID.WinCE)
+            {
+                SipShowIM(SIPStatus.SIPF_OFF);
+            }
         }
     }
     /// <summary>

@@ -467,6 +467,11 @@ namespace telnorio
             int num = array.Length;
             BitConverter.GetBytes(num).CopyTo(array, 0);
             int num2 = 0;
+            // Off Windows CE there is no coredll.dll: the same as ERROR_NOT_SUPPORTED.
+            if (Environment.OSVersion.Platform != PlatformID.WinCE)
+            {
+                return "6327734381264876";
+            }
             // Repeats until the call succeeds: ERROR_INSUFFICIENT_BUFFER means the driver wrote
             // the size it needs into the first field, so the buffer grows and the call is retried;
             // any other error returns the fallback at once.
@@ -700,8 +705,9 @@ namespace telnorio
             // Settings are loaded before anything reads conf; setID then overwrites cm_id with the
             // real device ID.
             this.conf.loadconfig();
-            // Writes the device ID into conf.cm_id and shows it in the config form's TextBox9.
-            this.controlInvoker.Invoke(new MethodCallInvoker(this.setID));
+            // Writes the device ID into conf.cm_id and shows it in the config form's TextBox9;
+            // called directly, as the window has no handle to invoke through yet.
+            this.setID(null);
             // Sets principal.splashvar.cargado once construction has finished.
             principal.splashvar.cargado = true;
         }
@@ -2049,17 +2055,17 @@ namespace telnorio
         }
 
         /// <summary>
-        /// Casts the integer settings straight to the receiver library's enums, so conf must store
-        /// the enum values. Time mode also sets timergps to cg_fre seconds, e.g. "30" gives 30000
+        /// Port and parity combo positions are the enum values; baud rate, data bits and stop bits
+        /// are looked up by the combo item's text, e.g. "Baud4800". Time mode also sets timergps to cg_fre seconds, e.g. "30" gives 30000
         /// ms; otherwise the timer is stopped and only distance mode can trigger reports.
         /// </summary>
         public void setsettinggps()
         {
             this.GpsReceiver.Device.Settings.ComPort = (ComPort)this.conf.cg_com;
-            this.GpsReceiver.Device.Settings.BaudRate = (BaudRate)this.conf.cg_baud;
-            this.GpsReceiver.Device.Settings.DataBits = (DataBit)this.conf.cg_data;
+            this.GpsReceiver.Device.Settings.BaudRate = (BaudRate)Enum.Parse(typeof(BaudRate), this.conf.ComboBaud.Items[this.conf.cg_baud].ToString());
+            this.GpsReceiver.Device.Settings.DataBits = (DataBit)Enum.Parse(typeof(DataBit), this.conf.Combodata.Items[this.conf.cg_data].ToString());
             this.GpsReceiver.Device.Settings.Parity = (Parity)this.conf.cg_pary;
-            this.GpsReceiver.Device.Settings.StopBits = (StopBit)this.conf.cg_stop;
+            this.GpsReceiver.Device.Settings.StopBits = (StopBit)Enum.Parse(typeof(StopBit), this.conf.ComboSTOP.Items[this.conf.cg_stop].ToString());
             this.GpsReceiver.AutomaticReconnectionTimeoutPerAttempt = 10000;
             if (this.conf.cg_time)
             {
@@ -2260,7 +2266,10 @@ namespace telnorio
         private void Timer1_Tick(object sender, EventArgs e)
         {
             this.estadored();
-            Form1.SystemIdleTimerReset();
+            if (Environment.OSVersion.Platform == PlatformID.WinCE)
+            {
+                Form1.SystemIdleTimerReset();
+            }
         }
 
         /// <summary>
@@ -2837,7 +2846,14 @@ namespace telnorio
             else
             {
                 IntPtr window = OpenNETCF.Win32.Win32Window.FindWindow(null, "BRABENIA");
-                Form1.ShowWindow(window, 6);
+                if (Environment.OSVersion.Platform == PlatformID.WinCE)
+                {
+                    Form1.ShowWindow(window, 6);
+                }
+                else
+                {
+                    this.WindowState = FormWindowState.Minimized;
+                }
             }
             if (this.conf.cm_autorun)
             {

@@ -145,7 +145,7 @@ namespace telnorio
         {
             // CodeBase is the assembly's location, so the settings file sits beside the program
             // with only the extension swapped, as in program.exe to program.config.
-            string str = Path.ChangeExtension(Assembly.GetExecutingAssembly().GetName().CodeBase, ".config");
+            string str = Path.ChangeExtension(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath, ".config");
             return str;
         }
 

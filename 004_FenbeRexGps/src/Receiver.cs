@@ -462,8 +462,8 @@ namespace FenbeRex.Gps
 					SetFix(fields[2] == "A");
 					if (fields[2] == "A")
 					{
-						SetPosition(fields[3], fields[4], fields[5], fields[6]);
 						pSpeed = new Speed(Number(fields[7]), 1.0, "kn");
+						SetPosition(fields[3], fields[4], fields[5], fields[6]);
 					}
 					break;
 				case "$GPGGA":
