@@ -174,8 +174,10 @@ namespace Quamelor {
         static byte[] iv { get { return GetBase64DecodedValue(Encoding.ASCII.GetBytes("gbpe3VUiJd8=")); } }
 
         public void Refresh() {
-            rDoc = null;
-            LoadSettings();
+            lock (typeof(MobileAdminSettings)) {
+                rDoc = null;
+                LoadSettings();
+            }
         }
 
         private void LoadSettings() {
