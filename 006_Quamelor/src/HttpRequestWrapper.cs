@@ -47,15 +47,28 @@ namespace Quamelor
 			_httpMethod = request.HttpMethod;
 			_url = request.Url;
 			_rawUrl = request.RawUrl;
-			_headers = request.Headers;
+			_headers = Copy(request.Headers);
 
 			_content = new byte[request.InputStream.Length];
 			request.InputStream.Read(_content, 0, _content.Length);
 			
 			_inputStream = new MemoryStream(_content, false);
 
-			_form = request.Form;
-			_queryString = request.QueryString;
+			_form = Copy(request.Form);
+			_queryString = Copy(request.QueryString);
+		}
+
+		/// <summary>
+		/// Copies a request collection into a plain one: Mono's request collections are not serializable.
+		/// </summary>
+		private static NameValueCollection Copy(NameValueCollection source)
+		{
+			NameValueCollection copy = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+			foreach (string key in source.AllKeys)
+			{
+				copy.Add(key, source[key]);
+			}
+			return copy;
 		}
 
 		#region ISerializeable Members

@@ -25,6 +25,11 @@ namespace Quamelor.MobileAdmin
         [StructLayout(LayoutKind.Sequential)]
         protected class NetResource
         {
+            public const int RESOURCE_GLOBALNET = 0x00000002;
+            public const int RESOURCETYPE_DISK = 0x00000001;
+            public const int RESOURCEDISPLAYTYPE_SHARE = 0x00000003;
+            public const int RESOURCEUSAGE_CONNECTABLE = 0x00000001;
+
             public int dwScope = 0;
             public int dwType = 0;
             public int dwDisplayType = 0;

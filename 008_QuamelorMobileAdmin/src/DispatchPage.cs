@@ -360,8 +360,8 @@ namespace Quamelor.MobileAdmin
                             AuditLog.LogEvent(4, "DispatchPage", "ID: {0} Create process retry {1}", workProcessInfo.dwProcessId, tries);
                         }
                         // Create the Process
-                        String workProcessPath = Path.Combine(settings.Path, @"bin\MobileAdminWorkProcess.exe");
-                        String workProcessPath1 = Path.Combine(settings.Path, @"bin");
+                        String workProcessPath = Path.Combine(Path.Combine(settings.Path, "bin"), "MobileAdminWorkProcess.exe");
+                        String workProcessPath1 = Path.Combine(settings.Path, "bin");
                         // The name joins the thread hash and the current ticks in hex, so
                         // concurrent requests on different threads get different shared memory
                         // names. A retry on the same thread gets a new name because the ticks have
@@ -371,10 +371,13 @@ namespace Quamelor.MobileAdmin
 
                         String type;
                         String assembly;
-                        // The return value is ignored here, so a request path with no matching
-                        // service leaves type null and ToLower throws. That NullReferenceException
-                        // lands in the catch below.
-                        GetPageType(context, out type, out assembly);
+                        // A request path with no matching service starts no work process; the
+                        // Services.config check below answers it.
+                        if (!GetPageType(context, out type, out assembly))
+                        {
+                            success = true;
+                            break;
+                        }
                         // A handler type containing "domino" sets skip, which stops the finally
                         // block from killing a worker that has not exited.
                         if (type.ToLower().IndexOf("domino".ToLower()) != -1)
@@ -382,7 +385,8 @@ namespace Quamelor.MobileAdmin
                             skip = true;
                         }
 
-                        if (windowsUsername == null)
+                        // Only Windows can start the work process under another account.
+                        if (windowsUsername == null || Environment.OSVersion.Platform != PlatformID.Win32NT)
                         {
                             ProcessStartInfo info = new ProcessStartInfo(workProcessPath, semaphoreIdentifier);
                             info.CreateNoWindow = true;
@@ -539,7 +543,7 @@ namespace Quamelor.MobileAdmin
                         // 10,000,000 gives ticks; the time already spent since ProcessRequest
                         // began is taken off. Example: a 30 s timeout with 4 s used leaves
                         // 260,000,000 ticks.
-                        long timeout = settings.RequestTimeout * 10000000 - (DateTime.Now.Ticks - requestStartTime);
+                        long timeout = settings.RequestTimeout * 10000000L - (DateTime.Now.Ticks - requestStartTime);
                         if (timeout <= 0)
                         {
                             throw new SemaphoreTimeoutException("Timeout before work process returned");
@@ -661,9 +665,8 @@ namespace Quamelor.MobileAdmin
                     }
                 }
 
-                // The handles are closed even when the worker was started through Process.Start,
-                // in which case they are still zero.
-                if (workProcessInfo != null)
+                // The handles are only set when the worker was started under another account.
+                if (workProcessInfo != null && workProcessInfo.hProcess != IntPtr.Zero)
                 {
                     CloseHandle(workProcessInfo.hProcess);
                     CloseHandle(workProcessInfo.hThread);

@@ -1,12 +1,8 @@
 using System;
 using System.Web;
-using CoreLab.Oracle;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml;
-using ftp;
-using Org.Mentalis.Security.Cryptography;
-using Org.Mentalis.Security.Cryptography.Authentication;
 using System.Management;
 using System.DirectoryServices;
 

@@ -68,7 +68,7 @@ namespace MobileAdminWorkProcess
 				HttpRequestWrapper	httpRequest;
 
 				// Get the command arguments, the last one is the unique id of the segment
-				cmdLine = GetCommandLine().Trim();
+				cmdLine = Environment.CommandLine.Trim();
 				// The segment id is the last space-separated token; with no space the whole
 				// trimmed command line is used as the id.
 				if (cmdLine.LastIndexOf(" ") > 0)
@@ -179,8 +179,9 @@ namespace MobileAdminWorkProcess
 			finally
 			{
 				// Runs last, so a fault while the process shuts down raises no Windows dialog that
-				// would wait for input.
-				SetErrorMode(SEM_FAILCRITICALERRORS | SEM_NOGPFAULTERRORBOX | SEM_NOOPENFILEERRORBOX);
+				// would wait for input. Only Windows has kernel32.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+					SetErrorMode(SEM_FAILCRITICALERRORS | SEM_NOGPFAULTERRORBOX | SEM_NOOPENFILEERRORBOX);
 			}
 		}
 
