@@ -377,7 +377,7 @@ namespace FenbeRex.Gps
 					line.Length = 0;
 					continue;
 				}
-				for (int i = 0; i < count; i++)
+				for (int i = 0; (i < count) && (stream == pStream); i++)
 				{
 					if (buffer[i] == '\n')
 					{
