@@ -164,7 +164,8 @@ namespace Quamelor {
 
         bool isSaving = false;
         private void ConfigFileChanged(object sender, FileSystemEventArgs e) {
-            if (!isSaving) {
+            // Mono reports the file's deletion as a change too; reloading then would write it again.
+            if (!isSaving && File.Exists(webConfigFilename)) {
                 Refresh();
             }
         }

@@ -270,8 +270,15 @@ namespace Quamelor.MobileAdmin
 		private void SetASPNETRegistryPermissions( string registryKey )
 		{
 			// Open the registry key so that its security can be changed
+			// Without advapi32 (Mono on Linux) the handle stays zero and the key's security is kept by Microsoft.Win32.Security.
 			IntPtr handle = IntPtr.Zero;
-			RegOpenKeyEx( (uint)REG_PREDEFINED.REG_HKEY_LOCAL_MACHINE, registryKey, 0, STANDARD_RIGHTS_REQUIRED, out handle );
+			try
+			{
+				RegOpenKeyEx( (uint)REG_PREDEFINED.REG_HKEY_LOCAL_MACHINE, registryKey, 0, STANDARD_RIGHTS_REQUIRED, out handle );
+			}
+			catch( DllNotFoundException )
+			{
+			}
 
 			SecurityDescriptor sdReg = SecurityDescriptor.GetRegistryKeySecurity( handle, SECURITY_INFORMATION.DaclSecurityInformation );
 			Sid usersSid = Sids.Users;
@@ -313,7 +320,8 @@ namespace Quamelor.MobileAdmin
 			}
 
 			// And close the registry handle
-			RegCloseKey( handle );
+			if( handle != IntPtr.Zero )
+				RegCloseKey( handle );
 		}
 
 		private void SetRegistryPermissions( bool setRSAPermissions )
