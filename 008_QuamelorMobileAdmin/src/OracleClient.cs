@@ -2198,7 +2198,7 @@ namespace Quamelor.MobileAdmin
          int passwordPos = (auditInfo == null) ? -1 : auditInfo.IndexOf(";Password=");
          if(passwordPos != -1)
             auditInfo = auditInfo.Substring(0, passwordPos);
-         LogAudit(auditInfo, AuditLevel.Oracle);
+         LogAudit(auditInfo, MobileAdminSettings.LogLevelEnum.Verbose);
          return connectionString;
       }
 
@@ -2213,7 +2213,7 @@ namespace Quamelor.MobileAdmin
 
       private OracleDataReader ExecuteQueryReader(string sql)
       {
-         LogAudit(sql, AuditLevel.Oracle);
+         LogAudit(sql, MobileAdminSettings.LogLevelEnum.Verbose);
 
          OpenConnection();
 
@@ -2223,7 +2223,7 @@ namespace Quamelor.MobileAdmin
 
       private OracleDataTable ExecuteQuery(string sql)
       {
-         LogAudit(sql, AuditLevel.Oracle);
+         LogAudit(sql, MobileAdminSettings.LogLevelEnum.Verbose);
 
          OpenConnection();
                
@@ -2234,7 +2234,7 @@ namespace Quamelor.MobileAdmin
 
       private int ExecuteNonQuery(string sql)
       {
-         LogAudit(sql, AuditLevel.Oracle);
+         LogAudit(sql, MobileAdminSettings.LogLevelEnum.Verbose);
 	 
          OpenConnection();
 	 

@@ -502,13 +502,12 @@ namespace Quamelor.MobileAdmin {
 			}
 			LogAudit("Edited Task: " + strTask);
 
+			task.Save();
+
 			// Redirect back to the list.
 			XmlPopup popup1 = new XmlPopup(string.Format(GetLocalString("Task Saved"), task.Name));
 			popup1.AddClearCache(ServiceHomePage + "&task=" + UrlEncode(strTask));
 			Response.Write(popup1.ToString());
-			// The response is written before Save, so a failing Save throws after the success
-			// popup has already been sent.
-			task.Save();
 		}
 
 		/// <summary>
@@ -568,7 +567,7 @@ namespace Quamelor.MobileAdmin {
 				if (task == null) {
 					Response.StatusCode = 400;
 					XmlPopup popup = new XmlPopup(string.Format(GetLocalString("Permission Denied"),
-						strTask.Substring(0, strTask.Length - 4)));
+						strTask.EndsWith(".job") ? strTask.Substring(0, strTask.Length - 4) : strTask));
 					Response.Write(popup.ToString());
 					return;
 				}

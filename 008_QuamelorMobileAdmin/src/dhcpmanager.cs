@@ -485,7 +485,7 @@ namespace Quamelor.MobileAdmin
 			{
 				// Errors are logged and the method returns null, so a read failure looks the same
 				// to callers as an option that is not set.
-				LogAudit(string.Format("Exception attempting to retrieve option {0} from scope {1}: {2}", ID, scope.Name, e.ToString()), Diagnostics.LogLevel.Error);
+				LogAudit(string.Format("Exception attempting to retrieve option {0} from scope {1}: {2}", ID, scope.Name, e.ToString()), MobileAdminSettings.LogLevelEnum.Error);
 			}
 
 			return null;
@@ -523,7 +523,7 @@ namespace Quamelor.MobileAdmin
 			catch (Exception e)
 			{
 				// Failures are only logged, so callers cannot tell whether the option was saved.
-				LogAudit(string.Format("Exception attempting to set option {0} on scope {1}: {2}", ID, scope.Name, e.ToString()), Diagnostics.LogLevel.Error);
+				LogAudit(string.Format("Exception attempting to set option {0} on scope {1}: {2}", ID, scope.Name, e.ToString()), MobileAdminSettings.LogLevelEnum.Error);
 			}
 
 			return;
