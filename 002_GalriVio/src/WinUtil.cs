@@ -13,6 +13,9 @@ public class WinUtil
 	const uint SPI_GETPLATFORMTYPE  = 0x0101;
 	const uint ERROR_ACCESS_DENIED  = 5;
 
+	// coredll.dll is only on Windows CE; elsewhere the managed answers are used.
+	static readonly bool onCE = Environment.OSVersion.Platform == PlatformID.WinCE;
+
 	public enum ScrollCodes : int
 	{
 		NONE = -1,
@@ -91,7 +94,7 @@ public class WinUtil
 			return -1;
 		}
 
-		if( IsSmartPhone() )
+		if( IsSmartPhone() || !onCE )
 		{	
 			return CountLinesOfText( g, ctl.Text, ctl.Font, ctl.Width );
 		}
@@ -274,7 +277,7 @@ public class WinUtil
 	static bool usingSmartPhone = false;
 	public static bool IsSmartPhone()
 	{
-		if(!platformChecked)
+		if(!platformChecked && onCE)
 		{
 			usingSmartPhone = false;
 			byte []buf = new byte[256];

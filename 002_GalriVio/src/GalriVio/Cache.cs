@@ -22,7 +22,7 @@ namespace GalriVio {
 			CachedResponse response;
 
 			try{
-				reader = File.OpenText(Session.AppPath+cacheDir+"\\"+cacheIndex);
+				reader = File.OpenText(Session.AppPath+cacheDir+Path.DirectorySeparatorChar+cacheIndex);
 				while(reader.Peek() >= 0) {
 					String line = reader.ReadLine();
 					parts = line.Split(cacheDelimiter);
@@ -50,7 +50,7 @@ namespace GalriVio {
 			StreamWriter writer = null;
 
 			try {
-				String indexPath = Session.AppPath+cacheDir+"\\"+cacheIndex;
+				String indexPath = Session.AppPath+cacheDir+Path.DirectorySeparatorChar+cacheIndex;
                 File.Delete(indexPath);
 				writer = File.CreateText(indexPath);
 				foreach(CachedResponse response in cache.Values) {
@@ -80,7 +80,7 @@ namespace GalriVio {
 
 			do {
 				filename = random.Next(int.MaxValue).ToString("X") + Cache.cacheExt;
-				cacheFile = Session.AppPath + Cache.cacheDir + "\\" + filename;
+				cacheFile = Session.AppPath + Cache.cacheDir + Path.DirectorySeparatorChar + filename;
 			} while(File.Exists(cacheFile));
 		
 			if(!Directory.Exists(Session.AppPath + Cache.cacheDir)) {
@@ -107,7 +107,7 @@ namespace GalriVio {
 			if(response != null) {
 				if(response.File != null) {
 					try {
-						File.Delete(Session.AppPath + Cache.cacheDir + "\\" + response.File);
+						File.Delete(Session.AppPath + Cache.cacheDir + Path.DirectorySeparatorChar + response.File);
 					} catch {}
 				}
 			}
@@ -129,7 +129,7 @@ namespace GalriVio {
 						response = null;
 					} else {
 						try {
-							FileStream fileStream = new FileStream(Session.AppPath + Cache.cacheDir + "\\" + response.File, FileMode.Open, FileAccess.Read);
+							FileStream fileStream = new FileStream(Session.AppPath + Cache.cacheDir + Path.DirectorySeparatorChar + response.File, FileMode.Open, FileAccess.Read);
 							BinaryReader binaryReader = new BinaryReader(fileStream);
 							response.Body = binaryReader.ReadBytes((int)fileStream.Length);
 							binaryReader.Close();

@@ -462,7 +462,7 @@ namespace GalriVio
 			{
 				MessageBox.Show("Exception Error getting document:\n\n" + e.ToString(), "GalriVio", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 			}
-			else if (!response.Server.StartsWith("Quamelor"))
+			else if (!("" + response.Headers["IdoServer"]).StartsWith("Quamelor"))
 			{
 				MessageBox.Show("Error: The server '" + Session.Server + "' does not appear to be running the Mobile Admin server software.  It is running '" + response.Server + "'.", "GalriVio", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 			}

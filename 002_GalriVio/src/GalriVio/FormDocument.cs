@@ -6,6 +6,8 @@ using System.Xml;
 using System.Windows.Forms;
 using System.Reflection;
 using DateTimePickerControl;
+using DateTimePicker = DateTimePickerControl.DateTimePicker;
+using DateTimePickerFormat = DateTimePickerControl.DateTimePickerFormat;
 
 namespace GalriVio 
 {
@@ -209,7 +211,7 @@ namespace GalriVio
 								try 
 								{
 									img=
-										new Bitmap(Session.AppPath+"cache\\"+filePrefix+fileName);
+										new Bitmap(Session.AppPath+Cache.cacheDir+System.IO.Path.DirectorySeparatorChar+filePrefix+fileName);
 								} 
 								catch (Exception) {}
 							}
@@ -220,7 +222,7 @@ namespace GalriVio
 								try 
 								{
 									img=
-										new Bitmap(Session.AppPath+"cache\\"+fileName);
+										new Bitmap(Session.AppPath+Cache.cacheDir+System.IO.Path.DirectorySeparatorChar+fileName);
 								} 
 								catch (Exception) {}
 							}

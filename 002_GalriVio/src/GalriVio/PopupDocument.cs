@@ -39,6 +39,7 @@ namespace GalriVio
 
 
 			this.FormLoaded();
+			form_Activated(form, EventArgs.Empty);
 		}
 
 		private void form_Activated(object obj, EventArgs args)
@@ -49,7 +50,10 @@ namespace GalriVio
 				MessageBox.Show(title, label, MessageBoxButtons.OK, 
 					MessageBoxIcon.None, MessageBoxDefaultButton.Button1);
 
-				DocumentFactory.Get(url, this.nextUrl, this.status, false, this);
+				if (this.nextUrl == null)
+					MainApp.Exit();
+				else
+					DocumentFactory.Get(url, this.nextUrl, this.status, false, this);
 
 				try
 				{

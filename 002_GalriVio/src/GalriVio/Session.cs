@@ -46,14 +46,14 @@ namespace GalriVio
 		public static void GetAppPath()
 		{
 			AssmPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
-			AppPath = AssmPath.Substring(0, AssmPath.LastIndexOf("\\")+1);
+			AppPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
 		}
 
 		public static void Set(String newSessionID)
 		{
 			if( newSessionID != null)
 			{
-				if(newSessionID.Equals("<clear>"))
+				if(newSessionID.Equals("<clear>") || newSessionID == "")
 				{
 					ClearSession();
 				}
@@ -111,8 +111,8 @@ namespace GalriVio
 
 			try
 			{
-				File.Delete(MA_config);
-				StreamWriter mSW = File.CreateText(AppPath + "\\quamelor.dat");
+				File.Delete(AppPath + MA_config);
+				StreamWriter mSW = File.CreateText(AppPath + MA_config);
 				mSW.WriteLine((SessionID != null ? SessionID : ""));
 				mSW.WriteLine(Server);
 				mSW.WriteLine(Port.ToString());
@@ -135,7 +135,7 @@ namespace GalriVio
 			{
 				MA_version = Assembly.GetExecutingAssembly().GetName().Version.ToString();  
 				MA_version = MA_version.Substring(0, MA_version.LastIndexOf(".")); // chop off the revision number
-				StreamReader mSR = File.OpenText(AppPath + "\\quamelor.dat");		
+				StreamReader mSR = File.OpenText(AppPath + MA_config);		
 				SessionID = mSR.ReadLine();
 				Server = mSR.ReadLine();
 				Port = Convert.ToInt32(mSR.ReadLine());
