@@ -155,8 +155,9 @@ namespace Quamelor {
 
             watcher.Path = baseDir;
             watcher.Filter = "MobileAdmin.config";
+            // Only writes: on Mono every read raises a LastAccess change, so each reload would start the next.
             watcher.NotifyFilter = 
-                (NotifyFilters)(NotifyFilters.LastWrite | NotifyFilters.LastAccess);
+                (NotifyFilters)(NotifyFilters.LastWrite);
             watcher.Changed += 
                 new FileSystemEventHandler(ConfigFileChanged);
             watcher.EnableRaisingEvents = true;
@@ -164,7 +165,7 @@ namespace Quamelor {
 
         bool isSaving = false;
         private void ConfigFileChanged(object sender, FileSystemEventArgs e) {
-            // Mono reports the file's deletion as a change too; reloading then would write it again.
+            // A reload after the file was deleted would write it again.
             if (!isSaving && File.Exists(webConfigFilename)) {
                 Refresh();
             }

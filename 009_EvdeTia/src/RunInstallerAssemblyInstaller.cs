@@ -15,10 +15,12 @@ namespace EvdeTia
 	public class RunInstallerAssemblyInstaller : AssemblyInstaller
 	{
 		private ArrayList installers;
+		private string assemblyPath;
 
 		public RunInstallerAssemblyInstaller(string assemblyPath, string[] commandLine)
 			: base(assemblyPath, commandLine)
 		{
+			this.assemblyPath = assemblyPath;
 		}
 
 		private delegate void Step(Installer installer);
@@ -30,7 +32,7 @@ namespace EvdeTia
 			if (installers == null)
 			{
 				installers = new ArrayList();
-				foreach (Type type in Assembly.LoadFrom(Path).GetTypes())
+				foreach (Type type in Assembly.LoadFrom(assemblyPath).GetTypes())
 				{
 					RunInstallerAttribute run = (RunInstallerAttribute)Attribute.GetCustomAttribute(type, typeof(RunInstallerAttribute));
 					if (run != null && run.RunInstaller && typeof(Installer).IsAssignableFrom(type) && !type.IsAbstract)
@@ -39,7 +41,7 @@ namespace EvdeTia
 			}
 			foreach (Installer installer in installers)
 			{
-				File.AppendAllText(Path + ".InstallLog", DateTime.Now + " " + name + " " + installer.GetType().FullName + Environment.NewLine);
+				File.AppendAllText(assemblyPath + ".InstallLog", DateTime.Now + " " + name + " " + installer.GetType().FullName + Environment.NewLine);
 				installer.Context = Context;
 				step(installer);
 			}
