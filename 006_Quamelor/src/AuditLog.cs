@@ -48,7 +48,7 @@ namespace Quamelor
                         LoadSettings();
                     }
                         
-                    string dir1 = homeDir+  "\\logs\\mobileadmin-" + DateTime.Today.ToString("MM-d-yyyy") + ".log";
+                    string dir1 = Path.Combine(Path.Combine(homeDir, "logs"), "mobileadmin-" + DateTime.Today.ToString("MM-d-yyyy") + ".log");
 
                     FileStream f = new FileStream(dir1, FileMode.Append, FileAccess.Write);
                     StreamWriter s = new StreamWriter(f);
@@ -79,7 +79,7 @@ namespace Quamelor
 
                     if (logLevel <= maxLogLevel)
                     {
-                        string dir1 = homeDir + "\\logs\\mobileadmin-" + DateTime.Today.ToString("MM-d-yyyy") + ".log";
+                        string dir1 = Path.Combine(Path.Combine(homeDir, "logs"), "mobileadmin-" + DateTime.Today.ToString("MM-d-yyyy") + ".log");
 
                         FileStream f = new FileStream(dir1, FileMode.Append, FileAccess.Write);
                         StreamWriter s = new StreamWriter(f);
