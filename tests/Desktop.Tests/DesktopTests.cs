@@ -12,9 +12,15 @@ using Xunit;
 namespace Desktop.Tests
 {
 	[Collection("Console")]
-	public class DesktopTests
+	public class DesktopTests : IDisposable
 	{
 		static string licenseServer;
+		readonly object savedServer = MobileAdminSettings.Instance.GetRegValue("RegistrationServer", typeof(string));
+
+		public void Dispose()
+		{
+			MobileAdminSettings.Instance.SetRegValue("RegistrationServer", savedServer);
+		}
 
 		/// <summary>
 		/// Starts the licence server stand-in once and points the setting RegistrationServer at it.
@@ -77,6 +83,7 @@ namespace Desktop.Tests
 		public void DesktopProgramShowsTheRefusalThenTheSerialDialogAndCancelEndsIt()
 		{
 			MobileAdminSettings settings = Settings();
+			string serial = settings.Serial;
 			settings.Serial = "TEST-SERIAL";
 			int exitCode = -1;
 			try
@@ -87,7 +94,7 @@ namespace Desktop.Tests
 			}
 			finally
 			{
-				settings.Serial = null;
+				settings.Serial = serial;
 			}
 			Assert.Equal(1, exitCode);
 			Assert.False(Registration.IsRegistered(settings));

@@ -17,7 +17,8 @@ namespace Installer.Tests
 			Directory.CreateDirectory(Path.GetDirectoryName(assembly));
 			File.Copy(typeof(MobileAdminInstaller).Assembly.Location, assembly);
 			MobileAdminSettings settings = new MobileAdminSettings();
-			string[] names = { "Path", "Smtp", "ProxyURI" };
+			// Every value the migration writes, kept and put back afterwards.
+			string[] names = { "Path", "Smtp", "ProxyURI", "ProxyUsername", "ProxyPassword", "SendErrors", "Port", "Website", "Serial", "ExpiryDate", "LicensedServers", "ServerVersion" };
 			object[] saved = Array.ConvertAll(names, name => settings.GetRegValue(name, typeof(string)));
 			try
 			{
