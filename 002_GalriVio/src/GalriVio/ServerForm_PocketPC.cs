@@ -138,7 +138,7 @@ namespace GalriVio
 			this.Menu = this.mainMenu2;
 			this.Text = "GalriVio";
 			this.Closing += new System.ComponentModel.CancelEventHandler(this.ServerForm_PocketPC_Closing);
-			this.Load += new System.EventHandler(this.ServerForm_Load);
+			this.Shown += new System.EventHandler(this.ServerForm_Load);
 		}
 		#endregion
 

@@ -137,7 +137,7 @@ namespace GalriVio
 			this.Menu = this.mainMenu2;
 			this.Text = "GalriVio";
 			this.Closing += new System.ComponentModel.CancelEventHandler(this.ServerForm_SmartPhone_Closing);
-			this.Load += new System.EventHandler(this.ServerForm_Load);
+			this.Shown += new System.EventHandler(this.ServerForm_Load);
 		}
 
 		private void button2_Click(object sender, System.EventArgs e)

@@ -84,7 +84,7 @@ namespace GalriVio
 						int colNum = 1;
 						foreach(XmlNode colChild in child.ChildNodes)
 						{
-							if( colChild.Name == "td")
+							if( colChild.Name == "td" || colChild.Name == "th")
 							{
 								if( colNum == 1)
 								{
