@@ -9,7 +9,7 @@ namespace Pages.Tests
 	{
 		public ITunesTests()
 		{
-			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(ITunesTests).Assembly.Location), "library.xml"), Path.Combine(Home, "library.xml"));
+			Ship("library.xml");
 		}
 
 		string Page(string query, params string[] form)

@@ -11,7 +11,7 @@ namespace Pages.Tests
 	{
 		public OracleClientTests()
 		{
-			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(OracleClientTests).Assembly.Location), "ORCL.sql"), Path.Combine(Home, "ORCL.sql"));
+			Ship("ORCL.sql");
 		}
 
 		string Page(string query, params string[] form)

@@ -1,37 +1,40 @@
 using System;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Resources;
 using System.Text;
 using HttpUtility = System.Web.HttpUtility;
+using MobileAdmin.Tests;
 using Quamelor;
 using Quamelor.MobileAdmin;
+using Quamelor.SharedMemory;
 using Xunit;
 
 namespace Pages.Tests
 {
 	/// <summary>
-	/// Runs a page the way the work process does (BasePage.ExecuteWorkProcessRequest) for the user "admin" on the
-	/// managed server "localhost"; settings, the user store and the stand-ins' data live in a fresh folder per test.
+	/// Sends each request to the page through the work process, as DispatchPage does, for the user "admin" on the
+	/// managed server "localhost"; the stand-ins keep their data in the test's install folder.
 	/// </summary>
 	[Collection("Pages")]
-	public abstract class PageTest : IDisposable
+	public abstract class PageTest : ServerTest
 	{
-		static PageTest()
-		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "quamelor-pages-registry"));
-		}
-
-		protected readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+		static readonly string Bin = Path.GetDirectoryName(typeof(PageTest).Assembly.Location);
 		protected int Status;
 
 		protected PageTest()
 		{
-			MobileAdminSettings.Instance.Path = Home;
 			foreach (string name in new[] { "TASKSCHEDULER_DATA", "DHCP_DATA", "ITUNES_DATA", "ORACLE_DATA" })
 				Environment.SetEnvironmentVariable(name, Home);
 			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo("localhost"));
 			ServerSettings.Instance.AddServerUser("admin", "localhost");
+		}
+
+		/// <summary>Copies a stand-in's sample data file into the install folder.</summary>
+		protected void Ship(string name)
+		{
+			File.Copy(Path.Combine(Bin, name), Path.Combine(Home, name));
 		}
 
 		/// <summary>The page text for a resource key, as GetLocalString gives it.</summary>
@@ -40,13 +43,8 @@ namespace Pages.Tests
 			return string.Format(new ResourceManager("Quamelor.MobileAdmin.Common", typeof(BasePage).Assembly).GetString(key), args);
 		}
 
-		public void Dispose()
-		{
-			Directory.Delete(Home, true);
-		}
-
 		/// <summary>GET query, or POST query with the form given as name, value pairs; returns the response body.</summary>
-		protected string Send<T>(string query, params string[] form) where T : BasePage, new()
+		protected string Send<T>(string query, params string[] form) where T : BasePage
 		{
 			NameValueCollection fields = new NameValueCollection();
 			for (int i = 0; i + 1 < form.Length; i += 2)
@@ -54,13 +52,29 @@ namespace Pages.Tests
 			return Send<T>(query, form.Length > 0 ? "POST" : "GET", fields, new byte[0]);
 		}
 
-		protected string Send<T>(string query, string method, NameValueCollection form, byte[] body) where T : BasePage, new()
+		protected string Send<T>(string query, string method, NameValueCollection form, byte[] body) where T : BasePage
 		{
 			HttpRequestWrapper request = new HttpRequestWrapper(method, "http://localhost/quamelor/" + typeof(T).Name + ".cs?" + query,
-				new NameValueCollection(), HttpUtility.ParseQueryString(query), body, form);
-			HttpResponseWrapper response = new T().ExecuteWorkProcessRequest("admin", "admin", "secret", request);
-			Status = response.StatusCode;
-			return Encoding.UTF8.GetString(((MemoryStream)response.OutputStream).ToArray());
+				new NameValueCollection(), new NameValueCollection(HttpUtility.ParseQueryString(query)), body, form);
+			string name = "Page" + Guid.NewGuid().ToString("N");
+			using (Segment segment = new Segment(name, SharedMemoryCreationFlag.OpenOrCreate))
+			{
+				ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Bin, "MobileAdminWorkProcess.exe"), name);
+				info.UseShellExecute = false;
+				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
+				using (Process process = Process.Start(info))
+				{
+					foreach (string data in new[] { "Quamelor.MobileAdmin", typeof(T).FullName, "admin", "admin", "secret" })
+						segment.SetData(data);
+					segment.SetData(request.Serialize());
+					segment.WaitForInitialWrite(60000);
+					Assert.Equal("[SUCCESS]", segment.GetData());
+					HttpResponseWrapper response = HttpResponseWrapper.Deserialize(segment.GetRawData());
+					process.WaitForExit(10000);
+					Status = response.StatusCode;
+					return Encoding.UTF8.GetString(((MemoryStream)response.OutputStream).ToArray());
+				}
+			}
 		}
 	}
 }
