@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using GalriVio;
+using Quamelor;
+using Xunit;
+
+namespace GalriVio.Tests
+{
+	/// <summary>
+	/// Serves the client, on 127.0.0.1, the documents the server's own classes write, and records what it asks for;
+	/// opens documents the way the program does (DocumentFactory.Get) and answers the message boxes they show.
+	/// </summary>
+	[Collection("GalriVio")]
+	public abstract class ClientTest : IDisposable
+	{
+		static readonly HttpListener listener = new HttpListener();
+		protected static readonly string Base;
+		static readonly Dictionary<string, Tuple<MobileAdminDocument, string[]>> docs = new Dictionary<string, Tuple<MobileAdminDocument, string[]>>();
+		protected static readonly List<string> Requests = new List<string>();
+		protected static readonly List<string> Posts = new List<string>();
+		protected static string LastUserAgent;
+		protected static readonly Form ServerForm = new Form();
+		protected readonly List<string> Boxes = new List<string>();
+		readonly Timer answer = new Timer();
+
+		static ClientTest()
+		{
+			int port = new Random().Next(20000, 60000);
+			Base = "http://127.0.0.1:" + port + "/quamelor/";
+			listener.Prefixes.Add(Base);
+			listener.Start();
+			new System.Threading.Thread(Listen) { IsBackground = true }.Start();
+			Session.LoadState();
+			typeof(MainApp).GetField("serverForm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, ServerForm);
+		}
+
+		static void Listen()
+		{
+			while (true)
+			{
+				HttpListenerContext c = listener.GetContext();
+				string path = c.Request.Url.AbsolutePath.Substring("/quamelor/".Length);
+				lock (Requests)
+				{
+					Requests.Add(path + c.Request.Url.Query + (c.Request.Headers["X-SessionID"] != null ? " X-SessionID=" + c.Request.Headers["X-SessionID"] : ""));
+					LastUserAgent = c.Request.UserAgent;
+					if (c.Request.HttpMethod == "POST")
+						Posts.Add(c.Request.ContentType + " " + new StreamReader(c.Request.InputStream).ReadToEnd());
+				}
+				Tuple<MobileAdminDocument, string[]> doc;
+				lock (docs)
+					docs.TryGetValue(path, out doc);
+				HttpResponseWrapper written = new HttpResponseWrapper();
+				if (doc == null)
+				{
+					doc = Tuple.Create<MobileAdminDocument, string[]>(null, new string[0]);
+					written.Write("Not found");
+				}
+				else
+					doc.Item1.WriteResponse(written);
+				written.End();
+				c.Response.StatusCode = doc.Item1 == null ? 404 : 200;
+				c.Response.ContentType = written.ContentType;
+				if (Array.IndexOf(doc.Item2, "IdoServer") < 0)
+					c.Response.AddHeader("IdoServer", "Quamelor/2.1.0");
+				for (int i = 0; i + 1 < doc.Item2.Length; i += 2)
+					if (doc.Item2[i + 1] != null)
+						c.Response.AddHeader(doc.Item2[i], doc.Item2[i + 1]);
+				byte[] body = ((MemoryStream)written.OutputStream).ToArray();
+				c.Response.OutputStream.Write(body, 0, body.Length);
+				c.Response.Close();
+			}
+		}
+
+		protected ClientTest()
+		{
+			Session.ClearSession();
+			Cache.Clear();
+			lock (Requests) { Requests.Clear(); Posts.Clear(); }
+			// Message boxes are modal: close each one and keep "caption: text".
+			answer.Interval = 100;
+			answer.Tick += delegate
+			{
+				foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+				{
+					Boxes.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+					box.Close();
+				}
+			};
+			answer.Start();
+		}
+
+		/// <summary>Puts a document at path, with extra response headers as name, value pairs.</summary>
+		protected static void Serve(string path, MobileAdminDocument doc, params string[] headers)
+		{
+			lock (docs)
+				docs[path] = Tuple.Create(doc, headers);
+		}
+
+		protected static Uri Url(string path)
+		{
+			return new Uri(Base + path);
+		}
+
+		/// <summary>Opens path as the program opens its first document; gives the form of the document shown.</summary>
+		protected static Form Open(string path)
+		{
+			DocumentFactory.Get(null, Url(path), null, true, null);
+			return Shown();
+		}
+
+		/// <summary>The document form shown last.</summary>
+		protected static Form Shown()
+		{
+			Application.DoEvents();
+			return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !(f is LoadingForm) && f != ServerForm);
+		}
+
+		protected static T Find<T>(Control parent) where T : Control
+		{
+			return All(parent).OfType<T>().FirstOrDefault();
+		}
+
+		protected static IEnumerable<Control> All(Control parent)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				yield return c;
+				foreach (Control d in All(c))
+					yield return d;
+			}
+		}
+
+		/// <summary>Clicks the menu command labelled text (on the menu bar or under Options).</summary>
+		protected static void Click(Form form, string text)
+		{
+			MenuItem item = form.Menu.MenuItems.Cast<MenuItem>().SelectMany(m => new[] { m }.Concat(m.MenuItems.Cast<MenuItem>())).First(m => m.Text == text);
+			item.PerformClick();
+			Application.DoEvents();
+		}
+
+		public virtual void Dispose()
+		{
+			answer.Dispose();
+			// Documents left open are dropped without Close, which would end the program.
+			foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is LoadingForm) && f != ServerForm).ToArray())
+				f.Dispose();
+			ServerForm.Hide();
+		}
+	}
+}

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Quamelor;
+using Xunit;
+
+namespace GalriVio.Tests
+{
+	public class DocumentTests : ClientTest
+	{
+		[Fact]
+		public void ListShowsItemsAndOpensTheOneSelected()
+		{
+			XmlList list = new XmlList("Servers", "quamelor.png");
+			list.AddItem("alpha", "Menu.cs?s=alpha");
+			list.AddItem("beta", "Menu.cs?s=beta");
+			list.AddLink("About", "About.cs");
+			Serve("Servers.cs", list);
+			XmlText menu = new XmlText("Menu", "beta's menu", false);
+			Serve("Menu.cs", menu);
+
+			Form form = Open("Servers.cs");
+			ListView view = Find<ListView>(form);
+			Assert.Equal(new[] { "alpha", "beta" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Assert.Contains(form.Menu.MenuItems[0].MenuItems.Cast<MenuItem>(), m => m.Text == "About");
+			Assert.StartsWith("Quamelor/2.1", LastUserAgent);
+
+			view.Items[0].Selected = false;
+			view.Items[1].Selected = true;
+			typeof(ListView).GetMethod("OnItemActivate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(view, new object[] { EventArgs.Empty });
+			Assert.Equal("Menu.cs?s=beta", Requests.Last());
+			Assert.Equal("beta's menu", Find<TextBox>(Shown()).Text);
+		}
+
+		[Fact]
+		public void AnswerWithoutTheServerHeaderIsRefused()
+		{
+			Serve("Servers.cs", new XmlText("Other", "x", false), "IdoServer", null);
+			Open("Servers.cs");
+			Assert.Contains(Boxes, b => b.Contains("does not appear to be running the Mobile Admin server software"));
+			Assert.Null(Shown());
+			Assert.True(ServerForm.Visible);
+		}
+
+		[Fact]
+		public void TableShowsHeaderAndRows()
+		{
+			XmlTable table = new XmlTable("Disks", 2, 2, "60,60", true, true, null, 40);
+			table.AddRow(new[] { "Drive", "Free" }, null, true);
+			table.AddRow(new[] { "C:", "10 GB" }, "Disk.cs?d=C", false);
+			Serve("Disks.cs", table);
+
+			ListView view = Find<ListView>(Open("Disks.cs"));
+			Assert.Equal(new[] { "Drive", "C:" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Assert.Equal("10 GB", view.Items[1].SubItems[1].Text);
+		}
+
+		static XmlForm UserForm()
+		{
+			XmlForm form = new XmlForm("New user");
+			form.AddLabel("User name:");
+			form.AddTextfield("User name:", "", true);
+			form.AddCheckbox("Disabled", true);
+			form.AddSelect("Group:", new object[] { "Users", "Admins" }, new object[] { "u", "a" }, 1);
+			form.AddLabel("Account expires");
+			form.AddDate("Account expires", "0", true);
+			form.AddSubmit("Create");
+			return form;
+		}
+
+		[Fact]
+		public void FormPostsItsFieldsByLabel()
+		{
+			Serve("User.cs", UserForm());
+			Form form = Open("User.cs");
+			Find<TextBox>(form).Text = "ann smith";
+			Assert.True(((DateTimePickerControl.DateTimePicker)All(form).First(c => c is DateTimePicker)).Blank);
+
+			Click(form, "Create");
+			Assert.Equal("application/x-www-form-urlencoded User+name%3A=ann+smith&Disabled=true&Group%3A=a&Account+expires=0", Posts.Single());
+		}
+
+		[Fact]
+		public void FormWithAMandatoryFieldBlankIsNotPosted()
+		{
+			Serve("User.cs", UserForm());
+			Form form = Open("User.cs");
+			Click(form, "Create");
+			Assert.Contains("GalriVio: Error: Mandatory field 'User name' must be set.", Boxes);
+			Assert.Empty(Posts);
+		}
+
+		[Fact]
+		public void TextIsShownAndItsEditPosted()
+		{
+			XmlText text = new XmlText("Notes", "line one\nline two", false);
+			text.AddSubmit("Save");
+			Serve("Notes.cs", text);
+			Form form = Open("Notes.cs");
+			Assert.Equal("line one\r\nline two", Find<TextBox>(form).Text);
+
+			Find<TextBox>(form).Text += "\r\nline three";
+			Click(form, "Save");
+			Assert.Equal("application/x-www-form-urlencoded line one\nline two\nline three", Posts.Single());
+		}
+
+		[Fact]
+		public void PopupShowsThenOpensTheNextDocumentAndDropsCachedOnes()
+		{
+			Serve("Servers.cs", new XmlText("Servers", "list", false));
+			Open("Servers.cs");
+			XmlPopup popup = new XmlPopup("Server added", "Done", "Servers.cs");
+			popup.AddClearCache("Servers.cs");
+			Serve("Add.cs", popup);
+
+			Form form = Open("Add.cs");
+			Assert.Equal(new[] { "Done: Server added" }, Boxes);
+			Assert.Equal(new[] { "Servers.cs", "Add.cs", "Servers.cs" }, Requests);
+			Assert.Equal("list", Find<TextBox>(form).Text);
+		}
+
+		[Fact]
+		public void WaitOpensTheNextDocumentWhenItsTimeIsUp()
+		{
+			Serve("Wait.cs", new XmlWait("Restarting...", "Done.cs", "Servers.cs", 1));
+			Serve("Done.cs", new XmlText("Done", "restarted", false));
+			Assert.Equal("restarted", Find<TextBox>(Open("Wait.cs")).Text);
+			Assert.Equal(new[] { "Wait.cs", "Done.cs" }, Requests);
+		}
+
+		[Fact]
+		public void ConsolePostsEachCommandAndAppendsTheAnswer()
+		{
+			XmlConsole console = new XmlConsole("SQL Query", "Enter query", null, "question.png");
+			console.AddLink("Back", "Database.cs", "cancel");
+			Serve("Query.cs", console);
+			Form form = Open("Query.cs");
+			TextBox[] boxes = All(form).OfType<TextBox>().ToArray();
+			Assert.Equal("Enter query", boxes[0].Text);
+
+			PlainTextDocument answer = new PlainTextDocument();
+			answer.Write("\n\nselect 1\n\n1");
+			Serve("Query.cs", answer);
+			boxes[1].Text = "select 1";
+			Click(form, "Send");
+			Assert.Equal("text/plain select 1", Posts.Single());
+			Assert.Equal("Enter query\r\n\r\nselect 1\r\n\r\n1", boxes[0].Text);
+			Assert.Equal("", boxes[1].Text);
+		}
+
+		[Fact]
+		public void AnswerThatIsNotXmlShowsTheError()
+		{
+			Form form = Open("Missing.cs");
+			Assert.EndsWith("404 Not Found", Find<TextBox>(form).Text);
+		}
+	}
+}
