@@ -85,12 +85,15 @@ namespace Quamelor
             }
         }
        
-        public static bool AddDeviceID(string deviceID)
+        /// <summary>
+        /// Adds an unknown device when auto-add is on, or always when an administrator adds it.
+        /// </summary>
+        public static bool AddDeviceID(string deviceID, bool byAdministrator = false)
         {
             XmlNode deviceNode = FindDeviceNode(deviceID);
             if (deviceNode == null)
             {
-                if (CanAutoAddDevice)
+                if (byAdministrator || CanAutoAddDevice)
                 {
 
                     deviceNode = devicesDoc.CreateElement("device");

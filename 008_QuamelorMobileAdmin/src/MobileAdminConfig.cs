@@ -55,10 +55,9 @@ namespace Quamelor.MobileAdmin
 		{
 			MultipartDocument multipart = null;
 			
-			if (IsPost())
+			if (IsPost() && QueryString["method"] == "LoginOptions")
 			{
-                // Read from the posted checkbox under its unlocalized label, while the form below
-                // shows the localized label.
+                // Read from the posted checkbox under its localized label, as the form below shows it.
                 MobileAdminSettings.Instance.DeviceBasedAuthentication = FormGetBool("Enable Device Authentication");
 				MobileAdminSettings.Instance.SecurID = FormGetBool("Enable RSA SecurID");
 
@@ -89,18 +88,17 @@ namespace Quamelor.MobileAdmin
 		{
 			if (IsPost())
 			{
+				Settings.SetRegValue("AuthenticationModule", FormGetString("Login Module"));
 				XmlPopup popup1 = new XmlPopup(GetLocalString("Changed Login Module"), CreateUrl(new MobileAdminCommand(LoginOptions)));
 				MultipartDocument multipart = new MultipartDocument();
 				multipart.AddDocument(popup1, "text/xml", null);
-				// The post reports a change but stores nothing; the popup is followed by the login
-				// options screen.
+				// The popup is followed by the login options screen.
 				multipart.AddDocument(LoginOptions(), "text/xml", CreateUrl(new MobileAdminCommand(LoginOptions)));
 				return multipart;
 			}
 			
 			XmlForm form = new XmlForm(GetLocalString("Change Login Module"));
-			// The select always opens on the first module, whatever is configured.
-			int selectedIndex = 0;
+			int selectedIndex = Settings.AuthenticationModule == "LDAP" ? 1 : 0;
 			form.AddSelect(GetLocalString("Login Module"),
 				new string[] { LoginModuleName("WIN"), LoginModuleName("LDAP") },
 				new string[] { "WIN", "LDAP" }, selectedIndex);
@@ -192,7 +190,7 @@ namespace Quamelor.MobileAdmin
 		{
 			if (IsPost())
 			{
-				DeviceIDLoginModule.AddDeviceID(FormGetString("Device IDs"));
+				DeviceIDLoginModule.AddDeviceID(FormGetString("Device IDs"), true);
 				XmlPopup popup1 = new XmlPopup(GetLocalString("Added Device IDs", FormGetString("Device IDs")),
 					CreateUrl(new MobileAdminCommand(LoginDeviceIDList)));
 
@@ -1124,7 +1122,8 @@ namespace Quamelor.MobileAdmin
 		{
 			MultipartDocument multipart = null;
 
-			if (IsPost())
+			// A post of another screen that shows this list afterwards carries no user to remove.
+			if (IsPost() && Form[GetLocalString("User Group Users", groupName)] != null)
 			{
 				// Remove
 				string user = Form[GetLocalString("User Group Users", groupName)];
@@ -1243,6 +1242,7 @@ namespace Quamelor.MobileAdmin
 		{
 			MultipartDocument multipart = null;
 			ManagedUserGroup userGroup = ServerSettings.Instance.GetUserGroup(groupName);
+			NameValueCollection rights = ServerSettings.Instance.GetUserRights();
 
 			if (IsPost())
 			{
@@ -1260,11 +1260,10 @@ namespace Quamelor.MobileAdmin
 					return multipart;
 				}
 				
-				// Rights are rebuilt from the checkbox fields. These are named by the bare right
-				// name, while the form below labels them "name (description)".
+				// Rights are rebuilt from the checkbox fields, labelled "name (description)" as in the form below.
 				userGroup.Rights.Clear();
-				foreach (string right in ServerSettings.Instance.GetUserRights().AllKeys)
-					if (Form[right].ToLower() == "true")
+				foreach (string right in rights.AllKeys)
+					if (Form[right + " (" + rights[right] + ")"].ToLower() == "true")
 						userGroup.Rights.Add((string)right);
 
 				ServerSettings.Instance.SetUserGroup(userGroup);
@@ -1276,7 +1275,6 @@ namespace Quamelor.MobileAdmin
 			XmlForm form = new XmlForm(groupName);
 			form.AddLabel(GetLocalString("User Group Name"), groupName);
 
-			NameValueCollection rights = ServerSettings.Instance.GetUserRights();
 			form.AddLabel(GetLocalString("Group Rights Label"));
 			foreach (string right in rights.AllKeys)
 				form.AddCheckbox(right + " (" + rights[right] + ")", userGroup.Rights.Contains(right));
