@@ -1,0 +1,178 @@
+// Stand-in for the methods of the WMI providers on a managed Windows server: each method is a plain change of the
+// server's data (Repository.cs), answering with the return codes WMI documents. On this machine Win32_Process
+// Create and Terminate start and end real processes.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Xml;
+
+namespace System.Management
+{
+	internal delegate uint MethodRun(MethodCall call);
+
+	internal class MethodDef
+	{
+		internal readonly string Class;
+		internal readonly string Name;
+		internal readonly string[] In;
+		internal readonly string[] Out;
+		internal readonly MethodRun Run;
+
+		internal MethodDef(string cls, string name, string inParameters, string outParameters, MethodRun run)
+		{
+			Class = cls;
+			Name = name;
+			In = inParameters.Length == 0 ? new string[0] : inParameters.Split(',');
+			Out = outParameters.Length == 0 ? new string[0] : outParameters.Split(',');
+			Run = run;
+		}
+	}
+
+	internal class MethodCall
+	{
+		internal WmiStore Store;
+		internal XmlElement Namespace;
+		internal XmlElement Instance;
+		internal Dictionary<string, object> In;
+		internal Dictionary<string, object> Out = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+		internal object Arg(string name)
+		{
+			object value;
+			In.TryGetValue(name, out value);
+			return value;
+		}
+
+		internal string Get(string property)
+		{
+			return WmiStore.Attribute(Instance, property);
+		}
+
+		internal void Set(string property, object value)
+		{
+			foreach (XmlAttribute attribute in Instance.Attributes)
+				if (String.Compare(attribute.Name, property, true) == 0)
+					property = attribute.Name;
+			Instance.SetAttribute(property, WmiStore.Text(value));
+		}
+	}
+
+	internal static class WmiMethods
+	{
+		private static readonly MethodDef[] all =
+		{
+			new MethodDef("Win32_Service", "StartService", "", "", StartService),
+			new MethodDef("Win32_Service", "StopService", "", "", StopService),
+			new MethodDef("Win32_Process", "Create", "CommandLine,CurrentDirectory,ProcessStartupInformation", "ProcessId", CreateProcess),
+			new MethodDef("Win32_Process", "Terminate", "Reason", "", TerminateProcess),
+			new MethodDef("StdRegProv", "GetStringValue", "hDefKey,sSubKeyName,sValueName", "sValue", GetStringValue)
+		};
+
+		internal static List<MethodDef> Of(string className)
+		{
+			List<MethodDef> methods = new List<MethodDef>();
+			foreach (MethodDef method in all)
+				if (String.Compare(method.Class, className, true) == 0)
+					methods.Add(method);
+			return methods;
+		}
+
+		// 14: the service is disabled; 10: it already runs.
+		private static uint StartService(MethodCall call)
+		{
+			if (call.Get("StartMode") == "Disabled")
+				return 14;
+			if (call.Get("State") != "Stopped")
+				return 10;
+			call.Set("State", "Running");
+			call.Set("Started", true);
+			return 0;
+		}
+
+		// 5: the service cannot accept the control now (it is stopped, or does not accept a stop).
+		private static uint StopService(MethodCall call)
+		{
+			if (call.Get("State") == "Stopped" || call.Get("AcceptStop") == "false")
+				return 5;
+			call.Set("State", "Stopped");
+			call.Set("Started", false);
+			return 0;
+		}
+
+		// 21: no command line; 9: the program is not found (this machine).
+		private static uint CreateProcess(MethodCall call)
+		{
+			string commandLine = (call.Arg("CommandLine") as string ?? "").Trim();
+			if (commandLine.Length == 0)
+				return 21;
+			bool quoted = commandLine.StartsWith("\"");
+			int end = quoted ? (commandLine + "\"").IndexOf('"', 1) : (commandLine + " ").IndexOf(' ');
+			string program = quoted ? commandLine.Substring(1, end - 1) : commandLine.Substring(0, end);
+			if (call.Store.Local)
+			{
+				try
+				{
+					ProcessStartInfo start = new ProcessStartInfo(program, commandLine.Substring(Math.Min(commandLine.Length, end + 1)));
+					start.UseShellExecute = false;
+					start.WorkingDirectory = call.Arg("CurrentDirectory") as string ?? "";
+					call.Out["ProcessId"] = (uint)Process.Start(start).Id;
+					return 0;
+				}
+				catch (Exception)
+				{
+					return 9;
+				}
+			}
+			XmlElement processes = WmiStore.Class(call.Namespace, "Win32_Process");
+			uint id = 4;
+			foreach (XmlElement process in processes.SelectNodes("instance"))
+				id = Math.Max(id, UInt32.Parse(WmiStore.Attribute(process, "ProcessId")) + 4);
+			XmlElement created = (XmlElement)processes.AppendChild(processes.OwnerDocument.CreateElement("instance"));
+			created.SetAttribute("Handle", id.ToString());
+			created.SetAttribute("ProcessId", id.ToString());
+			created.SetAttribute("Name", Path.GetFileName(program.Replace('\\', '/')));
+			created.SetAttribute("CommandLine", commandLine);
+			call.Out["ProcessId"] = id;
+			return 0;
+		}
+
+		// 2: access denied (this machine's process could not be ended).
+		private static uint TerminateProcess(MethodCall call)
+		{
+			if (!call.Store.Local)
+			{
+				call.Instance.ParentNode.RemoveChild(call.Instance);
+				return 0;
+			}
+			try
+			{
+				Process.GetProcessById(Int32.Parse(call.Get("ProcessId"))).Kill();
+				return 0;
+			}
+			catch (Exception)
+			{
+				return 2;
+			}
+		}
+
+		// 2: no such key or value.
+		private static uint GetStringValue(MethodCall call)
+		{
+			string[] hives = { "HKCR", "HKCU", "HKLM", "HKU", "", "HKCC" };
+			uint hive = (call.Arg("hDefKey") == null ? 0x80000002 : Convert.ToUInt32(call.Arg("hDefKey"))) - 0x80000000;
+			if (hive >= hives.Length)
+				return 2;
+			string path = hives[hive] + "\\" + call.Arg("sSubKeyName");
+			foreach (XmlElement key in call.Namespace.SelectNodes("key"))
+				if (String.Compare(key.GetAttribute("path"), path, true) == 0)
+					foreach (XmlElement value in key.SelectNodes("value"))
+						if (String.Compare(value.GetAttribute("name"), call.Arg("sValueName") as string, true) == 0)
+						{
+							call.Out["sValue"] = value.InnerText;
+							return 0;
+						}
+			return 2;
+		}
+	}
+}
