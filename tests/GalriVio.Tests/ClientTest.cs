@@ -26,6 +26,8 @@ namespace GalriVio.Tests
 		protected static readonly List<string> Posts = new List<string>();
 		protected static string LastUserAgent;
 		protected static readonly Form ServerForm = new Form();
+		/// <summary>When set, answers every request (method, URL, body) in place of the documents served.</summary>
+		protected static Func<string, Uri, byte[], HttpResponseWrapper> Pages;
 		protected readonly List<string> Boxes = new List<string>();
 		readonly Timer answer = new Timer();
 
@@ -46,34 +48,41 @@ namespace GalriVio.Tests
 			{
 				HttpListenerContext c = listener.GetContext();
 				string path = c.Request.Url.AbsolutePath.Substring("/quamelor/".Length);
+				string body = new StreamReader(c.Request.InputStream).ReadToEnd();
 				lock (Requests)
 				{
 					Requests.Add(path + c.Request.Url.Query + (c.Request.Headers["X-SessionID"] != null ? " X-SessionID=" + c.Request.Headers["X-SessionID"] : ""));
 					LastUserAgent = c.Request.UserAgent;
 					if (c.Request.HttpMethod == "POST")
-						Posts.Add(c.Request.ContentType + " " + new StreamReader(c.Request.InputStream).ReadToEnd());
+						Posts.Add(c.Request.ContentType + " " + body);
 				}
 				Tuple<MobileAdminDocument, string[]> doc;
 				lock (docs)
 					docs.TryGetValue(path, out doc);
 				HttpResponseWrapper written = new HttpResponseWrapper();
-				if (doc == null)
+				if (Pages != null)
+				{
+					written = Pages(c.Request.HttpMethod, c.Request.Url, Encoding.UTF8.GetBytes(body));
+					doc = Tuple.Create<MobileAdminDocument, string[]>(null, new string[0]);
+				}
+				else if (doc == null)
 				{
 					doc = Tuple.Create<MobileAdminDocument, string[]>(null, new string[0]);
 					written.Write("Not found");
 				}
 				else
 					doc.Item1.WriteResponse(written);
-				written.End();
-				c.Response.StatusCode = doc.Item1 == null ? 404 : 200;
+				if (Pages == null)
+					written.End();
+				c.Response.StatusCode = Pages != null ? written.StatusCode : doc.Item1 == null ? 404 : 200;
 				c.Response.ContentType = written.ContentType;
 				if (Array.IndexOf(doc.Item2, "IdoServer") < 0)
 					c.Response.AddHeader("IdoServer", "Quamelor/2.1.0");
 				for (int i = 0; i + 1 < doc.Item2.Length; i += 2)
 					if (doc.Item2[i + 1] != null)
 						c.Response.AddHeader(doc.Item2[i], doc.Item2[i + 1]);
-				byte[] body = ((MemoryStream)written.OutputStream).ToArray();
-				c.Response.OutputStream.Write(body, 0, body.Length);
+				byte[] answer = ((MemoryStream)written.OutputStream).ToArray();
+				c.Response.OutputStream.Write(answer, 0, answer.Length);
 				c.Response.Close();
 			}
 		}
