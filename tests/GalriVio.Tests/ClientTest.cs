@@ -128,7 +128,7 @@ namespace GalriVio.Tests
 		protected static Form Shown()
 		{
 			Application.DoEvents();
-			return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !(f is LoadingForm) && f != ServerForm);
+			return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Text == "GalriVio" && !(f is LoadingForm));
 		}
 
 		protected static T Find<T>(Control parent) where T : Control

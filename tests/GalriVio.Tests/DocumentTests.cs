@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -13,7 +14,7 @@ namespace GalriVio.Tests
 		public void ListShowsItemsAndOpensTheOneSelected()
 		{
 			XmlList list = new XmlList("Servers", "quamelor.png");
-			list.AddItem("alpha", "Menu.cs?s=alpha");
+			list.AddItem("älpha", "Menu.cs?s=alpha");
 			list.AddItem("beta", "Menu.cs?s=beta");
 			list.AddLink("About", "About.cs");
 			Serve("Servers.cs", list);
@@ -22,7 +23,7 @@ namespace GalriVio.Tests
 
 			Form form = Open("Servers.cs");
 			ListView view = Find<ListView>(form);
-			Assert.Equal(new[] { "alpha", "beta" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Assert.Equal(new[] { "älpha", "beta" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
 			Assert.Contains(form.Menu.MenuItems[0].MenuItems.Cast<MenuItem>(), m => m.Text == "About");
 			Assert.StartsWith("Quamelor/2.1", LastUserAgent);
 
@@ -44,16 +45,37 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
-		public void TableShowsHeaderAndRows()
+		public void TableShowsHeaderAndRowsAndPostsForTheRowSelected()
 		{
 			XmlTable table = new XmlTable("Disks", 2, 2, "60,60", true, true, null, 40);
 			table.AddRow(new[] { "Drive", "Free" }, null, true);
 			table.AddRow(new[] { "C:", "10 GB" }, "Disk.cs?d=C", false);
+			table.AddPost("Remove", null, "command=remove", "Remove %0?");
 			Serve("Disks.cs", table);
 
-			ListView view = Find<ListView>(Open("Disks.cs"));
+			Form form = Open("Disks.cs");
+			ListView view = Find<ListView>(form);
 			Assert.Equal(new[] { "Drive", "C:" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
 			Assert.Equal("10 GB", view.Items[1].SubItems[1].Text);
+
+			view.Items[0].Selected = false;
+			view.Items[1].Selected = true;
+			Click(form, "Remove");
+			Assert.Equal("Confirm: Remove C:?", Boxes.Single());
+		}
+
+		[Fact]
+		public void MoreResultsKeepsTheCommonCommands()
+		{
+			HttpRequestWrapper request = new HttpRequestWrapper("GET", Base + "Users.cs", null, new NameValueCollection(), new byte[0], null);
+			XmlList list = new XmlList("Users", false, request, 1, true, null);
+			list.AddItem("ann", "User.cs?u=ann");
+			list.AddItem("bob", "User.cs?u=bob");
+			Serve("Users.cs", list);
+			Form form = Open("Users.cs");
+			Click(form, "More Results");
+			Assert.Equal(new[] { "Users.cs", "Users.cs?lists=1" }, Requests);
+			Assert.Contains("Exit", form.Menu.MenuItems[0].MenuItems.Cast<MenuItem>().Select(m => m.Text));
 		}
 
 		static XmlForm UserForm()

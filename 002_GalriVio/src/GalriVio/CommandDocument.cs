@@ -79,7 +79,7 @@ namespace GalriVio
 			{
 				byte[] body = DocumentFactory.ReadBody(response);
 				response.Close();
-				output.Text += WinUtil.ConvertToCRLF(Encoding.ASCII.GetString(body));
+				output.Text += WinUtil.ConvertToCRLF(Encoding.UTF8.GetString(body));
 				output.SelectionStart = output.Text.Length;
 				output.ScrollToCaret();
 				input.Text = "";

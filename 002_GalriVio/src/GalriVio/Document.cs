@@ -235,6 +235,7 @@ namespace GalriVio {
 		/// </summary>
 		public void ClearMenus() {
 			cancelMenuItem = null;
+			commonMenuItemsAdded = false;
 			if(WinUtil.IsPocketPC() && form.Menu != null) {
 				form.Menu.MenuItems.Clear();
 			}
@@ -449,6 +450,25 @@ namespace GalriVio {
 			}
 
 			Enable(true);
+		}
+
+		/// <summary>
+		/// The command of a &lt;post&gt; child: it posts its data to its url, or, without one, to the item selected in list.
+		/// </summary>
+		protected Command PostCommand(System.Xml.XmlNode child, ListView list) {
+			Command cmd = new Command();
+			cmd.Text = XmlUtil.Attribute(child, "label", "");
+			cmd.Url = XmlUtil.Attribute(child, "url");
+			cmd.Status = XmlUtil.Attribute(child, "status");
+			cmd.Confirm = XmlUtil.Attribute(child, "confirm");
+			cmd.PostData = XmlUtil.Attribute(child, "post");
+			if (cmd.Url != null)
+				cmd.ContextID = null;
+			else
+				cmd.ContextID = "true";
+			cmd.refererList = list;
+			cmd.Click += new EventHandler(this.DoPost);
+			return cmd;
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace GalriVio
 			if (response.ContentType == "text/xml")
 			{
 				XmlDocument doc = new XmlDocument();
-				string xmlString = Encoding.ASCII.GetString(response.Body, 0, response.Body.Length);
+				string xmlString = Encoding.UTF8.GetString(response.Body, 0, response.Body.Length);
 				try
 				{
 					doc.LoadXml(xmlString);
@@ -77,7 +77,7 @@ namespace GalriVio
 				string boundary = headers.Substring(headers.IndexOf("boundary=") + 10, headers.Length - 1 - headers.IndexOf("boundary=") - 10);
 
 				// Parse the response
-				string str = Encoding.ASCII.GetString(response.Body, 0, response.Body.Length);
+				string str = Encoding.UTF8.GetString(response.Body, 0, response.Body.Length);
 				int start = boundary.Length;
 				CachedResponse firstResponse = null;
 				while (true)
@@ -103,7 +103,7 @@ namespace GalriVio
 
 					// Extract the rest of the document and create the response object
 					doc = doc.Substring(doc.IndexOf("\r\n\r\n") + 4);
-					CachedResponse r = new CachedResponse(((docUrl != null) ? 200 : response.StatusCode), response.StatusDescription, rct, Encoding.ASCII.GetBytes(doc));
+					CachedResponse r = new CachedResponse(((docUrl != null) ? 200 : response.StatusCode), response.StatusDescription, rct, Encoding.UTF8.GetBytes(doc));
 
 					// Process the document appropriately
 					if (firstResponse == null)

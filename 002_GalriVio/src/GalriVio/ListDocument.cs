@@ -155,18 +155,7 @@ namespace GalriVio
 					AddMenuItem(cmd, cmd.IsCancel());
 					break;
 				case "post":
-					cmd = new Command();
-					cmd.Text = XmlUtil.Attribute(child, "label", "");
-					cmd.Url = XmlUtil.Attribute(child, "url");
-					cmd.Status = XmlUtil.Attribute(child, "status");
-					cmd.Confirm = XmlUtil.Attribute(child, "confirm");
-					cmd.PostData = XmlUtil.Attribute(child, "post");
-					if (cmd.Url != null)
-						cmd.ContextID = null;
-					else
-						cmd.ContextID = "true";
-					cmd.refererList = list;
-					cmd.Click += new EventHandler(this.DoPost);
+					cmd = PostCommand(child, list);
 					AddMenuItem(cmd, false);
 					if (WinUtil.IsPocketPC() &&
 						list.ContextMenu != null && cmd.IsContext())
@@ -349,7 +338,7 @@ namespace GalriVio
 			if (response != null && response.ContentType == "text/xml")
 			{
 				XmlDocument doc = new XmlDocument();
-				string xmlText = Encoding.ASCII.GetString(response.Body, 0, response.Body.Length);
+				string xmlText = Encoding.UTF8.GetString(response.Body, 0, response.Body.Length);
 				
 				try
 				{

@@ -113,6 +113,10 @@ namespace GalriVio
 						AddMenuItem( a, a.IsCancel() );
 						break;
 
+					case "post":
+						AddMenuItem(PostCommand(child, list), false);
+						break;
+
 					default:
 						break;
 				}

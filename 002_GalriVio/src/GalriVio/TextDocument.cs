@@ -86,6 +86,10 @@ namespace GalriVio
 						AddMenuItem( submit, false );
 						break;
 
+					case "post":
+						AddMenuItem(PostCommand(child, null), false);
+						break;
+
 					default:
 						Console.WriteLine("ERROR: <list> Unrecognized XML tag: {0}\n", child.Name);
 						break;
