@@ -94,6 +94,7 @@ namespace Pages.Tests
 		{
 			Task task = Backup();
 			Assert.Contains(L("Task Not Scheduled"), Page("command=sched&task=Backup.job"));
+			Assert.Contains("create=monthlydow&amp;task=Backup\"", Page("command=newsched&task=Backup.job"));
 			DailyTrigger daily = new DailyTrigger(14, 30, 2);
 			daily.EndDate = new System.DateTime(2027, 1, 31);
 			task.Triggers.Add(daily);
