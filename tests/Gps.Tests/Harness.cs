@@ -25,7 +25,7 @@ namespace Gps.Tests
 		{
 			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, exe) + "\" " + args);
 			info.UseShellExecute = false;
-			info.RedirectStandardInput = info.RedirectStandardOutput = true;
+			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
 			return Process.Start(info);
 		}
 
@@ -117,9 +117,9 @@ namespace Gps.Tests
 		public Server()
 		{
 			process = Harness.Mono("TrackingServer.exe", Port.ToString());
-			process.StandardOutput.ReadLine();
 			process.OutputDataReceived += (s, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
 			process.BeginOutputReadLine();
+			Wait("listening");
 		}
 
 		public int Count(string text)
