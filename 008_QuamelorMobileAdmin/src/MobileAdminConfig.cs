@@ -57,7 +57,8 @@ namespace Quamelor.MobileAdmin
 			
 			if (IsPost() && QueryString["method"] == "LoginOptions")
 			{
-                // Read from the posted checkbox under its localized label, as the form below shows it.
+                // Only this screen's own post saves (ChangeLoginModule shows it after its post). Read from
+                // the posted checkbox under its localized label, as the form below shows it.
                 MobileAdminSettings.Instance.DeviceBasedAuthentication = FormGetBool("Enable Device Authentication");
 				MobileAdminSettings.Instance.SecurID = FormGetBool("Enable RSA SecurID");
 
