@@ -8,14 +8,15 @@ using Xunit;
 namespace Quamelor.Tests
 {
 	/// <summary>
-	/// Each test gets a fresh install folder; the registry goes to a private store when this class
-	/// is the first in the run to touch it.
+	/// Each test gets a fresh install folder; the registry goes to a private store (tests/run names
+	/// one) when this class is the first in the run to touch it.
 	/// </summary>
 	public abstract class SettingsTest : IDisposable
 	{
 		static SettingsTest()
 		{
-			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "quamelor-tests-registry"));
+			if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "quamelor-tests-registry"));
 		}
 
 		protected readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
