@@ -804,9 +804,9 @@ namespace Quamelor.MobileAdmin
 
 				// Friendly name
 				string friendlyName = FormGetString("Friendly Name");
-				// A missing friendly name clears the stored name, so the display name presumably
+				// A missing or empty friendly name clears the stored name, so the display name
 				// reverts to the host name.
-				if (friendlyName == null)
+				if (string.IsNullOrEmpty(friendlyName))
 				{
 					if (msi.Name != null)
 					{

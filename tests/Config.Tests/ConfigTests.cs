@@ -179,7 +179,7 @@ namespace Config.Tests
 		}
 
 		[Fact]
-		public void ServerInfoSavesNameAndNoPolicy()
+		public void ServerInfoSavesNameAndPolicy()
 		{
 			Policy();
 			Server("p1");
@@ -188,6 +188,10 @@ namespace Config.Tests
 			ManagedServerInfo server = Store.GetServerInfo("localhost");
 			Assert.Equal("Mail", server.Name);
 			Assert.Null(server.PolicyName);
+			Send("method=ServerInfo&msi=localhost", L("Friendly Name"), "", L("Policy"), "p1");
+			server = Store.GetServerInfo("localhost");
+			Assert.Null(server.Name);
+			Assert.Equal("p1", server.PolicyName);
 		}
 
 		[Fact]
