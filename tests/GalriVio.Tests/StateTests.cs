@@ -65,6 +65,22 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
+		public void LaunchAfterTheAutoLogoutTimeDropsTheSession()
+		{
+			Serve("Servers.cs", new XmlText("Servers", "x", false));
+			Session.Server = "127.0.0.1";
+			Session.Port = Url("").Port;
+			Session.UseHTTPS = false;
+			Session.SessionID = "LDAP:abc";
+			Session.LogoutTimeout = 1;
+			Session.LastExitTime = Environment.TickCount - 2 * 60 * 1000;
+
+			MainApp.LaunchDocument(false);
+			Assert.Equal(new[] { "Servers.cs" }, Requests);
+			Assert.Null(Session.SessionID);
+		}
+
+		[Fact]
 		public void CachedDocumentIsShownWithoutTheNetworkAfterARestart()
 		{
 			Serve("Servers.cs", new XmlText("Servers", "cached", false));

@@ -266,6 +266,9 @@ namespace GalriVio {
 			form.Enabled=true;
 			inputPanel_StatusChanged(null,EventArgs.Empty);
 			loaded = true;
+			if(logoutTimer != null) {
+				logoutTimer.Enabled = true;
+			}
 			form.Show();
 			if(resizeEvent != null) {
 				resizeEvent();

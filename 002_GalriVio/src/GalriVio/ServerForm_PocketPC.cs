@@ -94,7 +94,7 @@ namespace GalriVio
 			// 
 			this.numericPort.Location = new System.Drawing.Point(56, 168);
 			this.numericPort.Maximum = new System.Decimal(new int[] {
-																		 65554,
+																		 65535,
 																		 0,
 																		 0,
 																		 0});
