@@ -65,6 +65,22 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
+		public void ConnectKeepsTheServerAndOpensItsServersPage()
+		{
+			Serve("Servers.cs", new XmlText("Servers", "x", false));
+			Session.UseHTTPS = true;
+			using (ServerForm_PocketPC connect = new ServerForm_PocketPC())
+			{
+				All(connect).OfType<TextBox>().First().Text = "127.0.0.1";
+				All(connect).OfType<NumericUpDown>().First().Value = Url("").Port;
+				All(connect).OfType<CheckBox>().First().Checked = false;
+				Click(connect, "Connect");
+			}
+			Assert.Equal(new[] { "Servers.cs" }, Requests);
+			Assert.Equal(new[] { "", "127.0.0.1", Url("").Port.ToString(), "False" }, File.ReadAllLines(State).Take(4));
+		}
+
+		[Fact]
 		public void LaunchAfterTheAutoLogoutTimeDropsTheSession()
 		{
 			Serve("Servers.cs", new XmlText("Servers", "x", false));
