@@ -54,6 +54,7 @@ namespace Gps.Tests
 			object worker = Harness.Get(Harness.Get(form, "winsock"), "tcpThd");
 			Harness.Pump(() => worker == null || !(bool)Harness.Get(worker, "IsAlive"), 5000);
 			((Timer)Harness.Get(form, "Timer1")).Dispose();
+			((Timer)Harness.Get(form, "Timerdemo")).Dispose();
 			form.Dispose();
 		}
 
