@@ -56,6 +56,8 @@ namespace GalriVio.Tests
 					if (c.Request.HttpMethod == "POST")
 						Posts.Add(c.Request.ContentType + " " + body);
 				}
+				if (path == "Slow.cs")
+					System.Threading.Thread.Sleep(1000);
 				Tuple<MobileAdminDocument, string[]> doc;
 				lock (docs)
 					docs.TryGetValue(path, out doc);
@@ -82,8 +84,15 @@ namespace GalriVio.Tests
 					if (doc.Item2[i + 1] != null)
 						c.Response.AddHeader(doc.Item2[i], doc.Item2[i + 1]);
 				byte[] answer = ((MemoryStream)written.OutputStream).ToArray();
-				c.Response.OutputStream.Write(answer, 0, answer.Length);
-				c.Response.Close();
+				try
+				{
+					c.Response.OutputStream.Write(answer, 0, answer.Length);
+					c.Response.Close();
+				}
+				catch (IOException)
+				{
+					// the client gave up waiting (a cancelled load)
+				}
 			}
 		}
 
@@ -92,14 +101,18 @@ namespace GalriVio.Tests
 			Session.ClearSession();
 			Cache.Clear();
 			lock (Requests) { Requests.Clear(); Posts.Clear(); }
-			// Message boxes are modal: close each one and keep "caption: text".
+			// Message boxes are modal: answer Yes or close each one, and keep "caption: text".
 			answer.Interval = 100;
 			answer.Tick += delegate
 			{
 				foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
 				{
 					Boxes.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-					box.Close();
+					Button yes = All(box).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Yes");
+					if (yes != null)
+						yes.PerformClick();
+					else
+						box.Close();
 				}
 			};
 			answer.Start();

@@ -62,6 +62,8 @@ namespace GalriVio.Tests
 			view.Items[1].Selected = true;
 			Click(form, "Remove");
 			Assert.Equal("Confirm: Remove C:?", Boxes.Single());
+			Assert.Equal("Disk.cs?d=C", Requests.Last());
+			Assert.Equal("application/x-www-form-urlencoded command=remove", Posts.Single());
 		}
 
 		[Fact]

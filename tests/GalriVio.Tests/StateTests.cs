@@ -65,6 +65,33 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
+		public void LogoutDropsTheSessionAndTheCache()
+		{
+			Serve("Servers.cs", new XmlText("Servers", "x", false), "X-SessionID", "LDAP:abc");
+			Form form = Open("Servers.cs");
+			Click(form, "Logout");
+			Assert.Equal("Confirm Logout: Are you sure you want to logout?", Boxes.Single());
+			Assert.Null(Session.SessionID);
+			Assert.Equal("", File.ReadAllLines(State)[0]);
+			Assert.Null(Cache.Get(Url("Servers.cs")));
+		}
+
+		[Fact]
+		public void CancelledLoadGoesBackToTheDocumentBefore()
+		{
+			XmlList list = new XmlList("Servers");
+			list.AddLink("Slow", "Slow.cs");
+			Serve("Servers.cs", list);
+			Form form = Open("Servers.cs");
+			Timer cancel = new Timer { Interval = 300 };
+			cancel.Tick += delegate { DocumentFactory.loadingForm.cancelled = true; cancel.Dispose(); };
+			cancel.Start();
+			Click(form, "Slow");
+			Assert.Equal("Servers", All(Shown()).OfType<Label>().First().Text);
+			Assert.Equal(new[] { "Servers.cs", "Slow.cs" }, Requests);
+		}
+
+		[Fact]
 		public void ConnectKeepsTheServerAndOpensItsServersPage()
 		{
 			Serve("Servers.cs", new XmlText("Servers", "x", false));
