@@ -2056,8 +2056,9 @@ namespace telnorio
 
         /// <summary>
         /// Port and parity combo positions are the enum values; baud rate, data bits and stop bits
-        /// are looked up by the combo item's text, e.g. "Baud4800". Time mode also sets timergps to cg_fre seconds, e.g. "30" gives 30000
-        /// ms; otherwise the timer is stopped and only distance mode can trigger reports.
+        /// are looked up by the combo item's text, e.g. "Baud4800". Time mode also sets timergps
+        /// to cg_fre seconds, e.g. "30" gives 30000 ms; otherwise the timer is stopped and only
+        /// distance mode can trigger reports.
         /// </summary>
         public void setsettinggps()
         {
