@@ -166,6 +166,6 @@ namespace Quamelor
                 return SubAuthenticate(false);
             }
         }
-        public override string ModuleID { get { return null; } }
+        public override string ModuleID { get { return DeviceID; } }
     }
 }

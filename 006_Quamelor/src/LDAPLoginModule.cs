@@ -87,6 +87,16 @@ namespace Quamelor
 				}
 				return;
 			}
+			catch (Novell.Directory.Ldap.LdapException e) // what Mono's DirectoryEntry throws
+			{
+				if (e.ResultCode == Novell.Directory.Ldap.LdapException.INVALID_CREDENTIALS)
+					popupError(response, GetLocalString("LDAP Invalid Credentials"));
+				else if (e.ResultCode == Novell.Directory.Ldap.LdapException.CONNECT_ERROR)
+					popupError(response, string.Format(GetLocalString("LDAP Unable To Contact Server"), Server, Port));
+				else
+					popupError(response, string.Format(GetLocalString("LDAP Unknown Error"), Server, e.ResultCode, e.Message));
+				return;
+			}
 			SetSessionIDCredentials(username);
 			popupError(response, string.Format(GetLocalString("Logged in!"), Server));	
 		}
