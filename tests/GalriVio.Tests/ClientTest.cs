@@ -159,6 +159,14 @@ namespace GalriVio.Tests
 			}
 		}
 
+		/// <summary>Selects the item at index alone and activates it, as a click on it does.</summary>
+		protected static void Activate(ListView view, int index)
+		{
+			foreach (ListViewItem item in view.Items)
+				item.Selected = item.Index == index;
+			typeof(ListView).GetMethod("OnItemActivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { EventArgs.Empty });
+		}
+
 		/// <summary>Clicks the menu command labelled text (on the menu bar or under Options).</summary>
 		protected static void Click(Form form, string text)
 		{

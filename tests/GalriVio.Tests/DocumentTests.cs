@@ -27,9 +27,7 @@ namespace GalriVio.Tests
 			Assert.Contains(form.Menu.MenuItems[0].MenuItems.Cast<MenuItem>(), m => m.Text == "About");
 			Assert.StartsWith("Quamelor/2.1", LastUserAgent);
 
-			view.Items[0].Selected = false;
-			view.Items[1].Selected = true;
-			typeof(ListView).GetMethod("OnItemActivate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(view, new object[] { EventArgs.Empty });
+			Activate(view, 1);
 			Assert.Equal("Menu.cs?s=beta", Requests.Last());
 			Assert.Equal("beta's menu", Find<TextBox>(Shown()).Text);
 		}
@@ -64,6 +62,26 @@ namespace GalriVio.Tests
 			Assert.Equal("Confirm: Remove C:?", Boxes.Single());
 			Assert.Equal("Disk.cs?d=C", Requests.Last());
 			Assert.Equal("application/x-www-form-urlencoded command=remove", Posts.Single());
+		}
+
+		[Fact]
+		public void ListViewShowsColumnsAndOpensTheRowWithItsCells()
+		{
+			XmlListView files = new XmlListView("Files");
+			files.Header.AddColumn("Name");
+			files.Header.AddColumn("Size");
+			files.Rows.Add("a.txt", "2");
+			files.Rows.Add("b.txt", "1");
+			files.MenuItems.AddSelect("Open", "File.cs?name={c0}&size={c1}", null);
+			Serve("Files.cs", files);
+			Serve("File.cs", new XmlText("File", "content", false));
+
+			DocumentFactory.Get(Url("Servers.cs"), Url("Files.cs"), null, true, null);
+			ListView view = Find<ListView>(Shown());
+			Assert.Equal(new[] { "Name", "Size" }, view.Columns.Cast<ColumnHeader>().Select(c => c.Text));
+			Assert.Equal(new[] { "a.txt", "b.txt" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Activate(view, 1);
+			Assert.Equal("File.cs?name=b.txt&size=1", Requests.Last());
 		}
 
 		[Fact]
