@@ -679,6 +679,11 @@ namespace Quamelor
 				}	
 
 			}
+			// Mono's DirectoryEntry reports an unreachable host with its LDAP library's exception, not COMException.
+			catch(Exception e)
+			{
+				this.testLog[ServerType.ACTIVE_DIRECTORY].description = "Exception: " + e.ToString();
+			}
 
 			#endregion
 			}

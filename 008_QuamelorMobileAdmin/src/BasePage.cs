@@ -642,7 +642,7 @@ namespace Quamelor.MobileAdmin
             sServerPath = request.QueryString[ "server" ];
             if ( sServerPath != null && sServerPath.IndexOf( "|" ) >= 0 )
             {
-                sServer = sServerPath.Substring( sServerPath.IndexOf( "|" ) + 1 );
+                sServer = sServerPath.Substring( sServerPath.LastIndexOf( "|" ) + 1 );
             }
             else
             {

@@ -711,7 +711,7 @@
  
        list.AddLink(GetLocalString("Credentials"), "Servers.cs?server=" + UrlEncode(ServerName) + "&command=credentials");
        if(ServerPath.IndexOf("|") >= 0) {
-         list.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.IndexOf("|"))));
+         list.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.LastIndexOf("|"))));
        } else {
          list.AddBack(GetLocalString("Back"), "Servers.cs");
        }
@@ -728,7 +728,7 @@
          }
          error.AddLink(GetLocalString("Credentials"), "Servers.cs?server=" + UrlEncode(ServerName) + "&command=credentials");
          if(ServerPath.IndexOf("|") >= 0) {
-           error.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.IndexOf("|"))));
+           error.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.LastIndexOf("|"))));
          } else {
            error.AddBack(GetLocalString("Back"), "Servers.cs");
          }

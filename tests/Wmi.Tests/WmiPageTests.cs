@@ -51,13 +51,19 @@ namespace Wmi.Tests
 
 		public WmiPageTests()
 		{
-			string data = Directory.CreateDirectory(Path.Combine(Home, "wmi")).FullName;
-			DataFile = Path.Combine(data, "SAMPLESRV.xml");
-			File.Copy(Path.Combine(Bin, "WmiData", "SAMPLESRV.xml"), DataFile);
-			Environment.SetEnvironmentVariable("WMI_STANDIN_DATA", data);
+			DataFile = ShipSampleServer(Home);
 			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo("SAMPLESRV"));
 			ServerSettings.Instance.AddServerUser("admin", "SAMPLESRV");
 			ConnectAs("Administrator", "Sample#2008");
+		}
+
+		/// <summary>Copies the sample server's data file into the install folder and points the stand-in at it.</summary>
+		internal static string ShipSampleServer(string home)
+		{
+			string data = Directory.CreateDirectory(Path.Combine(home, "wmi")).FullName;
+			File.Copy(Path.Combine(Bin, "WmiData", "SAMPLESRV.xml"), Path.Combine(data, "SAMPLESRV.xml"));
+			Environment.SetEnvironmentVariable("WMI_STANDIN_DATA", data);
+			return Path.Combine(data, "SAMPLESRV.xml");
 		}
 
 		protected static void ConnectAs(string username, string password)
