@@ -134,6 +134,22 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
+		public void FormShowsTheImageItFetchesFromTheServer()
+		{
+			BinaryDocument png = new BinaryDocument();
+			using (System.Drawing.Bitmap chart = new System.Drawing.Bitmap(5, 3))
+				chart.Save(png.OutputStream, System.Drawing.Imaging.ImageFormat.Png);
+			Serve("chart.png", png);
+			XmlForm form = new XmlForm("Chart");
+			form.AddImage(null, "chart.png");
+			Serve("Chart.cs", form);
+
+			Assert.Equal(new System.Drawing.Size(5, 3), Find<PictureBox>(Open("Chart.cs")).Image.Size);
+			Assert.Equal(new[] { "Chart.cs", "chart.png" }, Requests);
+			Assert.NotNull(Cache.Get(Url("chart.png")));
+		}
+
+		[Fact]
 		public void TextIsShownAndItsEditPosted()
 		{
 			XmlText text = new XmlText("Notes", "line one\nline two", false);
