@@ -10,6 +10,11 @@ namespace Quamelor.MobileAdmin
 	public class EventLogViewer : WMIPage
 	{
 		private const int MAX_EVENTS=25;
+
+		/// <summary>
+		/// The values of Win32_NTLogEvent.EventType.
+		/// </summary>
+		private enum EventType : byte { Unknown=0, Error=1, Warning=2, Information=3, Success=4, Failure=5 }
 		
 
 		protected override MobileAdminDocument DisplayServiceHomePage()

@@ -185,8 +185,10 @@ namespace Quamelor.MobileAdmin
 			string startup = this.Request.Form[GetLocalString("Startup type")];
 			if (!currentStartup.Equals(startup))
 			{
-				object[] parms = {startup};
-				// ChangeStartMode receives the localised label text as the mode.
+				// ChangeStartMode takes the mode by its WMI name, so the localised label is mapped back to it.
+				string[] startupTypes = {GetLocalString("StartupType Automatic"), GetLocalString("StartupType Manual"), GetLocalString("StartupType Disabled")};
+				int mode = Array.IndexOf(startupTypes, startup);
+				object[] parms = {mode < 0 ? startup : new string[] {"Automatic", "Manual", "Disabled"}[mode]};
 				errCode = int.Parse(service.InvokeMethod("ChangeStartMode", parms).ToString());
 				if (errCode == 0)
 				{
@@ -371,11 +373,20 @@ namespace Quamelor.MobileAdmin
 
             // Starting with arguments uses the Service Control Manager directly because the WMI
             // StartService call used elsewhere takes no arguments.
-            uint scManager = OpenSCManager(this.ServerName,null, SC_MANAGER_ALL_ACCESS);
-            uint service = ServiceManager.OpenService(scManager, serviceName, SERVICE_ALL_ACCESS);
-            string[] sParms = {parameters};
-            // Exactly one argument string is passed, so the count stays 1.
-            bool success = ServiceManager.StartService(service,1,sParms);
+            bool success;
+            try
+            {
+                uint scManager = OpenSCManager(this.ServerName,null, SC_MANAGER_ALL_ACCESS);
+                uint service = ServiceManager.OpenService(scManager, serviceName, SERVICE_ALL_ACCESS);
+                string[] sParms = {parameters};
+                // Exactly one argument string is passed, so the count stays 1.
+                success = ServiceManager.StartService(service,1,sParms);
+            }
+            catch (TypeLoadException e)
+            {
+                // advapi32 is missing where the server does not run on Windows (DllNotFound or EntryPointNotFound).
+                return new XmlPopup("Error: " + e.Message, url);
+            }
             if (success) 
             {
                 MultipartDocument m = new MultipartDocument();

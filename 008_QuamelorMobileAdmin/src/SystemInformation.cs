@@ -67,6 +67,7 @@ namespace Quamelor.MobileAdmin {
 									document.AddLabel(GetLocalString("Free disk space", diskObj["DeviceID"].ToString()), FileBrowser.formatSize((ulong)diskObj["FreeSpace"]));
 						} catch(ManagementException) {}
 						
+						document.AddLink(GetLocalString("Hardware Resources Title", ServerName), ServiceHomePage + "&pagename=hardwareresources");
 						// The Back link goes to the server home page, while the sub-pages link
 						// back within this service.
 						document.AddLink(GetLocalString("Back"), ServerHomePage, "cancel");
@@ -107,7 +108,7 @@ namespace Quamelor.MobileAdmin {
 				// Each channel number is put into an associators query to find the devices using
 				// it; a channel with no associated device adds no lines.
 				RelatedObjectQuery dmaQuery = new RelatedObjectQuery("associators of {Win32_DMAChannel.DMAChannel=" + channel + "} where ResultClass = Win32_PnPEntity");
-				ManagementObjectSearcher dmaSearcher = new ManagementObjectSearcher(dmaQuery);
+				ManagementObjectSearcher dmaSearcher = new ManagementObjectSearcher(GetServerScope(), dmaQuery);
 				
 				foreach(ManagementObject obj in dmaSearcher.Get()) {
 					// bFound is set only when a device is found, so channels with no device still
@@ -151,7 +152,7 @@ namespace Quamelor.MobileAdmin {
 					string startingaddress = getValue(ioObj, "StartingAddress");
 				
 					RelatedObjectQuery ioQuery = new RelatedObjectQuery("associators of {Win32_PortResource.StartingAddress=" + startingaddress + "} where ResultClass = Win32_PnPEntity");
-					ManagementObjectSearcher ioSearcher = new ManagementObjectSearcher(ioQuery);
+					ManagementObjectSearcher ioSearcher = new ManagementObjectSearcher(GetServerScope(), ioQuery);
 				
 					foreach(ManagementObject obj in ioSearcher.Get()) {
 						if (!bFound) bFound = true;
@@ -221,7 +222,7 @@ namespace Quamelor.MobileAdmin {
 				string irqnumber = getValue(irqObj, "IRQNumber");
 				
 				RelatedObjectQuery irqQuery = new RelatedObjectQuery("associators of {Win32_IRQResource.IRQNumber=" + irqnumber + "} where ResultClass = Win32_PnPEntity");
-				ManagementObjectSearcher irqSearcher = new ManagementObjectSearcher(irqQuery);
+				ManagementObjectSearcher irqSearcher = new ManagementObjectSearcher(GetServerScope(), irqQuery);
 				
 				foreach(ManagementObject obj in irqSearcher.Get()) {
 					if (!bFound) bFound = true;
@@ -253,7 +254,7 @@ namespace Quamelor.MobileAdmin {
 				string pnpClass = getValue(dmaObj, "CreationClassName");
 				
 				RelatedObjectQuery dmaQuery = new RelatedObjectQuery("associators of {Win32_DeviceMemoryAddress.StartingAddress=" + startingaddress + "} where ResultClass = Win32_PnPEntity");
-				ManagementObjectSearcher dmaSearcher = new ManagementObjectSearcher(dmaQuery);
+				ManagementObjectSearcher dmaSearcher = new ManagementObjectSearcher(GetServerScope(), dmaQuery);
 				
 				// The associators query for a memory range can throw; in that case the range and
 				// status are shown without a device and bFound stays unchanged.

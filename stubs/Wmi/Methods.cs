@@ -64,6 +64,11 @@ namespace System.Management
 		{
 			new MethodDef("Win32_Service", "StartService", "", "", StartService),
 			new MethodDef("Win32_Service", "StopService", "", "", StopService),
+			new MethodDef("Win32_Service", "PauseService", "", "", PauseService),
+			new MethodDef("Win32_Service", "ResumeService", "", "", ResumeService),
+			new MethodDef("Win32_Service", "ChangeStartMode", "StartMode", "", ChangeStartMode),
+			new MethodDef("Win32_Process", "GetOwner", "", "User,Domain", GetOwner),
+			new MethodDef("Win32_NTEventlogFile", "ClearEventLog", "ArchiveFileName", "", ClearEventLog),
 			new MethodDef("Win32_Process", "Create", "CommandLine,CurrentDirectory,ProcessStartupInformation", "ProcessId", CreateProcess),
 			new MethodDef("Win32_Process", "Terminate", "Reason", "", TerminateProcess),
 			new MethodDef("StdRegProv", "GetStringValue", "hDefKey,sSubKeyName,sValueName", "sValue", GetStringValue)
@@ -97,6 +102,55 @@ namespace System.Management
 				return 5;
 			call.Set("State", "Stopped");
 			call.Set("Started", false);
+			return 0;
+		}
+
+		// 5: the service is not running, or does not accept a pause.
+		private static uint PauseService(MethodCall call)
+		{
+			if (call.Get("State") != "Running" || call.Get("AcceptPause") == "false")
+				return 5;
+			call.Set("State", "Paused");
+			return 0;
+		}
+
+		// 5: the service is not paused.
+		private static uint ResumeService(MethodCall call)
+		{
+			if (call.Get("State") != "Paused")
+				return 5;
+			call.Set("State", "Running");
+			return 0;
+		}
+
+		// 21: not a start mode; the property holds Auto where the method takes Automatic.
+		private static uint ChangeStartMode(MethodCall call)
+		{
+			string mode = call.Arg("StartMode") as string;
+			if (Array.IndexOf(new string[] { "Boot", "System", "Automatic", "Manual", "Disabled" }, mode) < 0)
+				return 21;
+			call.Set("StartMode", mode == "Automatic" ? "Auto" : mode);
+			return 0;
+		}
+
+		// 2: the owner can't be told (a process of this machine, or one without an Owner "DOMAIN\User" in the data).
+		private static uint GetOwner(MethodCall call)
+		{
+			string owner = call.Get("Owner");
+			if (owner.Length == 0)
+				return 2;
+			call.Out["Domain"] = owner.Substring(0, Math.Max(0, owner.IndexOf('\\')));
+			call.Out["User"] = owner.Substring(owner.IndexOf('\\') + 1);
+			return 0;
+		}
+
+		// Removes the log's events (Win32_NTLogEvent with its Logfile); the archive file is not written.
+		private static uint ClearEventLog(MethodCall call)
+		{
+			foreach (XmlElement logEvent in WmiStore.Class(call.Namespace, "Win32_NTLogEvent").SelectNodes("instance"))
+				if (String.Compare(WmiStore.Attribute(logEvent, "Logfile"), call.Get("LogFileName"), true) == 0)
+					logEvent.ParentNode.RemoveChild(logEvent);
+			call.Set("NumberOfRecords", 0);
 			return 0;
 		}
 
