@@ -25,7 +25,7 @@ namespace Pages.Tests
 
 		protected PageTest()
 		{
-			foreach (string name in new[] { "TASKSCHEDULER_DATA", "DHCP_DATA", "ITUNES_DATA", "ORACLE_DATA" })
+			foreach (string name in new[] { "TASKSCHEDULER_DATA", "DHCP_DATA", "ITUNES_DATA", "ORACLE_DATA", "WMI_STANDIN_DATA" })
 				Environment.SetEnvironmentVariable(name, Home);
 			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo("localhost"));
 			ServerSettings.Instance.AddServerUser("admin", "localhost");

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Quamelor.MobileAdmin;
@@ -105,6 +106,18 @@ namespace Pages.Tests
 			Assert.Equal(5, ((DailyTrigger)Tasks.OpenTask("Backup").Triggers[0]).DaysInterval);
 			Page("task=Backup.job&t=0", "command", "tdelete");
 			Assert.Empty(Tasks.OpenTask("Backup").Triggers);
+		}
+
+		[Fact]
+		public void NewScheduleFormStartsOnTheServersDate()
+		{
+			Backup();
+			File.WriteAllText(Path.Combine(Home, "localhost.xml"), "<server><namespace name='root\\cimv2'><class name='Win32_OperatingSystem' key='Name'>"
+				+ "<instance Name='x' LocalDateTime='20081014093000.000000+000'/></class></namespace></server>");
+			string form = Page("create=weekly&task=Backup.job");
+			Assert.Contains("label=\"Start Year\" value=\"2008\"", form);
+			Assert.Contains("label=\"Start Day\" value=\"14\"", form);
+			Assert.Contains("label=\"Sun\" value=\"true\"", form);
 		}
 
 		/// <summary>The date and time fields of a schedule with all days and months unticked, then the given ones.</summary>
