@@ -43,15 +43,19 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
-		public void TableShowsHeaderAndRowsAndPostsForTheRowSelected()
+		public void TableShowsHeaderAndRowsPagesAndPostsForTheRowSelected()
 		{
-			XmlTable table = new XmlTable("Disks", 2, 2, "60,60", true, true, null, 40);
+			HttpRequestWrapper request = new HttpRequestWrapper("GET", Base + "Disks.cs", null, new NameValueCollection(), new byte[0], null);
+			XmlTable table = new XmlTable("Disks", 2, 2, "60,60", true, true, request, 2, null);
 			table.AddRow(new[] { "Drive", "Free" }, null, true);
 			table.AddRow(new[] { "C:", "10 GB" }, "Disk.cs?d=C", false);
+			table.AddRow(new[] { "D:", "1 GB" }, "Disk.cs?d=D", false);
 			table.AddPost("Remove", null, "command=remove", "Remove %0?");
 			Serve("Disks.cs", table);
 
-			Form form = Open("Disks.cs");
+			Click(Open("Disks.cs"), "More Results");
+			Assert.Equal("Disks.cs?start=2", Requests.Last());
+			Form form = Shown();
 			ListView view = Find<ListView>(form);
 			Assert.Equal(new[] { "Drive", "C:" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
 			Assert.Equal("10 GB", view.Items[1].SubItems[1].Text);

@@ -127,6 +127,16 @@ namespace GalriVio
 				}
 			}
 
+			// The rows after this page come as the next document.
+			if( XmlUtil.AttributeExists(node, "more") )
+			{
+				Command more = new Command();
+				more.Text = "More Results";
+				more.Url = XmlUtil.Attribute(node, "more");
+				more.Click += new EventHandler(DoGet);
+				AddMenuItem( more, false );
+			}
+
 			form.Controls.Add(list);
 			if( list.Items.Count > 0)
 			{
