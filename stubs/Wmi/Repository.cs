@@ -5,7 +5,7 @@
 // (<property name type/>, CIM types boolean, uint8..sint64, real32/64, string, datetime, ref, with [] for arrays
 // separated by '|'), instances (<instance Prop="value" .../>) and registry keys for StdRegProv
 // (<key path="HKLM\..."><value name="...">text</value></key>). This machine is localhost.xml if present, else an empty
-// repository, with its running processes as Win32_Process. A server without a file is not on the network.
+// repository, with its running processes, operating system and time zone. A server without a file is not on the network.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -22,7 +22,9 @@ namespace System.Management
 		private const string LocalRepository =
 			"<server><namespace name='root\\cimv2'><class name='Win32_Process' key='Handle'>" +
 			"<property name='ProcessId' type='uint32'/><property name='ParentProcessId' type='uint32'/>" +
-			"<property name='Name' type='string'/><property name='WorkingSetSize' type='uint64'/></class></namespace>" +
+			"<property name='Name' type='string'/><property name='WorkingSetSize' type='uint64'/></class>" +
+			"<class name='Win32_OperatingSystem' key='Name'/><class name='Win32_TimeZone' key='StandardName'>" +
+			"<property name='Bias' type='sint32'/><property name='DaylightBias' type='sint32'/></class></namespace>" +
 			"<namespace name='root\\default'/></server>";
 
 		private static Dictionary<string, WmiStore> stores = new Dictionary<string, WmiStore>(StringComparer.OrdinalIgnoreCase);
@@ -141,7 +143,7 @@ namespace System.Management
 			stamp = File.GetLastWriteTimeUtc(file);
 		}
 
-		private string ServerName
+		internal string ServerName
 		{
 			get
 			{
@@ -192,18 +194,41 @@ namespace System.Management
 
 		internal XmlNodeList Instances(XmlElement cls)
 		{
-			if (Local && String.Compare(cls.GetAttribute("name"), "Win32_Process", true) == 0)
-				return LiveProcesses(cls);
-			return cls.SelectNodes("instance");
+			if (!Local || cls.SelectNodes("instance").Count > 0)
+				return cls.SelectNodes("instance");
+			XmlElement live = (XmlElement)cls.CloneNode(false);
+			XmlElement instance = cls.OwnerDocument.CreateElement("instance");
+			switch (cls.GetAttribute("name"))
+			{
+				case "Win32_Process":
+					LiveProcesses(live);
+					break;
+				case "Win32_OperatingSystem":
+					instance.SetAttribute("Name", Environment.OSVersion.VersionString);
+					instance.SetAttribute("Caption", Environment.OSVersion.VersionString);
+					instance.SetAttribute("Version", Environment.OSVersion.Version.ToString());
+					instance.SetAttribute("CSName", Environment.MachineName);
+					int offset = (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes;
+					instance.SetAttribute("LocalDateTime", DateTime.Now.ToString("yyyyMMddHHmmss.ffffff") + (offset < 0 ? "-" : "+") + Math.Abs(offset).ToString("000"));
+					live.AppendChild(instance);
+					break;
+				case "Win32_TimeZone":
+					TimeZoneInfo zone = TimeZoneInfo.Local;
+					instance.SetAttribute("StandardName", zone.StandardName);
+					instance.SetAttribute("Bias", ((int)-zone.BaseUtcOffset.TotalMinutes).ToString());
+					instance.SetAttribute("DaylightBias", zone.SupportsDaylightSavingTime ? "-60" : "0");
+					live.AppendChild(instance);
+					break;
+			}
+			return live.SelectNodes("instance");
 		}
 
 		// This machine's running processes.
-		private static XmlNodeList LiveProcesses(XmlElement cls)
+		private static void LiveProcesses(XmlElement live)
 		{
-			XmlElement live = (XmlElement)cls.CloneNode(false);
 			foreach (Process process in Process.GetProcesses())
 			{
-				XmlElement instance = cls.OwnerDocument.CreateElement("instance");
+				XmlElement instance = live.OwnerDocument.CreateElement("instance");
 				instance.SetAttribute("Handle", process.Id.ToString());
 				instance.SetAttribute("ProcessId", process.Id.ToString());
 				try
@@ -218,7 +243,6 @@ namespace System.Management
 				}
 				live.AppendChild(instance);
 			}
-			return live.SelectNodes("instance");
 		}
 
 		private static string Declared(XmlElement cls, string property, string attribute)

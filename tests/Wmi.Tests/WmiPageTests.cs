@@ -174,7 +174,7 @@ namespace Wmi.Tests
 			int pid = 0;
 			Run("SAMPLESRV", delegate(Probe page)
 			{
-				pid = page.createProcess("cmd.exe", "/c dir", "C:\\");
+				pid = page.createProcess("cmd.exe", "/c sleep 60", "C:\\");
 				Assert.Equal("cmd.exe", page.GetManagementObject("select * from Win32_Process where ProcessId = " + pid)["Name"]);
 				page.killProcessTree(pid, Environment.TickCount + 10000);
 				Assert.Null(page.GetManagementObject("select * from Win32_Process where ProcessId = " + pid));
@@ -189,6 +189,7 @@ namespace Wmi.Tests
 			{
 				ManagementObject self = page.GetManagementObject("Select * from Win32_Process where ProcessId = " + Process.GetCurrentProcess().Id);
 				Assert.Equal(Process.GetCurrentProcess().ProcessName, self["Name"]);
+				Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), (string)page.GetManagementObject("Win32_OperatingSystem")["LocalDateTime"]);
 			});
 		}
 
