@@ -1,7 +1,5 @@
 using System.Management;
 using System.Web;
-using COENetLib;
-using CDOLib;
 using CoreLab.Oracle;
 using Novell.Directory.Ldap;
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using CKS;
 using Novell.Directory.Ldap;
 using System.Collections;
 using Quamelor.MobileAdmin;

@@ -7,3 +7,35 @@ namespace ActiveDs
 		string Path { get; }
 	}
 }
+
+namespace ActiveDs
+{
+	public interface IADs
+	{
+		string Name { get; }
+		string ADsPath { get; }
+		object Get(string name);
+		void Put(string name, object value);
+	}
+
+	public interface IADsUser : IADs
+	{
+		bool AccountDisabled { get; set; }
+		bool IsAccountLocked { get; set; }
+	}
+
+	public interface IADsGroup : IADs
+	{
+	}
+
+	public interface IADsMembers : System.Collections.IEnumerable
+	{
+	}
+
+	public enum ADS_USER_FLAG
+	{
+		ADS_UF_ACCOUNTDISABLE = 0x2,
+		ADS_UF_PASSWD_CANT_CHANGE = 0x40,
+		ADS_UF_DONT_EXPIRE_PASSWD = 0x10000
+	}
+}
