@@ -183,6 +183,22 @@ namespace Wmi.Tests
 		}
 
 		[Fact]
+		public void RestartsARunningServiceAndNotADisabledOne()
+		{
+			Run("SAMPLESRV", delegate(Probe page)
+			{
+				ServiceRestarter web = new ServiceRestarter("W3SVC", page);
+				web.RestartService(TimeSpan.FromSeconds(30));
+				Assert.True(web.Done && web.Success);
+				Assert.Equal("Running", page.GetManagementObject("select * from Win32_Service where Name = 'W3SVC'")["State"]);
+				ServiceRestarter messenger = new ServiceRestarter("Messenger", page);
+				messenger.RestartService(TimeSpan.FromSeconds(30));
+				Assert.True(messenger.Done);
+				Assert.False(messenger.Success);
+			});
+		}
+
+		[Fact]
 		public void AScopeWithoutServerIsThisMachine()
 		{
 			Run(null, delegate(Probe page)
