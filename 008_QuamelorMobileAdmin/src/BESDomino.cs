@@ -172,7 +172,8 @@ namespace Quamelor.MobileAdmin
                 // Release the session.
                 if (_notesSession != null)
                 {
-                    Marshal.ReleaseComObject(_notesSession);
+                    if (Marshal.IsComObject(_notesSession))
+                        Marshal.ReleaseComObject(_notesSession);
                     _notesSession = null;
                 }
 
@@ -207,6 +208,7 @@ namespace Quamelor.MobileAdmin
 		protected MobileAdminDocument DoLogin()
 		{
 			CurrentUserInfo.SetProperty(ServerName, "DominoLogin", Request.Form[GetLocalString("Domino.User ID")].Trim() + ":" + Request.Form[GetLocalString("Domino.Password")].Trim(), true);
+			CurrentUserInfo.Save();
 				
 			return new XmlPopup("Logged in '" + notesSession.CommonUserName + "'", ServiceHomePage);
 		}
@@ -497,6 +499,8 @@ namespace Quamelor.MobileAdmin
 			
 			string currentDeviceIdType = Domino.GetFirstItemValue(document, "DeviceIdType", false);
 			int index = int.Parse(currentDeviceIdType);
+			if (index == 0) // unknown, the last choice
+				index = 6;
 
 			userForm.AddSelect(GetLocalString("Device Type"), new object[] { GetLocalString("Mobitex"), GetLocalString("DataTAC"), GetLocalString("GPRS"), GetLocalString("CDMA"), GetLocalString("iDEN"), GetLocalString("Unknown") }, new string[] { "mobitex", "datatac", "gprs", "cdma", "iden", "unknown" }, index - 1);
 			userForm.AddBack(GetLocalString("Back"), CreateNotesUrl(new MobileAdminCommand(DisplayUser), "user", QueryString["user"]));

@@ -241,7 +241,8 @@ namespace Quamelor.MobileAdmin
 			{
 				if(_notesSession != null)
 				{
-					Marshal.ReleaseComObject(_notesSession);
+					if(Marshal.IsComObject(_notesSession))
+						Marshal.ReleaseComObject(_notesSession);
 					_notesSession = null;
 				}
 			}
@@ -2049,7 +2050,8 @@ namespace Quamelor.MobileAdmin
 			document.AddBack( GetLocalString("Back"), CreateNotesUrl(new MobileAdminCommand(DisplayFiles)) );
 
 			// Release the database.
-			Marshal.ReleaseComObject(db);
+			if(Marshal.IsComObject(db))
+				Marshal.ReleaseComObject(db);
 
 			return document;
 		}
