@@ -286,6 +286,12 @@ namespace Quamelor
 		/// </summary>
 		public string AdminFolder { get { return GetRegString("AdminFolder", null); } }
 
+		/// <summary>
+		/// Local folder that holds the shares of managed servers as &lt;server&gt;/&lt;share&gt;, where no \\server\share path
+		/// reaches them; null uses \\server\share.
+		/// </summary>
+		public string SharesFolder { get { return GetRegString("SharesFolder", null); } }
+
 		public int LdapSearchTimeLimit { get { return GetRegIntValue("LdapSearchTimeLimit", 10000); } }
 		public int LdapSearchMaxResults { get { return GetRegIntValue("LdapSearchMaxResults", 1000); } }
 	}

@@ -278,8 +278,7 @@ namespace Quamelor.MobileAdmin
             string id = Request.QueryString["SessionID"];
             ManagementObject session = GetManagementObject("select * from MetaFrame_Session where SessionID=" + WqlNumber(id));
             string name = session["SessionName"].ToString();
-            // Reset calls the same Logoff method as LogoffSession; only the wording differs.
-            int status = int.Parse(session.InvokeMethod("Logoff", null).ToString());
+            int status = int.Parse(session.InvokeMethod("Reset", null).ToString());
             if (status == 0)
             {
                 XmlPopup popup = new XmlPopup(GetLocalString("Session reset", name), CreateUrl(new MobileAdminCommand(DisplaySessions)));
@@ -441,7 +440,7 @@ namespace Quamelor.MobileAdmin
 
             XmlForm form = new XmlForm(GetLocalString("License Pool"));
             form.AddLabel(GetLocalString("Product"), license["PLDFullName"].ToString());
-            form.AddLabel(GetLocalString("Model"), license["PLDFullName"].ToString());
+            form.AddLabel(GetLocalString("Model"), license["PLD"].ToString());
             form.AddLabel(GetLocalString("Type"), GetLocalString("LicenseType-" + license["LicenseType"].ToString()));
             form.AddLabel(GetLocalString("Installed"), license["Count"].ToString());
             form.AddLabel(GetLocalString("In Use"), license["InUseCount"].ToString());
@@ -460,9 +459,10 @@ namespace Quamelor.MobileAdmin
         {
             wmiApp = "CitrixLicensing";
             string path = Request.QueryString["path"];
-            // Lists every Citrix_GT_License, not only those in the pool given by path; path is
-            // only carried forward for the Back links.
-            ManagementObjectCollection coll = GetManagementObjectSet("Citrix_GT_License");
+            // The licences of the pool given by path: its product and licence type.
+            ManagementObject pool = new ManagementObject(GetServerScope(), new ManagementPath(path), null);
+            ManagementObjectCollection coll = GetManagementObjectSet("select * from Citrix_GT_License where PLD = '" + WqlString(pool["PLD"].ToString()) +
+                "' and LicenseType = '" + WqlString(pool["LicenseType"].ToString()) + "'");
             XmlList list = new XmlList(GetLocalString("Licenses Title", coll.Count));
 
             foreach (ManagementObject license in coll)

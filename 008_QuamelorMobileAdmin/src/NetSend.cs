@@ -13,7 +13,7 @@ namespace Quamelor.MobileAdmin
         string msgname, // [in] messaging name (the to name)
         string from,    // [in] sender's messaging name (from name)
         byte[] message, // [in] message text
-        long length);     // [in] message length (in bytes)
+        int length);     // [in] message length (in bytes)
 
         protected override MobileAdminDocument DisplayServiceHomePage()
         {
@@ -33,19 +33,26 @@ namespace Quamelor.MobileAdmin
             // "4.0" does the sender name go into the message text; otherwise it is passed as the
             // from name.
             bool bWin2kOn = (objOSDetails["Caption"].ToString().StartsWith("Microsoft Windows NT") && objOSDetails["Version"].ToString().StartsWith("4.0"));
-            int result;
-            if (bWin2kOn)
+            int result = -1;
+            try
             {
-                string strName = this.ConnectAsUsername.Substring(this.ConnectAsUsername.LastIndexOf("\\") + 1);
-                string strMsg = string.Format(GetLocalString("NT Message"), strName, message);
-                byte[] buf = Encoding.Unicode.GetBytes(strMsg);
-                result = NetMessageBufferSend(null, this.ServerName, System.Environment.MachineName, buf, buf.Length);
+                if (bWin2kOn)
+                {
+                    string strName = this.ConnectAsUsername.Substring(this.ConnectAsUsername.LastIndexOf("\\") + 1);
+                    string strMsg = string.Format(GetLocalString("NT Message"), strName, message);
+                    byte[] buf = Encoding.Unicode.GetBytes(strMsg);
+                    result = NetMessageBufferSend(null, this.ServerName, System.Environment.MachineName, buf, buf.Length);
+                }
+                else
+                {
+                    string strName = this.ConnectAsUsername.Substring(this.ConnectAsUsername.LastIndexOf("\\") + 1);
+                    byte[] buf = Encoding.Unicode.GetBytes(message);
+                    result = NetMessageBufferSend(null, this.ServerName, strName, buf, buf.Length);
+                }
             }
-            else
+            catch (DllNotFoundException)
             {
-                string strName = this.ConnectAsUsername.Substring(this.ConnectAsUsername.LastIndexOf("\\") + 1);
-                byte[] buf = Encoding.Unicode.GetBytes(message);
-                result = NetMessageBufferSend(null, this.ServerName, strName, buf, buf.Length);
+                // netapi32 is missing where the server does not run on Windows: net send is tried.
             }
             // sendWMI runs only when the API call returns nonzero, and it overwrites result, so
             // the reported code comes from the command-line attempt, not the API call.

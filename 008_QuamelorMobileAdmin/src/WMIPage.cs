@@ -544,7 +544,7 @@ namespace Quamelor.MobileAdmin
 				if (airtReturn==null)
 					return "Unable to find an Admin Share on '" + this.ServerName + "'.";
 					 
-				localPath = "//" + this.ServerName + "/" + airtReturn[0] + "/";
+				localPath = (MobileAdminSettings.Instance.SharesFolder ?? "/") + "/" + this.ServerName + "/" + airtReturn[0] + "/";
 				remotePath = airtReturn[1] + "\\";
 
 			}
@@ -817,6 +817,12 @@ namespace Quamelor.MobileAdmin
         {
             if (IsLocalServer)
             {
+                if (args == null)
+                {   // a whole command line: its program, then the arguments
+                    System.Text.RegularExpressions.Match line = System.Text.RegularExpressions.Regex.Match(strCommand, "^\\s*(\"[^\"]*\"|\\S+)\\s*(.*)$");
+                    strCommand = line.Groups[1].Value.Trim('"');
+                    args = line.Groups[2].Value;
+                }
                 Process myprocess = new Process();
                 myprocess.StartInfo.CreateNoWindow = true;
                 myprocess.StartInfo.WorkingDirectory = strFolder;
@@ -913,7 +919,16 @@ namespace Quamelor.MobileAdmin
             nr.RemoteName= strShare;// address to the remote machine
 			nr.Provider  = null;	// do not supply a provider (WNetAddConnection populates this member for us)
 
-			int returnValue = WNetAddConnection2(nr, this.ConnectAsPassword, this.ConnectAsUsername, 0);
+			int returnValue;
+			try
+			{
+				returnValue = WNetAddConnection2(nr, this.ConnectAsPassword, this.ConnectAsUsername, 0);
+			}
+			catch (DllNotFoundException)
+			{
+				// mpr is missing where the server does not run on Windows: shares are folders there (SharesFolder).
+				return CONNECT_NOERROR;
+			}
 
             if(returnValue != CONNECT_NOERROR)
             {

@@ -1,7 +1,9 @@
 // Stand-in for the methods of the WMI providers on a managed Windows server: each method is a plain change of the
-// server's data (Repository.cs), answering with the return codes WMI documents. On this machine Win32_Process
-// Create and Terminate start and end real processes.
+// server's data (Repository.cs), answering with the return codes WMI documents. Win32_Process Create and Terminate
+// start and end real processes: on this machine as they are, on a managed server through its cmd.exe stand-in
+// (Shell.cs).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -71,7 +73,11 @@ namespace System.Management
 			new MethodDef("Win32_NTEventlogFile", "ClearEventLog", "ArchiveFileName", "", ClearEventLog),
 			new MethodDef("Win32_Process", "Create", "CommandLine,CurrentDirectory,ProcessStartupInformation", "ProcessId", CreateProcess),
 			new MethodDef("Win32_Process", "Terminate", "Reason", "", TerminateProcess),
-			new MethodDef("StdRegProv", "GetStringValue", "hDefKey,sSubKeyName,sValueName", "sValue", GetStringValue)
+			new MethodDef("StdRegProv", "GetStringValue", "hDefKey,sSubKeyName,sValueName", "sValue", GetStringValue),
+			new MethodDef("MetaFrame_Session", "Disconnect", "", "", DisconnectSession),
+			new MethodDef("MetaFrame_Session", "Logoff", "", "", LogoffSession),
+			new MethodDef("MetaFrame_Session", "Reset", "", "", ResetSession),
+			new MethodDef("MetaFrame_Session", "SendMessage", "Message,Title", "", SendSessionMessage)
 		};
 
 		internal static List<MethodDef> Of(string className)
@@ -187,6 +193,7 @@ namespace System.Management
 			created.SetAttribute("ProcessId", id.ToString());
 			created.SetAttribute("Name", Path.GetFileName(program.Replace('\\', '/')));
 			created.SetAttribute("CommandLine", commandLine);
+			WmiShell.Start(call.Store, call.Namespace, commandLine, call.Arg("CurrentDirectory") as string, id);
 			call.Out["ProcessId"] = id;
 			return 0;
 		}
@@ -196,6 +203,8 @@ namespace System.Management
 		{
 			if (!call.Store.Local)
 			{
+				WmiShell.Kill(UInt32.Parse(call.Get("ProcessId")));
+				RemoveWhere(call.Store.Namespace("root\\Citrix"), "MetaFrame_Process", "ProcessID", call.Get("ProcessId"));
 				call.Instance.ParentNode.RemoveChild(call.Instance);
 				return 0;
 			}
@@ -208,6 +217,53 @@ namespace System.Management
 			{
 				return 2;
 			}
+		}
+
+		// Citrix sessions: states as Terminal Services numbers them (0 active, 1 connected, 4 disconnected); 1: the
+		// session is not in a state for the method.
+		private static uint DisconnectSession(MethodCall call)
+		{
+			if (call.Get("SessionState") != "0")
+				return 1;
+			call.Set("SessionState", 4);
+			return 0;
+		}
+
+		// A session without a user has nobody to log off.
+		private static uint LogoffSession(MethodCall call)
+		{
+			return call.Get("SessionUser").Contains("UserName=\"\"") ? 1 : ResetSession(call);
+		}
+
+		// Ends the session with its applications and processes (on the server too).
+		private static uint ResetSession(MethodCall call)
+		{
+			string id = call.Get("SessionID");
+			foreach (XmlElement process in WmiStore.Class(call.Namespace, "MetaFrame_Process").SelectNodes("instance"))
+				if (WmiStore.Attribute(process, "SessionID") == id)
+					RemoveWhere(call.Store.Namespace("root\\cimv2"), "Win32_Process", "ProcessId", WmiStore.Attribute(process, "ProcessID"));
+			RemoveWhere(call.Namespace, "MetaFrame_Process", "SessionID", id);
+			RemoveWhere(call.Namespace, "MetaFrame_AppsInSession", "Antecedent", call.Store.PathOf(call.Namespace, WmiStore.Class(call.Namespace, "MetaFrame_Session"), call.Instance));
+			call.Instance.ParentNode.RemoveChild(call.Instance);
+			return 0;
+		}
+
+		// The message is kept on the session (the last one); only a session with a client shows it.
+		private static uint SendSessionMessage(MethodCall call)
+		{
+			if (call.Get("SessionState") != "0" && call.Get("SessionState") != "1")
+				return 1;
+			call.Set("MessageTitle", call.Arg("Title"));
+			call.Set("Message", call.Arg("Message"));
+			return 0;
+		}
+
+		private static void RemoveWhere(XmlElement ns, string className, string property, string value)
+		{
+			XmlElement cls = ns == null ? null : WmiStore.Class(ns, className);
+			foreach (XmlElement instance in cls == null ? new XmlElement[0] : (IEnumerable)cls.SelectNodes("instance"))
+				if (WmiStore.Attribute(instance, property) == value)
+					instance.ParentNode.RemoveChild(instance);
 		}
 
 		// 2: no such key or value.
