@@ -352,9 +352,8 @@ namespace Quamelor.MobileAdmin
 			string parentDomainName = (string) parentDomain["Name"];
 			string parentContainerName = (string) parentDomain["ContainerName"];
 
-			// This query wraps the container name in double quotes without escaping it.
 			ManagementObjectCollection records = GetManagementObjectSet("select * from MicrosoftDNS_ResourceRecord where " + 
-				"ContainerName=\"" + parentContainerName  + "\"");
+				"ContainerName='" + EscapeWqlValue(parentContainerName) + "'");
 
 			foreach (ManagementObject record in records)
 			{
@@ -573,12 +572,10 @@ namespace Quamelor.MobileAdmin
 							byte[] parts = ipObject.GetAddressBytes();
 							for(int i = parts.Length - 1; i >= 0; i--)
 							{
-								// Each IPv6 byte is written as hex with no separator and no zero
-								// padding, in reverse byte order, followed directly by
-								// "ipv6.arpa".
-								recordName += parts[i].ToString("x");
+								// One label per hex digit (nibble), least significant first, under "ip6.arpa".
+								recordName += (parts[i] & 0xF).ToString("x") + "." + (parts[i] >> 4).ToString("x") + ".";
 							}
-							recordName += "ipv6.arpa";
+							recordName += "ip6.arpa";
 						}
 					}
 					catch (System.FormatException)
@@ -847,7 +844,7 @@ namespace Quamelor.MobileAdmin
 			string name = (string) dnsRecord["OwnerName"];
 			
 			ManagementObjectCollection records = GetManagementObjectSet("select * from MicrosoftDNS_Domain where " +
-				"ContainerName = \"" + (string) dnsRecord["ContainerName"] + "\"");
+				"ContainerName = '" + EscapeWqlValue((string) dnsRecord["ContainerName"]) + "'");
 			
 			foreach (ManagementObject record in records)
 			{
@@ -860,7 +857,7 @@ namespace Quamelor.MobileAdmin
 			name = name.Substring(name.IndexOf(".") + 1);
 			
 			records = GetManagementObjectSet("select * from MicrosoftDNS_Domain where " +
-				"ContainerName = \"" + (string) dnsRecord["ContainerName"] + "\"");
+				"ContainerName = '" + EscapeWqlValue((string) dnsRecord["ContainerName"]) + "'");
 			foreach (ManagementObject record in records)
 			{
 				if ((string) record["Name"] == name)
@@ -943,9 +940,11 @@ namespace Quamelor.MobileAdmin
 
 			LogAudit("Edited properties for record '{0}'", host);
 
-			XmlPopup popup2 = new XmlPopup(GetLocalString("Saved Changes", host), GetDomainUrl(dnsParent));
+			// A record without a parent domain goes back to the service home page.
+			string parentUrl = dnsParent == null ? ServiceHomePage : GetDomainUrl(dnsParent);
+			XmlPopup popup2 = new XmlPopup(GetLocalString("Saved Changes", host), parentUrl);
 			popup2.AddClearCache(GetRecordUrl(dnsRecord));
-			popup2.AddClearCache(GetDomainUrl(dnsParent));
+			popup2.AddClearCache(parentUrl);
 			return popup2;
 		}
 		// end method SaveRecord
@@ -1047,11 +1046,13 @@ namespace Quamelor.MobileAdmin
 
 			LogAudit("Deleted record '{0}'", host);
 
+			// A record without a parent domain goes back to the service home page.
+			string parentUrl = dnsParent == null ? ServiceHomePage : GetDomainUrl(dnsParent);
 			XmlPopup popup = new XmlPopup(GetLocalString("Deleted Record", GetLocalString(dnsRecord.ClassPath.ClassName), host), 
-				GetDomainUrl(dnsParent));
+				parentUrl);
 			// The domain page is marked for cache clearing so the deleted record no longer shows
 			// up in the list.
-			popup.AddClearCache(GetDomainUrl(dnsParent));
+			popup.AddClearCache(parentUrl);
 			return popup;
 		}
 		// end method DeleteRecord

@@ -35,6 +35,7 @@ namespace System.Management
 	{
 		internal WmiStore Store;
 		internal XmlElement Namespace;
+		internal string ClassName;
 		internal XmlElement Instance;
 		internal Dictionary<string, object> In;
 		internal Dictionary<string, object> Out = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -77,7 +78,14 @@ namespace System.Management
 			new MethodDef("MetaFrame_Session", "Disconnect", "", "", DisconnectSession),
 			new MethodDef("MetaFrame_Session", "Logoff", "", "", LogoffSession),
 			new MethodDef("MetaFrame_Session", "Reset", "", "", ResetSession),
-			new MethodDef("MetaFrame_Session", "SendMessage", "Message,Title", "", SendSessionMessage)
+			new MethodDef("MetaFrame_Session", "SendMessage", "Message,Title", "", SendSessionMessage),
+			new MethodDef("MicrosoftDNS_Server", "StartScavenging", "", "", StartScavenging),
+			new MethodDef("MicrosoftDNS_Cache", "ClearCache", "", "", ClearCache),
+			new MethodDef("MicrosoftDNS_Zone", "ReloadZone", "", "", ReloadZone),
+			new MethodDef("MicrosoftDNS_Zone", "PauseZone", "", "", PauseZone),
+			new MethodDef("MicrosoftDNS_Zone", "ResumeZone", "", "", ResumeZone),
+			new MethodDef("MicrosoftDNS_ResourceRecord", "CreateInstanceFromPropertyData", "DnsServerName,ContainerName,OwnerName,RecordClass,TTL", "RR", CreateRecord),
+			new MethodDef("MicrosoftDNS_ResourceRecord", "Modify", "TTL", "RR", ModifyRecord)
 		};
 
 		internal static List<MethodDef> Of(string className)
@@ -256,6 +264,102 @@ namespace System.Management
 			call.Set("MessageTitle", call.Arg("Title"));
 			call.Set("Message", call.Arg("Message"));
 			return 0;
+		}
+
+		// DNS: a record's data, in the order of its text representation ("<owner> IN <type> <data>").
+		private static readonly string[][] RecordData =
+		{
+			new string[] { "MicrosoftDNS_AType", "A", "IPAddress" },
+			new string[] { "MicrosoftDNS_CNAMEType", "CNAME", "PrimaryName" },
+			new string[] { "MicrosoftDNS_MXType", "MX", "Preference", "MailExchange" },
+			new string[] { "MicrosoftDNS_PTRType", "PTR", "PTRDomainName" },
+			new string[] { "MicrosoftDNS_NSType", "NS", "NSHost" },
+			new string[] { "MicrosoftDNS_SOAType", "SOA", "PrimaryServer", "ResponsibleParty", "SerialNumber", "RefreshInterval", "RetryDelay", "ExpireLimit", "MinimumTTL" }
+		};
+
+		// Removes the dynamic records (Timestamp: hours since 1601, 0 for a static record) not refreshed for seven days.
+		private static uint StartScavenging(MethodCall call)
+		{
+			double now = (DateTime.UtcNow - new DateTime(1601, 1, 1)).TotalHours;
+			foreach (XmlElement cls in WmiStore.Classes(call.Namespace, "MicrosoftDNS_ResourceRecord"))
+				foreach (XmlElement record in cls.SelectNodes("instance"))
+				{
+					uint stamp;
+					if (UInt32.TryParse(WmiStore.Attribute(record, "Timestamp"), out stamp) && stamp > 0 && stamp + 7 * 24 < now)
+						cls.RemoveChild(record);
+				}
+			return 0;
+		}
+
+		private static uint ClearCache(MethodCall call)
+		{
+			foreach (XmlElement cls in WmiStore.Classes(call.Namespace, "MicrosoftDNS_ResourceRecord"))
+				RemoveWhere(call.Namespace, cls.GetAttribute("name"), "ContainerName", call.Get("ContainerName"));
+			return 0;
+		}
+
+		// The data file is the zone's database: it holds nothing else to reload.
+		private static uint ReloadZone(MethodCall call)
+		{
+			return 0;
+		}
+
+		private static uint PauseZone(MethodCall call)
+		{
+			call.Set("Paused", true);
+			return 0;
+		}
+
+		private static uint ResumeZone(MethodCall call)
+		{
+			call.Set("Paused", false);
+			return 0;
+		}
+
+		// 9501: a record class the data does not know; 9709: the record exists.
+		private static uint CreateRecord(MethodCall call)
+		{
+			XmlElement cls = WmiStore.Class(call.Namespace, call.ClassName);
+			if (cls == null || Data(call.ClassName) == null)
+				return 9501;
+			call.Instance = call.Namespace.OwnerDocument.CreateElement("instance");
+			foreach (string name in new string[] { "DnsServerName", "ContainerName", "OwnerName", "TTL" })
+				if (call.Arg(name) != null)
+					call.Set(name, call.Arg(name));
+			call.Set("Timestamp", 0);
+			ModifyRecord(call);
+			foreach (XmlElement record in cls.SelectNodes("instance"))
+				if (WmiStore.Attribute(record, "TextRepresentation") == call.Get("TextRepresentation"))
+					return 9709;
+			cls.AppendChild(call.Instance);
+			call.Out["RR"] = call.Store.PathOf(call.Namespace, cls, call.Instance);
+			return 0;
+		}
+
+		// Takes the record's data given (and TTL), then writes its text representation anew.
+		private static uint ModifyRecord(MethodCall call)
+		{
+			string className = call.Instance.ParentNode == null ? call.ClassName : ((XmlElement)call.Instance.ParentNode).GetAttribute("name");
+			string[] data = Data(className);
+			List<string> text = new List<string>(new string[] { call.Get("OwnerName"), "IN", data[1] });
+			for (int i = 2; i < data.Length; i++)
+			{
+				if (call.Arg(data[i]) != null)
+					call.Set(data[i], call.Arg(data[i]));
+				text.Add(call.Get(data[i]));
+			}
+			if (call.Arg("TTL") != null)
+				call.Set("TTL", call.Arg("TTL"));
+			call.Set("TextRepresentation", String.Join(" ", text.ToArray()));
+			return 0;
+		}
+
+		private static string[] Data(string className)
+		{
+			foreach (string[] data in RecordData)
+				if (String.Compare(data[0], className, true) == 0)
+					return data;
+			return null;
 		}
 
 		private static void RemoveWhere(XmlElement ns, string className, string property, string value)

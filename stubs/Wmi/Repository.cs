@@ -591,6 +591,7 @@ namespace System.Management
 				MethodCall call = new MethodCall();
 				call.Store = this;
 				call.Namespace = NamespaceOf(path.NamespacePath.Length > 0 ? path.NamespacePath : nsName);
+				call.ClassName = className;
 				call.In = inValues;
 				if (path.IsInstance)
 				{
