@@ -616,6 +616,8 @@ namespace Quamelor.MobileAdmin
             resourceManager = new ResourceManager(
                 "Quamelor.MobileAdmin.Common",
                 this.GetType().Assembly);
+            // Keys that differ only in case ("User name", "User Name") share one entry in the compiled resources.
+            resourceManager.IgnoreCase = true;
         }
 
         /// <summary>
