@@ -163,7 +163,7 @@ namespace Quamelor.MobileAdmin
             }
             finally
             {
-                sslClient.Close();
+                if (_sslClient != null) _sslClient.Close();
             }
         }
 
