@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using MobileAdmin.Tests;
+using Xunit;
+
+namespace MiscPages.Tests
+{
+	/// <summary>The server started by server/start on a free port, stopped by server/stop after the tests.</summary>
+	public class WebHost : ServerTest
+	{
+		static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WebHost).Assembly.Location), "..", ".."));
+		public readonly int Port;
+
+		public WebHost()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			Port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			Run("start " + Port);
+		}
+
+		public string HomeFolder { get { return Home; } }
+
+		void Run(string arguments)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "server", arguments));
+			info.UseShellExecute = false;
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
+			info.EnvironmentVariables["QUAMELOR_HOME"] = Home;
+			info.EnvironmentVariables["QUAMELOR_NO_BUILD"] = "1";
+			using (Process process = Process.Start(info))
+			{
+				process.WaitForExit();
+				Assert.Equal(0, process.ExitCode);
+			}
+		}
+
+		/// <summary>GET, or POST of the form given as name, value pairs, to a path under /quamelor/.</summary>
+		public string Send(string path, params string[] form)
+		{
+			using (WebClient client = new WebClient())
+			{
+				string url = "http://127.0.0.1:" + Port + "/quamelor/" + path;
+				if (form.Length == 0)
+					return client.DownloadString(url);
+				NameValueCollection fields = new NameValueCollection();
+				for (int i = 0; i + 1 < form.Length; i += 2)
+					fields.Add(form[i], form[i + 1]);
+				return Encoding.UTF8.GetString(client.UploadValues(url, fields));
+			}
+		}
+
+		public override void Dispose()
+		{
+			Run("stop");
+			base.Dispose();
+		}
+	}
+
+	public class WebHostTests : IClassFixture<WebHost>
+	{
+		readonly WebHost host;
+
+		public WebHostTests(WebHost host)
+		{
+			this.host = host;
+		}
+
+		[Fact]
+		public void HttpTesterShowsItsFormAndTheStatusOfTheRequestItSends()
+		{
+			Assert.Contains("<input type=text name=url value=\"\"", host.Send("Http.cs"));
+			string answer = host.Send("Http.cs", "url", "http://127.0.0.1:" + host.Port + "/quamelor/Default.aspx", "method", "GET");
+			Assert.Contains("name=method value=\"GET\"", answer);
+			Assert.EndsWith("<br/>OK OK", answer);
+		}
+
+		[Fact]
+		public void DefaultPageRendersTheServersUrls()
+		{
+			string page = host.Send("Default.aspx");
+			string server = "http://" + Environment.MachineName + ":" + host.Port + "/";
+			Assert.Contains("<a href=\"" + server + "\">" + server + "</a>", page);
+			Assert.Contains(server + "quamelor/web/Default.aspx", page);
+			Assert.Contains("<a href=\"file:///" + host.HomeFolder + "/client\">" + host.HomeFolder + "/client</a>", page);
+			Assert.Contains("Mobile Admin port: " + host.Port, page);
+		}
+	}
+}
