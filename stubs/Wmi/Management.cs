@@ -223,7 +223,7 @@ namespace System.Management
 			set { path = value == null ? "" : value; }
 		}
 
-		public string Server
+		internal string Server
 		{
 			get
 			{
@@ -234,7 +234,7 @@ namespace System.Management
 			}
 		}
 
-		public string NamespacePath
+		internal string NamespacePath
 		{
 			get
 			{
@@ -246,7 +246,7 @@ namespace System.Management
 			}
 		}
 
-		public string RelativePath
+		internal string RelativePath
 		{
 			get
 			{
@@ -268,12 +268,12 @@ namespace System.Management
 			}
 		}
 
-		public bool IsClass
+		internal bool IsClass
 		{
 			get { return ClassName.Length > 0 && ClassName == RelativePath; }
 		}
 
-		public bool IsInstance
+		internal bool IsInstance
 		{
 			get { return ClassName.Length > 0 && ClassName != RelativePath; }
 		}
@@ -297,9 +297,10 @@ namespace System.Management
 					string name = relative.Substring(i, eq - i).Trim();
 					System.Text.StringBuilder value = new System.Text.StringBuilder();
 					i = eq + 1;
-					if (i < relative.Length && relative[i] == '"')
+					char quote = i < relative.Length ? relative[i] : ' ';
+					if (quote == '"' || quote == '\'')
 					{
-						for (i++; i < relative.Length && relative[i] != '"'; i++)
+						for (i++; i < relative.Length && relative[i] != quote; i++)
 						{
 							if (relative[i] == '\\' && i + 1 < relative.Length)
 								i++;
@@ -362,20 +363,10 @@ namespace System.Management
 			this.options = options == null ? new ConnectionOptions() : options;
 		}
 
-		public ManagementPath Path
-		{
-			get { return path; }
-		}
-
 		public ConnectionOptions Options
 		{
 			get { return options; }
 			set { options = value; }
-		}
-
-		public bool IsConnected
-		{
-			get { return store != null; }
 		}
 
 		public void Connect()
@@ -422,7 +413,6 @@ namespace System.Management
 		public object Value
 		{
 			get { return owner[name]; }
-			set { owner[name] = value; }
 		}
 	}
 
@@ -489,7 +479,7 @@ namespace System.Management
 			set { SetPropertyValue(propertyName, value); }
 		}
 
-		public object GetPropertyValue(string propertyName)
+		internal object GetPropertyValue(string propertyName)
 		{
 			object value;
 			if (!Values.TryGetValue(propertyName, out value) && strict)
@@ -497,7 +487,7 @@ namespace System.Management
 			return value;
 		}
 
-		public void SetPropertyValue(string propertyName, object value)
+		internal void SetPropertyValue(string propertyName, object value)
 		{
 			if (strict && !Values.ContainsKey(propertyName))
 				throw new ManagementException(ManagementStatus.NotFound, "SetPropertyValue");
@@ -554,11 +544,6 @@ namespace System.Management
 		{
 			ManagementPath p = new ManagementPath(path);
 			return (p.Server.Length > 0 ? "\\\\" + p.Server + "\\" : "") + p.NamespacePath;
-		}
-
-		public ManagementScope Scope
-		{
-			get { return scope; }
 		}
 
 		public ManagementPath Path
@@ -679,11 +664,6 @@ namespace System.Management
 			get { return Parameters(method.In); }
 		}
 
-		public ManagementBaseObject OutParameters
-		{
-			get { return Parameters(method.Out); }
-		}
-
 		private static ManagementBaseObject Parameters(string[] names)
 		{
 			ManagementBaseObject parameters = new ManagementBaseObject("__PARAMETERS");
@@ -765,18 +745,6 @@ namespace System.Management
 		{
 			this.scope = scope;
 			this.query = query;
-		}
-
-		public ManagementScope Scope
-		{
-			get { return scope; }
-			set { scope = value; }
-		}
-
-		public ObjectQuery Query
-		{
-			get { return query; }
-			set { query = value; }
 		}
 
 		public EnumerationOptions Options
