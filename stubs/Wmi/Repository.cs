@@ -138,8 +138,7 @@ namespace System.Management
 				return;
 			string temp = file + "." + Process.GetCurrentProcess().Id + ".tmp";
 			doc.Save(temp);
-			File.Copy(temp, file, true);
-			File.Delete(temp);
+			File.Replace(temp, file, null);
 			stamp = File.GetLastWriteTimeUtc(file);
 		}
 
