@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Resources;
 using Pages.Tests;
+using Quamelor;
 using Quamelor.MobileAdmin;
 
 namespace DominoPages.Tests
@@ -26,6 +27,10 @@ namespace DominoPages.Tests
 				File.Copy(file, copy);
 			}
 			Environment.SetEnvironmentVariable("DOMINO_DATA", Data);
+			// The Notes login an earlier test stored stays in the settings' cached user.
+			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+			admin.SetProperty("localhost", "DominoLogin", null, true);
+			admin.Save();
 		}
 
 		/// <summary>The Domino page's text for a resource key, looked up as BasePage does: its own key first, any case.</summary>

@@ -103,12 +103,14 @@ namespace DominoPages.Tests
 			string choices = Page("method=DoAddMember&noteid=916", L("Name"), "a");
 			Assert.Contains("Sales", choices);
 			Assert.Contains("Bob Baker/Example", choices);
+			Page("method=DoAddMember&noteid=916", L("Add Member"), "CN=Bob Baker/O=Example");
 			Assert.Contains("Carol Chen/Example", Page("method=DisplayGroupMembers&noteid=916"));
 			Assert.Contains(L("Removed Member", "Ann Admin/Example", "LocalDomainAdmins"),
 				Page("method=DoRemoveMember&noteid=916&member=CN%3dAnn+Admin%2fO%3dExample", "command", "remove"));
 			string members = Page("method=DisplayGroupMembers&noteid=916");
 			Assert.DoesNotContain("Ann Admin", members);
 			Assert.Contains("Carol Chen", members);
+			Assert.Contains("Bob Baker", members);
 		}
 
 		[Fact]
