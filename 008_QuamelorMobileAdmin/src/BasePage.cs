@@ -439,7 +439,8 @@ namespace Quamelor.MobileAdmin
             {
                 result = entry.Parent.Name;
             }
-            catch ( System.Runtime.InteropServices.COMException )
+            // UriFormatException: no WinNT provider (Mono's directory services speak LDAP only).
+            catch ( Exception e ) when ( e is System.Runtime.InteropServices.COMException || e is UriFormatException )
             {
                 result = null;
             }

@@ -23,6 +23,26 @@ public class Shares : WMIPage
 	private const int PERMISSIONS_CHANGE		= 197055;
 	private const int PERMISSIONS_FULL			= 983551;
 
+	// WMI's values for Win32_Share Type, Win32_SecurityDescriptor ControlFlags and Win32_ACE AceFlags and AceType.
+	private class Share
+	{
+		public enum STYPE : uint { STYPE_DISKTREE = 0 }
+	}
+
+	private class SecurityDescriptor
+	{
+		// SHARE_DACL: SE_SELF_RELATIVE, as a share's stored descriptor is (guess).
+		[Flags]
+		public enum SDFLAGS { DACL_PRESENT = 0x4, SHARE_DACL = 0x8000 }
+	}
+
+	private class ACE
+	{
+		[Flags]
+		public enum ACEFLAGS { OBJECT_INHERIT_ACE = 1, CONTAINER_INHERIT_ACE = 2 }
+		public enum ACETYPE { ACCESS_ALLOWED_ACE_TYPE = 0, ACCESS_DENIED_ACE_TYPE = 1 }
+	}
+
 	public override void DoGet(object oSender, EventArgs oEvent)
 	{
 		string command = Request.QueryString["command"];
@@ -202,7 +222,6 @@ public class Shares : WMIPage
 		{
 			inParams[3] = null ;
 		}
-		inParams[3] = null ;
 		inParams[4] = Request.Form[GetLocalString("Description")];
 
 		object retVal = clsShare.InvokeMethod("Create", inParams);
@@ -289,7 +308,7 @@ public class Shares : WMIPage
 
 		form.AddLabel(GetLocalString("Path"), share["Path"].ToString());
 
-		form.AddTextfield(GetLocalString("Description"), share["Description"].ToString(), false);
+		form.AddTextfield(GetLocalString("Description"), Convert.ToString(share["Description"]), false);
 		object objUsers = share["MaximumAllowed"];
 		form.AddNumeric(GetLocalString("Maximum Users"), objUsers == null ? "" : objUsers.ToString() , false);
 		form.AddPost(GetLocalString("Stop Sharing"), CreateUrl("share", strShare, "command", CMD_VIEWSHARE), "command=stop", "Are you sure you want to stop sharing '" + strShare + "' ?" );
@@ -329,14 +348,14 @@ public class Shares : WMIPage
 				string strDescription = (string )share["Description"];
 
 				share.InvokeMethod("Delete", null);
-				ManagementClass	clsSD = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_SecurityDescriptor"), new ObjectGetOptions(null, new System.TimeSpan(0, 1, 0), true));
+				ManagementObject	clsSD = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_SecurityDescriptor"), new ObjectGetOptions(null, new System.TimeSpan(0, 1, 0), true)).CreateInstance();
 				clsSD["ControlFlags"] = (int) (SecurityDescriptor.SDFLAGS.SHARE_DACL | SecurityDescriptor.SDFLAGS.DACL_PRESENT);
-				ManagementClass clsACE = new ManagementClass("Win32_ACE");
+				ManagementObject clsACE = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_ACE"), null).CreateInstance();
 				clsACE["AccessMask"] = PERMISSIONS_FULL;
 				clsACE["AceFlags"] = (int)(ACE.ACEFLAGS.CONTAINER_INHERIT_ACE | ACE.ACEFLAGS.OBJECT_INHERIT_ACE);
 				clsACE["AceType"] = (int)ACE.ACETYPE.ACCESS_ALLOWED_ACE_TYPE;
-				ManagementClass clsTrustee = new ManagementClass("Win32_Trustee");
-				ManagementObject sid = new ManagementObject("Win32_SID.SID='S-1-1-0'");
+				ManagementObject clsTrustee = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_Trustee"), null).CreateInstance();
+				ManagementObject sid = new ManagementObject(this.GetServerScope(), new ManagementPath("Win32_SID.SID='S-1-1-0'"), null);
 				clsTrustee["SID"] = (byte[]) sid["BinaryRepresentation"];
 				clsACE["Trustee"] = clsTrustee;
 				ManagementBaseObject[] dacl = new ManagementBaseObject[] { clsACE };
@@ -484,10 +503,10 @@ public class Shares : WMIPage
 				// insert the new ACE
 				ManagementBaseObject[] newdacl = new ManagementBaseObject[dacl.Length + 1];
 				int j = 0;
-				ManagementObject sid = new ManagementObject("Win32_SID.SID='" + EscapeWql(strSID) + "'");
-				ManagementClass clsTrustee = new ManagementClass("Win32_Trustee");
+				ManagementObject sid = new ManagementObject(this.GetServerScope(), new ManagementPath("Win32_SID.SID='" + EscapeWql(strSID) + "'"), null);
+				ManagementObject clsTrustee = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_Trustee"), null).CreateInstance();
 				clsTrustee["SID"] = (byte[]) sid["BinaryRepresentation"];
-				ManagementClass clsACE = new ManagementClass("Win32_ACE");
+				ManagementObject clsACE = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_ACE"), null).CreateInstance();
 				clsACE["Trustee"] = clsTrustee;
 				clsACE["AceType"] = int.Parse(type);
 					
@@ -658,9 +677,9 @@ public class Shares : WMIPage
 					if ( result == 0 )
 					{
 						LogAudit( "Removed trustee from ACL for share '{0}'", strShare);
-						XmlDocumentBase popup = new XmlPopup(GetLocalString("FileBrowser.Trustee Delete Success"));
+						XmlDocumentBase deletedPopup = new XmlPopup(GetLocalString("FileBrowser.Trustee Delete Success"));
 						MultipartDocument	multi = new MultipartDocument();
-						multi.AddDocument(popup, "text/xml", null);
+						multi.AddDocument(deletedPopup, "text/xml", null);
 						multi.AddDocument(DisplaySharePermissions(), "text/xml", CreateUrl("share", strShare, "command", CMD_PERMISSIONS));
 						multi.WriteResponse(Response);
 						return;
@@ -670,8 +689,9 @@ public class Shares : WMIPage
 						error="Code: " + result;
 					}
 				} 
-				catch (System.NullReferenceException)
+				catch (Exception e) when (e is NullReferenceException || e is IndexOutOfRangeException)
 				{
+					// every ACE kept: one more than the new list holds
 					error = "Trustee '"+ strTrusteeName + "' could not be found";
 				}
 				XmlPopup	popup = new XmlPopup(GetLocalString("FileBrowser.Trustee Delete Failure"));
@@ -748,7 +768,7 @@ public class Shares : WMIPage
 				PutOptions putOptions = new PutOptions();
 				putOptions.Type = PutType.CreateOnly;
 				putOptions.Timeout = new System.TimeSpan(0, 1, 0); 
-				instance.Put();
+				instance.Put(putOptions);
 
 				ManagementClass clsSD = new ManagementClass(this.GetServerScope(), new ManagementPath("Win32_SecurityDescriptor"), opts); 
 				ManagementObject securityDescriptor = clsSD.CreateInstance();

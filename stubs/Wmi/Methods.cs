@@ -79,6 +79,11 @@ namespace System.Management
 			new MethodDef("MetaFrame_Session", "Logoff", "", "", LogoffSession),
 			new MethodDef("MetaFrame_Session", "Reset", "", "", ResetSession),
 			new MethodDef("MetaFrame_Session", "SendMessage", "Message,Title", "", SendSessionMessage),
+			new MethodDef("Win32_Share", "Create", "Path,Name,Type,MaximumAllowed,Description,Password,Access", "", CreateShare),
+			new MethodDef("Win32_Share", "Delete", "", "", DeleteShare),
+			new MethodDef("Win32_Share", "SetShareInfo", "MaximumAllowed,Description,Access", "", SetShareInfo),
+			new MethodDef("Win32_LogicalShareSecuritySetting", "GetSecurityDescriptor", "", "Descriptor", GetSecurityDescriptor),
+			new MethodDef("Win32_LogicalShareSecuritySetting", "SetSecurityDescriptor", "Descriptor", "", SetSecurityDescriptor),
 			new MethodDef("MicrosoftDNS_Server", "StartScavenging", "", "", StartScavenging),
 			new MethodDef("MicrosoftDNS_Cache", "ClearCache", "", "", ClearCache),
 			new MethodDef("MicrosoftDNS_Zone", "ReloadZone", "", "", ReloadZone),
@@ -263,6 +268,120 @@ namespace System.Management
 				return 1;
 			call.Set("MessageTitle", call.Arg("Title"));
 			call.Set("Message", call.Arg("Message"));
+			return 0;
+		}
+
+		// Shares: a share has a Win32_LogicalShareSecuritySetting of its name, joined by Win32_SecuritySettingOfLogicalShare,
+		// whose DACL holds "SID,AceType,AccessMask,AceFlags" entries separated by '|'. A new share without a descriptor
+		// gives Everyone read access. 22: the share exists; 24: no such disk; 21: no name or path.
+		private static uint CreateShare(MethodCall call)
+		{
+			string name = call.Arg("Name") as string, path = call.Arg("Path") as string;
+			XmlElement shares = WmiStore.Class(call.Namespace, "Win32_Share");
+			if (String.IsNullOrEmpty(name) || String.IsNullOrEmpty(path))
+				return 21;
+			foreach (XmlElement share in shares.SelectNodes("instance"))
+				if (String.Compare(WmiStore.Attribute(share, "Name"), name, true) == 0)
+					return 22;
+			bool disk = false;
+			foreach (XmlElement drive in WmiStore.Class(call.Namespace, "Win32_LogicalDisk").SelectNodes("instance"))
+				disk |= path.StartsWith(WmiStore.Attribute(drive, "DeviceID") + "\\", StringComparison.OrdinalIgnoreCase);
+			if (!disk)
+				return 24;
+			call.Instance = (XmlElement)shares.AppendChild(shares.OwnerDocument.CreateElement("instance"));
+			foreach (string property in new string[] { "Name", "Path", "Type", "Description", "MaximumAllowed" })
+				if (call.Arg(property) != null)
+					call.Set(property, call.Arg(property));
+			XmlElement settings = WmiStore.Class(call.Namespace, "Win32_LogicalShareSecuritySetting");
+			XmlElement setting = (XmlElement)settings.AppendChild(settings.OwnerDocument.CreateElement("instance"));
+			setting.SetAttribute("Name", name);
+			setting.SetAttribute("ControlFlags", "32772");
+			setting.SetAttribute("DACL", "S-1-1-0,0,1179817,0");
+			XmlElement links = WmiStore.Class(call.Namespace, "Win32_SecuritySettingOfLogicalShare");
+			XmlElement link = (XmlElement)links.AppendChild(links.OwnerDocument.CreateElement("instance"));
+			link.SetAttribute("Element", call.Store.PathOf(call.Namespace, shares, call.Instance));
+			link.SetAttribute("Setting", call.Store.PathOf(call.Namespace, settings, setting));
+			if (call.Arg("Access") != null)
+				WriteDescriptor(call.Namespace, setting, (ManagementBaseObject)call.Arg("Access"));
+			return 0;
+		}
+
+		private static uint DeleteShare(MethodCall call)
+		{
+			RemoveWhere(call.Namespace, "Win32_SecuritySettingOfLogicalShare", "Element", call.Store.PathOf(call.Namespace, (XmlElement)call.Instance.ParentNode, call.Instance));
+			RemoveWhere(call.Namespace, "Win32_LogicalShareSecuritySetting", "Name", call.Get("Name"));
+			call.Instance.ParentNode.RemoveChild(call.Instance);
+			return 0;
+		}
+
+		// No maximum: any number of users.
+		private static uint SetShareInfo(MethodCall call)
+		{
+			if (call.Arg("MaximumAllowed") == null)
+				call.Instance.RemoveAttribute("MaximumAllowed");
+			else
+				call.Set("MaximumAllowed", call.Arg("MaximumAllowed"));
+			call.Set("Description", call.Arg("Description") ?? "");
+			foreach (XmlElement setting in WmiStore.Class(call.Namespace, "Win32_LogicalShareSecuritySetting").SelectNodes("instance"))
+				if (call.Arg("Access") != null && WmiStore.Attribute(setting, "Name") == call.Get("Name"))
+					WriteDescriptor(call.Namespace, setting, (ManagementBaseObject)call.Arg("Access"));
+			return 0;
+		}
+
+		// The descriptor: Win32_SecurityDescriptor with its DACL of Win32_ACE, each with a Win32_Trustee told by Win32_SID.
+		private static uint GetSecurityDescriptor(MethodCall call)
+		{
+			ManagementBaseObject descriptor = new ManagementBaseObject("Win32_SecurityDescriptor");
+			descriptor["ControlFlags"] = UInt32.Parse(call.Get("ControlFlags"));
+			List<ManagementBaseObject> dacl = new List<ManagementBaseObject>();
+			foreach (string entry in call.Get("DACL").Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				string[] fields = entry.Split(',');
+				ManagementBaseObject trustee = new ManagementBaseObject("Win32_Trustee");
+				trustee["SIDString"] = fields[0];
+				foreach (XmlElement sid in WmiStore.Class(call.Namespace, "Win32_SID").SelectNodes("instance"))
+					if (WmiStore.Attribute(sid, "SID") == fields[0])
+					{
+						trustee["Name"] = WmiStore.Attribute(sid, "AccountName");
+						string domain = WmiStore.Attribute(sid, "ReferencedDomainName");
+						trustee["Domain"] = domain.Length == 0 ? null : domain;
+						trustee["SID"] = WmiStore.Read(WmiStore.Class(call.Namespace, "Win32_SID"), sid)["BinaryRepresentation"];
+					}
+				ManagementBaseObject ace = new ManagementBaseObject("Win32_ACE");
+				ace["AceType"] = UInt32.Parse(fields[1]);
+				ace["AccessMask"] = UInt32.Parse(fields[2]);
+				ace["AceFlags"] = UInt32.Parse(fields[3]);
+				ace["Trustee"] = trustee;
+				dacl.Add(ace);
+			}
+			descriptor["DACL"] = dacl.ToArray();
+			call.Out["Descriptor"] = descriptor;
+			return 0;
+		}
+
+		// 1332: a trustee whose SID the server does not know.
+		private static uint SetSecurityDescriptor(MethodCall call)
+		{
+			return WriteDescriptor(call.Namespace, call.Instance, (ManagementBaseObject)call.Arg("Descriptor"));
+		}
+
+		private static uint WriteDescriptor(XmlElement ns, XmlElement setting, ManagementBaseObject descriptor)
+		{
+			List<string> dacl = new List<string>();
+			foreach (ManagementBaseObject ace in (ManagementBaseObject[])descriptor["DACL"] ?? new ManagementBaseObject[0])
+			{
+				ManagementBaseObject trustee = (ManagementBaseObject)ace["Trustee"];
+				string sid = trustee == null ? null : trustee["SIDString"] as string;
+				foreach (XmlElement known in WmiStore.Class(ns, "Win32_SID").SelectNodes("instance"))
+					if (sid == null && trustee != null && trustee["SID"] != null && WmiStore.Attribute(known, "BinaryRepresentation") == WmiStore.Text(trustee["SID"]))
+						sid = WmiStore.Attribute(known, "SID");
+				if (sid == null)
+					return 1332;
+				dacl.Add(sid + "," + Convert.ToUInt32(ace["AceType"]) + "," + Convert.ToUInt32(ace["AccessMask"] ?? 0) + "," + Convert.ToUInt32(ace["AceFlags"] ?? 0));
+			}
+			setting.SetAttribute("DACL", String.Join("|", dacl.ToArray()));
+			if (descriptor["ControlFlags"] != null)
+				setting.SetAttribute("ControlFlags", Convert.ToUInt32(descriptor["ControlFlags"]).ToString());
 			return 0;
 		}
 
