@@ -47,6 +47,8 @@ namespace DominoPages.Tests
 			string menu = Page("method=DisplayNotesServer");
 			foreach (string area in new[] { "DisplayPeopleGroups", "DisplayFiles", "DisplayServer", "DisplayMessaging", "DisplayConfiguration" })
 				Assert.Contains("method=" + area + "&amp;", menu);
+			Assert.Contains("Server Hub02/Example not responding", Send<Quamelor.MobileAdmin.Domino>("server=localhost&nserver=Hub02/Example&method=DisplayNotesServer"));
+			Assert.Equal(400, Status);
 		}
 
 		[Fact]
