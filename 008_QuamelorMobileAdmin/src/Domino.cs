@@ -3842,13 +3842,13 @@ namespace Quamelor.MobileAdmin
 			SetItemValue( doc, "LdlSite", Request.Form[GetLocalString("Load Internet configurations from ServerInternet Sites documents")] == "true" ? "1" : "0" );
 			SetItemValue( doc, "FormulaTimeout", int.Parse(Request.Form[GetLocalString("Maximum formula execution time")] ));
 			System.Collections.ArrayList values = new ArrayList();
-			if ( Request.Form["Mail Routing task"] == "true" )
+			if ( Request.Form[GetLocalString("Mail Routing task")] == "true" )
 				values.Add( "Mail Routing" );
-			if ( Request.Form["X400 Mail Routing task"] == "true" )
+			if ( Request.Form[GetLocalString("X400 Mail Routing task")] == "true" )
 				values.Add( "X400 Mail Routing" );
-			if ( Request.Form["SMTP Mail Routing task"] == "true" )
+			if ( Request.Form[GetLocalString("SMTP Mail Routing task")] == "true" )
 				values.Add( "SMTP Mail Routing" );
-			if ( Request.Form["ccMail Routing task"] == "true" )
+			if ( Request.Form[GetLocalString("ccMail Routing task")] == "true" )
 				values.Add( "ccMail Routing" );
 			SetItemValue( doc, "Tasks", values.ToArray() );
 			SetItemValue( doc, "SMTPListenerEnabled", Request.Form[GetLocalString("SMTP listener task")] == "true" ? "1" : "0" );
