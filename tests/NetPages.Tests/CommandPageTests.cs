@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Threading;
+using Quamelor;
 using Quamelor.MobileAdmin;
 using Xunit;
 
@@ -28,6 +31,19 @@ namespace NetPages.Tests
 			string page = Page<RunProgram>("method=Run", L("Program Name"), "cmd.exe /c echo done> C:\\Shared\\run.txt");
 			Assert.Matches("process ID [0-9]+", page);
 			Assert.Equal("done", File.ReadAllText(Shared("Shared/run.txt")).Trim());
+		}
+
+		[Fact]
+		public void RunsAProgramWithArgumentsOnThisMachine()
+		{
+			File.Delete(Path.Combine(Home, "Servers.config"));
+			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo(Environment.MachineName));
+			ServerSettings.Instance.AddServerUser("admin", Environment.MachineName);
+			string file = Path.Combine(Home, "ran.txt");
+			Send<RunProgram>("server=" + Environment.MachineName + "&method=Run", L("Program Name"), "touch " + file);
+			for (int i = 0; i < 50 && !File.Exists(file); i++)
+				Thread.Sleep(100);
+			Assert.True(File.Exists(file));
 		}
 	}
 }
