@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,7 +11,6 @@ namespace MiscPages.Tests
 	/// <summary>The server started by server/start on a free port, stopped by server/stop after the tests.</summary>
 	public class WebHost : ServerTest
 	{
-		static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(WebHost).Assembly.Location), "..", ".."));
 		public readonly int Port;
 
 		public WebHost()
@@ -22,24 +19,18 @@ namespace MiscPages.Tests
 			free.Start();
 			Port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
-			Run("start " + Port);
+			try
+			{
+				ServerStartTests.Run(Home, "start", Port.ToString());
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
 		}
 
 		public string HomeFolder { get { return Home; } }
-
-		void Run(string arguments)
-		{
-			ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "server", arguments));
-			info.UseShellExecute = false;
-			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
-			info.EnvironmentVariables["QUAMELOR_HOME"] = Home;
-			info.EnvironmentVariables["QUAMELOR_NO_BUILD"] = "1";
-			using (Process process = Process.Start(info))
-			{
-				process.WaitForExit();
-				Assert.Equal(0, process.ExitCode);
-			}
-		}
 
 		/// <summary>GET, or POST of the form given as name, value pairs, to a path under /quamelor/.</summary>
 		public string Send(string path, params string[] form)
@@ -58,7 +49,7 @@ namespace MiscPages.Tests
 
 		public override void Dispose()
 		{
-			Run("stop");
+			ServerStartTests.Run(Home, "stop", "");
 			base.Dispose();
 		}
 	}

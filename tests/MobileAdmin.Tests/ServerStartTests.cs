@@ -13,12 +13,13 @@ namespace MobileAdmin.Tests
 	{
 		private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServerStartTests).Assembly.Location), "..", ".."));
 
-		private void Run(string script, string arguments)
+		/// <summary>Runs server/start or server/stop on the install folder home, asserting success.</summary>
+		public static void Run(string home, string script, string arguments)
 		{
 			ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "server", script) + " " + arguments);
 			info.UseShellExecute = false;
 			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
-			info.EnvironmentVariables["QUAMELOR_HOME"] = Home;
+			info.EnvironmentVariables["QUAMELOR_HOME"] = home;
 			info.EnvironmentVariables["QUAMELOR_NO_BUILD"] = "1";
 			using (Process process = Process.Start(info))
 			{
@@ -30,7 +31,7 @@ namespace MobileAdmin.Tests
 		[Fact]
 		public void StartedServerAnswersTheClientAtQuamelor()
 		{
-			Run("start", "8491");
+			Run(Home, "start", "8491");
 			try
 			{
 				HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:8491/quamelor/Servers.cs");
@@ -44,7 +45,7 @@ namespace MobileAdmin.Tests
 			}
 			finally
 			{
-				Run("stop", "");
+				Run(Home, "stop", "");
 			}
 		}
 	}
