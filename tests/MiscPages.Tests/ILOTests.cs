@@ -100,7 +100,7 @@ namespace MiscPages.Tests
 			Login("Administrator", "Sample#2008");
 			Assert.Contains(L("Network Settings"), Page("method=DisplaySettings"));
 			Assert.Contains("SESSION_TIMEOUT 30\n", Page("method=DisplayGlobalSettings"));
-			Assert.Contains("DNS_NAME 192.0.2.41", Page("method=DisplayNetworkSettings").Replace("IP_ADDRESS", "DNS_NAME"));
+			Assert.Contains("IP_ADDRESS 192.0.2.41\n", Page("method=DisplayNetworkSettings"));
 		}
 
 		[Fact]
