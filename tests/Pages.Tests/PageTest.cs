@@ -68,7 +68,9 @@ namespace Pages.Tests
 						segment.SetData(data);
 					segment.SetData(request.Serialize());
 					segment.WaitForInitialWrite(60000);
-					Assert.Equal("[SUCCESS]", segment.GetData());
+					string answer = segment.GetData();
+					if (answer != "[SUCCESS]")
+						Assert.Fail(answer + " " + segment.GetData());
 					HttpResponseWrapper response = HttpResponseWrapper.Deserialize(segment.GetRawData());
 					process.WaitForExit(10000);
 					Status = response.StatusCode;
