@@ -1,7 +1,7 @@
 // Stand-in for the Task Scheduler 1.0 interop library (namespace TaskScheduler) and for the scheduler
 // service of a managed server: each server's tasks and their triggers live in one data file,
-// <TASKSCHEDULER_DATA or the folder of this assembly>/<server>.tasks.xml. Task.Run runs the task's
-// program here through /bin/sh and keeps its exit code.
+// <TASKSCHEDULER_DATA or the folder of this assembly>/<server>.tasks.xml. Task.Run starts the task's
+// program on this machine, as the WMI stand-in's Win32_Process.Create does, and keeps its exit code.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -130,7 +130,7 @@ namespace TaskScheduler {
 		public void Run() {
 			if ((flags & TaskFlags.Disable) != 0)
 				throw new COMException("The task is disabled.", unchecked((int) 0x80041326));
-			ProcessStartInfo info = new ProcessStartInfo("/bin/sh", "-c \"" + application.Replace("\"", "\\\"") + "\"");
+			ProcessStartInfo info = new ProcessStartInfo(application);
 			info.UseShellExecute = false;
 			if (directory.Length > 0)
 				info.WorkingDirectory = directory;

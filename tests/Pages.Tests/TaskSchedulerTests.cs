@@ -12,7 +12,7 @@ namespace Pages.Tests
 	{
 		static ScheduledTasks Tasks { get { return new ScheduledTasks("\\\\localhost"); } }
 
-		Task Backup(string program = "exit 3")
+		Task Backup(string program = "/bin/false")
 		{
 			Task task = Tasks.CreateTask("Backup");
 			task.ApplicationName = program;
@@ -47,7 +47,7 @@ namespace Pages.Tests
 		public void ShowsAndSavesATask()
 		{
 			Backup();
-			Assert.Contains("value=\"exit 3\"", Page("task=Backup.job"));
+			Assert.Contains("value=\"/bin/false\"", Page("task=Backup.job"));
 			string reply = Page("task=Backup.job", "Run", "true", "Start In", "/tmp", "Comments", "nightly", "Enabled", "false", "Run As", "admin");
 			Task task = Tasks.OpenTask("Backup");
 			Assert.Contains(L("Task Saved", "Backup"), reply);
@@ -72,7 +72,12 @@ namespace Pages.Tests
 		{
 			Backup();
 			Assert.Contains(L("Run Success", "Backup"), Page("task=Backup.job", "command", "run"));
-			Assert.Equal(3, Tasks.OpenTask("Backup").ExitCode);
+			Assert.Equal(1, Tasks.OpenTask("Backup").ExitCode);
+			Task missing = Tasks.OpenTask("Backup");
+			missing.ApplicationName = "/no/such/program";
+			missing.Save();
+			Page("task=Backup.job", "command", "run");
+			Assert.Equal(400, Status);
 		}
 
 		[Fact]
