@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Web;
 using MobileAdmin.Tests;
 using Quamelor;
@@ -12,7 +13,8 @@ namespace Login.Tests
 	/// <summary>
 	/// Each login module against its host, in the chain as DispatchPage layers it (base module, SecurID, device ID,
 	/// RADIUS), up to the licence check that DispatchPage puts outermost. LDAP: alice/secret in slapd; RADIUS:
-	/// carol/secret in freeradius; SecurID: dave, PIN 1234, token code 777777 in the ACE/Agent stand-in's users file.
+	/// carol/secret in freeradius; SecurID: dave (PIN 1234, token code 777777) and frank (4321, 111111, next 222222) in
+	/// the ACE/Agent stand-in's users file.
 	/// </summary>
 	public class LoginModuleTests : ServerTest, IClassFixture<LoginHosts>
 	{
@@ -112,6 +114,19 @@ namespace Login.Tests
 			Send(chain, "", right.ResponseHeaders["X-SessionID"] + " " + LdapSession(), null, out authenticated);
 			Assert.True(authenticated);
 			Assert.Equal("dave", chain.UserIDs[LoginModule.RSA]);
+		}
+
+		[Fact]
+		public void SecurIdAsksForTheNextTokenCodeOnTheSameHandle()
+		{
+			bool authenticated;
+			TestRequest ask = Send(new RSALoginModule(new LDAPLoginModule(null)), "auth=loginSecurID", null, "Enter+USERNAME%3A=frank&Enter+PASSCODE%3A=4321111111", out authenticated);
+			string next = Regex.Match(ask.Body.ToString(), "auth=securIDNextToken&amp;handle=\\d+&amp;login=frank").Value.Replace("&amp;", "&");
+			string field = Uri.EscapeDataString("Wait for the token code to change, then enter the next code:") + "=";
+
+			AssertRefused(Send(new RSALoginModule(new LDAPLoginModule(null)), next, null, field + "333333", out authenticated), "Access denied.");
+			TestRequest right = Send(new RSALoginModule(new LDAPLoginModule(null)), next, null, field + "222222", out authenticated);
+			Assert.Contains("PASSCODE Accepted.", right.Body.ToString());
 		}
 
 		[Fact]
