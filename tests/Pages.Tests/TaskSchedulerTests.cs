@@ -158,8 +158,11 @@ namespace Pages.Tests
 			Assert.DoesNotContain("0001", shown.DocumentElement.GetAttribute("title"));
 			for (int i = 0; i < form.Length; i += 2)
 				Assert.Equal(form[i + 1], ((XmlElement)shown.SelectSingleNode("//*[@label='" + form[i] + "']")).GetAttribute("value"));
-			if (kind != "startup" && kind != "logon" && kind != "idle")
-				Assert.Equal("true", ((XmlElement)shown.SelectSingleNode("//checkbox[@label='PM']")).GetAttribute("value"));
+			if (kind == "startup" || kind == "logon" || kind == "idle")
+				return;
+			Assert.Equal("true", ((XmlElement)shown.SelectSingleNode("//checkbox[@label='PM']")).GetAttribute("value"));
+			Assert.Contains(L("Schedule Saved"), Page("task=Backup.job&t=0", Fields(form.Concat(new[] { "Minute", "45" }).ToArray())));
+			Assert.Contains("label=\"Minute\" value=\"45\"", Page("task=Backup.job&t=0"));
 		}
 	}
 }
