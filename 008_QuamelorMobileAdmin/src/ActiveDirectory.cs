@@ -21,6 +21,9 @@ namespace Quamelor.MobileAdmin
 		private DirectoryEntry getDirectoryEntry( string path ) {
 			checkServerPath(path);
 			DirectoryEntry entry = new DirectoryEntry(path, ConnectAsUsername, ConnectAsPassword, AuthenticationTypes.Secure | AuthenticationTypes.ServerBind);
+			if (path.EndsWith("/RootDSE")) {
+				string rootName = entry.Name; // Mono reads the root DSE's attributes only on this first call
+			}
 			return entry;
 		}
 
@@ -175,7 +178,7 @@ namespace Quamelor.MobileAdmin
 					displayObject( entry );
 				}
 			} catch (COMException com) {
-				LogAudit(com.ToString(),LogLevel.ERROR);
+				LogAudit(com.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				// This error code is reported as "object not found", with a popup that returns to
 				// the start page.
 				if (com.ErrorCode == -2147016656) {
@@ -243,12 +246,11 @@ namespace Quamelor.MobileAdmin
 					image = "folder.png";
 				}
 
-				// AddItem returns false once the list is full. The loop then stops, and the break
-				// skips the Close call for that last child.
+				// AddItem returns false once the list is full. The loop then stops.
 				if (! list.AddItem(firstProp(childEntry,"Name"),ServiceHomePage + "&object=" + UrlEncode(childEntry.Path), image)) {
 					break; // XmlList is full
 				}
-				childEntry.Close();
+				// The child is left open: Mono's children share the parent's connection, which Close would end.
 			}
 		}
 		
@@ -888,7 +890,7 @@ namespace Quamelor.MobileAdmin
 							groups = true;
 						}
 					} catch (Exception e) {
-						LogAudit("Could not load users group: " + nextItem + "\nError: " + e.ToString(),LogLevel.FINER);
+						LogAudit("Could not load users group: " + nextItem + "\nError: " + e.ToString(),MobileAdminSettings.LogLevelEnum.Debug);
 					}
 				}
 			}
@@ -1235,7 +1237,7 @@ namespace Quamelor.MobileAdmin
 					list.AddItem(firstProp(memberEntry,"Name"),ServiceHomePage + "&object=" + UrlEncode(memberEntry.Path), image);
 					members = true;
 				} catch (Exception) {
-					LogAudit("Error reading member: " + dn,LogLevel.FINER);	
+					LogAudit("Error reading member: " + dn,MobileAdminSettings.LogLevelEnum.Debug);	
 				}
 			}
 
@@ -1445,7 +1447,7 @@ namespace Quamelor.MobileAdmin
 					Response.Write("\nobjectclass:" + entry.SchemaClassName);
 				}
 			} catch (COMException com) {
-				LogAudit(com.ToString(),LogLevel.ERROR);
+				LogAudit(com.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				// Error classification depends partly on substrings of the COM message text.
 				// Messages that do not match, for example in another language, end up in the
 				// generic "Error" branch.
@@ -1476,17 +1478,17 @@ namespace Quamelor.MobileAdmin
 					WriteEventLogException(com);
 				}
 			} catch (InvalidCastException invEx) {
-				LogAudit(invEx.ToString(), LogLevel.ERROR);
+				LogAudit(invEx.ToString(), MobileAdminSettings.LogLevelEnum.Error);
 				Response.StatusCode = 400;
 				XmlPopup xmlPopup = new XmlPopup(GetLocalString("ExchangeClientNotInstalledError"));
 				xmlPopup.WriteResponse(Response);
 			} catch (UnauthorizedAccessException uaEx) {
-				LogAudit(uaEx.ToString(),LogLevel.ERROR);
+				LogAudit(uaEx.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				Response.StatusCode = 400;
 				XmlPopup xmlPopup = new XmlPopup(GetLocalString("Error: User does not have valid permissions.",uaEx.ToString()));
 				xmlPopup.WriteResponse(Response);
             } catch (Exception exception) {
-				LogAudit(exception.ToString(),LogLevel.ERROR);
+				LogAudit(exception.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				Response.StatusCode = 400;
 				XmlPopup xmlPopup = new XmlPopup(String.Format(GetLocalString("Error"),exception.Message));
 				xmlPopup.WriteResponse(Response);
@@ -2538,7 +2540,7 @@ namespace Quamelor.MobileAdmin
 							XmlPopup xmlPopup = new XmlPopup(String.Format(GetLocalString("Password error"),message));
 							xmlPopup.WriteResponse(Response);
 						}
-						LogAudit("Reset password error (no ssl): " + exception3.ToString(),LogLevel.FINER);
+						LogAudit("Reset password error (no ssl): " + exception3.ToString(),MobileAdminSettings.LogLevelEnum.Debug);
 					}
 				} else if (exception.InnerException != null && exception.InnerException is System.UnauthorizedAccessException) {
 					// Yes status code are needed for IE
@@ -2555,7 +2557,7 @@ namespace Quamelor.MobileAdmin
 					XmlPopup xmlPopup = new XmlPopup(String.Format(GetLocalString("Password error"),message));
 					xmlPopup.WriteResponse(Response);
 				}
-				LogAudit("Reset password error (ssl): " + exception.ToString(),LogLevel.FINER);
+				LogAudit("Reset password error (ssl): " + exception.ToString(),MobileAdminSettings.LogLevelEnum.Debug);
 			}
 		}
 

@@ -32,6 +32,21 @@ namespace ActiveDs
 	{
 	}
 
+	public enum ADS_ACETYPE_ENUM
+	{
+		ADS_ACETYPE_ACCESS_DENIED_OBJECT = 0x6
+	}
+
+	public enum ADS_FLAGTYPE_ENUM
+	{
+		ADS_FLAG_OBJECT_TYPE_PRESENT = 0x1
+	}
+
+	public enum ADS_RIGHTS_ENUM
+	{
+		ADS_RIGHT_DS_CONTROL_ACCESS = 0x100
+	}
+
 	public enum ADS_USER_FLAG
 	{
 		ADS_UF_ACCOUNTDISABLE = 0x2,

@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Pages.Tests;
+using Quamelor;
+using Quamelor.MobileAdmin;
+using HttpUtility = System.Web.HttpUtility;
+
+namespace DirectoryPages.Tests
+{
+	/// <summary>
+	/// A fresh copy of the project's directory (server/ldap/slapd, seeded from directory.ldif and pages.ldif) on a free
+	/// port of 127.0.0.1 per test, stopped at the end. The managed server is "localhost:port"; the user "admin"
+	/// connects to it as the directory's administrator, both for the Active Directory page and the Novell login.
+	/// </summary>
+	public abstract class DirectoryTest : PageTest
+	{
+		static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DirectoryTest).Assembly.Location), "../.."));
+		protected const string Admin = "cn=admin,dc=quamelor,dc=test", Domain = "dc=ad,dc=quamelor,dc=test", Tree = "o=novell,dc=quamelor,dc=test";
+		protected readonly string Server;
+		readonly string data;
+
+		protected DirectoryTest()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			Server = "localhost:" + port;
+			data = Path.Combine(Home, "ldap");
+			Slapd("start " + data + " " + port);
+			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo(Server));
+			ServerSettings.Instance.AddServerUser("admin", Server);
+			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+			admin.SetCredentials(Server, Admin, "secret");
+			admin.SetProperty(Server, "NovellLogin", Admin + ":secret", true);
+			admin.Save();
+		}
+
+		static void Slapd(string arguments)
+		{
+			using (Process process = Process.Start(new ProcessStartInfo("bash", Root + "/server/ldap/slapd " + arguments) { UseShellExecute = false }))
+			{
+				process.WaitForExit();
+				if (process.ExitCode != 0)
+					throw new InvalidOperationException("server/ldap/slapd " + arguments + " failed");
+			}
+		}
+
+		/// <summary>The path of a directory entry as the Active Directory page names it.</summary>
+		protected string Ldap(string dn)
+		{
+			return "LDAP://" + Server + "/" + dn;
+		}
+
+		protected string Ad(string query, params string[] form)
+		{
+			return Send<ActiveDirectory>("server=" + HttpUtility.UrlEncode(Server) + "&" + query, form);
+		}
+
+		protected string Nds(string query, params string[] form)
+		{
+			return Send<Quamelor.MobileAdmin.Novell>("server=" + HttpUtility.UrlEncode(Server) + "&" + query, form);
+		}
+
+		protected static string Q(string value)
+		{
+			return HttpUtility.UrlEncode(value);
+		}
+
+		public override void Dispose()
+		{
+			Slapd("stop " + data);
+			base.Dispose();
+		}
+	}
+}
