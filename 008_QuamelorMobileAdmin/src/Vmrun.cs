@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Management;
 using Microsoft.Win32;
+using Severity = Quamelor.MobileAdminSettings.LogLevelEnum;
 
 
 namespace Quamelor.MobileAdmin
@@ -99,7 +100,7 @@ namespace Quamelor.MobileAdmin
             string up=this.CurrentUserInfo.GetProperty(this.ServerName,"VMware", true);
             if (up==null || up=="")
             {
-                LogAudit("VMware credentials set to ConnectAs credentials", Severity.Info);
+                LogAudit("VMware credentials set to ConnectAs credentials", Severity.Verbose);
                 this.CurrentUserInfo.SetProperty(this.ServerName,"VMware",ConnectAsUsername+":"+ConnectAsPassword, true);
                 this.CurrentUserInfo.Save();
 
@@ -109,7 +110,7 @@ namespace Quamelor.MobileAdmin
                 {
                     if (oline.ToLower().IndexOf("Login failed".ToLower())!=-1)
                     {
-                        LogAudit("ConnectAs credentials failed to authenticate with VMware", Severity.Info);
+                        LogAudit("ConnectAs credentials failed to authenticate with VMware", Severity.Verbose);
                         this.CurrentUserInfo.RemoveProperty(this.ServerName, "VMware");
                         this.CurrentUserInfo.Save();
                         return DisplayLogin();
@@ -433,7 +434,7 @@ namespace Quamelor.MobileAdmin
             string answers = Request.Form["Answer:"];
             string displayName = Request.QueryString["dn"];
 
-            LogAudit("answering question with "+answers, Severity.Info);
+            LogAudit("answering question with "+answers, Severity.Verbose);
             this.RunVmrunCMD("\""+vm+"\" answer", answers, true);
 
             XmlPopup popup = new XmlPopup(GetLocalString("User input sent to VM"), 
@@ -554,7 +555,7 @@ namespace Quamelor.MobileAdmin
                 cUp[1]=StripQuotes(cUp[1]);
             }
             string results=this.runLocalCommand("\"\""+cmdPath+"\" "+args +" "+this.ServerName.ToLower() +" "+cUp[0]+" \""+cUp[1]+"\"\"", installPath, wait);
-            LogAudit("vm perl output:'"+results+"'", Severity.Info);
+            LogAudit("vm perl output:'"+results+"'", Severity.Verbose);
             results=results.TrimEnd('\r','\n');
             results=results.Replace("\r\n","\r");
             string[] result=results.Split('\r');
@@ -586,7 +587,7 @@ namespace Quamelor.MobileAdmin
             string results;
             if (Environment.MachineName.ToLower()==this.ServerName.ToLower())
             {
-                LogAudit("vm command :'\"\""+cmd+"\" "+args +"\" " +installPath+"'", Severity.Info);
+                LogAudit("vm command :'\"\""+cmd+"\" "+args +"\" " +installPath+"'", Severity.Verbose);
                 if (ans==null)
                 {
                    results = this.runLocalCommand("\"\""+cmd+"\" "+args +"\"", installPath, waitForExit);
@@ -598,7 +599,7 @@ namespace Quamelor.MobileAdmin
             }
             else
             {
-                LogAudit("vm command :'\"\""+cmd+"\" -H "+this.ServerName +" -U "+cUp[0]+" -P \"****\" "+args +"\"" +installPath+"'", Severity.Info);
+                LogAudit("vm command :'\"\""+cmd+"\" -H "+this.ServerName +" -U "+cUp[0]+" -P \"****\" "+args +"\"" +installPath+"'", Severity.Verbose);
                 if (ans==null)
                 {
                     results = this.runLocalCommand("\"\""+cmd+"\" -H "+this.ServerName +" -U "+cUp[0]+" -P \""+cUp[1]+"\" "+args +"\"", installPath, waitForExit);
@@ -609,7 +610,7 @@ namespace Quamelor.MobileAdmin
                 }
             }
 
-            LogAudit("vm command output:'"+results+"'", Severity.Info);
+            LogAudit("vm command output:'"+results+"'", Severity.Verbose);
             results=results.TrimEnd('\r','\n');
             results=results.Replace("\r\n","\r");
             string[] result=results.Split('\r');

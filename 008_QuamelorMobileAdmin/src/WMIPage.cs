@@ -653,7 +653,8 @@ namespace Quamelor.MobileAdmin
 			myprocess.StartInfo.CreateNoWindow = true;
 			myprocess.StartInfo.WorkingDirectory = strFolder;
 			myprocess.StartInfo.FileName="cmd.exe";
-			myprocess.StartInfo.Arguments="/c " + strCommand;
+			// Mono on Unix splits Arguments as a POSIX shell does: there cmd.exe gets the command line as one word
+			myprocess.StartInfo.Arguments = Path.DirectorySeparatorChar == '/' ? "/c '" + strCommand.Replace("'", "'\\''") + "'" : "/c " + strCommand;
 			myprocess.StartInfo.UseShellExecute=false;
 			myprocess.StartInfo.RedirectStandardOutput=true;
             myprocess.StartInfo.RedirectStandardError = true;

@@ -3,9 +3,11 @@
 // last one are dropped unless they enclose a program's name alone), "..." becomes a word as cmd reads it, a lone &
 // runs the next command after this one, and a path X:\... under one of the server's shares (Win32_Share) is the
 // share's folder <data folder>/<server>/<share>/..., the folder that the pages' SharesFolder setting maps
-// \\<server>\<share> to. A program "name.exe" runs as "name" (nslookup.exe is Debian's nslookup). "net send <name>
+// \\<server>\<share> to. A program "name.exe" runs as "name", looked for in the current folder first, as cmd.exe
+// does (nslookup.exe is Debian's nslookup). "net send <name>
 // <text>" is the messenger service: the text is added to <data folder>/<name>/Messenger.txt when <name> is a server
 // with a data file, else net send's answer for a name not on the network is printed.
+// stubs/Wmi/cmd is this cmd.exe on this machine, where a path /... is a path of this machine.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,11 +16,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("WmiCmd")]
+
 namespace System.Management
 {
 	internal static class WmiShell
 	{
-		private const string Programs =
+		private const string Programs = "PATH=\".:$PATH\"\n" +
 			"net() { if [ \"$1\" != send ]; then echo 'The syntax of this command is:'; return 1; fi\n" +
 			" if [ -f \"$WMI_DATA/$2.xml\" ]; then mkdir -p \"$WMI_DATA/$2\"; printf '%s\\n' \"$3\" >> \"$WMI_DATA/$2/Messenger.txt\"\n" +
 			"  echo \"The message was successfully sent to $2.\"; return 0; fi\n" +
@@ -61,6 +65,22 @@ namespace System.Management
 			process.Start();
 			process.BeginOutputReadLine();
 			process.BeginErrorReadLine();
+		}
+
+		/// <summary>cmd.exe on this machine (stubs/Wmi/cmd): "/c &lt;line&gt;" runs here with this process's input and output.</summary>
+		internal static int Run(string[] args)
+		{
+			string line = String.Join(" ", args);
+			Match cmd = Regex.Match(line, @"^/c\s+", RegexOptions.IgnoreCase);
+			line = cmd.Success ? QuoteRule(null, null, line.Substring(cmd.Length)) : line;
+			ProcessStartInfo start = new ProcessStartInfo("bash", "-c " + Quote(Programs + Translate(null, null, line)));
+			start.UseShellExecute = false;
+			start.EnvironmentVariables["WMI_DATA"] = WmiStore.DataFolder;
+			using (Process process = Process.Start(start))
+			{
+				process.WaitForExit();
+				return process.ExitCode;
+			}
 		}
 
 		internal static void Kill(uint id)
@@ -145,10 +165,13 @@ namespace System.Management
 			return "'" + text.Replace("'", "'\\''") + "'";
 		}
 
-		/// <summary>The local file of a path on the server, through the share whose path holds it best; else null.</summary>
+		/// <summary>The local file of a path on the server, through the share whose path holds it best; a path of this
+		/// machine (/...) with \ as / and no trailing spaces, as Windows reads a path; else null.</summary>
 		internal static string Local(WmiStore store, XmlElement ns, string path)
 		{
-			XmlElement shares = WmiStore.Class(ns, "Win32_Share");
+			if (path.StartsWith("/"))
+				return path.Replace('\\', '/').TrimEnd(' ');
+			XmlElement shares = ns == null ? null : WmiStore.Class(ns, "Win32_Share");
 			if (shares == null || !DrivePath.IsMatch(path))
 				return null;
 			path = path.Replace('/', '\\');
