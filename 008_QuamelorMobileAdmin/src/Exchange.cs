@@ -172,6 +172,7 @@ namespace Quamelor.MobileAdmin
 
 			// connect to directory server
 			DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + directoryServer + "/RootDSE",this.ConnectAsUsername,this.ConnectAsPassword,AuthenticationTypes.Secure|AuthenticationTypes.ServerBind);
+			string rootName = rootEntry.Name; // Mono reads the root DSE's attributes only on this first call
 			this.LogAudit("Found configuration naming context: " + rootEntry.Properties["configurationNamingContext"][0].ToString(),  4);
 			DirectoryEntry entry = new DirectoryEntry("LDAP://" + directoryServer + "/CN=Microsoft Exchange,CN=Services," +
 				rootEntry.Properties["configurationNamingContext"][0].ToString(),this.ConnectAsUsername,this.ConnectAsPassword,AuthenticationTypes.Secure|AuthenticationTypes.ServerBind);
@@ -192,7 +193,7 @@ namespace Quamelor.MobileAdmin
 							list.AddItem(getDisplayName(grp),this.CreateUrl(new BasePage.MobileAdminCommand(this.GlobalSettings),"path",grp.Path),"exchange_settings.png");
 						}
 					}
-					list.AddLink(this.GetLocalString("Back"),new BasePage.MobileAdminCommand(this.ServerHomePage),"cancel");
+					list.AddLink(this.GetLocalString("Back"),this.ServerHomePage,"cancel");
 					return list;
 				}
 			}
@@ -209,7 +210,7 @@ namespace Quamelor.MobileAdmin
 					list.AddItem(getDisplayName(setting),this.CreateUrl(new BasePage.MobileAdminCommand(this.DeliveryConfig),"path",setting.Path),"exchange_smtp.png");
 				}
 			}
-			list.AddLink(this.GetLocalString("Back"),new BasePage.MobileAdminCommand(this.ServiceHomePage),"cancel");
+			list.AddLink(this.GetLocalString("Back"),this.ServiceHomePage,"cancel");
 			return list;
 		}
 
@@ -246,7 +247,7 @@ namespace Quamelor.MobileAdmin
 			{
 				list.AddItem(getDisplayName(grp),CreateUrl(new BasePage.MobileAdminCommand(this.AdminGroup),"path",grp.Path),"folder.png");
 			}
-			list.AddLink(this.GetLocalString("Back"),new BasePage.MobileAdminCommand(this.ServiceHomePage),"cancel");
+			list.AddLink(this.GetLocalString("Back"),this.ServiceHomePage,"cancel");
 			return list;
 		}
 
@@ -1386,7 +1387,7 @@ namespace Quamelor.MobileAdmin
 					}
 					else
 					{
-						coll.Add(value);
+						coll.Add(value.ToString()); // Mono's directory services write strings only
 					}
 				}
 				else
@@ -1400,7 +1401,7 @@ namespace Quamelor.MobileAdmin
 						}
 						else
 						{
-							coll.Value = value;
+							coll.Value = value.ToString();
 						}
 					}
 				}

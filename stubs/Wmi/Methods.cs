@@ -90,7 +90,14 @@ namespace System.Management
 			new MethodDef("MicrosoftDNS_Zone", "PauseZone", "", "", PauseZone),
 			new MethodDef("MicrosoftDNS_Zone", "ResumeZone", "", "", ResumeZone),
 			new MethodDef("MicrosoftDNS_ResourceRecord", "CreateInstanceFromPropertyData", "DnsServerName,ContainerName,OwnerName,RecordClass,TTL", "RR", CreateRecord),
-			new MethodDef("MicrosoftDNS_ResourceRecord", "Modify", "TTL", "RR", ModifyRecord)
+			new MethodDef("MicrosoftDNS_ResourceRecord", "Modify", "TTL", "RR", ModifyRecord),
+			new MethodDef("Exchange_Link", "Freeze", "", "", FreezeLink),
+			new MethodDef("Exchange_Link", "Thaw", "", "", ThawLink),
+			new MethodDef("Exchange_SMTPLink", "ForceConnection", "", "", ForceConnection),
+			new MethodDef("Exchange_QueuedMessage", "Freeze", "", "", FreezeMessage),
+			new MethodDef("Exchange_QueuedMessage", "Thaw", "", "", ThawMessage),
+			new MethodDef("Exchange_QueuedMessage", "DeleteNDR", "", "", DeleteMessageNDR),
+			new MethodDef("Exchange_QueuedMessage", "DeleteNoNDR", "", "", DeleteMessageNoNDR)
 		};
 
 		internal static List<MethodDef> Of(string className)
@@ -487,6 +494,80 @@ namespace System.Management
 			foreach (XmlElement instance in cls == null ? new XmlElement[0] : (IEnumerable)cls.SelectNodes("instance"))
 				if (WmiStore.Attribute(instance, property) == value)
 					instance.ParentNode.RemoveChild(instance);
+		}
+
+		// Exchange: Exchange_Link (root\MicrosoftExchangeV2) and ExchangeLink (root\cimv2\Applications\Exchange) show the
+		// same link, found by its name (null: the local delivery link), which counts its messages and their size.
+		private static XmlElement LinkView(MethodCall call, string linkName)
+		{
+			XmlElement ns = call.Store.Namespace(@"root\cimv2\Applications\Exchange");
+			XmlElement cls = ns == null ? null : WmiStore.Class(ns, "ExchangeLink");
+			foreach (XmlElement link in cls == null ? new XmlElement[0] : (IEnumerable)cls.SelectNodes("instance"))
+				if (linkName == null ? WmiStore.Attribute(link, "TypeLocalDelivery") == "true" : String.Compare(WmiStore.Attribute(link, "LinkName"), linkName, true) == 0)
+					return link;
+			return null;
+		}
+
+		private static uint FreezeLink(MethodCall call)
+		{
+			return FreezeLink(call, true);
+		}
+
+		private static uint ThawLink(MethodCall call)
+		{
+			return FreezeLink(call, false);
+		}
+
+		private static uint FreezeLink(MethodCall call, bool frozen)
+		{
+			call.Set("StateFrozen", frozen);
+			XmlElement view = LinkView(call, call.Get("LinkName"));
+			if (view != null)
+				view.SetAttribute("StateFrozen", WmiStore.Text(frozen));
+			return 0;
+		}
+
+		private static uint ForceConnection(MethodCall call)
+		{
+			call.Set("StateRetry", false);
+			call.Set("StateActive", true);
+			return 0;
+		}
+
+		private static uint FreezeMessage(MethodCall call)
+		{
+			call.Set("StateFrozen", true);
+			return 0;
+		}
+
+		private static uint ThawMessage(MethodCall call)
+		{
+			call.Set("StateFrozen", false);
+			return 0;
+		}
+
+		// With an NDR, the report to the sender waits in the local delivery link.
+		private static uint DeleteMessageNDR(MethodCall call)
+		{
+			CountMessage(LinkView(call, null), 1, 0);
+			return DeleteMessageNoNDR(call);
+		}
+
+		private static uint DeleteMessageNoNDR(MethodCall call)
+		{
+			long size;
+			Int64.TryParse(call.Get("Size"), out size);
+			CountMessage(LinkView(call, call.Get("LinkName")), -1, -size);
+			call.Instance.ParentNode.RemoveChild(call.Instance);
+			return 0;
+		}
+
+		private static void CountMessage(XmlElement link, int count, long size)
+		{
+			if (link == null)
+				return;
+			link.SetAttribute("NumberOfMessages", (Int64.Parse(WmiStore.Attribute(link, "NumberOfMessages")) + count).ToString());
+			link.SetAttribute("SizeOfQueue", (Int64.Parse(WmiStore.Attribute(link, "SizeOfQueue")) + size).ToString());
 		}
 
 		// 2: no such key or value.
