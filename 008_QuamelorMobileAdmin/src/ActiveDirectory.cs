@@ -48,6 +48,14 @@ namespace Quamelor.MobileAdmin
 			return value.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
 		}
 
+		/// <summary>
+		/// The ambiguous name match of an escaped value: names, display names and logon names that start with it.
+		/// Written out, because only Active Directory knows the anr shorthand.
+		/// </summary>
+		private static string anr(string escapedValue) {
+			return "(|(name=" + escapedValue + "*)(displayName=" + escapedValue + "*)(sAMAccountName=" + escapedValue + "*))";
+		}
+
 		public override void DoGet(Object oSender, EventArgs oEvent) {
 
 			string objectPath = Request.QueryString["object"];
@@ -311,16 +319,16 @@ namespace Quamelor.MobileAdmin
 
 		private void find(DirectoryEntry entry, string findName, string findFilter) {
 			string escapedName = escapeLdapFilter(findName);
-			string filter = "(anr=" + escapedName + ")";
+			string filter = anr(escapedName);
 			// The scope is chosen by comparing the posted value with the localised option text.
 			// Anything that matches neither the users/groups option nor the computers option
 			// searches every object class.
 			if (findFilter == GetLocalString("FindUsersAndGroups")) {
-				filter = "(&(anr=" + escapedName + ")(|(objectCategory=group)(objectCategory=user)))";
+				filter = "(&" + anr(escapedName) + "(|(objectCategory=group)(objectCategory=user)))";
 			} else if (findFilter == GetLocalString("Computers")) {
-				filter = "(&(anr=" + escapedName + ")(objectCategory=computer))";
+				filter = "(&" + anr(escapedName) + "(objectCategory=computer))";
 			} else { // else indicates everything option
-				filter = "(anr=" + escapedName + ")";
+				filter = anr(escapedName);
 			}
 			// The timing starts before FindAll. Result processing stops once 90 seconds of
 			// Environment.TickCount have passed since then, on top of the 80-second server limit
@@ -329,7 +337,7 @@ namespace Quamelor.MobileAdmin
 			DirectorySearcher search = new DirectorySearcher(entry, filter);
 			search.PropertiesToLoad.Add("Name");
 			search.ServerTimeLimit = new TimeSpan(0,0,80);
-			search.Sort = new SortOption("Name",SortDirection.Ascending);
+			try { search.Sort = new SortOption("Name",SortDirection.Ascending); } catch (NotImplementedException) {} // Mono cannot sort on the server
 			SearchResultCollection results = search.FindAll();
 
 			// The paging URL repeats the raw search term and filter, so later pages run the same
@@ -923,7 +931,7 @@ namespace Quamelor.MobileAdmin
 		private bool canAddToGroup(DirectoryEntry add, DirectoryEntry addingTo) {
 			try {
 				string addingToGroupName = addingTo.Properties["Name"][0].ToString(); // grab name
-				int addingToGroupType = (int) addingTo.Properties["groupType"][0]; // grab type
+				int addingToGroupType = Convert.ToInt32(addingTo.Properties["groupType"][0]); // grab type
 				PropertyValueCollection member = addingTo.Properties["member"];
 				string[] addingToGroupMembers = new string[0];
 				if (member != null) {
@@ -941,7 +949,7 @@ namespace Quamelor.MobileAdmin
 				PropertyValueCollection memberOf = add.Properties["groupType"];
 				int addTypeInt = -1;
 				if (memberOf != null && memberOf.Count > 0) {
-					addTypeInt = (int) add.Properties["groupType"][0];
+					addTypeInt = Convert.ToInt32(add.Properties["groupType"][0]);
 				}
 
 				return canAddToGroup(addSchemaClassName, addEntryName, addTypeInt, addingToGroupName, addingToGroupMembers, addingToGroupType);
@@ -964,7 +972,7 @@ namespace Quamelor.MobileAdmin
 				PropertyValueCollection memberOf = add.Properties["groupType"];
 				int addTypeInt = -1;
 				if (memberOf != null && memberOf.Count > 0) {
-					addTypeInt = (int) add.Properties["groupType"][0];
+					addTypeInt = Convert.ToInt32(add.Properties["groupType"][0]);
 				}
 				
 				string[] addingToGroupMembers = new string[0];
@@ -1156,7 +1164,7 @@ namespace Quamelor.MobileAdmin
 			XmlForm form = new XmlForm(String.Format(GetLocalString("Properties Title"),firstProp(entry,"Name")));
 			form.AddTextfield(GetLocalString("Group name prew2k"), firstProp(entry,"sAMAccountName"), false);
 			// A group without groupType makes this index throw.
-			int groupTypeInt = (int) entry.Properties["groupType"][0];
+			int groupTypeInt = Convert.ToInt32(entry.Properties["groupType"][0]);
 			string groupType = "";
 			// Builds a key such as "SecurityGlobal" or "DistributionUniversal" from the type bits.
 			// It is then localised with GetLocalString, so every combination that can occur needs
@@ -1272,6 +1280,9 @@ namespace Quamelor.MobileAdmin
 					throw com;
 				}
 			}
+			catch (Exception e) when (e is DllNotFoundException || e is ArgumentOutOfRangeException) {
+				// Mono has no advapi32 to read SIDs with, and slapd gives a new group no SID: no primary members are listed.
+			}
 
 			if (members) {
 				list.AddPost(GetLocalString("Remove"), null, "command=removemember&parent=" + UrlEncode(entry.Path), GetLocalString("ConfirmRemoveMemberOf"));
@@ -1299,7 +1310,7 @@ namespace Quamelor.MobileAdmin
 			XmlForm form = new XmlForm(String.Format(GetLocalString("Properties Title"),firstProp(entry,"Name")));
 			form.AddLabel(GetLocalString("DNS name"),firstProp(entry,"dNSHostName"));
 			// The cast throws if the computer has no userAccountControl value.
-			int uac = (int) entry.Properties["userAccountControl"][0];
+			int uac = Convert.ToInt32(entry.Properties["userAccountControl"][0]);
 			// Bit 0x2000 is checked before 0x1000. If both were set, the account is shown as a
 			// domain controller. With neither bit set, no role label is added.
 			if ((uac & 0x2000) == 0x2000) { 
@@ -1526,6 +1537,8 @@ namespace Quamelor.MobileAdmin
 			// The name is quoted inside the RDN, because the "Last, First" format contains a comma
 			// that would otherwise split the RDN.
 			DirectoryEntry newUser = entry.Children.Add("CN=\"" + username + "\"","user");
+			newUser.Properties["objectClass"].Value = "user"; // as for a new group
+			newUser.Properties["name"].Value = username;
 			changeValue(newUser,"displayName",username);
 			changeValue(newUser,"sn",Request.Form[GetLocalString("Last name")]);
 			changeValue(newUser,"givenname",Request.Form[GetLocalString("First name")]);
@@ -1546,6 +1559,8 @@ namespace Quamelor.MobileAdmin
 		private void doNewGroup(DirectoryEntry entry) {
 			string groupName = Request.Form[GetLocalString("Group name")];
 			DirectoryEntry newGroup = entry.Children.Add("CN=" + groupName, "group");
+			newGroup.Properties["objectClass"].Value = "group"; // Mono's Children.Add sends no object class
+			newGroup.Properties["name"].Value = groupName; // nor does slapd, unlike AD, give the new object its name
 			changeValue(newGroup,"sAMAccountName",Request.Form[GetLocalString("Group name prew2k")]);
 			int toSet = 0;
 			if (Request.Form[GetLocalString("Group type")] == GetLocalString("SecurityDomainlocal")) {
@@ -1562,7 +1577,7 @@ namespace Quamelor.MobileAdmin
 			} else if (Request.Form[GetLocalString("Group type")] == GetLocalString("DistributionUniversal")) {
 				toSet = 0x08;
 			}
-			newGroup.Properties["groupType"].Value = toSet;
+			newGroup.Properties["groupType"].Value = toSet.ToString();
 			newGroup.CommitChanges();
 			LogAudit("Created new Group: " + groupName);
 			Response.ContentType = "text/xml";
@@ -1574,6 +1589,8 @@ namespace Quamelor.MobileAdmin
 		private void doNewOU(DirectoryEntry entry) {
 			string ouName = Request.Form[GetLocalString("Name")];
 			DirectoryEntry newOU = entry.Children.Add("OU=" + ouName, "organizationalUnit");
+			newOU.Properties["objectClass"].Value = "organizationalUnit"; // as for a new group
+			newOU.Properties["name"].Value = ouName;
 			newOU.CommitChanges();
 			LogAudit("Created new Organization: " + ouName);
 			Response.ContentType = "text/xml";
@@ -1625,9 +1642,9 @@ namespace Quamelor.MobileAdmin
 				// This reverses the conversion in getUser. The posted value is milliseconds since
 				// 1970-01-01, and one day is added back. For example, 86400000 becomes 1970-01-03.
 				DateTime date = new DateTime(((longDate*10000) + new DateTime(1970,1,1).Ticks) + new TimeSpan(1,0,0,0).Ticks); // GMT
-				// A posted value of 0 or less would give a date on or before 1970-01-01, so that
-				// date is not written.
-				if (date > new DateTime(1970,1,1)) {
+				// A posted value of 0 or less, which a blank date field posts, is not written: the
+				// day added back would make 0 an expiry on 1970-01-02.
+				if (longDate > 0) {
 					((IADsUser) entry.NativeObject).AccountExpirationDate = date;
 				}
 			}
@@ -1805,7 +1822,7 @@ namespace Quamelor.MobileAdmin
 			changeValue(entry,"mailNickname",Request.Form[GetLocalString("Alias")]);
 			// The checkbox is compared with "true" and stored as a bool, because the display side
 			// compares the stored value in upper case with "TRUE".
-			changeValue(entry,"msExchHideFromAddressLists",Request.Form[GetLocalString("Hide from Exchange address lists")] == "true");
+			changeValue(entry,"msExchHideFromAddressLists",(Request.Form[GetLocalString("Hide from Exchange address lists")] == "true").ToString().ToUpper());
 			entry.CommitChanges();
 			LogAudit("Edited Exchange alias: " + entry.Name);
 			Response.ContentType = "text/xml";
@@ -2034,14 +2051,14 @@ namespace Quamelor.MobileAdmin
 			// An empty field clears the limit. Non-numeric text makes Int32.Parse throw, which is
 			// reported by the generic handler in DoPost.
 			if (sendMax.Length == 0) {
-				entry.Properties["submissionContLength"].Clear();
+				entry.Properties["submissionContLength"].Value = null;
 			} else {
-				changeValue(entry,"submissionContLength",Int32.Parse(sendMax));
+				changeValue(entry,"submissionContLength",Int32.Parse(sendMax).ToString());
 			}
 			if (receiveMax.Length == 0) {
-				entry.Properties["delivContLength"].Clear();
+				entry.Properties["delivContLength"].Value = null;
 			} else {
-				changeValue(entry,"delivContLength",Int32.Parse(receiveMax));
+				changeValue(entry,"delivContLength",Int32.Parse(receiveMax).ToString());
 			}
 			entry.CommitChanges();
 			XmlPopup xmlPopup = new XmlPopup(GetLocalString("Saved"),CreateUrl("object",entry.Path,"command","exchangedelrestrictions"));
@@ -2056,18 +2073,18 @@ namespace Quamelor.MobileAdmin
 				// An empty forwarding address removes forwarding and also turns off
 				// deliverAndRedirect.
 				if (forwardingAddress.Trim().Length == 0) {
-					entry.Properties["altRecipient"].Clear();
-					changeValue(entry,"deliverAndRedirect",false);
+					entry.Properties["altRecipient"].Value = null;
+					changeValue(entry,"deliverAndRedirect","FALSE");
 				} else {
-					// The searcher has no search root, so it searches from the default root of the
-					// process's own context, not the configured server.
-					DirectorySearcher userSearch = new DirectorySearcher("(&(anr=" + escapeLdapFilter(forwardingAddress) + ")(objectCategory=user))");
+					// The search starts at the configured server's default root.
+					DirectorySearcher userSearch = new DirectorySearcher(getDirectoryEntry("LDAP://" + ServerName), "(&" + anr(escapeLdapFilter(forwardingAddress)) + "(objectCategory=user))");
 					userSearch.ServerTimeLimit = new TimeSpan(0,0,60);
 					userSearch.PropertiesToLoad.Add("distinguishedName");
 					SearchResult searchResult = userSearch.FindOne();
 					if (searchResult != null) {
-						changeValue(entry,"altRecipient",searchResult.Properties["distinguishedName"][0].ToString());
-						changeValue(entry,"deliverAndRedirect",deliverAndRedirect.ToLower() == "true");
+						// The DN is the path after the server: Mono hands back no distinguishedName.
+						changeValue(entry,"altRecipient",searchResult.Path.Substring(searchResult.Path.IndexOf('/', 7) + 1));
+						changeValue(entry,"deliverAndRedirect",(deliverAndRedirect.ToLower() == "true").ToString().ToUpper());
 					} else {
 						XmlPopup xmlPopup = new XmlPopup(GetLocalString("Forwarding Not Found"));
 						xmlPopup.WriteResponse(Response);
@@ -2091,24 +2108,24 @@ namespace Quamelor.MobileAdmin
 
 		private void doExchangeStorageLimits(DirectoryEntry entry) {
 			string mailStoreDefaults = Request.Form[GetLocalString("Use Mailbox Store Defaults")];
-			changeValue(entry,"mDBUseDefaults",mailStoreDefaults.ToLower() == "true");
+			changeValue(entry,"mDBUseDefaults",(mailStoreDefaults.ToLower() == "true").ToString().ToUpper());
 			string storageWarning = Request.Form[GetLocalString("Storage Warning")];
 			if (storageWarning.Length == 0) {
-				entry.Properties["mDBStorageQuota"].Clear();
+				entry.Properties["mDBStorageQuota"].Value = null;
 			} else {
-				changeValue(entry,"mDBStorageQuota",Int32.Parse(storageWarning));
+				changeValue(entry,"mDBStorageQuota",Int32.Parse(storageWarning).ToString());
 			}
 			string storageStopSend = Request.Form[GetLocalString("Storage Stop Send")];
 			if (storageStopSend.Length == 0) {
-				entry.Properties["mDBOverQuotaLimit"].Clear();
+				entry.Properties["mDBOverQuotaLimit"].Value = null;
 			} else {
-				changeValue(entry,"mDBOverQuotaLimit",Int32.Parse(storageStopSend));
+				changeValue(entry,"mDBOverQuotaLimit",Int32.Parse(storageStopSend).ToString());
 			}
 			string storageStopBoth = Request.Form[GetLocalString("Storage Stop Send Receive")];
 			if (storageStopBoth.Length == 0) {
-				entry.Properties["mDBOverHardQuotaLimit"].Clear();
+				entry.Properties["mDBOverHardQuotaLimit"].Value = null;
 			} else {
-				changeValue(entry,"mDBOverHardQuotaLimit",Int32.Parse(storageStopBoth));
+				changeValue(entry,"mDBOverHardQuotaLimit",Int32.Parse(storageStopBoth).ToString());
 			}
 			entry.CommitChanges();
 			XmlPopup xmlPopup = new XmlPopup(GetLocalString("Saved"),CreateUrl("object",entry.Path,"command","exchangelimits"));
@@ -2145,7 +2162,7 @@ namespace Quamelor.MobileAdmin
 			if (findName == null || findName.Trim().Length == 0) {
 				filter = "(|(objectCategory=user)(objectCategory=group))";
 			} else {
-				filter = "(&(anr=" + escapeLdapFilter(findName) + ")(|(objectCategory=user)(objectCategory=group)))";
+				filter = "(&" + anr(escapeLdapFilter(findName)) + "(|(objectCategory=user)(objectCategory=group)))";
 			}
 
 			// An empty search term matches all users and groups in the domain. The page URL keeps
@@ -2155,7 +2172,7 @@ namespace Quamelor.MobileAdmin
 			DirectorySearcher search = new DirectorySearcher(searchPath,filter);
 			search.PropertiesToLoad.Add("Name");
 			search.ServerTimeLimit = new TimeSpan(0,0,80);
-			search.Sort = new SortOption("Name",SortDirection.Ascending);
+			try { search.Sort = new SortOption("Name",SortDirection.Ascending); } catch (NotImplementedException) {} // Mono cannot sort on the server
 			SearchResultCollection results = search.FindAll();
 			string lastAddedPath = null;
 			try {
@@ -2232,21 +2249,21 @@ namespace Quamelor.MobileAdmin
 			if (findName == null || findName.Trim().Length == 0) {
 				filter = "(objectCategory=group)";
 			} else {
-				filter = "(&(anr=" + escapeLdapFilter(findName) + ")(objectCategory=group))";
+				filter = "(&" + anr(escapeLdapFilter(findName)) + "(objectCategory=group))";
 			}
 			DirectorySearcher search = new DirectorySearcher(searchPath,filter);
 			search.PropertiesToLoad.Add("Name");
 			search.PropertiesToLoad.Add("member");
 			search.PropertiesToLoad.Add("groupType");
 			search.ServerTimeLimit = new TimeSpan(0,0,60);
-			search.Sort = new SortOption("Name",SortDirection.Ascending);
+			try { search.Sort = new SortOption("Name",SortDirection.Ascending); } catch (NotImplementedException) {} // Mono cannot sort on the server
 			XmlList xmlList = new XmlList(String.Format(GetLocalString("AddMemberOf Title"), firstProp(entry,"Name")),false,Request,40,false,ServiceHomePage + "&object=" + UrlEncode(entry.Path) + "&command=addmemberof&name=" + UrlEncode(findName));
 			SearchResultCollection results = search.FindAll();
 			string lastAddedPath = null;
 			try {
 				foreach (SearchResult result in results) {
 					// The cast throws if a result has no groupType loaded.
-					if (canAddToGroup(entry, result.Properties["Name"][0].ToString(), result.Properties["member"], (int) result.Properties["groupType"][0])) {
+					if (canAddToGroup(entry, result.Properties["Name"][0].ToString(), result.Properties["member"], Convert.ToInt32(result.Properties["groupType"][0]))) {
 						xmlList.AddItem(result.Properties["Name"][0].ToString(),null,"grp.png",result.Path);
 						lastAddedPath = result.Path;
 					}
@@ -2593,7 +2610,7 @@ namespace Quamelor.MobileAdmin
 					}
 				} else if (! propCol.Value.Equals(value)) { // only write when the value has changed
 					if (value.ToString().Length == 0) {
-						propCol.Clear();
+						propCol.Value = null;
 					} else {
 						propCol.Value = value;
 					}

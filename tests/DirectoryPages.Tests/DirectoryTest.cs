@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Resources;
 using Pages.Tests;
 using Quamelor;
 using Quamelor.MobileAdmin;
@@ -63,6 +64,14 @@ namespace DirectoryPages.Tests
 		protected string Nds(string query, params string[] form)
 		{
 			return Send<Quamelor.MobileAdmin.Novell>("server=" + HttpUtility.UrlEncode(Server) + "&" + query, form);
+		}
+
+		/// <summary>A page's text for a resource key, looked up as BasePage does: the page's own key first.</summary>
+		protected static string L<T>(string key, params object[] args)
+		{
+			ResourceManager strings = new ResourceManager("Quamelor.MobileAdmin.Common", typeof(BasePage).Assembly);
+			strings.IgnoreCase = true;
+			return string.Format(strings.GetString(typeof(T).Name + "." + key) ?? strings.GetString(key), args);
 		}
 
 		protected static string Q(string value)
