@@ -96,7 +96,9 @@ public class BESManager : WMIPage
 						return DisplayBES4HomePage();
 					}
 					
-					FileVersionInfo fileInfo = FileVersionInfo.GetVersionInfo(dir);
+					// where the server does not run on Windows, \\server\share is a folder of SharesFolder
+					string shares = MobileAdminSettings.Instance.SharesFolder;
+					FileVersionInfo fileInfo = FileVersionInfo.GetVersionInfo(shares == null ? dir : shares + dir.Substring(1).Replace('\\', '/'));
 					if (fileInfo != null) {
 						string lastVerKnown = CurrentUserInfo.GetProperty(ServerName, "BRKServiceVersion", false);
 						if (lastVerKnown == null || lastVerKnown != fileInfo.FileVersion) {
@@ -535,7 +537,7 @@ public class BESManager : WMIPage
 
 			string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -a \"" + legacyExchangeDN + "\"");
 
-			if (output.IndexOf("Error code:") == -1) 
+			if (output.IndexOf("Error Code:") == -1) 
 			{
 				LogAudit("Added user: " + userDisplayName);
 				XmlPopup popup = new XmlPopup(String.Format(GetLocalString("Add User Success"), userDisplayName), CreateUrl(new MobileAdminCommand(DisplayBES35Users), "bes", bes));
@@ -1360,7 +1362,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(String.Format(GetLocalString("Owner Info Set"), user), CreateUrl(new MobileAdminCommand(DisplayBES4User), "bes", bes, "user", user));
 		}
 
-		return new XmlPopup("Error", output);
+		return new XmlPopup("Error", output, null);
 	}
 	protected MobileAdminDocument DisplayBES4SetPassword()
 	{
@@ -1402,7 +1404,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(String.Format(GetLocalString("New Password Set"), user), CreateUrl(new MobileAdminCommand(DisplayBES4User), "bes", bes, "user", user));
 		}
 
-		return new XmlPopup("Error", output);
+		return new XmlPopup("Error", output, null);
 	}
 	protected MobileAdminDocument DisplayBES4MoveUser()
 	{
@@ -1436,7 +1438,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(String.Format(GetLocalString("Moved BES user"), user, toBesName), CreateUrl(new MobileAdminCommand(DisplayBES4Users), "bes", bes));
 		}
 
-		return new XmlPopup("Error", output);
+		return new XmlPopup("Error", output, null);
 	}
 	protected MobileAdminDocument DoBES4ClearUserStats()
 	{
@@ -1520,7 +1522,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(String.Format(GetLocalString("Activation Password Set"), user), CreateUrl(new MobileAdminCommand(DisplayBES4User), "bes", bes, "user", user));
 		}
 
-		return new XmlPopup("Error", output);
+		return new XmlPopup("Error", output, null);
 	}
 	protected MobileAdminDocument DisplayBES4UserITPolicy()
 	{
@@ -1548,7 +1550,7 @@ public class BESManager : WMIPage
 			return popup;
 		}
 
-		return new XmlPopup("Error", GetLocalString("IT Policy '{0}' does not exist", policyName));
+		return new XmlPopup("Error", GetLocalString("IT Policy '{0}' does not exist", policyName), null);
 	}
 
 	protected MobileAdminDocument DisplayBES4AddUser()
@@ -1619,10 +1621,10 @@ public class BESManager : WMIPage
 		foreach ( string line in output.Split('\n') )
 		{
 			if ( line.IndexOf("Error Code") >= 0 ) {
-				return new XmlPopup("Error", line);
+				return new XmlPopup("Error", line, null);
 			}
 		}
-		return new XmlPopup("Error", output);
+		return new XmlPopup("Error", output, null);
 	}
 	protected MobileAdminDocument DoBES4EnableMDS()
 	{
