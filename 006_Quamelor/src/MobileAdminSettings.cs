@@ -292,6 +292,12 @@ namespace Quamelor
 		/// </summary>
 		public string SharesFolder { get { return GetRegString("SharesFolder", null); } }
 
+		/// <summary>
+		/// "host[,port]" that managed servers' SQL Server instances are reached at in place of the server's name (a
+		/// stand-in on this machine); null uses the server's name.
+		/// </summary>
+		public string SQLServerAddress { get { return GetRegString("SQLServerAddress", null); } }
+
 		public int LdapSearchTimeLimit { get { return GetRegIntValue("LdapSearchTimeLimit", 10000); } }
 		public int LdapSearchMaxResults { get { return GetRegIntValue("LdapSearchMaxResults", 1000); } }
 	}

@@ -147,7 +147,7 @@ private MobileAdminDocument DoLogin() {
 		// A failed login still leaves them saved, and the catch block sends the user back to the
 		// credentials form.
 		dr.Read();
-		XmlPopup popup = new XmlPopup(GetLocalString("Logged in"), CreateUrl(
+		XmlPopup popup = new XmlPopup(GetLocalString("Logged in", new object[1] { Request.Form[GetLocalString("Login Name")] }), CreateUrl(
 			new MobileAdminCommand(DisplayInstance), "instance", instance));
 		// Both the credentials page and the instance page are cleared from the client cache, so
 		// neither shows state from the old login.
@@ -393,8 +393,9 @@ private MobileAdminDocument DatabaseProperties() {
 		c.ExecuteNonQuery();
 	}
 	c = connection.CreateCommand();
-	// Counts the distinct logins whose sp_who row shows msdb as the current database.
-	c.CommandText = "select count(distinct loginname) from #t where dbname='msdb'";
+	// Counts the distinct logins whose sp_who row shows the chosen database as the current one.
+	c.CommandText = "select count(distinct loginname) from #t where dbname=@dbname";
+	c.Parameters.AddWithValue("@dbname", database);
 	dr = c.ExecuteReader();
 	dr.Read();
 	form.AddLabel(GetLocalString("Number of users"), dr.GetValue(0).ToString());
@@ -1131,18 +1132,23 @@ private string GetConnectionString(string databaseName, string instanceName) {
 	// quotes doubled, so that semicolons or '=' in them do not split the connection string. A null
 	// databaseName leaves the login's default database in effect.
 	string connectionString = null;
+	// The SQLServerAddress setting ("host[,port]"), where set, is reached in place of the server's name; the
+	// instance name goes before the port.
+	string address = MobileAdminSettings.Instance.SQLServerAddress ?? ServerName;
+	string host = address.Split(',')[0];
+	string port = address.IndexOf(',') > 0 ? address.Substring(address.IndexOf(',')) : "";
 	if (attribute == null)
 		connectionString = "Application Name=Quamelor Mobile Admin;" +
-			"Integrated Security=SSPI;Server=\"" + ServerName +
-			(instanceName == null ? "" : "\\" + EscapeQuoted(instanceName)) + "\"";
+			"Integrated Security=SSPI;Server=\"" + host +
+			(instanceName == null ? "" : "\\" + EscapeQuoted(instanceName)) + port + "\"";
 	else {
 		// Same "user:password" split as in DisplayCredentials. A missing property selects
 		// integrated Windows security instead of a SQL login.
 		string username = attribute.Split(new char[] {':'}, 2)[0];
 		string password = attribute.Split(new char[] {':'}, 2)[1];
 		connectionString = "Application Name=Quamelor Mobile Admin;" +
-			"Server=\"" + ServerName +
-			(instanceName == null ? "" : "\\" + EscapeQuoted(instanceName)) + "\";" +
+			"Server=\"" + host +
+			(instanceName == null ? "" : "\\" + EscapeQuoted(instanceName)) + port + "\";" +
 			"User ID=\"" + EscapeQuoted(username) + "\";Password=\"" + EscapeQuoted(password) + "\"";
 	}
 	if (databaseName != null)
@@ -2667,9 +2673,16 @@ private MobileAdminDocument Process() {
 	f.AddLabel(GetLocalString("Network Library"), GetFieldValue(dr, "net_library"));
 	f.AddLabel(GetLocalString("Network Address"), GetFieldValue(dr, "net_address"));
 	f.AddLabel(GetLocalString("Blocked By"), GetFieldValue(dr, "blocked"));
-	// Both "Blocked By" and "Blocking" show the sysprocesses blocked column.
-	f.AddLabel(GetLocalString("Blocking"), GetFieldValue(dr, "blocked"));
 	dr.Close();
+	// "Blocking" lists the processes whose blocked column names this one.
+	SqlCommand blocked = new SqlCommand("select spid from sysprocesses where blocked=@spid", connection);
+	blocked.Parameters.AddWithValue("@spid", int.Parse(pid, CultureInfo.InvariantCulture));
+	dr = blocked.ExecuteReader();
+	ArrayList blocking = new ArrayList();
+	while (dr.Read())
+		blocking.Add(dr.GetValue(0).ToString());
+	dr.Close();
+	f.AddLabel(GetLocalString("Blocking"), String.Join(", ", (string[])blocking.ToArray(typeof(string))));
 	f.AddPost(GetLocalString("Kill Process"), 
 		CreateUrl(new MobileAdminCommand(Process), "instance", instance, "pid", pid),
 		"command=kill", GetLocalString("Confirm Kill"));
