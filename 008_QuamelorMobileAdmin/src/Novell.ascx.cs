@@ -204,7 +204,7 @@ namespace Quamelor.MobileAdmin
 				return new XmlPopup(GetLocalString("Object Not Found", new object[] {Request.QueryString["object"]}));
 			}
 			
-			if(entry.getAttribute("objectClass") == null)
+			if(entry.getAttribute("objectClass") == null || entry.DN.Length == 0) // the root DSE, which has an object class on slapd
 			{
 				string tree = "";
 				if(entry.getAttribute("directoryTreeName") != null)
@@ -663,9 +663,9 @@ namespace Quamelor.MobileAdmin
 		{
 			XmlList list = new XmlList(string.Format(GetLocalString("Members Title", new object[0]), getName(entry)), true, Request, 40, false);
 			
-			if (entry.getAttribute("member") != null)
+			if (entry.getAttribute("uniqueMember") != null) // the members DoAddMember writes
 			{
-				string[] members = entry.getAttribute("member").StringValueArray;
+				string[] members = entry.getAttribute("uniqueMember").StringValueArray;
 				
 				string member;
 				for(int i = 0; i < members.Length; i++)
@@ -842,7 +842,15 @@ namespace Quamelor.MobileAdmin
 			netRes.RemoteName = share;
 			netRes.Provider = null;
 
-			int lastErr = WNetAddConnection2(netRes, password, username, 0);
+			int lastErr;
+			try
+			{
+				lastErr = WNetAddConnection2(netRes, password, username, 0);
+			}
+			catch (DllNotFoundException)
+			{
+				lastErr = 1222; // ERROR_NO_NETWORK: no Windows networking (mpr) where the server does not run on Windows
+			}
 			if(lastErr != 0)
 			{
 				System.Diagnostics.EventLog.WriteEntry("Quamelor Mobile Admin", "Could not connect to share, error: " + lastErr, System.Diagnostics.EventLogEntryType.Warning);

@@ -31,13 +31,13 @@ namespace DirectoryPages.Tests
 			free.Stop();
 			Server = "localhost:" + port;
 			data = Path.Combine(Home, "ldap");
-			Slapd("start " + data + " " + port);
 			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo(Server));
 			ServerSettings.Instance.AddServerUser("admin", Server);
 			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
 			admin.SetCredentials(Server, Admin, "secret");
 			admin.SetProperty(Server, "NovellLogin", Admin + ":secret", true);
 			admin.Save();
+			Slapd("start " + data + " " + port); // last, so that nothing is left running when the constructor fails
 		}
 
 		static void Slapd(string arguments)
