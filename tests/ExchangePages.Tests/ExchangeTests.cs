@@ -108,6 +108,15 @@ namespace ExchangePages.Tests
 		}
 
 		[Fact]
+		public void UnknownQueueAndObjectWithoutExchangeDataAreReported()
+		{
+			Assert.Contains(L("Queue Not Found"), Ex("Queue", Exch, "&q=nowhere.test"));
+			Assert.Equal(400, Status);
+			Assert.Contains(L("ExchangeComException", "There is no such object on the server."), Ex("ServerProperties", Storage));
+			Assert.Equal(400, Status);
+		}
+
+		[Fact]
 		public void QueueIsFrozenAndUnfrozen()
 		{
 			Assert.Contains("Frozen", Ex("Freeze", Exch, "&q=example.com", "command", "freeze"));
