@@ -1,3 +1,8 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Quamelor;
 using Xunit;
 
 namespace BesPages.Tests
@@ -47,6 +52,34 @@ namespace BesPages.Tests
 			Assert.Equal("Disabled", User("Mary Jones").GetAttribute("mds"));
 			Assert.Contains(L("Delete Success", "Mary Jones"), Bes(user, "command", "deleteuser"));
 			Assert.Null(User("Mary Jones"));
+		}
+
+		/// <summary>The user picked from the directory's matches (server/ldap on 127.0.0.1, whose administrator also
+		/// manages SAMPLESRV) is added by the legacy Exchange DN the directory holds.</summary>
+		[Fact]
+		public void AddsTheUserPickedFromTheDirectory()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			string slapd = Path.Combine(Path.GetDirectoryName(typeof(Bes35Tests).Assembly.Location), "../../server/ldap/slapd");
+			Process.Start(new ProcessStartInfo("bash", slapd + " start " + Home + "/ldap " + port) { UseShellExecute = false }).WaitForExit();
+			try
+			{
+				File.WriteAllText(DataFile, File.ReadAllText(DataFile).Replace("<user name=\"guest\"", "<user name=\"cn=admin,dc=quamelor,dc=test\" password=\"secret\" /><user name=\"guest\""));
+				ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+				admin.SetCredentials("SAMPLESRV", "cn=admin,dc=quamelor,dc=test", "secret");
+				admin.Save();
+				string page = Bes("method=DoBES35AddUser&bes=BES01", L("Select Add User"), "LDAP://127.0.0.1:" + port + "/cn=Ann Smith,cn=Users,dc=ad,dc=quamelor,dc=test");
+				Assert.Contains(L("Add User Success", "Ann Smith"), page);
+				Assert.Equal("BES01", ((System.Xml.XmlElement)User("Ann Smith").ParentNode).GetAttribute("name"));
+				Assert.Contains(L("Add User Failure", ""), Bes("method=DoBES35AddUser&bes=BES01", L("Select Add User"), "LDAP://127.0.0.1:" + port + "/cn=Ann Smith,cn=Users,dc=ad,dc=quamelor,dc=test"));
+			}
+			finally
+			{
+				Process.Start(new ProcessStartInfo("bash", slapd + " stop " + Home + "/ldap") { UseShellExecute = false }).WaitForExit();
+			}
 		}
 	}
 }

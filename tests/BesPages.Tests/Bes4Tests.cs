@@ -63,6 +63,7 @@ namespace BesPages.Tests
 			Assert.Contains(L("User Info Title", "John Smith"), page);
 			Assert.Contains("value=\"2100000A\"", page);
 			Assert.Contains("value=\"jsmith@sample.test\"", page);
+			Assert.Contains("value=\"2100000B\"", Bes("method=DisplayBES4User&bes=BES01&command=open", L("User name"), "Mary Jones"));
 		}
 
 		[Fact]
