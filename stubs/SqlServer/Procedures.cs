@@ -149,7 +149,8 @@ namespace SqlServer
 				outcomes.Add(Result("select h.instance_id, h.job_id, j.name as job_name, h.step_id, h.step_name, 0 as sql_message_id, " +
 					"0 as sql_severity, h.message, h.run_status, h.run_date, h.run_time, h.run_duration, '(local)' as server " +
 					"from sysjobhistory h join sysjobs j on j.job_id = h.job_id where (@p0 is null or h.job_id = @p0) and " +
-					"(@p1 is null or j.name = @p1) order by h.instance_id desc", Arg("job_id"), Arg("job_name")));
+					"(@p1 is null or j.name = @p1) and (@p2 is null or h.step_id = @p2) order by h.instance_id desc", Arg("job_id"),
+					Arg("job_name"), Arg("step_id")));
 				break;
 			case "sp_purge_jobhistory":
 				if (Arg("job_id") != null || Arg("job_name") != null)

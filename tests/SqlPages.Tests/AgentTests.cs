@@ -1,0 +1,61 @@
+using Xunit;
+
+namespace SqlPages.Tests
+{
+	public class AgentTests : SqlPageTest
+	{
+		const string Backup = "6F9619FF-8B86-D011-B42D-00C04FC964FF";
+
+		public AgentTests()
+		{
+			Login();
+		}
+
+		static string Job(string query)
+		{
+			return query + "&jobid=" + Backup;
+		}
+
+		[Fact]
+		public void StartsTheAgentAndListsJobs()
+		{
+			Assert.Contains("service=SQLSERVERAGENT", Sql("SQLAgent"));
+			Sql("StartAgent&service=SQLSERVERAGENT", "command", "start");
+			Assert.Contains("title=\"" + L("SQL Server Agent - Running") + "\"", Sql("SQLAgent"));
+			Assert.Contains("label=\"Nightly Sales backup\"", Sql("SQLJobs"));
+			Assert.Contains("value=\"Full backup of Sales to disk.\"", Sql(Job("SQLJob")));
+		}
+
+		[Fact]
+		public void StartsAndStopsAJob()
+		{
+			Sql(Job("StartJob"), "command", "start");
+			Assert.Contains("value=\"" + L("JobStatus1") + "\"", Sql(Job("SQLJob")));
+			Assert.Contains("already running", Sql(Job("StartJob"), "command", "start"));
+			Sql(Job("StopJob"), "command", "stop");
+			Assert.Contains("value=\"" + L("JobStatus4") + "\"", Sql(Job("SQLJob")));
+			Assert.Contains(L("JobRunStatus3"), Sql(Job("JobHistory")));
+		}
+
+		[Fact]
+		public void SavesAndDeletesAJob()
+		{
+			Sql(Job("SaveJob"), L("Name"), "Nightly backup", L("Enabled"), "false", L("Description"), "Sales to disk");
+			Assert.Equal(new[] { "Nightly backup|0|Sales to disk" },
+				Rows("msdb", "select name || '|' || enabled || '|' || description from sysjobs where job_id = '" + Backup + "'"));
+			Sql(Job("DeleteJob"), "command", "delete");
+			Assert.DoesNotContain("Nightly", Sql("SQLJobs"));
+		}
+
+		[Fact]
+		public void ShowsAndClearsJobHistory()
+		{
+			string history = Sql(Job("JobHistory"));
+			Assert.Contains("histid=2\"", history);
+			Assert.Contains("The job succeeded.", Sql(Job("JobHistoryInstance") + "&histid=2"));
+			Sql(Job("JobClearHistory"), "command", "clear");
+			Assert.DoesNotContain("histid=", Sql(Job("JobHistory")));
+			Assert.Equal(new[] { "1" }, Rows("msdb", "select count(*) from sysjobhistory"));
+		}
+	}
+}
