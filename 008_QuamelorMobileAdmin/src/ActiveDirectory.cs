@@ -4,6 +4,7 @@ using System.Web;
 using System.Runtime.InteropServices;
 using System.Collections;
 using activedsnet;
+using LdapException = Novell.Directory.Ldap.LdapException;
 
 namespace Quamelor.MobileAdmin
 {
@@ -32,6 +33,24 @@ namespace Quamelor.MobileAdmin
 			if (path == null || !(String.Compare(path, serverPrefix, StringComparison.OrdinalIgnoreCase) == 0 || path.StartsWith(serverPrefix + "/", StringComparison.OrdinalIgnoreCase))) {
 				throw new ArgumentException("The object path does not refer to the configured directory server.");
 			}
+		}
+
+		/// <summary>
+		/// The COMException Windows' directory services give for the LDAP errors the page tells apart, which Mono's
+		/// throw as an LdapException: no such object, logon failure, object already exists.
+		/// </summary>
+		private static COMException asComException(Exception e) {
+			LdapException ldap = e as LdapException;
+			if (ldap == null) {
+				return (COMException) e;
+			} else if (ldap.ResultCode == LdapException.NO_SUCH_OBJECT) {
+				return new COMException(ldap.Message, -2147016656);
+			} else if (ldap.ResultCode == LdapException.INVALID_CREDENTIALS) {
+				return new COMException(ldap.Message, -2147023570);
+			} else if (ldap.ResultCode == LdapException.ENTRY_ALREADY_EXISTS) {
+				return new COMException("The object already exists. " + ldap.Message);
+			}
+			return new COMException(ldap.Message);
 		}
 
 		[DllImport("Advapi32.dll")]
@@ -185,7 +204,8 @@ namespace Quamelor.MobileAdmin
 					// display other objects
 					displayObject( entry );
 				}
-			} catch (COMException com) {
+			} catch (Exception e) when (e is COMException || e is LdapException) {
+				COMException com = asComException(e);
 				LogAudit(com.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				// This error code is reported as "object not found", with a popup that returns to
 				// the start page.
@@ -1457,7 +1477,8 @@ namespace Quamelor.MobileAdmin
 					Response.Write("\nobjectname:" + entry.Name);
 					Response.Write("\nobjectclass:" + entry.SchemaClassName);
 				}
-			} catch (COMException com) {
+			} catch (Exception e) when (e is COMException || e is LdapException) {
+				COMException com = asComException(e);
 				LogAudit(com.ToString(),MobileAdminSettings.LogLevelEnum.Error);
 				// Error classification depends partly on substrings of the COM message text.
 				// Messages that do not match, for example in another language, end up in the

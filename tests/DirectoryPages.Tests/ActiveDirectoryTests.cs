@@ -1,4 +1,5 @@
 using System;
+using Quamelor;
 using Quamelor.MobileAdmin;
 using Xunit;
 
@@ -15,6 +16,7 @@ namespace DirectoryPages.Tests
 		string Bob { get { return Ldap("cn=Bob Jones,cn=Users," + Domain); } }
 		string Staff { get { return Ldap("cn=Staff,cn=Users," + Domain); } }
 		string Managers { get { return Ldap("cn=Managers,ou=Sales," + Domain); } }
+		const string Exch01 = "cn=EXCH01,cn=Servers,cn=First Administrative Group,cn=Administrative Groups,cn=Quamelor,cn=Microsoft Exchange,cn=Services,cn=Configuration," + Domain;
 
 		string On(string path, string command, params string[] form)
 		{
@@ -31,6 +33,23 @@ namespace DirectoryPages.Tests
 			Assert.Contains("label=\"Ann Smith\"", users);
 			Assert.Contains("usr_dis.png", users);
 			Assert.Contains("label=\"WS01\"", On(Ldap("ou=Sales," + Domain), null));
+			string computer = On(Ldap("cn=WS01,ou=Sales," + Domain), null);
+			Assert.Contains("ws01.ad.quamelor.test", computer);
+			Assert.Contains("Workstation or server", computer);
+			Assert.Contains("label=\"Object Class\" value=\"msExchExchangeServer\"", On(Ldap(Exch01), null));
+		}
+
+		[Fact]
+		public void DirectoryErrorsAnswerWithThePagesPopups()
+		{
+			Assert.Contains(L("ObjectNotFound"), On(Ldap("cn=Nobody,cn=Users," + Domain), null));
+			Assert.Equal(400, Status);
+			Assert.Contains(L("Error: Cannot create new object because an object with that name already exists."), On(Ldap("cn=Users," + Domain), "newgroup",
+				L("Group name"), "Staff", L("Group name prew2k"), "staff", L("Group type"), L("SecurityGlobal")));
+			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+			admin.SetCredentials(Server, Admin, "wrong");
+			admin.Save();
+			Assert.Contains(L("LogonFailureNoDomain"), Ad(""));
 		}
 
 		[Fact]
