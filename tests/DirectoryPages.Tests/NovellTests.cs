@@ -112,8 +112,10 @@ namespace DirectoryPages.Tests
 			Assert.Contains(L("Confirm password does not match new password"), On(Jdoe, "DoSaveRestrictions",
 				L("Account Disabled"), "true", L("New Password"), "a", L("Retype Password"), "b"));
 			Assert.Contains(L("Saved"), On(Jdoe, "DoSaveRestrictions", L("Account Disabled"), "true", L("Account locked"), "false",
-				L("Allow change password"), "false", "Remaining grace logins", "3", L("New Password"), "new", L("Retype Password"), "new"));
+				L("Allow change password"), "false", "Remaining grace logins", "3", "Password Expires", "2028-06-01 10:00",
+				L("New Password"), "new", L("Retype Password"), "new"));
 			form = On(Jdoe, "DisplayRestrictions");
+			Assert.Contains("2028", form);
 			Assert.DoesNotContain(L("Account locked"), form);
 			Assert.Contains("value=\"3\"", form);
 			Assert.Contains(L("Connected"), On("", "DoLogin", "Username:", Jdoe, "Password:", "new"));
