@@ -792,7 +792,7 @@ public class BESManager : WMIPage
 		try
 		{
 			if (MobileAdminSettings.Instance.BrkPath != null && MobileAdminSettings.Instance.BrkPath != "" 
-				&& !System.IO.File.Exists(MobileAdminSettings.Instance.BrkPath + "\\BESUserAdminClient.exe"))
+				&& !System.IO.File.Exists(Path.Combine(MobileAdminSettings.Instance.BrkPath, "BESUserAdminClient.exe")))
 			{
 				Response.StatusCode = 400;
 				return new XmlPopup("BESUserAdminClient.exe cannot be found at " + MobileAdminSettings.Instance.BrkPath + ". Check the Mobile Admin registry setting LocalBRKPath", ServerHomePage);

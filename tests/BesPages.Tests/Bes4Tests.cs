@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Quamelor;
 using Xunit;
 
@@ -21,6 +23,26 @@ namespace BesPages.Tests
 			Assert.Contains(L("Invalid password"), Bes("method=DoBES4Password", L("Password"), "wrong"));
 			Assert.Contains(L("Password saved"), Bes("method=DoBES4Password", L("Password"), "Sample#2008"));
 			Assert.Contains("BES01 (Running)", Bes(""));
+		}
+
+		/// <summary>The setting LocalBRKPath runs the client on this machine through cmd.exe (stubs/Wmi/cmd).</summary>
+		[Fact]
+		public void HomeRunsTheClientOnThisMachineFromTheLocalFolder()
+		{
+			string bin = Path.GetDirectoryName(typeof(Bes4Tests).Assembly.Location);
+			if (!Environment.GetEnvironmentVariable("PATH").StartsWith(bin + ":"))
+				Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+			MobileAdminSettings.Instance.SetRegValue("LocalBRKPath", Home);
+			try
+			{
+				Assert.Contains("LocalBRKPath", Bes(""));
+				MobileAdminSettings.Instance.SetRegValue("LocalBRKPath", Path.GetDirectoryName(BesData));
+				Assert.Contains("BES02 (Running)", Bes(""));
+			}
+			finally
+			{
+				MobileAdminSettings.Instance.SetRegValue("LocalBRKPath", null);
+			}
 		}
 
 		[Fact]
