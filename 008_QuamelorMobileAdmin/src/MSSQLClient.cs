@@ -1939,7 +1939,7 @@ private MobileAdminDocument Subscriptions() {
 	foreach (string database in databases) {
 		SqlDataReader dr = doQuery("sp_helppullsubscription", database, instance);
 		while (dr.Read()) {
-			list.AddItem(GetFieldValue(dr, "subscription_name"), 
+			list.AddItem(GetFieldValue(dr, "subscription name"), 
 				CreateUrl(new MobileAdminCommand(Subscription), "instance", instance,
 					"publisher", GetFieldValue(dr, "publisher"),
 					"publisher_database", GetFieldValue(dr, "publisher database"),
@@ -1969,7 +1969,7 @@ private MobileAdminDocument Subscription() {
 		database, instance);
 	dr.Read();
 	// The subscription name becomes the form title.
-	XmlForm form = new XmlForm(GetFieldValue(dr, "subscription_name"));
+	XmlForm form = new XmlForm(GetFieldValue(dr, "subscription name"));
 	// The subscribing database is shown under the publication caption. The publication name itself
 	// is kept only in the URLs.
 	form.AddLabel(GetLocalString("Subscription to publication"), database);

@@ -119,6 +119,7 @@ namespace SqlServer
 					throw new SqlError(22022, 16, "SQLServerAgent Error: Request to run job " + job[1] + " (from User " + login +
 						") refused because the job is already running from a request by User " + login + ".");
 				Run("update sysjobs set current_execution_status = 1 where job_id = @p0", job[0]);
+				Agent((string)job[1], 3, "Starting agent.");
 				outcomes.Add(new Outcome { Info = "Job '" + job[1] + "' started successfully." });
 				break;
 			case "sp_stop_job":
@@ -132,6 +133,7 @@ namespace SqlServer
 				Run("insert into sysjobhistory (job_id, step_id, step_name, message, run_status, run_date, run_time, run_duration) " +
 					"values (@p0, 0, '(Job outcome)', @p1, 3, @p2, @p3, 0)", job[0], "The job was stopped prior to completion by User " +
 					login + ".", int.Parse(now.Substring(0, 8)), int.Parse(now.Substring(9)));
+				Agent((string)job[1], 2, "The agent was stopped.");
 				outcomes.Add(new Outcome { Info = "Job '" + job[1] + "' stopped successfully." });
 				break;
 			case "sp_delete_job":
@@ -159,16 +161,70 @@ namespace SqlServer
 					"sysjobs where name = @p1))", Arg("job_id"), Arg("job_name"));
 				break;
 			case "sp_helppullsubscription":
-				outcomes.Add(Result("select publisher, publisher_db, publication, independent_agent, subscription_type, " +
-					"distribution_agent, 'Active' as status from syssubscriptions where @p0 is null or publication = @p0", Arg("publication", 2)));
+				if (Query("select 1 from sqlite_master where name = 'syssubscriptions'").Count == 0) {
+					outcomes.Add(Result("select null as publisher where 0"));
+					break;
+				}
+				outcomes.Add(Result("select publisher, publisher_db as \"publisher database\", publication, independent_agent, " +
+					"subscription_type as \"subscription type\", distribution_agent as \"distribution agent\", description as " +
+					"\"publication description\", name as \"subscription name\", last_sync_summary from syssubscriptions where " +
+					"(@p0 is null or publisher = @p0) and (@p1 is null or publisher_db = @p1) and (@p2 is null or publication = @p2)",
+					Arg("publisher", 0), Arg("publisher_db", 1), Arg("publication", 2)));
 				break;
 			case "sp_droppullsubscription":
 				Run("delete from syssubscriptions where publisher = @p0 and publisher_db = @p1 and publication = @p2",
 					Arg("publisher"), Arg("publisher_db"), Arg("publication"));
 				break;
+			case "sp_help_agent_profile":
+				outcomes.Add(Result("select profile_id, profile_name, agent_type, 0 as type, description, def_profile from " +
+					"sysagentprofiles where @p0 is null or agent_type = @p0", Arg("agent_type", 0)));
+				break;
+			case "sp_update_agent_profile":
+				if (Run("update MSagents set profile_id = @p1 where agent_id = @p0", Arg("agent_id", 1), Arg("profile_id", 2)) == 0)
+					throw new SqlError(20026, 16, "The agent does not exist.");
+				break;
 			default:
-				throw new SqlError(2812, 16, "Could not find stored procedure '" + name + "'.");
+				Match enumeration = Regex.Match(name, @"^sp_MSenum_(snapshot|logreader|qreader|distribution|merge)(_s|_sd)?$", RegexOptions.IgnoreCase);
+				if (!enumeration.Success || Database != "distribution")
+					throw new SqlError(2812, 16, "Could not find stored procedure '" + name + "'.");
+				if (!enumeration.Groups[2].Success)
+					outcomes.Add(Result("select name, status, publisher, publisher_db, publication, subscriber, start_time, time, " +
+						"duration, comments, delivery_rate, delivered_transactions, delivered_commands, agent_id, profile_id from MSagents " +
+						"where category = @p0 and (@p1 is null or name = @p1) order by name", enumeration.Groups[1].Value.ToLowerInvariant(),
+						Arg("name", 0)));
+				else
+					outcomes.Add(Result("select h.start_time, h.time, h.comments, a.status, a.duration from MSagent_history h join MSagents a " +
+						"on a.agent_id = h.agent_id where a.name = @p0 and (@p1 is null or h.start_time = @p1) and (@p2 or h.time = " +
+						"(select max(time) from MSagent_history x where x.agent_id = h.agent_id and x.start_time = h.start_time)) " +
+						"order by h.start_time desc, h.time", Arg("name", 0), Arg("time", 1) == null ? null : (object)Date(Arg("time", 1)),
+						enumeration.Groups[2].Value == "_sd"));
+				break;
 			}
+		}
+
+		/// <summary>A replication agent run by the named job takes the status and comment.</summary>
+		void Agent(string job, int status, string comment)
+		{
+			if (!File.Exists(Path.Combine(directory, "distribution.db")))
+				return;
+			using (Mono.Data.Sqlite.SqliteConnection distribution = Open(Path.Combine(directory, "distribution.db")))
+			using (Mono.Data.Sqlite.SqliteCommand command = new Mono.Data.Sqlite.SqliteCommand("update MSagents set status = @p1, " +
+				"comments = @p2, time = datetime('now', 'localtime') where name = @p0", distribution)) {
+				command.Parameters.AddWithValue("@p0", job);
+				command.Parameters.AddWithValue("@p1", status);
+				command.Parameters.AddWithValue("@p2", comment);
+				command.ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>A date as the pages send it back (their culture's text) in the catalog's form.</summary>
+		static string Date(string text)
+		{
+			DateTime date;
+			if (!DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) &&
+				!DateTime.TryParse(text, out date))
+				throw new SqlError(241, 16, "Conversion failed when converting datetime from character string.");
+			return date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 		}
 
 		void Login(string name)

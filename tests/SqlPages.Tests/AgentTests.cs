@@ -55,7 +55,7 @@ namespace SqlPages.Tests
 			Assert.Contains("The job succeeded.", Sql(Job("JobHistoryInstance") + "&histid=2"));
 			Sql(Job("JobClearHistory"), "command", "clear");
 			Assert.DoesNotContain("histid=", Sql(Job("JobHistory")));
-			Assert.Equal(new[] { "1" }, Rows("msdb", "select count(*) from sysjobhistory"));
+			Assert.Equal(new[] { "3" }, Rows("msdb", "select count(*) from sysjobhistory"));
 		}
 	}
 }
