@@ -9,6 +9,8 @@ namespace SqlPages.Tests
 		public void ListsTheInstanceAndLogsIn()
 		{
 			Assert.Contains("label=\"SAMPLESRV\"", Page<MSSQLClient>(""));
+			// Windows authentication (no stored login) cannot be had here: the page sends the user to its login form.
+			Assert.Contains("nexturl=\"?server=SAMPLESRV&amp;method=DisplayCredentials\"", Sql("DisplayInstance"));
 			Assert.Contains("Login failed for user 'sa'.", Login("wrong"));
 			Assert.Contains("label=\"" + L("Use SQL Server authentication") + "\"", Sql("DisplayCredentials"));
 			Assert.Contains(L("Logged In", "sa"), Login());
@@ -16,9 +18,12 @@ namespace SqlPages.Tests
 		}
 
 		[Fact]
-		public void StopsAndStartsTheServerService()
+		public void PausesStopsAndStartsTheServerService()
 		{
 			Login();
+			Sql("PauseServer&service=MSSQLSERVER", "command", "pause");
+			Assert.Contains(L("Server Paused"), Sql("DisplayInstance"));
+			Sql("ResumeServer&service=MSSQLSERVER", "command", "resume");
 			Assert.Contains(L("Stopping server"), Sql("StopServer&service=MSSQLSERVER", "command", "stop"));
 			Assert.Contains(L("Server Stopped"), Sql("DisplayInstance"));
 			Assert.Contains(L("Starting server"), Sql("StartServer&service=MSSQLSERVER", "command", "start"));
