@@ -63,7 +63,7 @@ namespace Quamelor.MobileAdmin
 			// The backslash must be replaced first. Otherwise the backslashes added by the later
 			// replacements would be escaped again. For example, "a*b" becomes "a\2ab", while
 			// reversing the order would give "a\5c2ab". A null input stays null, so the caller's
-			// filter ends up with an empty anr value.
+			// filter ends up with an empty name value.
 			return value.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
 		}
 
