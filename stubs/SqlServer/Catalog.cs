@@ -173,6 +173,8 @@ namespace SqlServer
 				Match missing = Regex.Match(e.Message, @"no such table: (?:\w+\.)?(\S+)");
 				outcomes.Add(new Outcome { Error = missing.Success ? new SqlError(208, 16, "Invalid object name '" + missing.Groups[1].Value + "'.")
 					: new SqlError(102, 15, "Incorrect syntax: " + e.Message.Replace("\r\n", " ")) });
+			} catch (Exception e) {
+				outcomes.Add(new Outcome { Error = new SqlError(50000, 16, e.Message) });
 			}
 			if (outcomes.Count == 0 || outcomes[outcomes.Count - 1].Error == null)
 				Query("update master.sysprocesses set last_batch = datetime('now', 'localtime'), dbname = @p1 where spid = @p0", spid, Database);

@@ -152,6 +152,8 @@ namespace SqlServer
 			} catch (IOException) {
 			} catch (SocketException) {
 			} catch (ObjectDisposedException) {
+			} catch (Exception e) {
+				Console.Error.WriteLine("Session " + spid + ": " + e);
 			} finally {
 				if (catalog != null)
 					catalog.Close();

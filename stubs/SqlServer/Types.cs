@@ -22,6 +22,9 @@ namespace SqlServer
 						types[c] = row[c].GetType();
 						break;
 					}
+				foreach (object[] row in rows)
+					if (row[c] != null && !(row[c] is DBNull) && row[c].GetType() != types[c])
+						types[c] = typeof(string);
 				if (types[c] == typeof(long) || types[c] == typeof(int) || types[c] == typeof(short) || types[c] == typeof(byte)) {
 					types[c] = typeof(int);
 					foreach (object[] row in rows)
