@@ -15,6 +15,14 @@ namespace BesPages.Tests
 		}
 
 		[Fact]
+		public void HomeReportsAMissingClientProgram()
+		{
+			File.Delete(Path.Combine(Path.GetDirectoryName(BesData), "BBUserAdminClient.exe"));
+			Assert.Contains(L("Unable To Find User Admin Executable"), Bes(""));
+			Assert.Equal(400, Status);
+		}
+
+		[Fact]
 		public void ServerPageStopsStartsAndRestartsItsServices()
 		{
 			string page = Bes("method=DisplayBES35Server&bes=BES01");
