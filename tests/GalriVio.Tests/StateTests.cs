@@ -98,7 +98,7 @@ namespace GalriVio.Tests
 			Session.UseHTTPS = true;
 			using (ServerForm_PocketPC connect = new ServerForm_PocketPC())
 			{
-				All(connect).OfType<TextBox>().First().Text = "127.0.0.1";
+				connect.Controls.OfType<TextBox>().First().Text = "127.0.0.1"; // the port box holds a text box too
 				All(connect).OfType<NumericUpDown>().First().Value = Url("").Port;
 				All(connect).OfType<CheckBox>().First().Checked = false;
 				Click(connect, "Connect");
