@@ -376,18 +376,23 @@ namespace Quamelor.MobileAdmin {
 			// are none, Windows integrated security is used.
 			string userPass= CurrentUserInfo.GetProperty(ServerName, "MSSQLCredentials$" + instanceName, true);
 			string connectionString= null;
+			// The SQLServerAddress setting ("host[,port]"), where set, is reached in place of the database
+			// host; the instance name goes before the port.
+			string address = MobileAdminSettings.Instance.SQLServerAddress ?? this.databaseHostName;
+			string databaseHostName = address.Split(',')[0];
+			string port = address.IndexOf(',') > 0 ? address.Substring(address.IndexOf(',')) : "";
 			
 			if (userPass == null){
 				connectionString= "Application Name=Quamelor Mobile Admin;" +
 					"Integrated Security=SSPI;" +
-					"Server=\"" + databaseHostName + (instanceName== null?"":"\\" + instanceName) + "\"" 
+					"Server=\"" + databaseHostName + (instanceName== null?"":"\\" + instanceName) + port + "\"" 
 					;
 			}
 			else {
 				string userName= userPass.Split(':')[0];
 				string password= userPass.Split(':')[1];
 				connectionString= "Application Name=Quamelor Mobile Admin;" +
-					"Server=\"" + databaseHostName + (instanceName== null?"":"\\" + instanceName) + 
+					"Server=\"" + databaseHostName + (instanceName== null?"":"\\" + instanceName) + port +
 					"\";User ID=\"" + userName + "\";" +
 					"Password=\"" + password + "\"";
 			}
@@ -2136,10 +2141,10 @@ namespace Quamelor.MobileAdmin {
 				"be.png");
 			
 			ret.AddTextfield(GetLocalString("Database Name"),
-				CurrentUserInfo.GetProperty(ServerName,"BackupExecDataBaseName", true),false);
+				CurrentUserInfo.GetProperty(ServerName,"BackupExecDataBaseName", false),false);
 			
 			ret.AddTextfield(GetLocalString("Database Instance Name"),
-				CurrentUserInfo.GetProperty(ServerName,"BackupExecDataBaseInstanceName", true),false);
+				CurrentUserInfo.GetProperty(ServerName,"BackupExecDataBaseInstanceName", false),false);
 
 			ret.AddSubmit(GetLocalString("Save"), 
 				CreateUrl(DoBEAuthenticate),
@@ -2156,7 +2161,7 @@ namespace Quamelor.MobileAdmin {
 				"be.png");
 			
 			ret.AddTextfield(GetLocalString("Backup Exec Database Server Host Name"),
-				CurrentUserInfo.GetProperty(ServerName, "BackupExecDataBaseHostName", true), false);
+				CurrentUserInfo.GetProperty(ServerName, "BackupExecDataBaseHostName", false), false);
 
 			ret.AddSubmit(GetLocalString("Save"), 
 				CreateUrl(DoBESetDBHostName),
@@ -2184,12 +2189,12 @@ namespace Quamelor.MobileAdmin {
 
 		protected MobileAdminDocument DoBEAuthenticate(){
 
-			// Both values are saved with the last argument set to true, the same flag that
-			// DisplayBEAuthenticate uses when it reads them back.
+			// Both values are saved plain, as the home page seeds them and the database properties
+			// read them.
 			CurrentUserInfo.SetProperty (ServerName, "BackupExecDataBaseName",
-				Request.Form[GetLocalString("Database Name")].Trim(), true);
+				Request.Form[GetLocalString("Database Name")].Trim(), false);
 			CurrentUserInfo.SetProperty (ServerName, "BackupExecDataBaseInstanceName",
-				Request.Form[GetLocalString("Database Instance Name")].Trim(), true);
+				Request.Form[GetLocalString("Database Instance Name")].Trim(), false);
 		
 			CurrentUserInfo.Save();
 
