@@ -257,6 +257,9 @@ namespace SqlServer
 			sql = Regex.Replace(sql, @"^create\s+table\s+#(\w+)", "create temp table \"#$1\"", I);
 			sql = Regex.Replace(sql, @"(?<![""\w])#(\w+)", "\"#$1\"");
 			sql = Regex.Replace(sql, @"\bgetdate\(\)", "datetime('now', 'localtime')", I);
+			// A date literal compared with a column, in us_english's m/d/y order, as the stored yyyy-MM-dd text.
+			sql = Regex.Replace(sql, @"([<>=]\s*)'(\d{1,2}/\d{1,2}/\d{4} \d{1,2}:\d{2}:\d{2}(?: [AP]M)?)'", m => m.Groups[1].Value + "'" +
+				DateTime.Parse(m.Groups[2].Value, CultureInfo.GetCultureInfo("en-US")).ToString("yyyy-MM-dd HH:mm:ss") + "'");
 			Match top = Regex.Match(sql, @"^select\s+top\s+(\d+)\s+", I);
 			if (top.Success)
 				sql = "select " + sql.Substring(top.Length) + " limit " + top.Groups[1].Value;

@@ -181,6 +181,10 @@ namespace BackupExecPages.Tests
 		public void ShowsJobHistoryAndItsLogFile()
 		{
 			Assert.Contains("Weekly Full", Be("method=DisplayJobHistory&f=0"));
+			Be("method=DoDeviceInventory&dN=Tape+drive+0001", "command", "inventory");
+			string day = Be("method=DisplayJobHistory&f=l24");
+			Assert.Contains("Inventory Tape drive 0001", day);
+			Assert.DoesNotContain("Weekly Full", day);
 			string failed = Be("method=DisplayJobHistory&f=6");
 			Assert.Contains("Nightly Team Files", failed);
 			Assert.DoesNotContain("Weekly Full", failed);
