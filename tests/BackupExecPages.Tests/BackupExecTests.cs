@@ -77,6 +77,7 @@ namespace BackupExecPages.Tests
 		{
 			server.Stop();
 			Assert.Contains("method=DisplayBESetDBHostName", Be(""));
+			Assert.Contains("<popup title=\"" + L("Error") + "\"", Be("method=DisplayMedia"));
 			Be("method=DoBESetDBHostName", L("Backup Exec Database Server Host Name"), " BEHOST ");
 			Assert.Contains("value=\"BEHOST\"", Be("method=DisplayBESetDBHostName"));
 			server.Start();
