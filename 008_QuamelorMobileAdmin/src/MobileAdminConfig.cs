@@ -824,8 +824,7 @@ namespace Quamelor.MobileAdmin
 				string policy = FormGetString("Policy");
 				if (policy != msi.PolicyName)
 				{
-					// The posted value is compared with a different localized key than the one
-					// used to build the option in the form below.
+					// "Policy None" and the form's "None Policy" option share one localized text.
 					if (policy == GetLocalString("Policy None"))
 						msi.PolicyName = null;
 					else
