@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Pages.Tests;
@@ -11,6 +12,8 @@ namespace Wmi.Tests
 	/// <summary>The Servers page through the work process, managing the WMI stand-in's sample server SAMPLESRV.</summary>
 	public class ServersPageTests : PageTest
 	{
+		static readonly string Bin = Path.GetDirectoryName(typeof(ServersPageTests).Assembly.Location);
+
 		public ServersPageTests()
 		{
 			// The licence (none is registered) allows one server: start without the one PageTest adds.
@@ -39,12 +42,32 @@ namespace Wmi.Tests
 		{
 			AddSampleServer(null, "Sample#2008");
 			Assert.Contains("?server=SAMPLESRV", Page(""));
-			string menu = Page("server=SAMPLESRV");
-			foreach (string page in new[] { "Services", "SQL Server", "Exchange System Manager", "DNS", "Internet Information Services", "Terminal Services", "Citrix Administrator", "Backup Exec" })
+			// Its Domino server, Oracle listener and VMware daemon answer where its name points (server/start starts them).
+			Process listeners = Process.Start(new ProcessStartInfo("perl", Bin + "/../../stubs/Listeners/listen samplesrv") { UseShellExecute = false });
+			string menu;
+			try
+			{
+				menu = Page("server=SAMPLESRV");
+			}
+			finally
+			{
+				listeners.Kill();
+			}
+			foreach (string page in new[] { "Services", "SQL Server", "Exchange System Manager", "DNS", "Internet Information Services", "Terminal Services", "Citrix Administrator", "Backup Exec", "Domino Administrator", "VMware", "OracleManager", "DHCP Manager" })
 				Assert.Contains(Item(page), menu);
+			Assert.Contains("BESDomino.cs?server=SAMPLESRV", menu);
 			Assert.DoesNotContain(Item("Cluster Administrator"), menu);
 			Assert.Contains(L("Removed Server", "SAMPLESRV"), Page("server=SAMPLESRV", "command", "remove"));
 			Assert.DoesNotContain("SAMPLESRV", Page(""));
+		}
+
+		[Fact]
+		public void TheExchangeServerOffersExchange()
+		{
+			File.Copy(Path.Combine(Bin, "WmiData", "EXCH01.xml"), Path.Combine(Home, "wmi", "EXCH01.xml"));
+			Page("command=add", "Hostname or IP", "EXCH01");
+			Page("server=EXCH01&command=credentials", "Connect as", "cn=admin,dc=quamelor,dc=test", "Password", "secret");
+			Assert.Contains(Item("Exchange System Manager"), Page("server=EXCH01"));
 		}
 
 		[Fact]

@@ -120,7 +120,7 @@ namespace Wmi.Tests
 			Run("SAMPLESRV", delegate(Probe page)
 			{
 				Assert.Equal("World Wide Web Publishing Service", page.GetManagementObject("select * from Win32_Service where Name = 'W3SVC'")["DisplayName"]);
-				Assert.Equal(14, page.Query("select Name, PathName from Win32_Service where (StartMode = 'Auto' or StartMode = \"Manual\") and Started = 'True'").Count);
+				Assert.Equal(15, page.Query("select Name, PathName from Win32_Service where (StartMode = 'Auto' or StartMode = \"Manual\") and Started = 'True'").Count);
 				Assert.Equal(new[] { "svchost.exe", "sqlservr.exe" }, Values(page.Query("Select * from Win32_Process where ParentProcessId = 588"), "Name"));
 				Assert.Equal(new[] { "4", "480" }, Values(page.Query("select * from Win32_Process where ProcessId <= 480 and Name != 'explorer.exe'"), "ProcessId"));
 				Assert.Equal(4, page.Query("select Name, Path from Win32_Share where (Type=0 or Type=2147483648 or Type=3 or Type=2147483651)").Count);
