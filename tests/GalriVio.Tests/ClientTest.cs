@@ -25,7 +25,7 @@ namespace GalriVio.Tests
 		protected static readonly List<string> Requests = new List<string>();
 		protected static readonly List<string> Posts = new List<string>();
 		protected static string LastUserAgent;
-		protected static readonly Form ServerForm = new Form();
+		protected static Form ServerForm;
 		/// <summary>When set, answers every request (method, URL, body) in place of the documents served.</summary>
 		protected static Func<string, Uri, byte[], HttpResponseWrapper> Pages;
 		protected readonly List<string> Boxes = new List<string>();
@@ -39,7 +39,6 @@ namespace GalriVio.Tests
 			listener.Start();
 			new System.Threading.Thread(Listen) { IsBackground = true }.Start();
 			Session.LoadState();
-			typeof(MainApp).GetField("serverForm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, ServerForm);
 		}
 
 		static void Listen()
@@ -98,6 +97,12 @@ namespace GalriVio.Tests
 
 		protected ClientTest()
 		{
+			// New forms for the first test and after a test that ended the program (which disposes them)
+			if (ServerForm == null || ServerForm.IsDisposed)
+				ServerForm = new Form();
+			typeof(MainApp).GetField("serverForm", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, ServerForm);
+			if (DocumentFactory.loadingForm != null && DocumentFactory.loadingForm.IsDisposed)
+				DocumentFactory.loadingForm = null;
 			Session.ClearSession();
 			Cache.Clear();
 			lock (Requests) { Requests.Clear(); Posts.Clear(); }
@@ -167,12 +172,40 @@ namespace GalriVio.Tests
 			typeof(ListView).GetMethod("OnItemActivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { EventArgs.Empty });
 		}
 
+		/// <summary>
+		/// Runs the program as Main does, with this server saved, and clicks the command on the first document it shows;
+		/// returns once the program has ended.
+		/// </summary>
+		protected static void RunAndClick(string command)
+		{
+			Session.Server = "127.0.0.1";
+			Session.Port = Url("").Port;
+			Session.UseHTTPS = false;
+			Session.SaveState();
+			Timer click = new Timer { Interval = 100 };
+			click.Tick += delegate
+			{
+				Form form = Shown();
+				if (form != null && !(form is ServerForm_PocketPC))
+				{
+					click.Dispose();
+					Command(form, command).PerformClick(); // not Click: its DoEvents would take the program's quit message
+				}
+			};
+			click.Start();
+			typeof(MainApp).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+		}
+
 		/// <summary>Clicks the menu command labelled text (on the menu bar or under Options).</summary>
 		protected static void Click(Form form, string text)
 		{
-			MenuItem item = form.Menu.MenuItems.Cast<MenuItem>().SelectMany(m => new[] { m }.Concat(m.MenuItems.Cast<MenuItem>())).First(m => m.Text == text);
-			item.PerformClick();
+			Command(form, text).PerformClick();
 			Application.DoEvents();
+		}
+
+		static MenuItem Command(Form form, string text)
+		{
+			return form.Menu.MenuItems.Cast<MenuItem>().SelectMany(m => new[] { m }.Concat(m.MenuItems.Cast<MenuItem>())).First(m => m.Text == text);
 		}
 
 		public virtual void Dispose()

@@ -65,15 +65,22 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
-		public void LogoutDropsTheSessionAndTheCache()
+		public void LogoutDropsTheSessionAndTheCacheAndEndsTheProgram()
 		{
 			Serve("Servers.cs", new XmlText("Servers", "x", false), "X-SessionID", "LDAP:abc");
-			Form form = Open("Servers.cs");
-			Click(form, "Logout");
+			RunAndClick("Logout");
 			Assert.Equal("Confirm Logout: Are you sure you want to logout?", Boxes.Single());
 			Assert.Null(Session.SessionID);
-			Assert.Equal("", File.ReadAllLines(State)[0]);
+			Assert.Equal(new[] { "", "127.0.0.1" }, File.ReadAllLines(State).Take(2));
 			Assert.Null(Cache.Get(Url("Servers.cs")));
+		}
+
+		[Fact]
+		public void ExitEndsTheProgramAndKeepsItsState()
+		{
+			Serve("Servers.cs", new XmlText("Servers", "x", false), "X-SessionID", "LDAP:abc");
+			RunAndClick("Exit");
+			Assert.Equal(new[] { "LDAP:abc", "127.0.0.1", Url("").Port.ToString() }, File.ReadAllLines(State).Take(3));
 		}
 
 		[Fact]

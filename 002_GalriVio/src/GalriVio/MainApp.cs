@@ -49,7 +49,8 @@ namespace GalriVio
 		{
 			Session.SaveState();
 			ServerFormHide();
-			Application.Exit();
+			// Ends the program as the Compact Framework's Exit does, without Closing events (Mono's Exit raises them).
+			Application.ExitThread();
 		}
 
 		public static void LogoutAndExit()
@@ -57,7 +58,7 @@ namespace GalriVio
 			Cache.Clear();
 			Session.ClearSession();
 			ServerFormHide();
-			Application.Exit();
+			Application.ExitThread();
 		}
 
 		public static bool ServerFormVisible()
