@@ -153,7 +153,7 @@ namespace Quamelor
 			}
 		}
 
-		public string ServerVersion { get { return GetRegString("ServerVersion", null); } }
+		public string ServerVersion { get { return GetRegString("ServerVersion", typeof(MobileAdminSettings).Assembly.GetName().Version.ToString(3)); } }
 
 		/// <summary>
 		/// The install folder, which holds web.config, Services.config, Devices.config, logs and bin.

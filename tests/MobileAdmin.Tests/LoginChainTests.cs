@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using HttpContext = System.Web.HttpContext;
 using Quamelor;
 using Quamelor.MobileAdmin;
@@ -109,6 +110,27 @@ namespace MobileAdmin.Tests
 			finally
 			{
 				MobileAdminSettings.Instance.SetRegValue("AuthenticationModule", null);
+			}
+		}
+
+		[Fact]
+		public void ServerWithoutAStoredVersionNamesAndComparesItsOwn()
+		{
+			MobileAdminSettings.Instance.SetRegValue("ServerVersion", null);
+			TestRequest request = new TestRequest("/quamelor/Servers.cs", "", null, null);
+			HttpContext context = request.Context();
+			new DispatchPage().ProcessRequest(context);
+			context.Response.Flush();
+			Assert.Equal("Quamelor/2.1.0", request.ResponseHeaders["IdoServer"]);
+
+			// the version check the licence check makes once the server is activated
+			MethodInfo check = typeof(ServerVerificationProxy).GetMethod("CheckVersion", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (string client in new[] { "2.1.7", "2.0.0" })
+			{
+				request = new TestRequest("/quamelor/Servers.cs", "", null, null);
+				request.Headers["User-Agent"] = "Quamelor/" + client;
+				context = request.Context();
+				Assert.Equal(client == "2.1.7", check.Invoke(new ServerVerificationProxy(null), new object[] { MobileAdminSettings.Instance.ServerVersion, context.Request, context.Response }));
 			}
 		}
 

@@ -49,7 +49,7 @@ namespace MobileAdmin.Tests
 	{
 		private string verb, path, query;
 		private byte[] body;
-		private Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public int Status;
 		public readonly Dictionary<string, string> ResponseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		public readonly StringBuilder Body = new StringBuilder();
@@ -60,10 +60,10 @@ namespace MobileAdmin.Tests
 			this.query = query;
 			verb = form == null ? "GET" : "POST";
 			body = Encoding.UTF8.GetBytes(form ?? "");
-			headers["Content-Type"] = "application/x-www-form-urlencoded";
-			headers["Content-Length"] = body.Length.ToString();
+			Headers["Content-Type"] = "application/x-www-form-urlencoded";
+			Headers["Content-Length"] = body.Length.ToString();
 			if (sessionID != null)
-				headers["X-SessionID"] = sessionID;
+				Headers["X-SessionID"] = sessionID;
 		}
 
 		public HttpContext Context()
@@ -86,21 +86,21 @@ namespace MobileAdmin.Tests
 		public override string GetKnownRequestHeader(int index)
 		{
 			string value;
-			headers.TryGetValue(GetKnownRequestHeaderName(index), out value);
+			Headers.TryGetValue(GetKnownRequestHeaderName(index), out value);
 			return value;
 		}
 
 		public override string GetUnknownRequestHeader(string name)
 		{
 			string value;
-			headers.TryGetValue(name, out value);
+			Headers.TryGetValue(name, out value);
 			return value;
 		}
 
 		public override string[][] GetUnknownRequestHeaders()
 		{
 			List<string[]> unknown = new List<string[]>();
-			foreach (KeyValuePair<string, string> header in headers)
+			foreach (KeyValuePair<string, string> header in Headers)
 				if (GetKnownRequestHeaderIndex(header.Key) < 0)
 					unknown.Add(new string[] { header.Key, header.Value });
 			return unknown.ToArray();
