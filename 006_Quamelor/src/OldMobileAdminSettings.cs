@@ -165,9 +165,11 @@ namespace Quamelor {
 
         bool isSaving = false;
         private void ConfigFileChanged(object sender, FileSystemEventArgs e) {
-            // A reload after the file was deleted would write it again.
-            if (!isSaving && File.Exists(webConfigFilename)) {
-                Refresh();
+            // A reload after the file was deleted would write it again: the installer deletes it under this lock.
+            lock (typeof(MobileAdminSettings)) {
+                if (!isSaving && File.Exists(webConfigFilename)) {
+                    Refresh();
+                }
             }
         }
 

@@ -165,7 +165,10 @@ namespace Quamelor.MobileAdmin
 				OldMobileAdminSettings oldMobileAdminSettings = new OldMobileAdminSettings( homeDirectory );
 				oldMobileAdminSettings.UpgradeRegistrySettings();
 				oldMobileAdminSettings.UpgradeServerSettings();
-				File.Delete( Path.Combine( homeDirectory, "MobileAdmin.config" ) );
+				lock( typeof( MobileAdminSettings ) )
+				{
+					File.Delete( Path.Combine( homeDirectory, "MobileAdmin.config" ) );
+				}
 			}
 		}
 
