@@ -64,26 +64,26 @@ namespace Quamelor
 
 		/// <summary>
 		/// The parts form one path, e.g. ("Server", "Windows") is "Server:Windows". A state set for
-		/// the user decides, else a group of the user that denies the path; a path that nothing
-		/// denies is allowed. Unset paths inherit their parent's state.
+		/// the user decides, else a group of the user that denies the path; only a path set ALLOW is
+		/// allowed, as the permission tree shows it (a checked box is ALLOW, an unchecked one unset).
 		/// </summary>
 		public bool HasPermission(ManagedUserInfo user, params string[] parts)
 		{
 			string path = string.Join(":", parts);
 			PermissionSet userSet = (PermissionSet)_userPermissions[user.Username];
-			PermissionSet.PermissionState state = (userSet == null) ? PermissionSet.PermissionState.UNDEFINED : userSet.GetInherited(path);
+			PermissionSet.PermissionState state = (userSet == null) ? PermissionSet.PermissionState.UNDEFINED : userSet[path];
 
 			if (state == PermissionSet.PermissionState.UNDEFINED)
 			{
 				foreach (string group in user.UserGroups)
 				{
 					PermissionSet groupSet = (PermissionSet)_groupPermissions[group];
-					PermissionSet.PermissionState groupState = (groupSet == null) ? PermissionSet.PermissionState.UNDEFINED : groupSet.GetInherited(path);
+					PermissionSet.PermissionState groupState = (groupSet == null) ? PermissionSet.PermissionState.UNDEFINED : groupSet[path];
 					if (groupState != PermissionSet.PermissionState.UNDEFINED && state != PermissionSet.PermissionState.DENY)
 						state = groupState;
 				}
 			}
-			return state != PermissionSet.PermissionState.DENY;
+			return state == PermissionSet.PermissionState.ALLOW;
 		}
 
 		public static PermissionPolicyGroup Load(XmlDocument doc, string name)

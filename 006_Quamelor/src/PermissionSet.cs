@@ -35,20 +35,6 @@ namespace Quamelor
 			_states.Clear();
 		}
 
-		/// <summary>
-		/// The state of the path, or else of its nearest parent that has one.
-		/// </summary>
-		public PermissionState GetInherited(string path)
-		{
-			PermissionState state = this[path];
-			while (state == PermissionState.UNDEFINED && path.IndexOf(':') >= 0)
-			{
-				path = path.Substring(0, path.LastIndexOf(':'));
-				state = this[path];
-			}
-			return state;
-		}
-
 		internal void ReadXml(XmlNode node)
 		{
 			foreach (XmlNode permission in node.SelectNodes("permission"))

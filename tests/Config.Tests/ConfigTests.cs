@@ -147,10 +147,9 @@ namespace Config.Tests
 		public void PolicyGroupUserSavesThePermissionTree()
 		{
 			Policy("bob");
-			Send("method=PolicyGroupUser&policy=p1&user=bob", @"Windows\TaskManager", "true", "Windows", "false");
-			PermissionSet permissions = (PermissionSet)P1.UserPermissions["bob"];
-			Assert.Equal(State.ALLOW, permissions["Server:Windows:TaskManager"]);
-			Assert.Equal(State.UNDEFINED, permissions["Server:Windows"]);
+			Send("method=PolicyGroupUser&policy=p1&user=bob", @"Windows\TaskManager", "true", "Windows", "true", @"Windows\Services", "false");
+			Assert.Equal(State.ALLOW, ((PermissionSet)P1.UserPermissions["bob"])["Server:Windows:TaskManager"]);
+			Assert.False(P1.HasPermission(Store.GetUserInfo("bob"), "Server:Windows:Services"));
 		}
 
 		[Fact]

@@ -121,8 +121,8 @@ namespace Quamelor.Tests
 			PermissionPolicyGroup policy = new PermissionPolicyGroup("branch");
 			policy.AddGroup("ops");
 			policy.AddUser("bob");
-			((PermissionSet)policy.GroupPermissions["ops"])["Server"] = PermissionSet.PermissionState.DENY;
-			((PermissionSet)policy.GroupPermissions["ops"])["Server:Windows"] = PermissionSet.PermissionState.ALLOW;
+			((PermissionSet)policy.GroupPermissions["ops"])["Server:Windows:Services"] = PermissionSet.PermissionState.ALLOW;
+			((PermissionSet)policy.GroupPermissions["ops"])["Server:Windows:Ping"] = PermissionSet.PermissionState.ALLOW;
 			((PermissionSet)policy.UserPermissions["bob"])["Server:Windows:Services"] = PermissionSet.PermissionState.DENY;
 			Store.SetPolicyGroup(policy);
 			ManagedServerInfo server = new ManagedServerInfo("web1");
