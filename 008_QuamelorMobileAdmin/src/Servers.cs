@@ -426,6 +426,7 @@ namespace Quamelor.MobileAdmin
                         SD_Close( handle );
                         response.StatusCode = 400;
                         XmlPopup loginOk = new XmlPopup( GetLocalString( "PASSCODE Accepted." ), "?auth=displayWindowsLogin&login=" + login );
+                        SetSessionIDCredentials( login as string );
                         loginOk.WriteResponse( response );
                         break;
                     case RSALoginModule.AceResults.ACE_UNDEFINED_NEXT_PASSCODE:

@@ -127,6 +127,9 @@ namespace Login.Tests
 			AssertRefused(Send(new RSALoginModule(new LDAPLoginModule(null)), next, null, field + "333333", out authenticated), "Access denied.");
 			TestRequest right = Send(new RSALoginModule(new LDAPLoginModule(null)), next, null, field + "222222", out authenticated);
 			Assert.Contains("PASSCODE Accepted.", right.Body.ToString());
+			LoginModule chain = new RSALoginModule(new LDAPLoginModule(null));
+			Send(chain, "", right.ResponseHeaders["X-SessionID"] + " " + LdapSession(), null, out authenticated);
+			Assert.Equal("frank", chain.UserIDs[LoginModule.RSA]);
 		}
 
 		[Fact]
