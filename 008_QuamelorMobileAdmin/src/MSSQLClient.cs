@@ -36,7 +36,7 @@ override protected void DispatchMethod() {
 		// SQL errors show the server's message text to the user.
 		if (sqle != null) {
 			Response.StatusCode = 400;
-			XmlPopup popup = new XmlPopup(GetLocalString("Error"), sqle.Message);
+			XmlPopup popup = new XmlPopup(GetLocalString("Error"), sqle.Message, null);
 			popup.WriteResponse(Response);
 		} else if (e.ToString().IndexOf("MDAC") >= 0) {
 			Response.StatusCode = 400;

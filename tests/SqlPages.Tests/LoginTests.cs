@@ -16,6 +16,8 @@ namespace SqlPages.Tests
 			Assert.Contains(L("Confirm password must match"), Sql("DoNewLogin", L("Name"), "report", L("Password"), "a", L("Confirm Password"), "b",
 				L("Default Database"), "Sales"));
 			Sql("DoNewLogin", L("Name"), "report", L("Password"), "r3port", L("Confirm Password"), "r3port", L("Default Database"), "Sales");
+			Assert.Contains("label=\"The server principal 'report' already exists.", Sql("DoNewLogin", L("Name"), "report", L("Password"), "r3port",
+				L("Confirm Password"), "r3port", L("Default Database"), "Sales"));
 			Assert.Contains("<item label=\"Sales\" selected=\"true\"", Sql("ViewLogin&login=report"));
 			Sql("SaveLogin&login=report", L("Default Database"), "msdb");
 			Assert.Equal(new[] { "msdb" }, Rows("master", "select dbname from syslogins where name = 'report'"));
