@@ -180,6 +180,7 @@ namespace Quamelor.MobileAdmin
 				}
 			}
 			form.AddTextfield(GetLocalString("IP Addresses"), list, false);
+			form.AddSubmit(GetLocalString("Save"));
 
 			if (multiDoc != null)
 			{

@@ -18,6 +18,7 @@ namespace NetPages.Tests
 		public void ClearsTheCacheAndScavengesFromHome()
 		{
 			string home = Page<DNSManager>("");
+			Assert.Contains("\"DNS on SAMPLESRV\"", home);
 			Assert.Contains("method=ClearServerCache", home);
 			Assert.Contains("method=ScavengeRecords", home);
 			Assert.Contains(L("Cache Cleared"), Page<DNSManager>("method=ClearServerCache", "command", "clear"));
@@ -33,7 +34,9 @@ namespace NetPages.Tests
 		{
 			Page<DNSManager>("method=ServerInterfaces", L("Listen On"), "some", L("IP Addresses"), "192.168.1.5, 192.168.1.6");
 			Assert.Contains("ListenAddresses=\"192.168.1.5|192.168.1.6\"", File.ReadAllText(DataFile));
-			Assert.Contains("value=\"192.168.1.5, 192.168.1.6\"", Page<DNSManager>("method=ServerInterfaces"));
+			string form = Page<DNSManager>("method=ServerInterfaces");
+			Assert.Contains("value=\"192.168.1.5, 192.168.1.6\"", form);
+			Assert.Contains("<submit label=\"" + L("Save") + "\"", form);
 		}
 
 		[Fact]
