@@ -519,7 +519,15 @@ namespace Quamelor.MobileAdmin
                 MethodInfo methodInfo = GetType().GetMethod( method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[ 0 ], new ParameterModifier[ 0 ] );
                 if ( methodInfo != null && !methodInfo.IsSpecialName && typeof( MobileAdminDocument ).IsAssignableFrom( methodInfo.ReturnType ) )
                 {
-                    result = (MobileAdminDocument) methodInfo.Invoke( this, new object[ 0 ] );
+                    try
+                    {
+                        result = (MobileAdminDocument) methodInfo.Invoke( this, new object[ 0 ] );
+                    }
+                    catch ( TargetInvocationException e )
+                    {
+                        // the page's handlers look for the method's own exception
+                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( e.InnerException ).Throw();
+                    }
                 }
             }
             else

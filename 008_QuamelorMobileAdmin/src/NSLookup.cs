@@ -68,6 +68,10 @@ namespace Quamelor.MobileAdmin
                 XmlPopup myxmlPopup = new XmlPopup (String.Format (GetLocalString ("CannotAccessAdminShare"), ServerName));
                 myxmlPopup.WriteResponse (Response);
             }
+            catch (WMIPageException) 
+            {
+                throw;
+            }
             catch (Exception oExcept) 
             {
                 XmlPopup myxmlPopup = new XmlPopup (String.Format (GetLocalString ("Unknown Error"), oExcept.Message));

@@ -611,6 +611,10 @@ namespace Quamelor.MobileAdmin
                 this.LogAudit( str, strArray1 );
                 document = new XmlPopup( string.Format( GetLocalString( "Success" ), command, processid ) );
             }
+            catch( WMIPageException )
+            {
+                throw;
+            }
             catch( Exception ex )
             {
                 document = new XmlPopup( ex.Message );

@@ -52,6 +52,13 @@ namespace MiscPages.Tests
 		}
 
 		[Fact]
+		public void APageBeforeTheLoginOffersTheLogin()
+		{
+			Assert.Matches("<popup title=\"Exception: Authentication Incomplete\"[^>]*method=DisplayLogin", Page("method=DisplayGlobalSettings"));
+			Assert.Equal(400, Status);
+		}
+
+		[Fact]
 		public void SummaryShowsTheDevicesState()
 		{
 			Login("Administrator", "Sample#2008");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Quamelor;
 using Quamelor.MobileAdmin;
@@ -31,6 +32,20 @@ namespace NetPages.Tests
 			string page = Page<RunProgram>("method=Run", L("Program Name"), "cmd.exe /c echo done> C:\\Shared\\run.txt");
 			Assert.Matches("process ID [0-9]+", page);
 			Assert.Equal("done", File.ReadAllText(Shared("Shared/run.txt")).Trim());
+		}
+
+		[Fact]
+		public void AUserWithoutWmiRightsGetsOnlyThePermissionPopup()
+		{
+			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+			admin.SetCredentials("SAMPLESRV", "guest", "guest");
+			admin.Save();
+			foreach (string page in new[] { Page<RunProgram>("method=Run", L("Program Name"), "cmd.exe"),
+				Page<NSLookup>("", L("Hostname or IP"), "localhost", L("Query Type"), "A"), Page<NetSend>("method=SendMessage", L("Message"), "hi") })
+			{
+				Assert.Contains(L("Service Permission Denied", "Access denied"), page);
+				Assert.Single(Regex.Matches(page, "<popup"));
+			}
 		}
 
 		[Fact]
