@@ -73,6 +73,13 @@ namespace MiscPages.Tests
 		}
 
 		[Fact]
+		public void FormValueLikeMarkupPassesAsInAspNet2()
+		{
+			string answer = host.Send("Http.cs", "url", "http://127.0.0.1:" + host.Port + "/quamelor/Default.aspx", "method", "GET", "body", "<System Assigned>");
+			Assert.Contains("&lt;System Assigned&gt;</textarea>", answer);
+		}
+
+		[Fact]
 		public void DefaultPageRendersTheServersUrls()
 		{
 			string page = host.Send("Default.aspx");
