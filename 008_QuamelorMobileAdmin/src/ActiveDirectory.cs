@@ -1559,6 +1559,7 @@ namespace Quamelor.MobileAdmin
 			// that would otherwise split the RDN.
 			DirectoryEntry newUser = entry.Children.Add("CN=\"" + username + "\"","user");
 			newUser.Properties["objectClass"].Value = "user"; // as for a new group
+			newUser.Properties["objectCategory"].Value = "user";
 			newUser.Properties["name"].Value = username;
 			changeValue(newUser,"displayName",username);
 			changeValue(newUser,"sn",Request.Form[GetLocalString("Last name")]);
@@ -1582,6 +1583,7 @@ namespace Quamelor.MobileAdmin
 			DirectoryEntry newGroup = entry.Children.Add("CN=" + groupName, "group");
 			newGroup.Properties["objectClass"].Value = "group"; // Mono's Children.Add sends no object class
 			newGroup.Properties["name"].Value = groupName; // nor does slapd, unlike AD, give the new object its name
+			newGroup.Properties["objectCategory"].Value = "group"; // or its category, which Find and the member searches match
 			changeValue(newGroup,"sAMAccountName",Request.Form[GetLocalString("Group name prew2k")]);
 			int toSet = 0;
 			if (Request.Form[GetLocalString("Group type")] == GetLocalString("SecurityDomainlocal")) {

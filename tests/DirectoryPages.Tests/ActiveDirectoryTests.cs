@@ -72,6 +72,16 @@ namespace DirectoryPages.Tests
 			string group = On(Ldap("cn=Helpdesk,cn=Users," + Domain), null);
 			Assert.Contains("value=\"helpdesk\"", group);
 			Assert.Contains(L("DistributionUniversal"), group);
+			Assert.Contains("label=\"Helpdesk\"", On(Ldap(Domain), "find", L("Name"), "help", L("Find only"), L("FindUsersAndGroups")));
+		}
+
+		[Fact]
+		public void NewUserAndGroupAreFoundAsMembers()
+		{
+			On(Ldap("cn=Users," + Domain), "newuser", L("First name"), "Dana", L("Last name"), "Doe", L("Logon name"), "dana@ad", L("Logon name prew2k"), "dana");
+			On(Ldap("cn=Users," + Domain), "newgroup", L("Group name"), "Ops", L("Group name prew2k"), "ops", L("Group type"), L("SecurityGlobal"));
+			Assert.Contains(L("Added Member", "Dana Doe", "Staff"), On(Staff, "addmember", L("Name"), "dana"));
+			Assert.Contains(L("Added Member", "Ann Smith", "Ops"), On(Ann, "addmemberof", L("Name"), "ops"));
 		}
 
 		[Fact]
