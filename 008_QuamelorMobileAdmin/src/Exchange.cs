@@ -1397,7 +1397,7 @@ namespace Quamelor.MobileAdmin
 					{
 						if (value.ToString() == "")
 						{
-							coll.Clear();
+							coll.Value = null; // Mono's DirectoryEntry commits no Clear()
 						}
 						else
 						{

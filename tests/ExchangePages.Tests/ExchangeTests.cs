@@ -24,7 +24,7 @@ namespace ExchangePages.Tests
 			Assert.Contains("Message Delivery", Ex("GlobalSettings", "cn=Global Settings," + Org));
 			Assert.Contains("10240", Ex("DeliveryConfig", Delivery));
 			Assert.Contains(L("Saved"), Ex("DeliveryConfig", Delivery, "", L("Delivery Max Out"), "2048",
-				L("Delivery Max In"), "4096", L("Delivery Max Recipients"), "100"));
+				L("Delivery Max In"), "4096", L("Delivery Max Recipients"), ""));
 			string form = Ex("DeliveryConfig", Delivery);
 			Assert.Contains("2048", form);
 			Assert.Contains("4096", form);
@@ -72,13 +72,15 @@ namespace ExchangePages.Tests
 			string form = Ex("PrivateStoreProperties", Mailboxes);
 			Assert.Contains("priv1.edb", form);
 			Assert.Contains("value=\"30\"", form);
-			Assert.Contains(L("Saved"), Ex("PrivateStoreProperties", Mailboxes, "", L("Issue warning at"), "90000",
+			Assert.Contains(L("Saved"), Ex("PrivateStoreProperties", Mailboxes, "", L("Issue warning at"), "",
 				L("Prohibit send at"), "95000", L("Prohibit send and receive at"), "99000",
 				L("Keep deleted items for"), "14", L("Keep deleted mailboxes for"), ""));
 			form = Ex("PrivateStoreProperties", Mailboxes);
 			Assert.Contains("value=\"95000\"", form);
 			Assert.Contains("value=\"14\"", form);
 			Assert.DoesNotContain("value=\"30\"", form);
+			Assert.DoesNotContain("100000", form);
+			Assert.Contains("value=\"7\"", Ex("PrivateStoreProperties", "cn=Second Store," + Storage));
 		}
 
 		[Fact]
@@ -93,6 +95,15 @@ namespace ExchangePages.Tests
 			string box = Ex("Mailbox", "cn=Ann Smith,cn=Users,dc=ad,dc=quamelor,dc=test");
 			Assert.Contains("AD\\asmith", box);
 			Assert.Contains("52480", box);
+			Assert.Contains("value=\"1024\"", Ex("Mailbox", "cn=Carl Young,cn=Users,dc=ad,dc=quamelor,dc=test"));
+		}
+
+		[Fact]
+		public void NetSendReachesTheServer()
+		{
+			Quamelor.MobileAdminSettings.Instance.SetRegValue("SharesFolder", Home);
+			Assert.Contains(L("Send Success"), Send<NetSend>("server=EXCH01&method=SendMessage", L("Message"), "Backup at 5"));
+			Assert.Contains("Backup at 5", System.IO.File.ReadAllText(Home + "/EXCH01/Messenger.txt"));
 		}
 
 		[Fact]
