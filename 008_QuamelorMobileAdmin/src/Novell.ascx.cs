@@ -1252,7 +1252,7 @@ namespace Quamelor.MobileAdmin
 				
 				connection.Modify(name, mods2);
 
-				XmlPopup pop = new XmlPopup(string.Format(GetLocalString("Added member", new object[0]), getName(name), getName(entry.DN)), CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
+				XmlPopup pop = new XmlPopup(string.Format(GetLocalString("Added member", new object[0]), getName(entry.DN), getName(name)), CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
 				pop.AddClearCache(CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
 				pop.AddClearCache(CreateUrl(new MobileAdminCommand(DisplayMembers), "object", name));
 
@@ -1288,7 +1288,7 @@ namespace Quamelor.MobileAdmin
 			
 			connection.Modify(name, mods2);
 
-			XmlPopup pop = new XmlPopup(string.Format(GetLocalString("Removed Member", new object[0]), getName(name), getName(entry)), CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
+			XmlPopup pop = new XmlPopup(string.Format(GetLocalString("Removed Member", new object[0]), getName(entry), getName(name)), CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
 			pop.AddClearCache(CreateUrl(new MobileAdminCommand(DisplayMembership), "object", entry.DN));
 			pop.AddClearCache(CreateUrl(new MobileAdminCommand(DisplayMembers), "object", name));
 			return pop;

@@ -134,10 +134,10 @@ namespace DirectoryPages.Tests
 		public void MembershipIsAddedAndRemoved()
 		{
 			Assert.Contains("label=\"staffgroup\"", On(Jdoe, "DisplayMembership"));
-			Assert.Contains(L("Added member", "staffgroup", "mroe"), On(Mroe, "DoAddMembership", L("Object name:"), Group));
+			Assert.Contains(L("Added member", "mroe", "staffgroup"), On(Mroe, "DoAddMembership", L("Object name:"), Group));
 			Assert.Contains("label=\"staffgroup\"", On(Mroe, "DisplayMembership"));
 			Assert.Contains("label=\"mroe\"", On(Group, "DisplayMembers"));
-			Nds("object=" + Q(Mroe) + "&method=DoRemoveMembership&membership=" + Q(Group), "command", "removeMembership");
+			Assert.Contains(L("Removed Member", "mroe", "staffgroup"), Nds("object=" + Q(Mroe) + "&method=DoRemoveMembership&membership=" + Q(Group), "command", "removeMembership"));
 			Assert.DoesNotContain("staffgroup", On(Mroe, "DisplayMembership"));
 			Assert.DoesNotContain("mroe", On(Group, "DisplayMembers"));
 		}

@@ -20,5 +20,13 @@ namespace Resources.Tests
 			Assert.Equal("Run Program on host.test", new RunProgram().GetLocalString("Title", "host.test"));
 			Assert.Equal("Title", new NetSend().GetLocalString("Title"));
 		}
+
+		[Fact]
+		public void PageTextIsASentenceNotItsKey()
+		{
+			foreach (string key in new[] { "Directions", "Send Success", "No Tasks", "Schedule Saved", "Created Exclusion", "Created Reservation",
+				"Reservation Creation Failed", "Lease Duration Limited", "MX Mail Server Name", "Start task title", "Password Description" })
+				Assert.NotEqual(key, new Servers().GetLocalString(key));
+		}
 	}
 }
