@@ -239,7 +239,7 @@ namespace SqlServer
 			if (Database != "msdb")
 				throw new SqlError(2812, 16, "Could not find stored procedure.");
 			List<object[]> rows = Query("select job_id, name, current_execution_status from sysjobs where job_id = @p0 or name = @p1",
-				Arg("job_id", 0) ?? "", Arg("job_name") ?? "");
+				Arg("job_id", 0) ?? "", Arg("job_name"));
 			if (rows.Count == 0)
 				throw NoJob();
 			return rows[0];

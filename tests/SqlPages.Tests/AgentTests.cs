@@ -40,11 +40,14 @@ namespace SqlPages.Tests
 		[Fact]
 		public void SavesAndDeletesAJob()
 		{
-			Sql(Job("SaveJob"), L("Name"), "Nightly backup", L("Enabled"), "false", L("Description"), "Sales to disk");
-			Assert.Equal(new[] { "Nightly backup|0|Sales to disk" },
-				Rows("msdb", "select name || '|' || enabled || '|' || description from sysjobs where job_id = '" + Backup + "'"));
+			Sql(Job("SaveJob"), L("Name"), "", L("Enabled"), "false", L("Description"), "Sales to disk");
+			string saved = "select name || '|' || enabled || '|' || description from sysjobs where job_id = '" + Backup + "'";
+			Assert.Equal(new[] { "|0|Sales to disk" }, Rows("msdb", saved));
+			Sql("DeleteJob&jobid=7A1B2C3D-4E5F-4071-8293-A4B5C6D7E8F9", "command", "delete");
+			Assert.DoesNotContain("Purge old orders", Sql("SQLJobs"));
+			Assert.Equal(new[] { "|0|Sales to disk" }, Rows("msdb", saved));
 			Sql(Job("DeleteJob"), "command", "delete");
-			Assert.DoesNotContain("Nightly", Sql("SQLJobs"));
+			Assert.Empty(Rows("msdb", saved));
 		}
 
 		[Fact]
