@@ -644,6 +644,7 @@ namespace Quamelor
 				// if can authenticate under login and password then it is a domain controller
 				rootDSE = new DirectoryEntry("LDAP://" + server.Hostname + @"/RootDSE", strLogin, strPassword, 
 					System.DirectoryServices.AuthenticationTypes.Secure | System.DirectoryServices.AuthenticationTypes.Sealing );
+				string rootName = rootDSE.Name; // Mono reads the root DSE's attributes only on this first call
 				if (rootDSE.Properties["configurationNamingContext"].Count > 0)
 				{
 					// appears to be AD
