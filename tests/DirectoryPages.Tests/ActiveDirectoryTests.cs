@@ -24,6 +24,14 @@ namespace DirectoryPages.Tests
 		}
 
 		[Fact]
+		public void TheServersMenuOffersActiveDirectoryAndNovell()
+		{
+			string menu = Send<Servers>("server=" + Q(Server));
+			Assert.Contains("label=\"" + L<Servers>("Active Directory") + "\"", menu);
+			Assert.Contains("label=\"" + L<Servers>("Novell Console") + "\"", menu);
+		}
+
+		[Fact]
 		public void BrowseStartsAtTheDefaultNamingContext()
 		{
 			string home = Ad("");
