@@ -57,7 +57,7 @@ namespace Wmi.Tests
 			Page("server=SAMPLESRV&command=credentials", "Connect as", "Administrator", "Password", "Sample#2008");
 			PermissionPolicyGroup policy = new PermissionPolicyGroup("No services");
 			policy.AddUser("admin");
-			((PermissionSet)policy.UserPermissions["admin"])["Server:Windows:Services"] = PermissionSet.PermissionState.DENY;
+			((PermissionSet)policy.UserPermissions["admin"])["Server:Windows:TaskManager"] = PermissionSet.PermissionState.ALLOW;
 			ServerSettings.Instance.SetPolicyGroup(policy);
 			ManagedServerInfo server = ServerSettings.Instance.GetServerInfo("SAMPLESRV");
 			server.Policy = policy;
