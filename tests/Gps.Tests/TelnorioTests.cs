@@ -79,6 +79,8 @@ namespace Gps.Tests
 			{
 				Process device = Harness.Device("COM5");
 				Form1 form = Open(server.Port, mode);
+				object conf = Harness.Get(form, "conf");
+				conf.GetType().GetField("cn_buffergps").SetValue(conf, true); // each report beeps
 				try
 				{
 					Click(form, "ButtonEx6_Click");
@@ -92,6 +94,10 @@ namespace Gps.Tests
 					Close(form);
 					device.Kill();
 				}
+				// the beeps leave no thread spinning after Stop
+				TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+				System.Threading.Thread.Sleep(1000);
+				Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
 			}
 		}
 
