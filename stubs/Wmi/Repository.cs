@@ -22,7 +22,9 @@ namespace System.Management
 		private const string LocalRepository =
 			"<server><namespace name='root\\cimv2'><class name='Win32_Process' key='Handle'>" +
 			"<property name='ProcessId' type='uint32'/><property name='ParentProcessId' type='uint32'/>" +
-			"<property name='Name' type='string'/><property name='WorkingSetSize' type='uint64'/></class>" +
+			"<property name='Name' type='string'/><property name='WorkingSetSize' type='uint64'/>" +
+			"<property name='UserModeTime' type='uint64'/><property name='KernelModeTime' type='uint64'/>" +
+			"<property name='HandleCount' type='uint32'/><property name='ThreadCount' type='uint32'/></class>" +
 			"<class name='Win32_OperatingSystem' key='Name'/><class name='Win32_TimeZone' key='StandardName'>" +
 			"<property name='Bias' type='sint32'/><property name='DaylightBias' type='sint32'/></class></namespace>" +
 			"<namespace name='root\\default'/></server>";
@@ -32,6 +34,7 @@ namespace System.Management
 		private string file;
 		private XmlDocument doc;
 		private DateTime stamp;
+		private XmlElement processes; // this machine's processes as the last query read them
 		internal readonly bool Local;
 
 		private WmiStore(string file, bool local)
@@ -191,7 +194,9 @@ namespace System.Management
 			return classes;
 		}
 
-		internal XmlNodeList Instances(XmlElement cls)
+		/// <summary>The class's instances; this machine's processes are read anew for a query, a method call finds its
+		/// process in the last query's snapshot.</summary>
+		internal XmlNodeList Instances(XmlElement cls, bool query = true)
 		{
 			if (!Local || cls.SelectNodes("instance").Count > 0)
 				return cls.SelectNodes("instance");
@@ -200,8 +205,9 @@ namespace System.Management
 			switch (cls.GetAttribute("name"))
 			{
 				case "Win32_Process":
-					LiveProcesses(live);
-					break;
+					if (query || processes == null)
+						LiveProcesses(processes = live);
+					return processes.SelectNodes("instance");
 				case "Win32_OperatingSystem":
 					instance.SetAttribute("Name", Environment.OSVersion.VersionString);
 					instance.SetAttribute("Caption", Environment.OSVersion.VersionString);
@@ -235,7 +241,12 @@ namespace System.Management
 					instance.SetAttribute("Name", process.ProcessName);
 					instance.SetAttribute("WorkingSetSize", process.WorkingSet64.ToString());
 					string stat = File.ReadAllText("/proc/" + process.Id + "/stat");
-					instance.SetAttribute("ParentProcessId", stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+					string[] fields = stat.Substring(stat.LastIndexOf(')') + 1).Split(' '); // from the state on, after a space
+					instance.SetAttribute("ParentProcessId", fields[2]);
+					instance.SetAttribute("UserModeTime", (long.Parse(fields[12]) * 100000).ToString()); // clock ticks of 10 ms
+					instance.SetAttribute("KernelModeTime", (long.Parse(fields[13]) * 100000).ToString());
+					instance.SetAttribute("ThreadCount", fields[18]);
+					instance.SetAttribute("HandleCount", Directory.GetFileSystemEntries("/proc/" + process.Id + "/fd").Length.ToString());
 				}
 				catch (Exception)
 				{
@@ -366,7 +377,7 @@ namespace System.Management
 		{
 			Dictionary<string, string> keys = path.Keys;
 			foreach (XmlElement c in Classes(ns, path.ClassName))
-				foreach (XmlElement instance in Instances(c))
+				foreach (XmlElement instance in Instances(c, false))
 				{
 					bool match = true;
 					foreach (string key in KeyNames(c))

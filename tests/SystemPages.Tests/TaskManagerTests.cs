@@ -25,6 +25,16 @@ namespace SystemPages.Tests
 		}
 
 		[Fact]
+		public void ListsAndShowsThisMachinesProcesses()
+		{
+			int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
+			Assert.Contains("<item label=\"1 - ", Send<TaskManager>("server=localhost&method=DisplayProcesses"));
+			string page = Send<TaskManager>("server=localhost&method=DisplayProcess&pid=" + pid);
+			Assert.Contains("label=\"" + L("Threads") + "\"", page);
+			Assert.Contains("label=\"" + L("Handles") + "\"", page);
+		}
+
+		[Fact]
 		public void EndsAProcess()
 		{
 			string page = Page<TaskManager>("method=KillProcess&pid=1612", "command", "kill");
