@@ -250,6 +250,8 @@ namespace System.Management
 				}
 				catch (Exception)
 				{
+					if (!Directory.Exists("/proc/" + process.Id))
+						continue; // it ended while it was read: a real WMI lists only the processes it could read
 				}
 				live.AppendChild(instance);
 			}
