@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using MobileAdmin.Tests;
 using Quamelor;
-using Quamelor.SharedMemory;
 using Xunit;
 
 namespace GalriVio.Tests
@@ -19,7 +17,13 @@ namespace GalriVio.Tests
 	{
 		class Install : ServerTest
 		{
-			public static string Registry { get { return RegistryStore; } }
+			/// <summary>The request the client sends, run by the work process.</summary>
+			public HttpResponseWrapper Run(string method, Uri url, byte[] body)
+			{
+				string type = "Quamelor.MobileAdmin." + Path.GetFileNameWithoutExtension(url.AbsolutePath);
+				NameValueCollection form = method == "POST" ? new NameValueCollection(System.Web.HttpUtility.ParseQueryString(System.Text.Encoding.UTF8.GetString(body))) : new NameValueCollection();
+				return RunWorkProcess(type, "admin", new HttpRequestWrapper(method, url.ToString(), new NameValueCollection(), new NameValueCollection(System.Web.HttpUtility.ParseQueryString(url.Query)), body, form));
+			}
 		}
 
 		readonly Install install = new Install();
@@ -28,32 +32,7 @@ namespace GalriVio.Tests
 		{
 			ServerSettings.Instance.SetServerInfo(new ManagedServerInfo("localhost"));
 			ServerSettings.Instance.AddServerUser("admin", "localhost");
-			Pages = Run;
-		}
-
-		static HttpResponseWrapper Run(string method, Uri url, byte[] body)
-		{
-			string type = "Quamelor.MobileAdmin." + Path.GetFileNameWithoutExtension(url.AbsolutePath);
-			NameValueCollection form = method == "POST" ? new NameValueCollection(System.Web.HttpUtility.ParseQueryString(System.Text.Encoding.UTF8.GetString(body))) : new NameValueCollection();
-			HttpRequestWrapper request = new HttpRequestWrapper(method, url.ToString(), new NameValueCollection(), new NameValueCollection(System.Web.HttpUtility.ParseQueryString(url.Query)), body, form);
-			string name = "Client" + Guid.NewGuid().ToString("N");
-			using (Segment segment = new Segment(name, SharedMemoryCreationFlag.OpenOrCreate))
-			{
-				ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(PageTests).Assembly.Location), "MobileAdminWorkProcess.exe"), name);
-				info.UseShellExecute = false;
-				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Install.Registry;
-				using (Process process = Process.Start(info))
-				{
-					foreach (string data in new[] { "Quamelor.MobileAdmin", type, "admin", "admin", "secret" })
-						segment.SetData(data);
-					segment.SetData(request.Serialize());
-					segment.WaitForInitialWrite(60000);
-					segment.GetData();
-					HttpResponseWrapper response = HttpResponseWrapper.Deserialize(segment.GetRawData());
-					process.WaitForExit(10000);
-					return response;
-				}
-			}
+			Pages = install.Run;
 		}
 
 		public override void Dispose()

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Resources;
 using System.Text;
 using System.Web;
 using Microsoft.Win32;
 using Quamelor;
+using Quamelor.MobileAdmin;
+using Quamelor.SharedMemory;
+using Xunit;
 
 namespace MobileAdmin.Tests
 {
@@ -33,6 +38,47 @@ namespace MobileAdmin.Tests
 			{
 				Type handler = typeof(Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
 				return (string)handler.GetProperty("MachineStore", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+			}
+		}
+
+		/// <summary>The page text for a resource key, as GetLocalString gives it.</summary>
+		protected static string L(string key, params object[] args)
+		{
+			return string.Format(new ResourceManager("Quamelor.MobileAdmin.Common", typeof(BasePage).Assembly).GetString(key), args);
+		}
+
+		/// <summary>
+		/// Starts the work process of the test's build folder as DispatchPage.RunWorkProcess does, and writes it the
+		/// page type, the user "admin" logged in as login, and the request; the segment then carries its answer.
+		/// </summary>
+		protected Segment StartWorkProcess(string pageType, string login, byte[] request, out Process process)
+		{
+			string name = "Ido" + Guid.NewGuid().ToString("N");
+			Segment segment = new Segment(name, SharedMemoryCreationFlag.OpenOrCreate);
+			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "MobileAdminWorkProcess.exe"), name);
+			info.UseShellExecute = false;
+			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
+			process = Process.Start(info);
+			foreach (string data in new[] { "Quamelor.MobileAdmin", pageType, "admin", login, "secret" })
+				segment.SetData(data);
+			segment.SetData(request);
+			return segment;
+		}
+
+		/// <summary>Runs one request through the work process; returns its response once it has ended.</summary>
+		protected Quamelor.HttpResponseWrapper RunWorkProcess(string pageType, string login, Quamelor.HttpRequestWrapper request)
+		{
+			Process process;
+			using (Segment segment = StartWorkProcess(pageType, login, request.Serialize(), out process))
+			using (process)
+			{
+				segment.WaitForInitialWrite(60000);
+				string answer = segment.GetData();
+				if (answer != "[SUCCESS]")
+					Assert.Fail(answer + " " + segment.GetData());
+				Quamelor.HttpResponseWrapper response = Quamelor.HttpResponseWrapper.Deserialize(segment.GetRawData());
+				process.WaitForExit(10000);
+				return response;
 			}
 		}
 

@@ -19,20 +19,7 @@ namespace MobileAdmin.Tests
 
 		private Segment Start(string pageType, byte[] request)
 		{
-			string name = "Ido" + DateTime.Now.Ticks.ToString("X");
-			Segment segment = new Segment(name, SharedMemoryCreationFlag.OpenOrCreate);
-			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(WorkProcessTests).Assembly.Location), "MobileAdminWorkProcess.exe"), name);
-			info.UseShellExecute = false;
-			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
-			workProcess = Process.Start(info);
-
-			segment.SetData("Quamelor.MobileAdmin");
-			segment.SetData(pageType);
-			segment.SetData("admin");
-			segment.SetData(@".\admin");
-			segment.SetData("secret");
-			segment.SetData(request);
-			return segment;
+			return StartWorkProcess(pageType, @".\admin", request, out workProcess);
 		}
 
 		private static byte[] Request(string url)

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Specialized;
-using System.Diagnostics;
 using System.IO;
-using System.Resources;
 using System.Text;
 using HttpUtility = System.Web.HttpUtility;
 using MobileAdmin.Tests;
 using Quamelor;
 using Quamelor.MobileAdmin;
-using Quamelor.SharedMemory;
 using Xunit;
 
 namespace Pages.Tests
@@ -37,12 +34,6 @@ namespace Pages.Tests
 			File.Copy(Path.Combine(Bin, name), Path.Combine(Home, name));
 		}
 
-		/// <summary>The page text for a resource key, as GetLocalString gives it.</summary>
-		protected static string L(string key, params object[] args)
-		{
-			return string.Format(new ResourceManager("Quamelor.MobileAdmin.Common", typeof(BasePage).Assembly).GetString(key), args);
-		}
-
 		/// <summary>GET query, or POST query with the form given as name, value pairs; returns the response body.</summary>
 		protected string Send<T>(string query, params string[] form) where T : BasePage
 		{
@@ -56,27 +47,9 @@ namespace Pages.Tests
 		{
 			HttpRequestWrapper request = new HttpRequestWrapper(method, "http://localhost/quamelor/" + typeof(T).Name + ".cs?" + query,
 				new NameValueCollection(), new NameValueCollection(HttpUtility.ParseQueryString(query)), body, form);
-			string name = "Page" + Guid.NewGuid().ToString("N");
-			using (Segment segment = new Segment(name, SharedMemoryCreationFlag.OpenOrCreate))
-			{
-				ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Bin, "MobileAdminWorkProcess.exe"), name);
-				info.UseShellExecute = false;
-				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryStore;
-				using (Process process = Process.Start(info))
-				{
-					foreach (string data in new[] { "Quamelor.MobileAdmin", typeof(T).FullName, "admin", "admin", "secret" })
-						segment.SetData(data);
-					segment.SetData(request.Serialize());
-					segment.WaitForInitialWrite(60000);
-					string answer = segment.GetData();
-					if (answer != "[SUCCESS]")
-						Assert.Fail(answer + " " + segment.GetData());
-					HttpResponseWrapper response = HttpResponseWrapper.Deserialize(segment.GetRawData());
-					process.WaitForExit(10000);
-					Status = response.StatusCode;
-					return Encoding.UTF8.GetString(((MemoryStream)response.OutputStream).ToArray());
-				}
-			}
+			HttpResponseWrapper response = RunWorkProcess(typeof(T).FullName, "admin", request);
+			Status = response.StatusCode;
+			return Encoding.UTF8.GetString(((MemoryStream)response.OutputStream).ToArray());
 		}
 	}
 }

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
-using System.Resources;
 using System.Text;
 using MobileAdmin.Tests;
 using Quamelor;
@@ -71,11 +70,6 @@ namespace Wmi.Tests
 			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
 			admin.SetCredentials("SAMPLESRV", username, password);
 			admin.Save();
-		}
-
-		protected static string L(string key, params object[] args)
-		{
-			return string.Format(new ResourceManager("Quamelor.MobileAdmin.Common", typeof(BasePage).Assembly).GetString(key), args);
 		}
 
 		/// <summary>Runs the job in a page for the server (none: this machine); returns the page's answer.</summary>
