@@ -1557,9 +1557,9 @@ private MobileAdminDocument JobHistory() {
 		string s = "";
 		if (date.Length > 0 && time.Length > 0) {
 			// run_time is an integer in HHMMSS form, so leading zeros are lost. For example 93000
-			// is padded to "093000" and parsed as 09:30:00. Only one zero is added.
+			// is padded to "093000" and parsed as 09:30:00, 516 to "000516" (00:05:16).
 			if (time.Length < 6)
-				time = "0" + time;
+				time = time.PadLeft(6, '0');
 			// The history date is the integer form yyyyMMdd, and together with the padded time it
 			// is parsed with the invariant culture.
 			DateTime d = DateTime.ParseExact(date + " " + time, "yyyyMMdd HHmmss", 
@@ -1616,7 +1616,7 @@ private MobileAdminDocument JobHistoryInstance() {
 			string time = GetFieldValue(dr, "run_time");
 			if (date.Length > 0 && time.Length > 0) {
 				if (time.Length < 6)
-					time = "0" + time;
+					time = time.PadLeft(6, '0');
 				DateTime d = DateTime.ParseExact(date + " " + time, "yyyyMMdd HHmmss", 
 					CultureInfo.InvariantCulture);
 				f.AddLabel("Run At:", d.ToString());
@@ -2089,7 +2089,7 @@ private MobileAdminDocument SubscriptionHistory() {
 		// Same HHMMSS padding as in JobHistory, but here there is no check for an empty date or
 		// time before ParseExact.
 		if (time.Length < 6)
-			time = "0" + time;
+			time = time.PadLeft(6, '0');
 		DateTime d = DateTime.ParseExact(GetFieldValue(dr, "run_date") + " " + 
 			time, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture);
 		list.AddItem(d.ToString() + " - " + GetLocalString("JobRunStatus" +
@@ -2555,7 +2555,7 @@ private MobileAdminDocument ReplicationAgentMiscHistory() {
 		string s = "";
 		if (date.Length > 0 && time.Length > 0) {
 			if (time.Length < 6)
-				time = "0" + time;
+				time = time.PadLeft(6, '0');
 			DateTime d = DateTime.ParseExact(date + " " + time, "yyyyMMdd HHmmss", 
 				CultureInfo.InvariantCulture);
 			s = d.ToString();

@@ -60,5 +60,13 @@ namespace SqlPages.Tests
 			Assert.DoesNotContain("histid=", Sql(Job("JobHistory")));
 			Assert.Equal(new[] { "3" }, Rows("msdb", "select count(*) from sysjobhistory"));
 		}
+
+		[Fact]
+		public void ShowsARunBeforeOneOClock()
+		{
+			Rows("msdb", "insert into sysjobhistory (job_id, step_id, step_name, message, run_status, run_date, run_time, run_duration) " +
+				"values ('" + Backup + "', 0, '(Job outcome)', 'The job succeeded.', 1, 20261218, 516, 1)");
+			Assert.Contains(new System.DateTime(2026, 12, 18, 0, 5, 16).ToString(), Sql(Job("JobHistory")));
+		}
 	}
 }
