@@ -55,16 +55,19 @@ namespace Quamelor.DesktopInterface
 						string domainName = null;
 						// Other paths are bound as directory entries to read the account name and
 						// look up the domain's short name.
-						DirectoryEntry us = new DirectoryEntry(adsPath);
+						using(DirectoryEntry us = new DirectoryEntry(adsPath))
+						{
 						string samAccountName = us.Properties["sAMAccountName"][0].ToString();
 						string partitionsPath = us.Properties["objectCategory"][0].ToString();
 						partitionsPath = adsPath.Substring(0, adsPath.IndexOf("/",7)+1)+"CN=Partitions,"+
 										partitionsPath.Substring(partitionsPath.IndexOf("CN=Configuration"));
-						DirectoryEntry configPartitions = new DirectoryEntry(partitionsPath);
+						using(DirectoryEntry configPartitions = new DirectoryEntry(partitionsPath))
+						{
 						string subPath = adsPath.Substring(adsPath.IndexOf("DC="));
 						// The partition whose nCName equals the entry's DC= suffix supplies the
 						// NetBIOS name. Partitions lacking either property are skipped.
 						foreach(DirectoryEntry entry in configPartitions.Children)
+						using(entry)
 						{
 							if(entry.Properties["nETBIOSName"].Count > 0 &&
 								entry.Properties["nCName"].Count > 0)
@@ -88,6 +91,8 @@ namespace Quamelor.DesktopInterface
 						}
 			
 						displayName = domainName+'\\'+samAccountName;
+						}
+						}
 					}
 					addedUsers.Add(displayName);
 				}
@@ -99,18 +104,30 @@ namespace Quamelor.DesktopInterface
 					if(exc.ErrorCode == unchecked((int)0x80005000) ||
 						exc.ErrorCode == unchecked((int)0x80072020))
 					{
-						MessageBox.Show(form, String.Format("Unable to add the user {0}.  Ensure that you have administration rights for the domain or computer that you are attempting to add the user from.", adsPath), "Unable to add user", MessageBoxButtons.OK, MessageBoxIcon.Warning); 
+						showWarning(String.Format("Unable to add the user {0}.  Ensure that you have administration rights for the domain or computer that you are attempting to add the user from.", adsPath)); 
 					}
 					else
 					{
-						MessageBox.Show(form, String.Format("Unable to add the user {0} because an unexpected error ({1:X}) occurred.", adsPath, exc.ErrorCode+exc.Message), "Unable to add user", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+						showWarning(String.Format("Unable to add the user {0} because an unexpected error ({1:X}) occurred. {2}", adsPath, exc.ErrorCode, exc.Message));
 					}
 				}
 			}
 			
 			string[] s = (string[]) addedUsers.ToArray(typeof(string));
 			// Raised once with every resolved name, even when the array is empty.
-			UsersAdded(s);
+			form.Invoke(UsersAdded, new object[]{s});
+		}
+
+		private delegate void ShowWarningDelegate(string text);
+
+		private void showWarning(string text)
+		{
+			if(form.InvokeRequired)
+			{
+				form.Invoke(new ShowWarningDelegate(showWarning), new object[]{text});
+				return;
+			}
+			MessageBox.Show(form, text, "Unable to add user", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 		
 		public ObjectPickerHelper.CADObjectColl ShowObjectPickerDialog(Form form, bool multiselect, uint uplevelFilterFlagsBoth, uint downlevelFilterFlags, uint scopeTypeFlags)
