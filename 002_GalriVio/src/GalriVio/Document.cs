@@ -107,7 +107,7 @@ namespace GalriVio {
 			Graphics graphics = form.CreateGraphics();
 
 			titleLabel = new Label();
-			titleLabel.Text = titleText;
+			titleLabel.Text = this.title;
 			if(WinUtil.IsSmartPhone()) {
 				titleLabel.Font = new Font("Nina", 9.75f, FontStyle.Bold);
 			}
@@ -207,6 +207,8 @@ namespace GalriVio {
 			// If for some reason the document is being closed without cleanup, clean it up right now.
 			// This might happen if the user closes the form directly using alt-F4.
 			if(!destroyed) {
+				// The form is already closing on its own; let it finish without closing it again.
+				form = null;
 				Exit(null, EventArgs.Empty);
 			}
 		}
