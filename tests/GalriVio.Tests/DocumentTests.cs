@@ -89,6 +89,22 @@ namespace GalriVio.Tests
 		}
 
 		[Fact]
+		public void ListViewSortsByTheColumnThatAsksAndKeepsTheWidthsGiven()
+		{
+			XmlListView files = new XmlListView("Files");
+			files.Header.AddColumn("Name", XmlListViewColumn.Sort.None, false, XmlListViewColumn.Format.Text, XmlListViewColumn.Align.Left, XmlListViewColumn.WidthSpecifier.Pixels, 120);
+			files.Header.AddColumn("Size", XmlListViewColumn.Sort.Forward, false, XmlListViewColumn.Format.Numeric, XmlListViewColumn.Align.Left, XmlListViewColumn.WidthSpecifier.Pixels, 50);
+			files.Rows.Add("a.txt", "2");
+			files.Rows.Add("b.txt", "1");
+			Serve("Files.cs", files);
+
+			DocumentFactory.Get(Url("Servers.cs"), Url("Files.cs"), null, true, null);
+			ListView view = Find<ListView>(Shown());
+			Assert.Equal(new[] { "b.txt", "a.txt" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Assert.Equal(120, view.Columns[0].Width);
+		}
+
+		[Fact]
 		public void MoreResultsKeepsTheCommonCommands()
 		{
 			HttpRequestWrapper request = new HttpRequestWrapper("GET", Base + "Users.cs", null, new NameValueCollection(), new byte[0], null);

@@ -32,6 +32,7 @@ namespace GalriVio
 		Graphics                   formGraphics;
 		int                        maxCharWidth;
 		int                        selectedRow = -1;
+		bool                       widthsApplied = false;
 
 
 		public ListViewDocument(XmlNode node, Uri prevUrl, Uri url) : base (prevUrl, url)
@@ -148,7 +149,8 @@ namespace GalriVio
 							default:			sortMode = LVSortMode.None;      break;
 						}
 
-						sortColumn = list.Columns.Count;
+						if(sortMode != LVSortMode.None)
+							sortColumn = list.Columns.Count;
 					}
 
 					switch(XmlUtil.Attribute(col, "align", "").ToLower())
@@ -294,12 +296,14 @@ namespace GalriVio
 				}
 				else
 				{
-					if(col.Width == 0)
+					if(col.Width == 0 || widthsApplied == false)
 						col.Width = col.widthTemp;
 					else if(col.Width < minWidth)
 						col.Width = minWidth;
 				}
 			}
+
+			widthsApplied = true;
 		}
 
 		private void MenuCreate()
