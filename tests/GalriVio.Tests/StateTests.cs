@@ -128,6 +128,13 @@ namespace GalriVio.Tests
 			MainApp.LaunchDocument(false);
 			Assert.Equal(new[] { "Servers.cs" }, Requests);
 			Assert.Null(Session.SessionID);
+
+			// a tick count saved before the device restarted
+			Session.SessionID = "LDAP:abc";
+			Session.LogoutTimeout = 1;
+			Session.LastExitTime = Environment.TickCount + 60 * 1000;
+			MainApp.LaunchDocument(false);
+			Assert.Null(Session.SessionID);
 		}
 
 		[Fact]

@@ -79,7 +79,7 @@ namespace GalriVio
 
 		public static void LaunchDocument(bool forceLoad)
 		{
-			if ((Session.LogoutTimeout == 0) || ((Session.LogoutTimeout > 0) && (((Session.LogoutTimeout * 60 * 1000) + Session.LastExitTime) < Environment.TickCount))) {
+			if ((Session.LogoutTimeout == 0) || ((Session.LogoutTimeout > 0) && ((Session.LastExitTime > Environment.TickCount) || (((Session.LogoutTimeout * 60 * 1000) + Session.LastExitTime) < Environment.TickCount)))) {
 				Cache.Clear();
 				Session.ClearSession();
 			}
