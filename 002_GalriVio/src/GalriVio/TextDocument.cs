@@ -26,9 +26,8 @@ public class TextBoxEx : TextBox
 				cursorShift = e.KeyCode == Keys.Up ? cursorShift + 1 : cursorShift - 1;
 			}
 
-			// Fire a thread to move the cursor.
-			System.Threading.ThreadStart start = new System.Threading.ThreadStart(MoveCursor);
-			new System.Threading.Thread(start).Start();
+			// Queue the cursor move on the UI thread.
+			BeginInvoke(new MethodInvoker(MoveCursor));
 		}
 	}
 
