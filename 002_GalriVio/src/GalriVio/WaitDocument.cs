@@ -53,6 +53,8 @@ namespace GalriVio
 				Thread.Sleep(100);
 				Application.DoEvents();
 			}
+			timer.Stop();
+			timer.Dispose();
 
 			if( DocumentFactory.loadingForm.cancelled )
 			{
