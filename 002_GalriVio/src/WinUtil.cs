@@ -118,7 +118,9 @@ public class WinUtil
 		dummyCtl.Multiline = true;
 		dummyCtl.WordWrap = true;
 
-		return SendMessage( GetHWND(dummyCtl), EM_GETLINECOUNT, 0, 0 );
+		int lineCount = SendMessage( GetHWND(dummyCtl), EM_GETLINECOUNT, 0, 0 );
+		dummyCtl.Dispose();
+		return lineCount;
     }
 
 	// Returns how many pixels are added as horizontal margin by internal Control code
@@ -204,7 +206,7 @@ public class WinUtil
 
 		SizeF textSize = g.MeasureString( text, font );
 
-		if( textSize.Width > desWidth )
+		if( textSize.Width > desWidth || text.IndexOf("\n") >= 0 )
 		{
 			while( orgText.Length > 0 )
 			{ 
