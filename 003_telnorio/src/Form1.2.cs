@@ -583,6 +583,7 @@ namespace telnorio
                         // datosstream is assigned before the Bitmap is built, so even when the
                         // constructor throws and null is returned, maparecibido handlers still
                         // receive the decoded bytes.
+                        imageStream.Position = 0;
                         datosstream = imageStream;
                         //Creamos la nueva imagen a partir del stream
                         return new Bitmap(imageStream);
@@ -929,7 +930,7 @@ namespace telnorio
         {
             try
             {
-                EnviarDatos("<R><CHAT>" + Datos + "</CHAT></R>");
+                EnviarDatos("<R><CHAT>" + textoxml(Datos) + "</CHAT></R>");
             }
             catch (Exception e)
             {
@@ -1263,19 +1264,26 @@ namespace telnorio
                 }
                 finally
                 {
-                    lock (Stm)
+                    try
                     {
-                        if (Stm.CanRead)
+                        lock (Stm)
                         {
-                            sincro = Stm.BeginRead(stmbuffer, 0, stmbuffer.Length, new AsyncCallback(onreceive), null);
+                            if (Stm.CanRead)
+                            {
+                                sincro = Stm.BeginRead(stmbuffer, 0, stmbuffer.Length, new AsyncCallback(onreceive), null);
+                            }
+                            else
+                            {
+                                // Clearing server here ends the polling loop in conectar, which then
+                                // closes the connection and may reconnect.
+                                server = false;
+                                Array.Clear(stmbuffer, 0, stmbuffer.Length);
+                            }
                         }
-                        else
-                        {
-                            // Clearing server here ends the polling loop in conectar, which then
-                            // closes the connection and may reconnect.
-                            server = false;
-                            Array.Clear(stmbuffer, 0, stmbuffer.Length);
-                        }
+                    }
+                    catch (Exception e)
+                    {
+                        server = false;
                     }
                 }
             }
@@ -1374,7 +1382,10 @@ namespace telnorio
         {
             // The call is queued before Control.Invoke, so ControlInvoke, which dequeues the
             // oldest entry, always finds an item.
-            argumentInvokeList.Enqueue(new MethodCall(invoker, arguments));
+            lock (argumentInvokeList)
+            {
+                argumentInvokeList.Enqueue(new MethodCall(invoker, arguments));
+            }
             // Control.Invoke blocks the calling thread until ControlInvoke has run on the
             // control's thread.
             control.Invoke(new EventHandler(ControlInvoke));
@@ -1387,7 +1398,10 @@ namespace telnorio
         private void ControlInvoke(object sender, EventArgs e)
         {
             MethodCall methodCall;
-            methodCall = (MethodCall)argumentInvokeList.Dequeue();
+            lock (argumentInvokeList)
+            {
+                methodCall = (MethodCall)argumentInvokeList.Dequeue();
+            }
             // Any exception from the invoked method is not caught here.
             methodCall.invoker.Invoke(methodCall.arguments);
         }
