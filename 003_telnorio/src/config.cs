@@ -1963,7 +1963,11 @@ namespace telnorio
 			//
 			// AQUI LOS DELEGADOS, COSAS QUE DEBEN HACERSE UNA VEZ APLICAOD.
 			//
-			principal.formulario1.timergps.Interval = System.Convert.ToInt32(Math.Round(Conversion.Val(this.cg_fre)*1000));
+			double milliseconds = Math.Round(Conversion.Val(this.cg_fre)*1000);
+			if (milliseconds >= 1 && milliseconds <= int.MaxValue)
+			{
+				principal.formulario1.timergps.Interval = System.Convert.ToInt32(milliseconds);
+			}
 		}
 
 		/// <summary>
