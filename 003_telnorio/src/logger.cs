@@ -218,9 +218,9 @@ namespace telnorio
             {
                 if (this.run)
                 {
-                    // The writer is closed only if a file exists under the current name; run is
-                    // cleared either way.
-                    if (File.Exists(this.nombrefichero))
+                    // The open writer is closed whether or not a file exists under the current
+                    // name; run is cleared either way.
+                    if (this.fl != null)
                     {
                         this.fl.Close();
                     }
