@@ -223,10 +223,10 @@ namespace FenbeRex.Gps
 
 					switch (prop.Trim())
 					{
-						// A rate not listed here, such as 57600, is ignored and leaves the baud
+						// A rate not listed here is ignored and leaves the baud
 						// rate at Automatic.
 						case "110": case "300": case "600": case "1200": case "2400": case "4800": case "9600":
-						case "19200": case "38400": case "56000": case "56700": case "115200": case "128000": case "256000":
+						case "19200": case "38400": case "56000": case "57600": case "115200": case "128000": case "256000":
 
 							baudRate = (BaudRate)Convert.ToInt32(prop, culture);
 							continue;

@@ -94,6 +94,12 @@ namespace Gps.Tests
 		}
 
 		[Fact]
+		public void SettingsAt57600BaudAreReadBack()
+		{
+			Assert.Equal(BaudRate.Baud57600, DeviceSettings.Parse("COM1,57600,8,N,1").BaudRate);
+		}
+
+		[Fact]
 		public void RefusesToStartWithoutLicenseKey()
 		{
 			Receiver.SetLicenseKey(null);
