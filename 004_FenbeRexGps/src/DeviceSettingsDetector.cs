@@ -84,6 +84,7 @@ namespace FenbeRex.Gps
 		/// </summary>
 		private static ArrayList DetectionThreadList;
 		private static bool pIsDetectionInProgress = false;
+		private static readonly object pDetectionLock = new object();
 		private static bool pIsDeviceDiscovered = false;
 		private static RegistryKey pDeviceSettingsKey;
 		/// <summary>
@@ -313,17 +314,26 @@ namespace FenbeRex.Gps
 			{
 				// A caller arriving during a scan waits at most 5000 ms without starting its own
 				// scan, then gets whatever Items holds at that point, possibly nothing.
-				if (IsDetectionInProgress)
+				if (IsDetectionInProgress || !Monitor.TryEnter(pDetectionLock))
 				{
 					WaitForDetectionCompletion(5000);
 				}
 				else
 				{
-					pMillisecondsTimeoutPerAttempt = millisecondsTimeoutPerAtempt;
-					// A cancel left over from an earlier run must be cleared here, or every probe
-					// would return at once.
-					IsCancelInProgress = false;
-					Refresh();
+					try
+					{
+						pIsDetectionInProgress = true;
+						pMillisecondsTimeoutPerAttempt = millisecondsTimeoutPerAtempt;
+						// A cancel left over from an earlier run must be cleared here, or every probe
+						// would return at once.
+						IsCancelInProgress = false;
+						Refresh();
+					}
+					finally
+					{
+						pIsDetectionInProgress = false;
+						Monitor.Exit(pDetectionLock);
+					}
 				}
 				return pItems;
 			}
@@ -557,6 +567,8 @@ namespace FenbeRex.Gps
 					if (key.IndexOf(deviceKey) != -1)
 					{
 						string name = (string)workingKey.GetValue("Name");
+						workingKey.Close();
+						activeDevices.Close();
 						// Example: a Name of "COM4:" loses "COM" and ":" to leave "4", which
 						// parses to port 4.
 						string communicationPort = name.Replace("COM", "").Replace(":", "");
