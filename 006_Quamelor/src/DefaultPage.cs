@@ -86,7 +86,7 @@ namespace Quamelor
             }
             else
             {
-                port = 80;
+                port = settings.SSLType != 0 ? 443 : 80;
             }
 
             Response.Write("Quamelor Server: " + host + "<br />");
