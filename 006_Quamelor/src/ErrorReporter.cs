@@ -38,8 +38,14 @@ namespace Quamelor
                 postWebRequest.ContentLength = buf.Length;
                 postWebRequest.Timeout = 60 * 1000;
                 Stream streamReq = postWebRequest.GetRequestStream();
-                streamReq.Write(buf, 0, buf.Length);
-                streamReq.Close();
+                try
+                {
+                    streamReq.Write(buf, 0, buf.Length);
+                }
+                finally
+                {
+                    streamReq.Close();
+                }
 
                 HttpWebResponse postWebResponse = (HttpWebResponse)postWebRequest.GetResponse();
                 HttpStatusCode postWebStatus = postWebResponse.StatusCode;
