@@ -34,6 +34,7 @@ namespace Quamelor
 			info.AddValue("StatusCode", statusCode);
 			info.AddValue("StatusDescription", statusDescription);
 			info.AddValue("AdditionalHeaders", additionalHeaders);
+			FlushWriter();
 			info.AddValue("Content", outputStream.ToArray());
 		}
 
@@ -86,6 +87,10 @@ namespace Quamelor
 		{ 
 			get 
 			{ 
+				if (response != null)
+				{
+					return response.ContentType;
+				}
 				return contentType; 
 			}
 			set 
@@ -105,6 +110,10 @@ namespace Quamelor
 		{ 
 			get 
 			{
+				if (response != null)
+				{
+					return response.StatusCode;
+				}
 				return statusCode ; 
 			} 
 			set
@@ -124,6 +133,10 @@ namespace Quamelor
 		{ 
 			get
 			{ 
+				if (response != null)
+				{
+					return response.StatusDescription;
+				}
 				return statusDescription; 
 			}
 			set 
@@ -224,7 +237,16 @@ namespace Quamelor
 			}
 			response.StatusDescription = statusDescription;
 
+			FlushWriter();
 			response.BinaryWrite(outputStream.ToArray());
+		}
+
+		private void FlushWriter()
+		{
+			if (writer != null && writer.BaseStream != null)
+			{
+				writer.Flush();
+			}
 		}
 	}
 }
