@@ -48,6 +48,11 @@ namespace Quamelor
 
 			username = request.Form[GetLocalString("User name:")];
 			password = request.Form[GetLocalString("Password:")];
+			if (password == null || password.Length == 0)
+			{
+				popupError(response, GetLocalString("LDAP Invalid Credentials"));
+				return;
+			}
 			
 			if (!MobileAdminSettings.Instance.AutoAddUsers)
 			{
@@ -96,6 +101,10 @@ namespace Quamelor
 				else
 					popupError(response, string.Format(GetLocalString("LDAP Unknown Error"), Server, e.ResultCode, e.Message));
 				return;
+			}
+			finally
+			{
+				dir.Dispose();
 			}
 			SetSessionIDCredentials(username);
 			popupError(response, string.Format(GetLocalString("Logged in!"), Server));	

@@ -64,6 +64,7 @@ namespace Login.Tests
 			bool authenticated;
 			string login = "User+name%3A=" + Uri.EscapeDataString(Alice) + "&Password%3A=";
 			AssertRefused(Send(new LDAPLoginModule(null), "auth=loginLDAP", null, login + "wrong", out authenticated), "Invalid user name or password.");
+			AssertRefused(Send(new LDAPLoginModule(null), "auth=loginLDAP", null, login, out authenticated), "Invalid user name or password.");
 
 			TestRequest right = Send(new LDAPLoginModule(null), "auth=loginLDAP", null, login + "secret", out authenticated);
 			Assert.Contains("Logged in to 127.0.0.1!", right.Body.ToString());
