@@ -146,7 +146,7 @@ namespace Quamelor
 		{
 			foreach (string server in _servers)
 			{
-				if (server == hostname.ToLower())
+				if (server.ToLower() == hostname.ToLower())
 				{
 					return true;
 				}
@@ -179,7 +179,7 @@ namespace Quamelor
 
 		public bool AddServerGroup(ManagedServerGroup group)
 		{
-			if (group.ContainsGroup(this))
+			if (group == this || group.ContainsGroup(this))
 			{
 				return false;
 			}

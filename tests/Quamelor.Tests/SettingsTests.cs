@@ -107,6 +107,13 @@ namespace Quamelor.Tests
 		}
 
 		[Fact]
+		public void AServerGroupIsNotAddedToItself()
+		{
+			ManagedServerGroup web = new ManagedServerGroup("web", "admin");
+			Assert.False(web.AddServerGroup(web));
+		}
+
+		[Fact]
 		public void LicenceLimitRefusesOneServerTooMany()
 		{
 			Assert.True(Store.SetServerInfo(new ManagedServerInfo("a")));
