@@ -56,8 +56,7 @@ namespace Quamelor {
         /// <returns></returns>
         public static ManagedUserInfo Load(System.Xml.XmlDocument doc, string username) {
             foreach ( System.Xml.XmlNode node in doc.DocumentElement.SelectNodes("user") ) {
-                // Usernames match case-insensitively, but SaveToXmlDocument matches them exactly,
-                // so a name differing only in case is appended as a second element.
+                // Usernames match case-insensitively, as in SaveToXmlDocument.
                 if (node.Attributes["name"] != null && node.Attributes["name"].Value.ToLower() == username.ToLower()) {
                     ManagedUserInfo mui = new ManagedUserInfo( node );
                     
@@ -369,7 +368,7 @@ namespace Quamelor {
 
             System.Xml.XmlNode userNode = null;
             foreach ( System.Xml.XmlNode node in doc.DocumentElement.SelectNodes("user") ) {
-                if (node.Attributes["name"] != null && node.Attributes["name"].Value == this._username) {
+                if (node.Attributes["name"] != null && node.Attributes["name"].Value.ToLower() == this._username.ToLower()) {
                     userNode = node;
                     break;
                 }
@@ -475,8 +474,8 @@ namespace Quamelor {
         /// </summary>
         private void AddAllServers( ManagedServerGroup msg ) {
             foreach ( string svr in msg.Servers ) {
-                if (_servers[svr] == null) {
-                    _servers[svr] = new ListDictionary();
+                if (_servers[svr.ToLower()] == null) {
+                    _servers[svr.ToLower()] = new ListDictionary();
                 }
             }
 
