@@ -248,10 +248,10 @@ namespace Quamelor
 				return true;
 			}
 			
-			// With length -1 (the default), this is false once Count exceeds start, so callers may
-			// stop adding early. Example: start 20, length 10 gives true while Count stays below
+			// With a negative length (the default), this is always true. Example: start 20,
+			// length 10 gives true while Count stays below
 			// 31. The 31st item is kept, so ToString can tell that more items exist.
-			return (itemList.Count < start+length+1);
+			return (length < 0 || itemList.Count < start+length+1);
 		}
 		
 		public bool AddItem (string text, string url, string img) {
@@ -317,6 +317,9 @@ namespace Quamelor
 						string newBaseUrl;
 						if (baseUrl == null || baseUrl.Length == 0) {
 							newBaseUrl = "?";
+						}
+						else if (baseUrl[0] == '&') {
+							newBaseUrl = "?"+baseUrl.Substring(1)+"&";
 						}
 						else if (baseUrl.IndexOf('?') < 0) {
 							newBaseUrl = baseUrl+"?";
@@ -510,7 +513,7 @@ namespace Quamelor
 			}
 			itemList.Add(new XmlListItem(text, url, img, strValue));
 
-			return (itemList.Count < length);
+			return (length < 0 || itemList.Count < length);
 		}
 		
 
@@ -518,6 +521,12 @@ namespace Quamelor
 		///Print the xml, with extra information about the next 'start'.
 		///</summary>
 		public override string ToString() {
+			XmlNodeList nodeList = body.SelectNodes("item");
+			if (nodeList.Count > 0) {
+				foreach (XmlNode xNode in nodeList) {
+					body.RemoveChild(xNode);
+				}
+			}
 			foreach (XmlListItem item in itemList) {
 				body.AppendChild(item.CreateElement(document));
 			}
@@ -528,6 +537,9 @@ namespace Quamelor
 					string newBaseUrl;
 					if (baseUrl == null || baseUrl.Length == 0) {
 						newBaseUrl = "?";
+					}
+					else if (baseUrl[0] == '&') {
+						newBaseUrl = "?"+baseUrl.Substring(1)+"&";
 					}
 					else {
 						newBaseUrl = baseUrl+"&";
@@ -612,12 +624,18 @@ namespace Quamelor
 		}
 
 		/// <summary>
-		/// Items are appended without first removing earlier ones, so a second call duplicates
-		/// them.
+		/// Earlier "item" elements are removed before items are appended, so a second call does
+		/// not duplicate them.
 		/// </summary>
 		public override string ToString() {
 			if (sorted) {
 				itemList.Sort();
+			}
+			XmlNodeList nodeList = body.SelectNodes("item");
+			if (nodeList.Count > 0) {
+				foreach (XmlNode xNode in nodeList) {
+					body.RemoveChild(xNode);
+				}
 			}
 			
 			foreach (XmlListItem item in itemList) {
@@ -727,7 +745,7 @@ namespace Quamelor
 		}
 
 		public void AddText(string text) {
-			body.InnerText += text;
+			body.AppendChild(document.CreateTextNode(text));
 		}
 		public void AddSubmit(string label) {
 			XmlElement submit = document.CreateElement("submit");
@@ -845,6 +863,9 @@ namespace Quamelor
 					string newBaseUrl;
 					if (baseUrl == null || baseUrl.Length == 0) {
 						newBaseUrl = "?";
+					}
+					else if (baseUrl[0] == '&') {
+						newBaseUrl = "?"+baseUrl.Substring(1)+"&";
 					}
 					else {
 						newBaseUrl = baseUrl+"&";

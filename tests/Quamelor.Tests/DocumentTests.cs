@@ -19,7 +19,7 @@ namespace Quamelor.Tests
 		public void ShortCallFormsWriteTheirElements()
 		{
 			XmlList list = new XmlList("List", true, (HttpRequestWrapper)null);
-			list.AddItem("plain");
+			Assert.True(list.AddItem("plain"));
 			list.AddPost("Go", "Page.cs", "command=go");
 			Assert.Equal("plain", Node(list, "//item/@label").Value);
 			Assert.Equal("command=go", Node(list, "//post[@label='Go' and @url='Page.cs']/@post").Value);
@@ -28,9 +28,13 @@ namespace Quamelor.Tests
 			icons.AddItem("Services", "Services.cs", "big.png", "small.png");
 			Assert.Equal("small.png", Node(icons, "//item/@imgs").Value);
 			Assert.Null(Node(icons, "//item/@value"));
+			Assert.Equal(icons.ToString(), icons.ToString());
 
 			XmlText text = new XmlText("Text");
 			Assert.Null(Node(text, "/text/@m"));
+			text.AddSubmit("Save");
+			text.AddText("more");
+			Assert.NotNull(Node(text, "/text/submit"));
 
 			XmlForm form = new XmlForm("Form");
 			form.AddTextfield("Name", "x");
