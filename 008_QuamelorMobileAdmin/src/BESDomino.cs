@@ -1,6 +1,7 @@
 using System;
 using System.Web;
 using System.Net;
+using System.Net.Sockets;
 using System.Configuration.Install;
 using System.Runtime.InteropServices;
 using Domino;
@@ -235,6 +236,13 @@ namespace Quamelor.MobileAdmin
             {
                 hostEntry = Dns.GetHostByName(ServerName);
             }
+            catch (SocketException)
+            {
+                hostEntry = new IPHostEntry();
+                hostEntry.HostName = ServerName;
+                hostEntry.AddressList = new IPAddress[] { IPAddress.Parse(ServerName) };
+                hostEntry.Aliases = new string[0];
+            }
 
 		    NotesDatabase names = notesSession.GetDatabase("", "names.nsf", false);
             NotesDocumentCollection coll = names.Search("Form = \"Server\"", null, 0);
@@ -421,15 +429,16 @@ namespace Quamelor.MobileAdmin
 			
 			string username = Domino.GetFirstItemValue(document, "Username");
 			string statedb = Domino.GetFirstItemValue(document, "StateDBName", false);
-			NotesDatabase stateDatabase = notesSession.GetDatabase(NotesServerName, statedb, false);
-			if (stateDatabase != null)
-				stateDatabase.Remove();
 
 			NotesDocumentCollection documents = BESDatabase.Search("Username = \"" + EscapeFormulaString(Domino.GetFirstItemValue(document, "Username", false)) + "\" & Form =\"Statistics\"", null, 0);
 			NotesDocument staleDocument = documents.GetFirstDocument();
 
 			if (document.Remove(false))
 			{
+				NotesDatabase stateDatabase = notesSession.GetDatabase(NotesServerName, statedb, false);
+				if (stateDatabase != null)
+					stateDatabase.Remove();
+
 				if (staleDocument != null)
 					staleDocument.Remove(true);
 				
