@@ -158,7 +158,7 @@ public class BESManager : WMIPage
 		
 		XmlForm form = new XmlForm(String.Format(GetLocalString("BES Title"), bes, ServerName));
 		
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -i");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -i");
 		if (output != null) {
 			StringReader reader = new StringReader(output);
 			string input = reader.ReadLine();
@@ -413,7 +413,7 @@ public class BESManager : WMIPage
 			true, Request, 40, true, null, "bes.png"
 			);
 
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -l");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -l");
 		if (output != null) {
 			StringReader reader = new StringReader(output);
 			string input = reader.ReadLine();
@@ -479,12 +479,13 @@ public class BESManager : WMIPage
 			search.PropertiesToLoad.Add("legacyExchangeDN");
 			search.PropertiesToLoad.Add("displayName");
 			SearchResultCollection result = search.FindAll();
+			try {
 			if ( result.Count == 0 ) {
 				return new XmlPopup(GetLocalString("No Users Found"));
 			}
 			
 			if ( result.Count == 1 ) {
-				DirectoryEntry entry = result[0].GetDirectoryEntry();
+				using (DirectoryEntry entry = result[0].GetDirectoryEntry())
 				if ( entry.Properties.Contains("legacyExchangeDN") && 
 						entry.Properties["legacyExchangeDN"].Count > 0 &&
 						!entry.Properties["legacyExchangeDN"][0].Equals("ADCDisabledMail")) {
@@ -496,7 +497,7 @@ public class BESManager : WMIPage
 			
 			foreach (SearchResult sr in result)
 			{
-				DirectoryEntry r = sr.GetDirectoryEntry();
+				using (DirectoryEntry r = sr.GetDirectoryEntry())
 				try 
 				{
 					if ( r.Properties.Contains("legacyExchangeDN") && 
@@ -516,6 +517,11 @@ public class BESManager : WMIPage
 			list.AddLink(GetLocalString("Back"), CreateUrl(new MobileAdminCommand(DisplayBES35AddUser), "bes", bes), "cancel");
 			list.AddSubmit(GetLocalString("Add"));
 			return list;
+			} finally {
+				result.Dispose();
+				search.Dispose();
+				root.Dispose();
+			}
 		} else { 
 			return BES35AddUser(bes, userName);
 		}
@@ -535,7 +541,7 @@ public class BESManager : WMIPage
 
 			string legacyExchangeDN = usr.Properties["legacyExchangeDN"][0].ToString();
 
-			string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -a \"" + legacyExchangeDN + "\"");
+			string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -a \"" + legacyExchangeDN + "\"");
 
 			if (output.IndexOf("Error Code:") == -1) 
 			{
@@ -576,7 +582,7 @@ public class BESManager : WMIPage
 			return null;
 		}
 
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -u");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -u");
 		if (output != null) 
 		{
 			StringReader reader = new StringReader(output);
@@ -630,7 +636,7 @@ public class BESManager : WMIPage
 	{
 		// operation only works with DN, so get DN for user
 		string userDN = GetBES35UserDN(besName, userName, userPin);
-		string cmd = "-n " + ServerName + " -s \"" + besName + "\" -me \"" + userDN + "\"";
+		string cmd = "-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -me \"" + userDN + "\"";
 		
 		string output = RunUserAdminClient35(cmd);
 		if (output.IndexOf("Usage:") >= 0)
@@ -649,7 +655,7 @@ public class BESManager : WMIPage
 	}
 	private MobileAdminDocument DoBES35DisableMDS(string besName, string userName, string userPin)
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + besName + "\" -md \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -md \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
 
 		if (output.IndexOf("Usage:") >= 0)
 			return new XmlPopup(GetLocalString("BBUserAdminClient does not support mds"));
@@ -675,7 +681,7 @@ public class BESManager : WMIPage
 		
 	private MobileAdminDocument DoBES35DeleteUser(string besName, string userName, string userPin)
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + besName + "\" -d \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -d \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
 
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -691,7 +697,7 @@ public class BESManager : WMIPage
 
 	private string GetBES35UserDN(string bes, string strUser, string strPin) 
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + bes + "\" -l");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -l");
 		if (output != null) 
 		{
 			StringReader reader = new StringReader(output);
@@ -717,6 +723,10 @@ public class BESManager : WMIPage
 	}
 	private string GetItemValue(string line) {
 		return line == null ? "" : line.Substring(line.IndexOf(':')+2);
+	}
+	private static string RemoveQuotes(string s)
+	{
+		return s == null ? null : s.Replace("\"", "");
 	}
 	private BES35Status[] getBESStatus35()
 	{
@@ -912,7 +922,7 @@ public class BESManager : WMIPage
 
 		XmlForm form = new XmlForm(String.Format(GetLocalString("BES Title"), bes, ServerName), "bes_srv.png");
 
-		string output = RunUserAdminClient4("-stats -b \"" + bes + "\"", true);
+		string output = RunUserAdminClient4("-stats -b \"" + RemoveQuotes(bes) + "\"", true);
 		if (output.IndexOf("Error Code: -55") >= 0 || output.ToLower().IndexOf("Unable to determine client role".ToLower()) >= 0 ) {
 			Response.StatusCode = 400;
 			return new XmlPopup(GetLocalString("must assign user role"), ServerHomePage);
@@ -1124,14 +1134,14 @@ public class BESManager : WMIPage
 				return fields;
 		}
 		
-		while ( !fields[2].StartsWith("/") )
+		while ( numFieldsExtra > 0 && !fields[2].StartsWith("/") )
 		{
 			fields[1] = fields[1] + "," + fields[2];
 			for ( int i = 2; i < fields.Length - 1; i++ ) fields[i] = fields[i+1];
 			numFieldsExtra--;
 		}
 
-		while( numFieldsExtra-- != 0 )
+		while( numFieldsExtra-- > 0 )
 		{
 			fields[2] = fields[1] + "," + fields[2];
 			for ( int i = 3; i < fields.Length - 1; i++ ) fields[i] = fields[i+1];
@@ -1160,7 +1170,7 @@ public class BESManager : WMIPage
 		string bes = Request.QueryString["bes"];
 		string searchUser = Request.Form[GetLocalString("User name")].Replace("\n", "").Replace("\r", "");
 		
-		string output = RunUserAdminClient4( "-find -u \"" + searchUser + "\"", true ) ;
+		string output = RunUserAdminClient4( "-find -u \"" + RemoveQuotes(searchUser) + "\"", true ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;
@@ -1222,9 +1232,9 @@ public class BESManager : WMIPage
 		string searchPIN;
 		string output;
 		if ( Request.QueryString["command"] == "list" ) {
-			output = RunUserAdminClient4( "-find -u \"" + searchUser + "\"", false ) ;
+			output = RunUserAdminClient4( "-find -u \"" + RemoveQuotes(searchUser) + "\"", false ) ;
 		} else {
-			output = RunUserAdminClient4("-stats -b \"" + bes + "\" -u \"" + searchUser + "\"", false);
+			output = RunUserAdminClient4("-stats -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(searchUser) + "\"", false);
 		}
 		
 		string[] lines = output.Split('\n');
@@ -1303,7 +1313,7 @@ public class BESManager : WMIPage
 				form.AddPost(GetLocalString("Resend Service Book"), CreateUrl(new MobileAdminCommand(DoResendServiceBook), "bes", bes, "user", searchUser), "command=resendSB", GetLocalString("Confirm Resend Service book"));
 			}
 		}
-		if (values[18].Equals("Enabled"))
+		if (values.Length > 18 && values[18].Equals("Enabled"))
 		{
 			form.AddPost(GetLocalString("Disable Mobile Data Service"), CreateUrl(new MobileAdminCommand(DoBES4DisableMDS), "bes", bes, "user", searchUser), "command=disablemds", GetLocalString("Disable Mobile Data Service"));
 		}
@@ -1348,8 +1358,8 @@ public class BESManager : WMIPage
 		string ownerName = Request.Form[GetLocalString("Owner name")];
 		string ownerInfo = Request.Form[GetLocalString("Owner information")];
 
-		string output = RunUserAdminClient4("-set_owner_info -b \"" + bes + "\" -u \"" + user + "\" -name \"" + ownerName + 
-			"\" -info \"" + ownerInfo + "\"", true);
+		string output = RunUserAdminClient4("-set_owner_info -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -name \"" + RemoveQuotes(ownerName) + 
+			"\" -info \"" + RemoveQuotes(ownerInfo) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1391,7 +1401,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(GetLocalString("Password too short"));
 		}
 
-		string output = RunUserAdminClient4("-b \"" + bes + "\" -u \"" + user + "\" -set_password \"" + password1 + "\"", true);
+		string output = RunUserAdminClient4("-b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -set_password \"" + RemoveQuotes(password1) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1425,7 +1435,7 @@ public class BESManager : WMIPage
 		string pin = Request.QueryString["PIN"];
 		string toBesName = Request.Form[GetLocalString("To BES")];
 		
-		string output = RunUserAdminClient4("-move -b \"" + bes + "\" -t \"" + toBesName + "\" -u \"" + user + "\" -pin \"" + pin + "\"", true);
+		string output = RunUserAdminClient4("-move -b \"" + RemoveQuotes(bes) + "\" -t \"" + RemoveQuotes(toBesName) + "\" -u \"" + RemoveQuotes(user) + "\" -pin \"" + RemoveQuotes(pin) + "\"", true);
 		LogAudit(String.Format("Move BES user: {0} from BES: {1} to BES: {2}, result: \"{3}\"", user, bes, toBesName, output), 4);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
@@ -1444,7 +1454,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4("-change -b \"" + bes + "\" -u \"" + user + "\" -cs", true);
+		string output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -cs", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1465,7 +1475,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4("-kill_handheld -b \"" + bes + "\" -u \"" + user + "\"", true);
+		string output = RunUserAdminClient4("-kill_handheld -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1502,12 +1512,12 @@ public class BESManager : WMIPage
 		
 		string output;
 		if ( expiryTime == "" || expiryTime == "48" ) {
-			output = RunUserAdminClient4("-change -b \"" + bes + "\" -u \"" + user + "\" -w \"" + password + "\"", true);
+			output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -w \"" + RemoveQuotes(password) + "\"", true);
 		} else {
 			try {
 				int time = Int32.Parse(expiryTime);
 				if ( time >= 1 && time <= 720 ) {
-					output = RunUserAdminClient4("-change -b \"" + bes + "\" -u \"" + user + "\" -w \"" + password + "\" -wt \"" + expiryTime + "\"", true);
+					output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -w \"" + RemoveQuotes(password) + "\" -wt \"" + RemoveQuotes(expiryTime) + "\"", true);
 				} else {
 					throw new FormatException();
 				}
@@ -1541,7 +1551,7 @@ public class BESManager : WMIPage
 		string user = Request.QueryString["user"];
 		string policyName = Request.Form[GetLocalString("IT Policy Name")];
 
-		string output = RunUserAdminClient4("-change -b \"" + bes + "\" -u \"" + user + "\" -it_policy \"" + policyName + "\"", true);
+		string output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -it_policy \"" + RemoveQuotes(policyName) + "\"", true);
 		if (output.IndexOf("Error Code") < 0 && output.IndexOf("does not exist") < 0) 
 		{
 			LogAudit("IT Policy set for user: " + user + " to: " + policyName);
@@ -1579,12 +1589,12 @@ public class BESManager : WMIPage
 		string password = Request.Form[GetLocalString("Activation Password")];
 				
 		String cmd;
-		cmd ="-add -b \"" + bes + "\" -u \"" + user + "\"";
+		cmd ="-add -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"";
 		if ( pin != null && pin.Length > 0 ) {
-			cmd=cmd + " -pin " + pin;
+			cmd=cmd + " -pin \"" + RemoveQuotes(pin) + "\"";
 		}
 		if ( password != null && password.Length > 0 ) {
-			cmd=cmd + " -w \"" + password + "\"";
+			cmd=cmd + " -w \"" + RemoveQuotes(password) + "\"";
 		}
 		
 		string output = RunUserAdminClient4( cmd, true );
@@ -1630,7 +1640,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-change -b \"" + bes + "\" -u \"" + user + "\" -em", true );
+		string output = RunUserAdminClient4( "-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -em", true );
 			
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -1648,7 +1658,7 @@ public class BESManager : WMIPage
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
 
-		string output = RunUserAdminClient4("-resend_service_book -b \"" + bes + "\" -u \"" + user + "\"", true);
+		string output = RunUserAdminClient4("-resend_service_book -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"", true);
 		if (output.IndexOf("Error Code:") == -1) 
 		{
 			LogAudit("Resend Service Book for user: " + user);
@@ -1664,7 +1674,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-change -b \"" + bes + "\" -u \"" + user + "\" -dm", true );
+		string output = RunUserAdminClient4( "-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -dm", true );
 			
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -1680,7 +1690,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-delete -b \"" + bes + "\" -u \"" + user + "\" -f -hard", true);
+		string output = RunUserAdminClient4( "-delete -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -f -hard", true);
 		if (output.IndexOf("Error Code:") == -1) 
 		{
 			LogAudit("Deleted user: " + user);
@@ -1754,6 +1764,7 @@ public class BESManager : WMIPage
 				GETNextMIBOID = CurrentMIB;
 				recvmsg=SNMPGet(sock, "get-next", hostEntries, communityName, CurrentMIB);
 			}
+			sock.Close();
 		}
 
 		if ( list.Count == 0 ) {
@@ -1765,7 +1776,7 @@ public class BESManager : WMIPage
 	
 	private XmlList SearchBES4Users(XmlList list, string searchTerm, string besName) 
 	{
-		string output = RunUserAdminClient4( "-stats -b \"" + besName + "\" -users", false ) ;
+		string output = RunUserAdminClient4( "-stats -b \"" + RemoveQuotes(besName) + "\" -users", false ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;
@@ -1804,7 +1815,7 @@ public class BESManager : WMIPage
 	
 	private XmlList FindBES4Users(XmlList list, string searchTerm, string besName) 
 	{
-		string output = RunUserAdminClient4( "-stats -b \"" + besName + "\" -users", false ) ;
+		string output = RunUserAdminClient4( "-stats -b \"" + RemoveQuotes(besName) + "\" -users", false ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;
