@@ -15,6 +15,7 @@ using System.Runtime.InteropServices;
 using System.Timers;
 using System.Threading;
 using System.Text.RegularExpressions;
+using System.Collections.Generic;
 
 namespace Quamelor.MobileAdmin {
 	public class BackupExec : Quamelor.MobileAdmin.WMIPage {
@@ -29,6 +30,7 @@ namespace Quamelor.MobileAdmin {
 		private string _localDir= null;
 
 		private SqlConnection connection = null;
+		private List<SqlConnection> openConnections = new List<SqlConnection>();
 		#endregion
 				
 		private string localDir {
@@ -103,11 +105,16 @@ namespace Quamelor.MobileAdmin {
 				}
 			}
 			finally {
-				// Each doQuery replaces the connection field, so this closes only the connection
-				// that was opened last during the request.
+				// Every connection opened by doQuery during the request is closed here.
 				if (connection != null && connection.State== System.Data.ConnectionState.Open){
 					connection.Close();
 				}
+				foreach (SqlConnection openConnection in openConnections) {
+					if (openConnection.State== System.Data.ConnectionState.Open){
+						openConnection.Close();
+					}
+				}
+				openConnections.Clear();
 			}
 		}
 		
@@ -338,7 +345,7 @@ namespace Quamelor.MobileAdmin {
 						return null;
 					}
 				}
-				return _instanceName;
+				return _instanceName == "" ? null : _instanceName;
 			}
 			set {
 				_instanceName = value;
@@ -390,7 +397,7 @@ namespace Quamelor.MobileAdmin {
 			}
 			else {
 				string userName= userPass.Split(':')[0];
-				string password= userPass.Split(':')[1];
+				string password= userPass.Split(colonSep, 2)[1];
 				connectionString= "Application Name=Quamelor Mobile Admin;" +
 					"Server=\"" + databaseHostName + (instanceName== null?"":"\\" + instanceName) + port +
 					"\";User ID=\"" + userName + "\";" +
@@ -423,6 +430,7 @@ namespace Quamelor.MobileAdmin {
 
 			//connect to SQL Server Database		
 			connection = new SqlConnection(GetConnectionString(databaseName, instanceName));
+			openConnections.Add(connection);
 
 			//setup and query database
 			SqlCommand objQuery = new SqlCommand(strQuery);
@@ -526,7 +534,8 @@ namespace Quamelor.MobileAdmin {
 					if (ex is NullReferenceException) {
 						// If no parsed line has the key, the return value is cut out of the raw
 						// output after the "RETURN VALUE:" text.
-						returnCode = cmdResponseStr.Substring(cmdResponseStr.IndexOf("RETURN VALUE:") + "RETURN VALUE:".Length).Trim();
+						int rvIndex = cmdResponseStr.IndexOf("RETURN VALUE:");
+						returnCode = rvIndex >= 0 ? cmdResponseStr.Substring(rvIndex + "RETURN VALUE:".Length).Trim() : "-1";
 					}
 					else {
 						returnCode = "-1"; //no value returned from be, these should probably be logged
@@ -1125,8 +1134,8 @@ namespace Quamelor.MobileAdmin {
 			
 				if (reader2c.Read() && reader2.Read()){
 					ret.AddLabel(GetLocalString("In Use Hours"), reader2c.GetValue(reader2c.GetOrdinal("TotalInUseHours")).ToString());
-					ret.AddLabel(GetLocalString("Bytes Written"), reader2c.GetValue(2).ToString());
-					ret.AddLabel(GetLocalString("Bytes Read"), reader2c.GetValue(5).ToString());
+					ret.AddLabel(GetLocalString("Bytes Written"), reader2.GetValue(2).ToString());
+					ret.AddLabel(GetLocalString("Bytes Read"), reader2.GetValue(5).ToString());
 				
 					ret.AddLabel(GetLocalString("Last Cleaning"),reader2c.GetDateTime(8).ToLocalTime().ToString());
 					ret.AddLabel(GetLocalString("Since Last Cleaning..."));
@@ -1515,9 +1524,11 @@ namespace Quamelor.MobileAdmin {
 			while (jhourreader.Read()){
 				
 				
-				SqlDataReader jhreader = doParamQuery("select JobName,FinalJobStatus,ActualStartTime,JobId from JobHistorySummary where jobName=@p0 and ActualStartTime=@p1", jhourreader.GetValue(0).ToString(), jhourreader.GetValue(1).ToString());
+				SqlDataReader jhreader = doParamQuery("select JobName,FinalJobStatus,ActualStartTime,JobId from JobHistorySummary where jobName=@p0 and ActualStartTime=@p1", jhourreader.GetValue(0).ToString(), jhourreader.GetValue(1));
 
-				jhreader.Read();
+				if (!jhreader.Read()) {
+					continue;
+				}
 				ret.AddItem(jhreader.GetValue(0).ToString() + " " + jhreader.GetValue(1).ToString() + " " + jhreader.GetDateTime(2).ToLocalTime().ToString(),
 					CreateUrl(DisJobHisJob, "b", "lr", "jI", jhreader.GetValue(3).ToString(),"jN", jhreader.GetValue(0).ToString()),
 					filter);
@@ -1544,17 +1555,14 @@ namespace Quamelor.MobileAdmin {
 				jhreader = doQuery ("select JobName,JobID,FinalJobStatus,ActualStartTime from JobHistorySummary where FinalJobStatus != 16 order by ActualStartTime DESC");
 			}
 			else if (filter == "l24"){
-				// The cutoff is one day before now, converted to UTC and formatted as text in the
-				// current culture before it is placed in the query.
+				// The cutoff is one day before now, converted to UTC and passed as a parameter.
 				DateTime yesterday = DateTime.Now.AddDays(-1d);
-				string jh_dateTime = yesterday.ToUniversalTime().ToString();
-				jhreader = doQuery ("select JobName,JobID,FinalJobStatus,ActualStartTime from JobHistorySummary where ActualStartTime >'" + jh_dateTime + "' and FinalJobStatus != 16 order by ActualStartTime DESC");
+				jhreader = doParamQuery ("select JobName,JobID,FinalJobStatus,ActualStartTime from JobHistorySummary where ActualStartTime >@p0 and FinalJobStatus != 16 order by ActualStartTime DESC", yesterday.ToUniversalTime());
 			}
 			
 			else if (filter == "l7"){
 				DateTime last7 = DateTime.Now.AddDays(-7d);
-				string jh_dateTime = last7.ToUniversalTime().ToString();
-				jhreader = doQuery ("select JobName,JobID,FinalJobStatus,ActualStartTime from JobHistorySummary where ActualStartTime >'" + jh_dateTime + "' and FinalJobStatus != 16 order by ActualStartTime DESC" );
+				jhreader = doParamQuery ("select JobName,JobID,FinalJobStatus,ActualStartTime from JobHistorySummary where ActualStartTime >@p0 and FinalJobStatus != 16 order by ActualStartTime DESC", last7.ToUniversalTime());
 			}
 			
 			else {
@@ -1926,6 +1934,10 @@ namespace Quamelor.MobileAdmin {
 			return ret;
 		}
 		
+		private static string EntryAt(string[] entries, int index) {
+			return index < entries.Length ? entries[index] : "";
+		}
+		
 		protected MobileAdminDocument DisplayJobSetupPropSelsList() {
 			string scriptName= Request.QueryString ["scriptName"];
 
@@ -1946,12 +1958,12 @@ namespace Quamelor.MobileAdmin {
 			// The fields are treated as parallel lists: entry i of each comma list belongs to the
 			// same selection, and the count is taken from PATH NAME.
 			for (int i = 0; i < pathName.Length; i++) {
-				ret.AddLabel(GetLocalString("Network Name: "), networkName[i]);
-				ret.AddLabel(GetLocalString("Device Selection: "), deviceSelection[i]);
-				ret.AddLabel(GetLocalString("Server Name: "), serverName[i]);
-				ret.AddLabel(GetLocalString("Resource Name: "), resource[i]);
+				ret.AddLabel(GetLocalString("Network Name: "), EntryAt(networkName, i));
+				ret.AddLabel(GetLocalString("Device Selection: "), EntryAt(deviceSelection, i));
+				ret.AddLabel(GetLocalString("Server Name: "), EntryAt(serverName, i));
+				ret.AddLabel(GetLocalString("Resource Name: "), EntryAt(resource, i));
 				ret.AddLabel(GetLocalString("Path Name: "), pathName[i]);
-				ret.AddLabel(GetLocalString("File Name: "), fileName[i]);
+				ret.AddLabel(GetLocalString("File Name: "), EntryAt(fileName, i));
 			}
 			
 			ret.AddBack(GetLocalString("Back"),CreateUrl(DisplayJobSetupSelLists));
@@ -2094,7 +2106,10 @@ namespace Quamelor.MobileAdmin {
 
 			RunBEMCMD("-o506 -d2 -j\"" + QuotedArg(scriptName) + "\"");
 			// Output before the SCRIPT ID line is cut off so the page starts at the selections.
-			cmdResponseStr= cmdResponseStr.Substring (cmdResponseStr.IndexOf ("SCRIPT ID"));
+			int scriptIdIndex = cmdResponseStr.IndexOf ("SCRIPT ID");
+			if (scriptIdIndex >= 0) {
+				cmdResponseStr= cmdResponseStr.Substring (scriptIdIndex);
+			}
 			
 			XmlText ret = new XmlText (GetLocalString("Selections '{0}'",scriptName), cmdResponseStr, false);
 			

@@ -123,6 +123,7 @@ namespace BackupExecPages.Tests
 			Assert.Contains(L("Could Not Start Slot Erase On {0}", "Robotic library 0001"), Be("method=DoSlotErase&cId=3&dN=Robotic+library+0001", L("Slot Number"), "4"));
 			Be("method=DoRoboticLibraryUnl&dN=Robotic+library+0001", "command", "unlock");
 			Assert.Equal("0", Rows("select DoorLocked from Changer")[0]);
+			Assert.Contains("value=\"512345678\"", Be("method=DisplayRobDrive&driveN=Tape+drive+0002&dId=4&cId=3&dN=Robotic+library+0001"));
 			Be("method=DoRoboticLibraryCl&dN=Tape+drive+0002", "command", "clean");
 			Assert.Equal("512345678", Rows("select CleaningWriteBytes from Drive where DriveID = 4")[0]);
 			Assert.Contains(L("Inventory Job Started On {0}", "Robotic library 0001"), Be("method=DoRoboticLibraryInv&dN=Robotic+library+0001", "command", "inventory"));
