@@ -70,12 +70,16 @@ namespace Quamelor.MobileAdmin {
 			StreamReader sr = null;
 			try {
 				sr = new StreamReader(cacheName);
-				doc.Load(sr);
+				XmlDocument loaded = new XmlDocument();
+				loaded.Load(sr);
+				doc = loaded;
 			} catch (Exception) {
-				// An unreadable or missing file is replaced by an empty root and written back,
-				// discarding its contents.
-				doc.LoadXml("<usercache></usercache>");
-				SaveDoc();
+				// When nothing is loaded yet, an unreadable or missing file is replaced by an empty
+				// root and written back, discarding its contents; otherwise the loaded document is kept.
+				if (doc.DocumentElement == null) {
+					doc.LoadXml("<usercache></usercache>");
+					SaveDoc();
+				}
 			} finally {
 				try {
 					sr.Close();
@@ -92,7 +96,9 @@ namespace Quamelor.MobileAdmin {
 		}
 		
 		private void CacheFileChanged(object sender, FileSystemEventArgs e) {
-			LoadDoc();
+			lock (this) {
+				LoadDoc();
+			}
 		}
 		
 		public int GetCacheState(string name) {
