@@ -20,7 +20,8 @@ namespace Quamelor.MobileAdmin
     public class DispatchPage : IHttpHandler
     {
         private ResourceManager resourceManager;
-        private long requestStartTime;
+        [ThreadStatic]
+        private static long requestStartTime;
 
         [DllImport("Advapi32.dll")]
         static extern bool LogonUser(
@@ -207,9 +208,9 @@ namespace Quamelor.MobileAdmin
             String servicePath = context.Request.ApplicationPath;
             if (context.Request.Path.StartsWith(servicePath))
             {
-                // The +1 skips the "/" after the application path. This assumes the application
-                // path does not already end with "/", as it does at the site root.
-                path = context.Request.Path.Substring(servicePath.Length + 1);
+                // The +1 skips the "/" after the application path, unless the application path
+                // already ends with "/", as it does at the site root.
+                path = context.Request.Path.Substring(servicePath.EndsWith("/") ? servicePath.Length : servicePath.Length + 1);
                 foreach (XmlNode node in serviceDoc.DocumentElement.SelectNodes("service"))
                 {
                     if (Regex.IsMatch(path, node.Attributes["path"].Value, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase))
@@ -230,7 +231,7 @@ namespace Quamelor.MobileAdmin
         /// <param name="context">The HttpContext of the request</param>
         public virtual void ProcessRequest(HttpContext context)
         {
-            // The start time is kept in an instance field, and the worker timeout is measured from
+            // The start time is kept in a per-thread field, and the worker timeout is measured from
             // it.
             requestStartTime = DateTime.Now.Ticks;
 
@@ -311,7 +312,7 @@ namespace Quamelor.MobileAdmin
 
             // Split a "DOMAIN\user" Windows name into domain and user,
             // otherwise use the local machine.
-            if (windowsDomain == null)
+            if (windowsDomain == null && windowsUsername != null)
             {
                 // A backslash at index 0 gives no domain, so such names fall to the local machine
                 // "." as well.
@@ -424,6 +425,7 @@ namespace Quamelor.MobileAdmin
                                 if (success)
                                 {
                                     success = CreateProcessAsUser(userToken, workProcessPath, semaphoreIdentifier, null, null, true, 0, IntPtr.Zero, workProcessPath1, info, workProcessInfo);
+                                    CloseHandle(userToken);
                                     if (!success)
                                     {
                                         error = "CreateProcessAsUser";
@@ -469,6 +471,10 @@ namespace Quamelor.MobileAdmin
                         {
                             // If the process id is still alive, the failure came after the process
                             // was created, and the attempt counts as a success.
+                            if (workProcessPid == 0)
+                            {
+                                throw new InvalidOperationException("No work process was created");
+                            }
                             Process.GetProcessById((int)workProcessPid);
                             success = true;
                         }
