@@ -105,19 +105,23 @@ namespace Quamelor.MobileAdmin
 				XmlForm serviceError=new XmlForm(String.Format(GetLocalString("Log Title"),log,ServerName));
 				serviceError.AddLabel(GetLocalString("No Events"));
 				serviceError.AddLink(GetLocalString("Back"),ServiceHomePage,"cancel");
+				enumerator.Dispose();
+				logSet.Dispose();
 				return serviceError;
 			}
 			
 			
 			
-			// The loop stops when AddItem refuses an item, so the enumerator may still hold the
-			// first event of the next page; its record number becomes the start of that page. If
-			// the loop ran out instead, this returns false and no next page is offered.
+			// The loop stops once AddItem reports the page full, after adding the item, so the
+			// next event is the first of the next page; its record number becomes the start of
+			// that page. If the loop ran out instead, this returns false and no next page is offered.
 			if (enumerator.MoveNext())
 			{
 				ManagementObject logEvent=(ManagementObject) enumerator.Current;
 				if (GetProperty(logEvent,"RecordNumber")!=null) events.NextStart=	GetProperty(logEvent,"RecordNumber");
 			}
+			enumerator.Dispose();
+			logSet.Dispose();
 			
 			events.AddPost(GetLocalString("Clear Events"),CreateUrl(new MobileAdminCommand(ClearEventLog),"log",log),"command=clear",GetLocalString("Clear Events Confirm"),null,GetLocalString("Clearing Event Log"));
 			events.AddLink(GetLocalString("Back"),ServiceHomePage,"cancel");
