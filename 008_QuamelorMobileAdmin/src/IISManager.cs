@@ -186,7 +186,7 @@ namespace Quamelor.MobileAdmin
 					if(mp["HistoryTime"].ToString() == QueryString["time"])
 					{
 						XmlForm document = new XmlForm(GetLocalString("Automatic Backup"));
-						DateTime dateTime = WMIDateStringToDateTime(mp["HistoryTime"].ToString());
+						DateTime dateTime = WMIDateStringToDateTimeAdjusted(mp["HistoryTime"].ToString());
 						document.AddLabel(GetLocalString("DateTime"), String.Format("{0:d} {0:t}",dateTime));
 						document.AddPost(GetLocalString("Restore"),CreateUrl(new MobileAdminCommand(RestoreHistory),"path",entry.Path,"loc",mp["MDHistoryLocation"].ToString(),"maj",mp["MajorVersion"].ToString(),"min",mp["MinorVersion"].ToString()),"", GetLocalString("Restore Confirm"));
 						document.AddBack(GetLocalString("Back"),CreateUrl(new MobileAdminCommand(DisplayBackupRestore),"path",entry.Path));
@@ -382,6 +382,7 @@ namespace Quamelor.MobileAdmin
 				document = new XmlForm(title);
 				((XmlForm)document).AddLabel(GetLocalString("No Subdirectories"));
 			}
+			rootPath.Dispose();
 			if(state == 4) // MD_SERVER_STATE_STOPPED:
 			{
 				document.AddPost(GetLocalString("Start"),CreateUrl(new MobileAdminCommand(IIsFtpServerStartStop),"path",entry.Path),"command=start",null);
@@ -542,6 +543,7 @@ namespace Quamelor.MobileAdmin
 				document = new XmlForm(title);
 				((XmlForm)document).AddLabel(GetLocalString("No Subdirectories"));
 			}
+			rootPath.Dispose();
 			if(state == 4) // MD_SERVER_STATE_STOPPED:
 			{
 				document.AddPost(GetLocalString("Start"),CreateUrl(new MobileAdminCommand(IIsWebServerStartStop),"path",entry.Path),"command=start",null);
