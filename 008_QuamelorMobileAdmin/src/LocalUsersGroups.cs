@@ -151,8 +151,12 @@ namespace Quamelor.MobileAdmin
 					if (!isChangePw) {
 						if (cannotPw) 
 							userFlags = userFlags | (int) ADS_USER_FLAG.ADS_UF_PASSWD_CANT_CHANGE;
+						else
+							userFlags = userFlags & ~(int) ADS_USER_FLAG.ADS_UF_PASSWD_CANT_CHANGE;
 						if (neverExpires) 
 							userFlags = userFlags | (int) ADS_USER_FLAG.ADS_UF_DONT_EXPIRE_PASSWD;
+						else
+							userFlags = userFlags & ~(int) ADS_USER_FLAG.ADS_UF_DONT_EXPIRE_PASSWD;
 						user.Put("UserFlags", userFlags); 
 					} else {
 						if ((userFlags & (int) ADS_USER_FLAG.ADS_UF_PASSWD_CANT_CHANGE) == (int) ADS_USER_FLAG.ADS_UF_PASSWD_CANT_CHANGE) 
@@ -606,7 +610,14 @@ namespace Quamelor.MobileAdmin
 
 				// Set the password
 				string strPassword = FormGetString("Password");
-				if (strPassword != null && strPassword == FormGetString("Confirm Password"))
+				if (strPassword != FormGetString("Confirm Password"))
+				{
+					StatusCode = 400;
+					return new XmlPopup(
+						GetLocalString("Password Match Failed"),
+						CreateUrl(new MobileAdminCommand(this.NewUser)));
+				}
+				if (strPassword != null)
 					addNode.Invoke("SetPassword", new object[1] { strPassword }); 
 
 				// Write changes
@@ -1073,7 +1084,7 @@ namespace Quamelor.MobileAdmin
 						// Match on full name or account name
 						bool isMatch = (strSearch == null);
 						string strDisplayName;
-						strDisplayName = child.Properties["FullName"][0].ToString();
+						strDisplayName = child.Properties["FullName"].Count > 0 ? child.Properties["FullName"][0].ToString() : null;
 						if (!isMatch && strDisplayName != null)
 							isMatch = strDisplayName.ToLower().StartsWith(strSearch);
 						if (!isMatch) 
@@ -1137,6 +1148,9 @@ namespace Quamelor.MobileAdmin
 					}
 				} // end if group
 			} // end of for each child of the container
+
+			// Done with ownership of parent
+			parent.Close();
 
 			// Check to see if we found anything to report
 			if (xml.Empty) 
@@ -1237,6 +1251,7 @@ namespace Quamelor.MobileAdmin
 								string.Format(GetLocalString("Added Group"), child.Name, group.Name),
 								CreateUrl(new MobileAdminCommand(this.GroupMembers), "object", group.Path));
 							ret.AddClearCache(CreateUrl(new MobileAdminCommand(this.GroupMembers), "object", group.Path));
+							parent.Close();
 							return ret;
 						} 
 						catch (System.Reflection.TargetInvocationException) 
@@ -1249,6 +1264,7 @@ namespace Quamelor.MobileAdmin
 		
 
 			// Notify user
+			parent.Close();
 			StatusCode = 400;
 			return new XmlPopup(
 				string.Format(GetLocalString("Add Member Failed"), strUserName, group.Name)
@@ -1306,8 +1322,10 @@ namespace Quamelor.MobileAdmin
 						CreateUrl(new MobileAdminCommand(this.ViewUser), "object", entry.Path));
 					return multipart;
 
-				} catch(COMException) {
-					return new XmlPopup(string.Format(GetLocalString("Exists"), strNewName));
+				} catch(COMException e) {
+					LogAudit(e.ToString(), 4);
+					StatusCode = 400;
+					return new XmlPopup(e.Message);
 				}
 			}
 
@@ -1346,9 +1364,10 @@ namespace Quamelor.MobileAdmin
 						CreateUrl(new MobileAdminCommand(this.Group), "object", entry.Path));
 					return multipart;
 
-				} catch(COMException) {
+				} catch(COMException e) {
+					LogAudit(e.ToString(), 4);
 					StatusCode = 400;
-					return new XmlPopup(string.Format(GetLocalString("Exists"), strNewName));
+					return new XmlPopup(e.Message);
 				}
 			}
 
