@@ -37,7 +37,7 @@ namespace Quamelor.MobileAdmin
 					
 					if (login != null)
 					{
-						string [] parts = login.Split(':');
+						string [] parts = login.Split(new char[] {':'}, 2);
 						
 						try
 						{
@@ -52,6 +52,7 @@ namespace Quamelor.MobileAdmin
 							LogAudit(GetLocalString("could not clear text bind ", new object[] {}) + exc.Message, 4);
 							if(exc is LdapException && ((LdapException) exc).ResultCode == LdapException.CONFIDENTIALITY_REQUIRED)
 							{
+								_connection.Disconnect();
 								_connection = new LdapConnection();
 								_connection.SecureSocketLayer = true;
 								_connection.Connect(ServerName, 636);
@@ -156,6 +157,10 @@ namespace Quamelor.MobileAdmin
 			finally
 			{
 				_entry = null;
+				if (_connection != null)
+				{
+					_connection.Disconnect();
+				}
 				_connection = null;
 			}
 		}
@@ -356,7 +361,7 @@ namespace Quamelor.MobileAdmin
 		
 		private MobileAdminDocument Properties()
 		{
-			if(entry.getAttribute("objectClass").StringValue == "organizationalUnit")
+			if(hasObjectClass(entry, "organizationalUnit"))
 			{
 				return DisplayOUProperties();
 			}
@@ -614,7 +619,7 @@ namespace Quamelor.MobileAdmin
 			
 			XmlText text = new XmlText(string.Format(GetLocalString("Logon Script Title", new object[0]), getName(entry)), script, false);
 
-			if(entry.getAttribute("objectClass").StringValue == "organizationalUnit")
+			if(hasObjectClass(entry, "organizationalUnit"))
 			{
 				text.AddLink(GetLocalString("Cancel", new object[0]), CreateUrl(new MobileAdminCommand(Properties), "object", entry.DN), "cancel");
 			}
@@ -820,7 +825,7 @@ namespace Quamelor.MobileAdmin
 
 			string username = null;
 			string password = null;
-			String[] loginParts = login.Split(':');
+			String[] loginParts = login.Split(new char[] {':'}, 2);
 
 			username = loginParts[0];
 			if (username.IndexOf(',') >= 0)
@@ -879,6 +884,11 @@ namespace Quamelor.MobileAdmin
 			}
 			else if (path != null)
 			{
+				if (!isInsideFolder(folderToBrowse, path))
+				{
+					Response.StatusCode = 400;
+					return new XmlPopup(GetLocalString("Error", new object[0]));
+				}
 				folderToBrowse = path;  
 			}
 			
@@ -927,6 +937,11 @@ namespace Quamelor.MobileAdmin
 			connectNovellShare(folderToBrowse);
 
 			string file = Request.QueryString["file"];
+			if (!isInsideFolder(folderToBrowse, file))
+			{
+				Response.StatusCode = 400;
+				return new XmlPopup(GetLocalString("Error", new object[0]));
+			}
 			FileInfo info = new FileInfo(file);
 
 			XmlForm form = new XmlForm(string.Format(GetLocalString("Properties Of", new object[0]), info.Name));
@@ -1015,7 +1030,7 @@ namespace Quamelor.MobileAdmin
 
 			attribs.Add(new LdapAttribute("passwordAllowChange", "true"));
 			
-			LdapEntry child = new LdapEntry("cn=" + name + "," + entry.DN, attribs);
+			LdapEntry child = new LdapEntry("cn=" + escapeDNValue(name) + "," + entry.DN, attribs);
 			connection.Add(child);
 
 			XmlPopup pop = new XmlPopup(string.Format(GetLocalString("New User Created", new object[0]), name), CreateUrl("object", child.DN));
@@ -1033,7 +1048,7 @@ namespace Quamelor.MobileAdmin
 			attribs.Add(new LdapAttribute("objectclass", "groupOfNames"));
 			attribs.Add(new LdapAttribute("cn", name));
 			
-			LdapEntry child = new LdapEntry("cn=" + name + "," + entry.DN, attribs);
+			LdapEntry child = new LdapEntry("cn=" + escapeDNValue(name) + "," + entry.DN, attribs);
 			connection.Add(child);
 
 			XmlPopup pop = new XmlPopup(string.Format(GetLocalString("New Group Created",new object[0]), name), CreateUrl("object", child.DN));
@@ -1050,7 +1065,7 @@ namespace Quamelor.MobileAdmin
 
 			attribs.Add(new LdapAttribute("objectclass", "organizationalUnit"));
 			
-			LdapEntry child = new LdapEntry("ou=" + name + "," + entry.DN, attribs);
+			LdapEntry child = new LdapEntry("ou=" + escapeDNValue(name) + "," + entry.DN, attribs);
 			connection.Add(child);
 
 			XmlPopup pop = new XmlPopup(string.Format(GetLocalString("New Organizational Unit Created", new object[0]), name), CreateUrl("object", child.DN));
@@ -1079,7 +1094,7 @@ namespace Quamelor.MobileAdmin
 			string parentDN = getParent(entry.DN);
 			string oldName = getName(entry.DN);
 			
-			string newDN = oldDN.Substring(0, oldDN.IndexOf('=') + 1) + Request.Form[GetLocalString("New name", new object[0])];
+			string newDN = oldDN.Substring(0, oldDN.IndexOf('=') + 1) + escapeDNValue(Request.Form[GetLocalString("New name", new object[0])]);
 			
 			connection.Rename(oldDN, newDN, parentDN, true);
 			
@@ -1105,6 +1120,38 @@ namespace Quamelor.MobileAdmin
 			}
 			
 			return value.Replace("\\", "\\5c").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+		}
+
+		private static string escapeDNValue(string value)
+		{
+			if (value == null)
+			{
+				return null;
+			}
+			
+			bool trailingSpace = value.EndsWith(" ");
+			string result = value.Replace("\\", "\\\\").Replace(",", "\\,").Replace("+", "\\+").Replace("\"", "\\\"").Replace("<", "\\<").Replace(">", "\\>").Replace(";", "\\;").Replace("=", "\\=");
+			if (trailingSpace)
+			{
+				result = result.Substring(0, result.Length - 1) + "\\ ";
+			}
+			if (result.StartsWith("#") || result.StartsWith(" "))
+			{
+				result = "\\" + result;
+			}
+			return result;
+		}
+
+		private static bool isInsideFolder(string folder, string candidate)
+		{
+			if (candidate == null)
+			{
+				return false;
+			}
+			
+			string root = Path.GetFullPath(folder).TrimEnd('\\').ToLower();
+			string full = Path.GetFullPath(candidate).TrimEnd('\\').ToLower();
+			return full == root || full.StartsWith(root + "\\");
 		}
 
 		private MobileAdminDocument DoFind()

@@ -61,6 +61,7 @@ namespace DirectoryPages.Tests
 			Assert.Contains(L("Surname"), On(Staff, "DisplayNewUser"));
 			Assert.Contains(L("Passwords do not match"), On(Staff, "DoNewUser", L("Name"), "asmith", L("Surname"), "Smith", L("Unique ID"), "", L("Password"), "a", L("Retype Password"), "b"));
 			Assert.Contains(L("New User Created", "asmith"), On(Staff, "DoNewUser", L("Name"), "asmith", L("Surname"), "Smith", L("Unique ID"), "as", L("Password"), "pw", L("Retype Password"), "pw"));
+			Assert.Contains(L("New User Created", "Doe, Jane"), On(Staff, "DoNewUser", L("Name"), "Doe, Jane", L("Surname"), "Doe", L("Unique ID"), "jd", L("Password"), "pw", L("Retype Password"), "pw"));
 			Assert.Contains(L("New Group Created", "admins"), On(Staff, "DoNewGroup", L("Name"), "admins"));
 			Assert.Contains(L("New Organizational Unit Created", "sales"), On(Staff, "DoNewOrganizationalUnit", L("Name"), "sales"));
 			string staff = On(Staff, null);
