@@ -77,9 +77,9 @@ namespace Quamelor.MobileAdmin{
 				clientVersion = clientVersion.Split(' ')[0];
 				clientVersion = clientVersion.Split(',')[0];
 				if (clientVersion.StartsWith("Quamelor")){
-					// Assumes a '/' follows the prefix; a bare "Quamelor" token has no second part
-					// and throws here.
-					string clientVersion2 = clientVersion.Split('/')[1];
+					// A '/' is expected after the prefix; a bare "Quamelor" token has no second part
+					// and is treated as an empty version.
+					string clientVersion2 = clientVersion.IndexOf('/') >= 0 ? clientVersion.Split('/')[1] : "";
 					string serverVersion2 = ServerVersion;
 
 					if (!CompareVersions(clientVersion2, serverVersion2)){

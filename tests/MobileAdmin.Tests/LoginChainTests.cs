@@ -125,12 +125,12 @@ namespace MobileAdmin.Tests
 
 			// the version check the licence check makes once the server is activated
 			MethodInfo check = typeof(ServerVerificationProxy).GetMethod("CheckVersion", BindingFlags.NonPublic | BindingFlags.Instance);
-			foreach (string client in new[] { "2.1.7", "2.0.0" })
+			foreach (string client in new[] { "/2.1.7", "/2.0.0", "" })
 			{
 				request = new TestRequest("/quamelor/Servers.cs", "", null, null);
-				request.Headers["User-Agent"] = "Quamelor/" + client;
+				request.Headers["User-Agent"] = "Quamelor" + client;
 				context = request.Context();
-				Assert.Equal(client == "2.1.7", check.Invoke(new ServerVerificationProxy(null), new object[] { MobileAdminSettings.Instance.ServerVersion, context.Request, context.Response }));
+				Assert.Equal(client == "/2.1.7", check.Invoke(new ServerVerificationProxy(null), new object[] { MobileAdminSettings.Instance.ServerVersion, context.Request, context.Response }));
 			}
 		}
 
