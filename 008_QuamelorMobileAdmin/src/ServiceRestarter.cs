@@ -12,8 +12,8 @@ namespace Quamelor.MobileAdmin
 	{
 		private string serviceName;
 		private WMIPage manager;
-		private bool success = false;
-		private bool done = false;
+		private volatile bool success = false;
+		private volatile bool done = false;
 		public ServiceRestarter(string serviceName, WMIPage manager)
 		{
 			this.serviceName = serviceName;
@@ -94,6 +94,10 @@ namespace Quamelor.MobileAdmin
 						return;
 					}
 				}
+			}
+			catch (Exception)
+			{
+				// Success stays false when a query or method call fails.
 			}
 			finally
 			{
