@@ -14,7 +14,7 @@ sub vmware_cmd {
 	my @lines = <$output>;
 	close $output;
 	s/\r?\n$// for @lines;
-	my @errors = grep { /error/i } @lines;
+	my @errors = grep { /^VMControl error/i } @lines;
 	if (@errors) {
 		print "$errors[0]\n";
 		exit 1;

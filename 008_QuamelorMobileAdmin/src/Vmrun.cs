@@ -133,10 +133,10 @@ namespace Quamelor.MobileAdmin
             for (int i=0;i<results.Length;i++)
             {
                 // error
-                if (results[i].ToLower().IndexOf("VMControl error".ToLower())!=-1 
+                if (results[i].IndexOf('^')==-1 && (results[i].ToLower().IndexOf("VMControl error".ToLower())!=-1 
                     || results[i].ToLower().IndexOf("Permission Denied".ToLower())!=-1 
                     || results[i].ToLower().IndexOf("No such file".ToLower())!=-1
-                    || results[i].ToLower().IndexOf("Error".ToLower())!=-1) 
+                    || results[i].ToLower().IndexOf("Error".ToLower())!=-1)) 
                 {
                     // authentication failed - display the error and a link to the credentials dialog
                     XmlForm error = new XmlForm(string.Format("VMware error on {0}", ServerName), "vmware.png");
@@ -548,7 +548,7 @@ namespace Quamelor.MobileAdmin
             string cmdPath =installPath+"\\perl.exe ";
             bool wait=true;
 			string up=this.CurrentUserInfo.GetProperty(this.ServerName,"VMware", true);
-			string[] cUp=up.Split(':');
+			string[] cUp=up.Split(new char[]{':'}, 2);
             cUp[0]=StripShellChars(cUp[0]);
             if (cUp.Length>1)
             {
@@ -578,11 +578,15 @@ namespace Quamelor.MobileAdmin
             string cmd = installPath+"/vmware-cmd.bat ";
 
 			string up=this.CurrentUserInfo.GetProperty(this.ServerName,"VMware", true);
-			string[] cUp=up.Split(':');
+			string[] cUp=up.Split(new char[]{':'}, 2);
             cUp[0]=StripShellChars(cUp[0]);
             if (cUp.Length>1)
             {
                 cUp[1]=StripQuotes(cUp[1]);
+            }
+            else
+            {
+                cUp=new string[]{cUp[0], ""};
             }
             string results;
             if (Environment.MachineName.ToLower()==this.ServerName.ToLower())

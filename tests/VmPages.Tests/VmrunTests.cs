@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Pages.Tests;
 using Quamelor;
@@ -78,6 +80,47 @@ namespace VmPages.Tests
 			Assert.Matches("Test machine[^>]*vmware.png", list);
 			Assert.Contains("method=DisplayServerInfo", list);
 			Assert.Contains(Path.Combine(Home, "VMware") + "/perl5", File.ReadAllText(Path.Combine(Home, "perlscripts", "allstatus.pl")));
+		}
+
+		[Fact]
+		public void AVMNamedForErrorsIsListed()
+		{
+			File.WriteAllText(data, File.ReadAllText(data).Replace("displayName = Web server", "displayName = Error reports"));
+			LogIn();
+			Assert.Matches("Error reports[^>]*vmwarer.png", Page(""));
+		}
+
+		[Fact]
+		public void APasswordWithAColonIsSentWhole()
+		{
+			File.WriteAllText(data, File.ReadAllText(data).Replace("Sample#2008", "Sample:2008"));
+			ManagedUserInfo admin = ServerSettings.Instance.GetUserInfo("admin");
+			admin.SetProperty("SAMPLESRV", "VMware", "Administrator:Sample:2008", true);
+			admin.Save();
+			Assert.Contains(L("operation successful"), Page("method=DoPowerOp&vm=" + Web + "&cm=Suspend&dn=Web server"));
+		}
+
+		/// <summary>A page whose GET runs a local command that writes 100000 bytes to its error output.</summary>
+		public class LocalCommand : WMIPage
+		{
+			internal static string Output;
+
+			public LocalCommand() : base(new WMIPage())
+			{
+			}
+
+			public override void DoGet(object sender, EventArgs e)
+			{
+				Output = runLocalCommand("head -c 100000 /dev/zero 1>&2", Path.GetTempPath());
+			}
+		}
+
+		[Fact]
+		public void ALocalCommandThatWritesMuchToItsErrorsEnds()
+		{
+			HttpRequestWrapper request = new HttpRequestWrapper("GET", "http://localhost/quamelor/LocalCommand.cs", new NameValueCollection(), new NameValueCollection(), new byte[0], new NameValueCollection());
+			Assert.True(Task.Run(() => new LocalCommand().ExecuteWorkProcessRequest("admin", null, null, request)).Wait(60000));
+			Assert.Equal(100000, LocalCommand.Output.Length);
 		}
 
 		[Fact]
