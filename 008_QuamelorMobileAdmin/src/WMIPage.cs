@@ -667,9 +667,14 @@ namespace Quamelor.MobileAdmin
 		    string stdErr;
 		    if (waitForExit)
 		    {
-		        myprocess.WaitForExit();
+		        string errText = null;
+		        System.Threading.Thread errReader = new System.Threading.Thread(delegate() { errText = myprocess.StandardError.ReadToEnd(); });
+		        errReader.Start();
 		        stdOut = myprocess.StandardOutput.ReadToEnd();
-		        stdErr = myprocess.StandardError.ReadToEnd();
+		        errReader.Join();
+		        stdErr = errText;
+		        myprocess.WaitForExit();
+		        myprocess.Dispose();
 		    }
 		    else
 		    {
@@ -831,7 +836,9 @@ namespace Quamelor.MobileAdmin
                 myprocess.StartInfo.Arguments = args;
                 myprocess.StartInfo.UseShellExecute = false;
                 myprocess.Start();
-                return myprocess.Id;
+                int localPid = myprocess.Id;
+                myprocess.Dispose();
+                return localPid;
             }
 
             this.wmiApp = null;
