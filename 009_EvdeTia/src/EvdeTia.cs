@@ -68,6 +68,11 @@ namespace EvdeTia
 					{
 						savedState = new Hashtable();
 					}//catch
+					finally
+					{
+						if(fs != null)
+							fs.Close();
+					}//finally
 					
 					string[] commandLine;
 					AssemblyInstaller ai;
@@ -85,7 +90,7 @@ namespace EvdeTia
 					{
 						nRetCode = 1;
 						StreamWriter sw = 
-							new StreamWriter(new FileStream("Uninstall.error",FileMode.OpenOrCreate));
+							new StreamWriter(new FileStream("Uninstall.error",FileMode.Create));
 						sw.WriteLine("Uninstall exception: "+e.Message);
 						sw.WriteLine("  stack trace: "+e.StackTrace);
 						sw.Close();
@@ -105,6 +110,7 @@ namespace EvdeTia
 			}
 			catch(Exception e)
 			{
+				nRetCode = 1;
 				MessageBox.Show("EvdeTia unexpected exception thrown during uninstall: "+e.Message+"\n"+e.StackTrace);
 				Console.WriteLine("EvdeTia unexpected exception thrown during uninstall: "+e);
 			}
@@ -121,7 +127,7 @@ namespace EvdeTia
 				if(File.Exists(strAssembly))
 				{
 					string fName = strAssembly + @".InstallState";
-					FileStream fs = new FileStream(fName,FileMode.Create);
+					FileStream fs = null;
 					SoapFormatter sf = new SoapFormatter();
 					Hashtable state = new Hashtable();
 
@@ -146,6 +152,7 @@ namespace EvdeTia
 					{
 						ai.Install(state);
 						ai.Commit(state);
+						fs = new FileStream(fName,FileMode.Create);
 						sf.Serialize(fs,state);
 					}
 					catch(Exception e)
@@ -166,12 +173,14 @@ namespace EvdeTia
 					}//catch
 					finally
 					{
-						fs.Close();
+						if(fs != null)
+							fs.Close();
 					}//finally
 				}//if
 			}
 			catch(Exception e)
 			{
+				nRetCode = 1;
 				Console.WriteLine("EvdeTia unexpected exception thrown during install: "+e);
 			}
 			

@@ -31,5 +31,16 @@ namespace EvdeTia.Tests
 			Assert.Equal("", Run(missing));
 			Assert.False(File.Exists(missing + ".InstallState"));
 		}
+
+		[Fact]
+		public void InstallOfAFileThatIsNoAssemblyFails()
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, "not an assembly");
+			TextWriter old = Console.Out;
+			Console.SetOut(new StringWriter());
+			try { Assert.Equal(1, EvdeTia.Main(new[] { file })); }
+			finally { Console.SetOut(old); File.Delete(file); }
+		}
 	}
 }
