@@ -325,6 +325,13 @@ namespace Quamelor.MobileAdmin
 			{
 				hostEntry = System.Net.Dns.GetHostByName( ServerName );
 			}
+			catch ( System.Net.Sockets.SocketException )
+			{
+				hostEntry = new System.Net.IPHostEntry();
+				hostEntry.HostName = ServerName;
+				hostEntry.AddressList = new System.Net.IPAddress[] { System.Net.IPAddress.Parse(ServerName) };
+				hostEntry.Aliases = new string[0];
+			}
 			int DocNum = 1;
 			while (serverDoc != null) 
 			{
