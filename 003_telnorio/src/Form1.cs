@@ -2070,7 +2070,11 @@ namespace telnorio
             this.GpsReceiver.AutomaticReconnectionTimeoutPerAttempt = 10000;
             if (this.conf.cg_time)
             {
-                this.timergps.Interval = (int)Math.Round(Conversion.Val(this.conf.cg_fre) * 1000.0);
+                double milliseconds = Math.Round(Conversion.Val(this.conf.cg_fre) * 1000.0);
+                if (milliseconds >= 1 && milliseconds <= int.MaxValue)
+                {
+                    this.timergps.Interval = (int)milliseconds;
+                }
                 this.timergps.Enabled = true;
                 return;
             }
