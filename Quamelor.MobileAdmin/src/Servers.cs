@@ -1,625 +1,1012 @@
-using System;
-using System.Web;
-using System.Management;
-using System.Runtime.InteropServices;
-using Net = System.Net;
-
-namespace Quamelor.MobileAdmin
-{
-    public class RADIUSLoginModule : LoginModule
-    {
-        public RADIUSLoginModule( LoginModule module )
-            : base( module )
-        { }
-
-        public override string ModuleID
+ using System;
+ using System.DirectoryServices;
+ using System.IO;
+ using System.Runtime.InteropServices;
+ using System.Web;
+ using System.Web.Caching;
+ using System.Web.Configuration;
+ using System.Web.Security;
+ using System.Collections;
+ using Quamelor.CommonServices;
+ namespace Quamelor.MobileAdmin {
+   public class Servers : BasePage {
+     private const int RESOURCE_CONNECTED = 0x00000001;
+     private const int RESOURCE_GLOBALNET = 0x00000002;
+     private const int RESOURCE_REMEMBERED = 0x00000003;
+     private const int RESOURCE_RECENT = 0x00000004;
+     private const int RESOURCE_CONTEXT = 0x00000005;
+ 
+     private const int RESOURCETYPE_ANY = 0x00000000;
+     private const int RESOURCETYPE_DISK = 0x00000001;
+     private const int RESOURCETYPE_PRINT = 0x00000002;
+     private const int RESOURCETYPE_RESERVED = 0x00000008;
+ 
+     private const int RESOURCEUSAGE_CONNECTABLE = 0x00000001;
+     private const int RESOURCEUSAGE_CONTAINER = 0x00000002;
+     private const int RESOURCEUSAGE_NOLOCALDEVICE = 0x00000004;
+     private const int RESOURCEUSAGE_SIBLING = 0x00000008;
+     private const int RESOURCEUSAGE_ATTACHED = 0x00000010;
+     private const int RESOURCEUSAGE_ALL = (RESOURCEUSAGE_CONNECTABLE | RESOURCEUSAGE_CONTAINER | RESOURCEUSAGE_ATTACHED);
+ 
+     private const int RESOURCEDISPLAYTYPE_GENERIC = 0x00000000;
+     private const int RESOURCEDISPLAYTYPE_DOMAIN = 0x00000001;
+     private const int RESOURCEDISPLAYTYPE_SERVER = 0x00000002;
+     private const int RESOURCEDISPLAYTYPE_SHARE = 0x00000003;
+     private const int RESOURCEDISPLAYTYPE_FILE = 0x00000004;
+     private const int RESOURCEDISPLAYTYPE_GROUP = 0x00000005;
+     private const int RESOURCEDISPLAYTYPE_NETWORK = 0x00000006;
+     private const int RESOURCEDISPLAYTYPE_ROOT = 0x00000007;
+     private const int RESOURCEDISPLAYTYPE_SHAREADMIN = 0x00000008;
+     private const int RESOURCEDISPLAYTYPE_DIRECTORY = 0x00000009;
+     private const int RESOURCEDISPLAYTYPE_TREE = 0x0000000a;
+     private const int RESOURCEDISPLAYTYPE_NDSCONTAINER = 0x0000000b;
+ 
+     [StructLayout(LayoutKind.Sequential)]
+     protected class NetResource {
+       public int dwScope;
+       public int dwType;
+       public int dwDisplayType;
+       public int dwUsage;
+ 
+       public string LocalName;
+       public string RemoteName;
+       public string Comment;
+       public string Provider;
+     }
+ 
+     [DllImport("mpr.dll")]
+       protected static extern int WNetOpenEnum(int scope, int type, int usage, NetResource netResource, out int hEnum);
+ 
+     [DllImport("mpr.dll")]
+       protected static extern int WNetEnumResource(int hEnum, ref int count, IntPtr buffer, ref int bufferSize);
+ 
+     [DllImport("mpr.dll")]
+       protected static extern int WNetGetResourceParent(NetResource netResource, IntPtr buffer, ref int bufferSize);
+ 
+     [DllImport("mpr.dll")]
+       protected static extern int WNetCloseEnum(int hEnum);
+ 
+     [StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)]
+       protected class SHFILEINFO {
+       public int hIcon ;// out: icon
+       public int iIcon ;// out: icon index
+       public int dwAttributes ; // out: SFGAO_ flags
+       [MarshalAs(UnmanagedType.ByValTStr, SizeConst=256)]
+         public string szDisplayName ;
+       [MarshalAs(UnmanagedType.ByValTStr, SizeConst=80)]
+         public string typeName ;
+     }
+ 
+     [DllImport("shell32", CharSet = CharSet.Auto)]
+       protected static extern int SHGetFileInfo(
+       string path,
+       int dwFileAttributes,
+       SHFILEINFO info,
+       uint fileInfo,
+       uint uFlags
+       );
+ 
+ 
+ 
+ 
+     private void DisplayCredentials() {
+       XmlForm form = new XmlForm(GetLocalString("Credentials"));
+ 
+       form.AddLabel(GetLocalString("Hostname or IP") , ServerName);
+       form.AddTextfield(GetLocalString("Connect as"), ConnectAsUsername, true);
+       form.AddPassword(GetLocalString("Password"), ConnectAsPassword, false);
+ 
+       form.AddLink(GetLocalString("Back"), "?server=" + UrlEncode(ServerName),"cancel");
+ 
+       form.AddSubmit(GetLocalString("Save"));
+       form.WriteResponse(Response);
+     }
+ 
+     private MobileAdminDocument DisplayGlobalCredentials() {
+       XmlForm form = new XmlForm(GetLocalString("Global Credentials"));
+       String userName;
+       String password;
+ 
+       if (!CurrentUserInfo.GetDefaultWindowsCredentials(out userName, out password)) {
+         userName = WindowsUsername;
+         password = WindowsPassword;
+       }
+ 
+       form.AddLabel(GetLocalString("Change Global Windows Credentials"));
+       form.AddTextfield(GetLocalString("Connect as"), userName, false);
+       form.AddPassword(GetLocalString("Password"), password, false);
+ 
+       form.AddSubmit(GetLocalString("Save"));
+       form.AddBack(GetLocalString("Back"), ServiceHomePage);
+       return form;
+     }
+ 
+     private MobileAdminDocument DoSaveGlobalCredentials() {
+       String username = FormGetString("Connect as");
+       String password = FormGetString("Password");
+ 
+       if (username == MobileAdminSettings.Instance.DefaultWindowsUsername && password == MobileAdminSettings.Instance.DefaultWindowsPassword) {
+         CurrentUserInfo.RemoveDefaultWindowsCredentials();
+       }
+ 
+       CurrentUserInfo.SetDefaultWindowsCredentials(username, password);
+       ServerSettings.Instance.SetUserInfo(CurrentUserInfo);
+ 
+       XmlPopup popup = new XmlPopup(GetLocalString("Credentials Saved"), ServiceHomePage);
+       popup.AddClearCache("?command=globalcreds");
+ 
+       return popup;
+     }
+ 
+     public override string ServiceHomePage {
+       get {return "Servers.cs";}
+     }
+ 
+     private MobileAdminDocument DisplayMain() {
+       MultipartDocument response = new MultipartDocument();
+       response.AddDocument(GetServersList(), "text/xml", null);
+       response.AddDocument(GetAddServerForm(), "text/xml", "?command=add");             					
+       return response;
+     }
+ 
+     public override void DoGet(object oSender, EventArgs oEvent) 
+     {
+       Response.ContentType="text/xml";
+ 
+       String Command = Request.QueryString["command"];
+ 
+       if (Command == "credentials") 
+       {
+         DisplayCredentials();
+       }
+ 
+       else if (ServerName != null) 
+       {
+         try 
+         {
+           MobileAdminDocument document = GetServerHome();
+           document.WriteResponse(Response);
+         } 
+         catch (WMIPageException) 
+         {
+           //Ok to ignore - page says whats wrong
+         }
+       }           
+       else if (Command == "find") 
+       {
+         DisplayFind();
+       }
+       else if (Command == "findmore") 
+       {
+         DoFind(Request.QueryString["match"]);
+       }
+       else if(Command == "add") 
+       {
+         GetAddServerForm().WriteResponse(Response);
+       }
+       else if(Command == "browse") 
+       {
+         ShowBrowseNetwork();
+       }
+       else if(Request.QueryString["command"] == "group") 
+       {
+         DisplayGroup().WriteResponse(Response);
+       }
+       else if(Request.QueryString["command"] == "addgroup") 
+       {
+         DisplayAddGroup().WriteResponse(Response);
+       }
+       else if(Command == "globalcreds") 
+       {
+         DisplayGlobalCredentials().WriteResponse(Response);
+       }
+       else 
+       {
+         DisplayMain().WriteResponse(Response);
+       }
+     }
+ 
+ 
+     private static NetResource getParent(NetResource netResource) {
+       int bufSize = 0x4000; // 16K
+       IntPtr buffer = Marshal.AllocHGlobal(bufSize);
+       int result = WNetGetResourceParent(netResource, buffer, ref bufSize);
+ 
+       // check for error
+       if (result != 0) {
+         Marshal.FreeHGlobal(buffer);
+         return null;
+       }
+ 
+       NetResource netr = (NetResource) Marshal.PtrToStructure(buffer, typeof(NetResource));
+       Marshal.FreeHGlobal(buffer);
+       return netr;
+     }
+ 
+     private static NetResource[] enumResource(NetResource netResource) {
+       int hEnum;
+       int result = WNetOpenEnum(RESOURCE_GLOBALNET, RESOURCETYPE_ANY, RESOURCEUSAGE_ALL, netResource, out hEnum);
+       if(result == 0) {
+         int entriesRead = -1;
+         
+         int bufSize = 0x4000; // 16K
+         IntPtr buffer = Marshal.AllocHGlobal(bufSize);
+ 
+         result = WNetEnumResource(hEnum, ref entriesRead, buffer, ref bufSize);
+ 
+         // check for error
+         if (result == 0) {
+           NetResource[] netr = new NetResource[entriesRead];
+ 
+           for (int i = 0; i < entriesRead; i++) 
+           {
+             IntPtr ptr = new IntPtr(buffer.ToInt64() + i *  Marshal.SizeOf(typeof(NetResource)));
+             netr[i] = (NetResource) Marshal.PtrToStructure(ptr, typeof (NetResource));
+           }
+ 
+           Marshal.FreeHGlobal(buffer);
+           result = WNetCloseEnum(hEnum);
+           return netr;
+         } else {
+           Marshal.FreeHGlobal(buffer);
+           WNetCloseEnum(hEnum);
+           return null;
+         }
+       } else {
+         return null;
+       }
+     }
+ 
+     private void ShowBrowseNetwork() {
+       NetResource root = new NetResource();
+       
+       root.dwScope = RESOURCE_GLOBALNET;
+       root.dwType = RESOURCETYPE_ANY;
+      
+       if (Request.QueryString["type"] != null) {
+         root.dwDisplayType = Int32.Parse(Request.QueryString["type"]);
+       }
+       if (Request.QueryString["usage"] != null) {
+         root.dwUsage = Int32.Parse(Request.QueryString["usage"]);
+       }
+       root.RemoteName = Request.QueryString["name"];
+       root.Provider = Request.QueryString["provider"];
+       
+      XmlList list = new XmlList((Request.QueryString["name"] == null ? GetLocalString("Browse Network") : Request.QueryString["name"]), true, Request, 40, root.dwDisplayType != RESOURCEDISPLAYTYPE_DOMAIN);
+       
+       NetResource[] resources = enumResource(root);
+       
+       if (resources != null) {
+         for (int i=0; i<resources.Length; i++) {
+           string name = resources[i].RemoteName;
+           if(name.StartsWith("\\\\")) {
+             name = name.Substring(2);
+           }
+           
+           switch(resources[i].dwDisplayType) {
+             case RESOURCEDISPLAYTYPE_SERVER:
+               list.AddItem(name, null, "comp.png", name);
+               break;
+             default:
+               list.AddItem(name, "?command=browse&name=" + UrlEncode(resources[i].RemoteName) + "&provider=" + UrlEncode(resources[i].Provider) + "&type=" + UrlEncode(resources[i].dwDisplayType.ToString()) + "&usage=" + UrlEncode(resources[i].dwUsage.ToString()), "domain.png");
+               break;
+           }
+         }
+       }
+         
+       if (root.dwDisplayType == RESOURCEDISPLAYTYPE_DOMAIN) {
+         list.AddSubmit(GetLocalString("Add"));
+       }
+       list.AddLink(GetLocalString("Find..."), "?command=find&name=" + UrlEncode(root.RemoteName) + "&provider=" + UrlEncode(root.Provider) + "&type=" + UrlEncode(root.dwDisplayType.ToString()) + "&usage=" + UrlEncode(root.dwUsage.ToString()));
+       if(Request.QueryString["provider"] == null) {
+         list.AddLink(GetLocalString("Back"), "?command=add", "cancel");
+       } else {
+         NetResource parent = getParent(root);
+         if(parent == null) {
+           list.AddLink(GetLocalString("Back"), "?command=browse", "cancel");
+         } else {
+           if(parent.RemoteName == null) {
+             parent.RemoteName = parent.Provider;
+           }
+           if(parent.dwUsage == RESOURCEUSAGE_CONTAINER) {
+             parent.dwUsage = RESOURCEUSAGE_CONTAINER | unchecked((int)0x80000000);
+           }
+           list.AddLink(GetLocalString("Back"), "?command=browse&name=" + UrlEncode(parent.RemoteName) + "&provider=" + UrlEncode(parent.Provider) + "&type=" + UrlEncode(parent.dwDisplayType.ToString()) + "&usage=" + UrlEncode(parent.dwUsage.ToString()), "cancel");
+         }
+       }
+       list.WriteResponse(Response);
+     }
+     
+     private void DoRemoveServer() {
+       String server = Request.QueryString.Get("server");
+      
+       if (server != null) 
+       {         
+         ManagedServerGroup group = CurrentUserInfo.Servers;
+ 
+        String[] path = server.Split('|');
+        for(int i=0; i<path.Length-1; i++)
         {
-            get
-            {
-                return "RADIUS";
-            }
+          group = group[path[i]];
         }
-
-        public override bool Authenticate()
-        {
-            string username = GetSessionIDCredentials();
-            if( username == null )
-            {
-                switch( context.Request.QueryString["auth"] )
-                {
-                    case "AuthenticateRadius":
-                        doRadiusLogin( context.Request, context.Response );
-                        break;
-                    case "RadiusChallenge":
-                        doRadiusLogin( context.Request, context.Response );
-                        break;
-                    default:
-                    displayRADIUSLogin( context.Response );
-                    break;
-                }
-                return SubAuthenticate( false );
-            }
-            else
-            {
-                UserIDs[ModuleID] = username;
-                return SubAuthenticate( true );
-            }
-        }
-
-        private void displayRADIUSLogin( HttpResponse response )
-        {
-            response.StatusCode = 400;
-            XmlForm loginForm = new XmlForm( GetLocalString( "Quamelor Mobile Admin" ) );
-            loginForm.AddLabel( GetLocalString( "RADIUS Authentication" ) );
-            loginForm.AddTextfield( GetLocalString( "UserName:" ), "", true );
-            loginForm.AddPassword( GetLocalString( "Password:" ), "", false );
-            loginForm.AddLabel( GetLocalString( "Leave Password blank for challenge" ) );
-            loginForm.AddSubmit( GetLocalString( "Login" ), "Servers.cs?auth=AuthenticateRadius", GetLocalString( "Verifying Password..." ) );
-            loginForm.WriteResponse( response );
-            return;
-        }
-
-        private void displayRadiusChallenge( HttpResponse response, string challenge, string state, string username )
-        {
-            response.StatusCode = 400;
-            XmlForm passwordChange = new XmlForm( GetLocalString( "Quamelor Mobile Admin" ) );
-            passwordChange.AddLabel( GetLocalString( "Challenge:" ), challenge );
-            passwordChange.AddTextfield( GetLocalString( "Enter response:" ), "", true );
-            passwordChange.AddSubmit( GetLocalString( "Done" ), "Servers.cs?auth=RadiusChallenge&state=" + state + "&username=" + username );
-            passwordChange.WriteResponse( response );
-        }
-
-        private void doRadiusLogin( HttpRequest request, HttpResponse response )
-        {
-            try
-            {
-                string username = request.Form[GetLocalString( "UserName:" )];
-                string passwd = request.Form[GetLocalString( "Password:" )];
-                string auth = request.QueryString["auth"];
-                string proxyStateString = "";
-                byte[] proxyState = new byte[0];
-                if (auth == "RadiusChallenge")
-                {
-                    proxyStateString = request.QueryString["state"];
-                    if (proxyStateString != "" && proxyStateString != null)
-                    {
-                        string[] octets = proxyStateString.Split('-');
-                        proxyState = new byte[octets.Length];
-                        for (int i = 0; i < proxyState.Length; i++)
-                        {
-                            proxyState[i] = byte.Parse(octets[i], System.Globalization.NumberStyles.HexNumber);
-                        }
-                    }
-                    passwd = request.Form[GetLocalString("Enter response:")];
-                    username = request.QueryString["username"];
-                    AuditLog.LogEvent( 2, "Authentication", "Answering an ACCESS_CHALLENGE for {0}", username );
-                }
-                else
-                {
-                    AuditLog.LogEvent( 2, "Authentication", "Sending ACCESS_REQUEST for {0}", username );
-                }
-                string serverName = MobileAdminSettings.Instance.RADIUSServer;
-                string secretKey = MobileAdminSettings.Instance.RADIUSSharedSecret;
-                if( passwd == "" )
-                {
-                    passwd = "not entered";
-                }
-                // Create a new RadiusClient object
-                Net.Radius.RadiusClient client = new Net.Radius.RadiusClient( serverName, secretKey );
-                Net.Radius.RadiusPacket reply;
-                Net.Radius.RadiusPacket request_packet = client.Authenticate( username, passwd );
-                // Sometimes needed to respond to a challenge.
-                if( auth == "RadiusChallenge" && proxyStateString != "" )
-                    request_packet.SetAttributes( Net.Radius.RadiusAttributeType.STATE, proxyState );
-
-                bool alldone = false;
-                for (int sendCount = 0; sendCount < 10 && !alldone; sendCount++)
-                {
-                    reply = client.SendAndReceivePacket( request_packet, 10 );
-                    if( reply == null )
-                    {
-                        throw new Exception( "Can't contact remote radius server!" );
-                    }
-
-                    //Check to see if the reply is to our request.
-                    if( reply.Identifier == request_packet.Identifier )
-                    {
-
-                        switch( reply.Type )
-                        {
-                            case Net.Radius.RadiusPacketType.ACCESS_ACCEPT:
-                                // Authentication accepted
-                                response.StatusCode = 400;
-                                XmlPopup loginOk = new XmlPopup( GetLocalString( "Password Accepted." ), "Servers.cs" );
-                                SetSessionIDCredentials( username );
-                                loginOk.WriteResponse( response );
-                                AuditLog.LogEvent( 2, "Authentication", "Received an ACCESS_ACCEPT" );
-                                alldone = true;
-                                break;
-                            case Net.Radius.RadiusPacketType.ACCESS_CHALLENGE:
-                                string state = "";
-                                string message = "";
-                                foreach( Net.Radius.RadiusAttribute attr in reply.Attributes )
-                                {
-                                    if( attr.Type == Net.Radius.RadiusAttributeType.STATE )
-                                        state = attr.Value;
-                                    if( attr.Type == Net.Radius.RadiusAttributeType.REPLY_MESSAGE )
-                                        message = attr.Value;
-                                }
-                                AuditLog.LogEvent( 2, "Authentication", "Received an ACCESS_CHALLENGE" );
-                                displayRadiusChallenge( response, message, state, username );
-                                alldone = true;
-                                break;
-                            default:
-                                response.StatusCode = 400;
-                                alldone = true;
-                                popupError( response, GetLocalString( "Rejected" ) );
-                                break;
-                        }
-                    }
-                    else
-                    {
-                        AuditLog.LogEvent( 2, "Authentication", "Received an ACCESS_CHALLENGE not for us" );
-                    }
-                }
-            }
-            catch( Exception e )
-            {
-                popupError( response, e.Message );
-            }
-        }
-
+        
+        group.RemoveServer(path[path.Length - 1]);
+ 
+         ServerSettings.Instance.SetUserInfo(CurrentUserInfo);
+         LogAudit("Removed server: " + server + " user: " + LoginUsername);
+         
+         if(server.IndexOf("|") >= 0) {
+           string gpath = server.Substring(0, server.LastIndexOf("|"));
+           XmlPopup popup = new XmlPopup(String.Format(GetLocalString("Removed Server"), path[path.Length - 1]),
+                                         "?command=group&grp=" + UrlEncode(gpath));
+           popup.AddClearCache("Servers.cs?server=" + UrlEncode(server));
+           MultipartDocument resp = new MultipartDocument();
+           resp.AddDocument(popup, "text/xml", null);
+           resp.AddDocument(DisplayGroupImpl(gpath), "text/xml", "?command=group&grp=" + UrlEncode(gpath));
+           resp.WriteResponse(Response);
+         } 
+         else 
+         {
+           XmlPopup popup = new XmlPopup(String.Format(GetLocalString("Removed Server"), server),
+                                         "Servers.cs");
+           popup.AddClearCache("Servers.cs?server=" + server);
+           MultipartDocument r = new MultipartDocument();
+           r.AddDocument(popup, "text/xml", null);
+           r.AddDocument(GetServersList(), "text/xml", "Servers.cs");
+           r.WriteResponse(Response);
+         }                
+       } 
+       
+       else 
+       {
+         String group = Request.QueryString["grp"];
+         ManagedServerGroup current = CurrentUserInfo.Servers;
+         String[] groups = group.Split('|');
+         for(int i=0; i<groups.Length-1; i++)
+           {
+             current = current[groups[i]];
+           }
+         string name = current[groups[groups.Length - 1]].Name;
+         current.RemoveServerGroup(groups[groups.Length - 1]);        
+         
+         LogAudit("Removed group: " + name + " user: " + LoginUsername);
+         ServerSettings.Instance.SetUserInfo(CurrentUserInfo);
+         if(group.IndexOf("|") >= 0) {
+           string gpath = group.Substring(0, group.LastIndexOf("|"));
+           XmlPopup popup = new XmlPopup(
+                                         GetLocalString("Removed Group", name), "?command=group&grp=" + UrlEncode(gpath));
+           popup.AddClearCache("?command=group&grp=" + UrlEncode(group));
+           MultipartDocument resp = new MultipartDocument();
+           resp.AddDocument(popup, "text/xml", null);
+           resp.AddDocument(DisplayGroupImpl(gpath), "text/xml", "?command=group&grp=" + UrlEncode(gpath));
+           resp.WriteResponse(Response);
+         } 
+         else 
+         {
+           XmlPopup popup = new XmlPopup(
+                                         GetLocalString("Removed Group", name), "Servers.cs");
+           popup.AddClearCache("?command=group&grp=" + UrlEncode(group));
+           MultipartDocument r = new MultipartDocument();
+           r.AddDocument(popup, "text/xml", null);
+           r.AddDocument(GetServersList(), "text/xml", "Servers.cs");
+           r.WriteResponse(Response);
+         }                
+       }              
+     }
+ 
+     private void DisplayFind() {
+       XmlForm response = new XmlForm(GetLocalString("Find"));
+       
+       response.AddTextfield(GetLocalString("Name"), "", true);
+       response.AddLabel(GetLocalString("Search Base"), (Request.QueryString["name"].Length == 0 ? GetLocalString("Entire Network") : Request.QueryString["name"]));
+       response.AddSubmit(GetLocalString("Find"));
+       
+       if(Request.QueryString["provider"].Length == 0) {
+         response.AddLink(GetLocalString("Back"), "?command=browse", "cancel");
+       } else {
+         response.AddLink(GetLocalString("Back"), "?command=browse&name=" + UrlEncode(Request.QueryString["name"]) + "&provider=" + UrlEncode(Request.QueryString["provider"]) + "&type=" + UrlEncode(Request.QueryString["type"]) + "&usage=" + UrlEncode(Request.QueryString["usage"]), "cancel");
+       }
+       
+       response.WriteResponse(Response);
+     }
+     
+     private void DoFind(String find) {
+       
+       NetResource root = new NetResource();
+       
+       root.dwScope = RESOURCE_GLOBALNET;
+       root.dwType = RESOURCETYPE_ANY;
+       if (Request.QueryString["type"] != null) {
+         root.dwDisplayType = Int32.Parse(Request.QueryString["type"]);
+       }
+       if (Request.QueryString["usage"] != null) {
+         root.dwUsage = Int32.Parse(Request.QueryString["usage"]);
+       }
+       
+       root.LocalName = null;
+       root.RemoteName = Request.QueryString["name"];
+       root.Provider = Request.QueryString["provider"];
+       
+       XmlList results = new XmlList(GetLocalString("Find Results"), true, Request, 40, false, "?command=findmore&match=" + UrlEncode(find) + "&name=" + UrlEncode(Request.QueryString["name"]) + "&provider=" + UrlEncode(Request.QueryString["provider"]) + "&type=" + UrlEncode(Request.QueryString["type"]) + "&usage=" + UrlEncode(Request.QueryString["usage"]));
+       AddFindResults(results, root, find, Environment.TickCount);
+       if(results.Count == 0) {
+         Response.StatusCode = 400;
+         XmlPopup popup = new XmlPopup(GetLocalString("No Find Results", find));
+         popup.WriteResponse(Response);
+       } else {          
+         Response.StatusCode = 400;
+         results.AddSubmit(GetLocalString("Add"));
+         results.AddLink(GetLocalString("Back"), "?command=find&name=" + UrlEncode(Request.QueryString["name"]) + "&provider=" + UrlEncode(Request.QueryString["provider"]) + "&type=" + UrlEncode(Request.QueryString["type"]) + "&usage=" + UrlEncode(Request.QueryString["usage"]), "cancel");
+         results.WriteResponse(Response);
+       }
+     }
+     
+     private void AddFindResults(XmlList list, NetResource root, string match, int starttime) {
+       NetResource[] resources = enumResource(root);
+       if (resources != null) {
+         for (int i=0; i<resources.Length; i++) {
+           if(starttime + 90000 < Environment.TickCount) {
+             return;
+           }
+           
+           switch(resources[i].dwDisplayType) {
+             case RESOURCEDISPLAYTYPE_SERVER:
+               String name = resources[i].RemoteName;
+               if(name.StartsWith("\\\\")) {
+                 name = name.Substring(2);
+               }
+               
+               if(name.ToLower().IndexOf(match) >= 0) {
+                 list.AddItem(name, null, "comp.png", name);
+               }
+               break;
+             default:
+               AddFindResults(list, resources[i], match, starttime);
+               break;
+           }
+         }
+       }
+     }
+ 
+     private void DoSaveCredentials() {
+       if (WindowsUsername.ToLower() == Request.Form[GetLocalString("Connect as")].ToLower() && WindowsPassword == Request.Form[GetLocalString("Password")]) 
+       {
+           CurrentUserInfo.RemoveCredentials(ServerName);
+         CurrentUserInfo.Save();
+       } 
+       else 
+       {
+         CurrentUserInfo.SetCredentials(ServerName, Request.Form[GetLocalString("Connect as")], Request.Form[GetLocalString("Password")]);
+         CurrentUserInfo.Save();
+       }
+       LogAudit("User '" + LoginUsername + "' changed credentials for '" + ServerName + "' to '" + Request.Form.Get(GetLocalString("Connect as")) + "'");
+       
+       XmlPopup popup = new XmlPopup(GetLocalString("Credentials Saved"),
+         "Servers.cs?server=" + UrlEncode(ServerName));
+       popup.AddClearCache("Servers.cs?server=" + UrlEncode(ServerName));
+       popup.AddClearCache("Servers.cs?server=" + UrlEncode(ServerName) + "&command=credentials");
+       popup.WriteResponse(Response);              
+       
+     }
+ 
+     public override void DoPost(object oSender, EventArgs oEvent) 
+     {
+       Response.ContentType="text/xml";
+       
+       String Command = Request.Form["command"];
+       String QueryCommand = Request.QueryString["command"];
+ 
+       if (QueryCommand == "credentials") {
+         DoSaveCredentials();
+         return;
+       }
+       
+       if (QueryCommand == "add") {
+         DoAddServer(Request.Form[GetLocalString("Hostname or IP")]);
+         return;
+       }
+       
+       if (QueryCommand == "find") {          
+         if(Request.Form[GetLocalString("Find Results")] != null) {
+           DoAddServer(Request.Form[GetLocalString("Find Results")]);
+         } else {
+           DoFind(Request.Form[GetLocalString("Name")].ToLower());
+         }
+         return;
+       }
+       
+       if (QueryCommand == "browse") {
+         string name = Request.Form[Request.QueryString["name"]];
+         DoAddServer(name);
+         return;
+       }
+       
+       if(QueryCommand == "addgroup") {
+         DoAddGroup();
+         return;
+       }
+ 
+       if(QueryCommand == "globalcreds")
+       {
+         DoSaveGlobalCredentials().WriteResponse(Response);
+         return;
+       }
+ 
+       if (Command == "remove") {
+         DoRemoveServer();
+         return;
+       }
+       
+       if (Request.Form[GetLocalString("Connect as")] != null) {
+         DoSaveCredentials();
+       }
     }
-    public class RSALoginModule : LoginModule
-    {
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int AceGetPinParams( int SdiHandle, IntPtr pin );
-
-        [StructLayout( LayoutKind.Sequential )]
-        protected class SD_PIN
+ 
+ 
+     private XmlDocumentBase GetServerHome() {
+       ManagedServerInfo info = ServerSettings.Instance.GetServerInfo(ServerName);
+ 
+       if (info == null) {
+         info = new ManagedServerInfo(ServerName);
+         info.ServerType = 1;
+       }
+       
+       ServerTester tester = new ServerTester(info);
+       tester.doCheck(ConnectAsUsername, ConnectAsPassword, CurrentUserInfo);
+       LogAudit(tester.GetLog(), 3);
+ 
+       if (tester.loginError != null && !info.IsType(32) && !info.IsType(128) && !info.IsType(256) && !info.IsType(8)) {
+         Response.StatusCode = 400;
+         return GetServerLogin(tester.loginError);
+       }    
+ 
+       XmlIconList list = new XmlIconList(string.Format(GetLocalString("Manage Title"), ServerName), true, "comp.png");
+ 
+       if(IsLocalServer && (string) MobileAdminSettings.Instance.GetRegValue("ITunes", typeof(String)) == "true") {
+         list.AddItem("ITunes", "ITunes.cs?server=" + UrlEncode(ServerName), "mobileadmin.png", "comp.png");
+       }
+ 
+       if(info.IsType(2)) { //server
+         if(HasPermission("Server", "Windows", "CommandPrompt")) {
+           list.AddItem(GetLocalString("Command Prompt"), "CommandPrompt.cs?server=" + UrlEncode(ServerName), "cmd_big.png", "term_sml.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "EventLogViewer")) { 
+ 	          list.AddItem(GetLocalString("Event Viewer"), "EventLogViewer.cs?server=" + UrlEncode(ServerName), "evt_big.png",  "evt.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "FileExplorer")) {
+           list.AddItem(GetLocalString("File Explorer"), "FileBrowser.cs?server=" + UrlEncode(ServerName), "expl_big.png", "expl.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "NetSend")) {
+           list.AddItem(GetLocalString("Net Send"), "NetSend.cs?server=" + UrlEncode(ServerName), "netsend_big.png", "netsend.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "Ping")) {
+           list.AddItem(GetLocalString("Ping"), "Ping.cs?server=" + UrlEncode(ServerName), "ping_big.png", "ping.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "NSLookup")) {
+ 	          list.AddItem(GetLocalString("NSLookup"), "NSLookup.cs?server=" + UrlEncode(ServerName), "nslookup_big.png", "nslookup.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "Printers")) {
+ 	          list.AddItem(GetLocalString("Printers"), "PrintJob.cs?server=" + UrlEncode(ServerName), "prntr_big.png", "prntr.png");
+         }
+         
+         if(HasPermission("Server:Windows:Restart")) {
+           list.AddItem(GetLocalString("Restart"), "PCRestart.cs?server=" + UrlEncode(ServerName), "rstrt_big.png", "rstrt.png");
+         }
+         
+         if(HasPermission("Server:Windows:RunProgram")) {
+           list.AddItem(GetLocalString("Run"), "RunProgram.cs?server=" + UrlEncode(ServerName), "run_big.png", "hrgl.png");
+         }
+         
+         if(HasPermission("Server", "Windows", "ScheduledTasks")) {
+           list.AddItem(GetLocalString("Scheduled Tasks"), "TaskSchedulerPage.cs?server=" + UrlEncode(ServerName), "tasks_big.png", "tasks.png");
+         }
+         
+         if(HasPermission("Server:Windows:Services")) {
+           list.AddItem(GetLocalString("Services"), "ServiceManager.cs?server=" + UrlEncode(ServerName), "srvs_big.png", "srvs.png");
+         }
+         
+         if(HasPermission("Server:Windows:Shares")) {
+           list.AddItem(GetLocalString("Shared Folders"), "Shares.cs?server=" + UrlEncode(ServerName), "shrs_big.png", "shrs.png");
+         }
+         
+         if(HasPermission("Server:Windows:SystemInformation")) { 
+           list.AddItem(GetLocalString("System Information"), "SystemInformation.cs?server=" + UrlEncode(ServerName), "info_big.png", "info.png");
+         }
+         
+         if(HasPermission("Server:Windows:TaskManager")) { 
+           list.AddItem(GetLocalString("Task Manager"), "TaskManager.cs?server=" + UrlEncode(ServerName), "proc_big.png", "proc.png");
+         }
+         
+         if(HasPermission("Server:Windows:TraceRoute")) { 
+           list.AddItem(GetLocalString("Trace Route"), "TraceRoute.cs?server=" + UrlEncode(ServerName), "tracert_big.png", "tracert.png");
+         }
+         
+         if (info.IsType(4) || CurrentUserInfo.GetProperty(ServerName, "BRKPath", false) != null) {
+           list.AddItem(GetLocalString("BES Management"), "BESManager.cs?server=" + UrlEncode(ServerName), "bes_big.png", "bes.png");
+         }
+       }
+ 
+       if(info.IsType(1024))
+       {
+         list.AddItem(GetLocalString("RSA ACE Administration"), "SecurID.cs?server=" + UrlEncode(ServerName), "ace_big.png", "ace.png");
+       }
+ 
+ 
+       if (info.IsType(256)) {
+         list.AddItem(GetLocalString("Active Directory"), "ActiveDirectory.cs?server=" + UrlEncode(ServerName), "ad_big.png", "ad.png");
+       }
+       
+       if (!info.IsType(256) && info.IsType(8)) {
+         list.AddItem(GetLocalString("User and Group Manager"), "LocalUsersGroups.cs?server=" + UrlEncode(ServerName), "lug_big.png", "lug.png");
+       }
+ 
+       if (info.IsType(65536)) {
+         list.AddItem(GetLocalString("Dial-Up Connections"), "DialUpConnections.cs?server=" + UrlEncode(ServerName), "network_big.png" , "network.png");
+       }
+ 
+       if (info.IsType(131072)) {
+         list.AddItem(GetLocalString("OracleManager"), "OracleClient.cs?server=" + UrlEncode(ServerName), "oracle_big.png" , "oracle.png");
+       }
+ 
+       if (info.IsType(16)) {
+         list.AddItem(GetLocalString("SQL Server"), "MSSQLClient.cs?server=" + UrlEncode(ServerName), "sql_big.png" , "sql.png");
+       }
+       
+       if (info.IsType(32)) { //Domino
+         list.AddItem(GetLocalString("Domino Administrator"), "Domino.cs?server=" + UrlEncode(ServerName), "domino_big.png", "domino.png");
+         if (info.IsType(64) ) {
+           list.AddItem(GetLocalString("BES Management"), "BESDomino.cs?server=" + UrlEncode(ServerName), "bes_big.png", "bes.png");
+         }
+       }
+       
+       if (info.IsType(128)) { //LDAP
+         list.AddItem(GetLocalString("Novell Console"), "Novell.cs?server=" + UrlEncode(ServerName) + "&object=", "nds_big.png", "nds.png");
+       }
+ 
+       if (info.IsType(1048576)) { //iLO
+         list.AddItem(GetLocalString("iLO"), "ilo.cs?server=" + UrlEncode(ServerName) + "&object=", "ilo_big.png", "ilo.png");
+       }
+ 
+       if (info.IsType(512)) {
+         list.AddItem(GetLocalString("Terminal Services"), "TerminalServices.cs?server=" + UrlEncode(ServerName), "tsrv_big.png", "tsrv.png");
+       }
+ 
+       if (info.IsType(2048)) {
+         list.AddItem(GetLocalString("Internet Information Services"), "IISManager.cs?server=" + UrlEncode(ServerName), "iis_big.png", "iis.png");
+       }
+ 
+       if (info.IsType(4096)) {
+         list.AddItem(GetLocalString("Cluster Administrator"), "ClusterManager.cs?server=" + UrlEncode(ServerName), "clus_big.png", "clus.png");
+       }
+ 
+       if (info.IsType(8192)) {
+         list.AddItem(GetLocalString("Exchange System Manager"), "Exchange.cs?server=" + UrlEncode(ServerName), "exchange_big.png", "exchange.png");
+       }
+       
+       if (info.IsType(16384)) {
+         list.AddItem(GetLocalString("DNS"), "DNSManager.cs?server=" + UrlEncode(ServerName), "dns_big.png", "dns.png");
+       }
+ 
+       if (info.IsType(32768)) {
+         list.AddItem(GetLocalString("DHCP Manager"), "DHCPManager.cs?server=" + UrlEncode(ServerName), "dhcp_big.png", "dhcp.png");
+       }
+ 
+       if (info.IsType(262144)) {
+         list.AddItem(GetLocalString("Citrix Administrator"), "Citrix.cs?server=" + UrlEncode(ServerName), "citrix_big.png", "citrix.png");
+       }
+ 
+       if (info.IsType(524288)) {
+         list.AddItem(GetLocalString("Backup Exec"), "BackupExec.cs?server=" + UrlEncode(ServerName), "be_big.png", "be.png");
+       }
+ 
+       if (info.IsType(2097152)) {
+         list.AddItem(GetLocalString("VMware"), "VmRun.cs?server=" + UrlEncode(ServerName), "vmware_big.png", "vmware.png");
+       }
+ 
+       list.AddLink(GetLocalString("Credentials"), "Servers.cs?server=" + UrlEncode(ServerName) + "&command=credentials");
+       if(ServerPath.IndexOf("|") >= 0) {
+         list.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.LastIndexOf("|"))));
+       } else {
+         list.AddBack(GetLocalString("Back"), "Servers.cs");
+       }
+       
+       if (list.Count == 0) {
+         Response.StatusCode = 400;
+         XmlForm error;
+         if (tester.WasPermissionDenied) {
+           error = new XmlForm(GetLocalString("Permission Denied Title"));
+           error.AddLabel(GetLocalString("Permission Denied Message"));
+         } else {
+           error = new XmlForm(GetLocalString("Cannot Contact Title"));
+           error.AddLabel(GetLocalString("Cannot Contact", ServerName));
+         }
+         error.AddLink(GetLocalString("Credentials"), "Servers.cs?server=" + UrlEncode(ServerName) + "&command=credentials");
+         if(ServerPath.IndexOf("|") >= 0) {
+           error.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(ServerPath.Substring(0, ServerPath.LastIndexOf("|"))));
+         } else {
+           error.AddBack(GetLocalString("Back"), "Servers.cs");
+         }
+         return error;
+       }
+     
+       return list;
+     }
+   
+     private String GroupPath {
+       get {
+         return Request.QueryString["grp"];
+       }
+     }
+ 
+     private ManagedServerGroup GetCurrentGroup() {
+       ManagedServerGroup group = CurrentUserInfo.Servers;
+       if(GroupPath != null) {
+         string[] gpath = GroupPath.Split('|');
+         foreach(string g in gpath) {
+           group = group[g];
+         }
+       }
+       return group;
+     }
+ 
+     
+     private void DoAddGroup() {
+       ManagedServerGroup group = GetCurrentGroup();
+       string name = Request.Form[GetLocalString("Group Name")];
+       ManagedServerGroup add = new ManagedServerGroup(name, CurrentUserInfo.Username);
+       
+       if(name.IndexOf("|") > 0) {
+         XmlPopup popup = new XmlPopup(GetLocalString("Invalid Name"));
+         popup.WriteResponse(Response);     
+         return;
+       }
+       
+       if(CurrentUserInfo.Servers.ContainsGroup(add)) {
+         XmlPopup popup = new XmlPopup(string.Format(GetLocalString("Group Exists"), name));
+         popup.WriteResponse(Response);          
+         return;
+       }
+ 
+       group.AddServerGroup(add);
+       ServerSettings.Instance.SetUserInfo(CurrentUserInfo);
+       XmlPopup popup1 = new XmlPopup(string.Format(GetLocalString("Added Group"), name), (GroupPath == null ? "Servers.cs" : "?command=group&grp=" + UrlEncode(GroupPath)));
+       MultipartDocument resp = new MultipartDocument();
+       resp.AddDocument(popup1, "text/xml", null);
+       if(GroupPath != null) {
+         resp.AddDocument(DisplayGroup(), "text/xml", "?command=group&grp=" + UrlEncode(GroupPath));
+       } else {
+         resp.AddDocument(GetServersList(), "text/xml", "Servers.cs");
+       }
+       resp.WriteResponse(Response);
+     }
+     
+     private MobileAdminDocument DisplayAddGroup() {
+       XmlForm response = new XmlForm(GetLocalString("Add Group"));
+       response.AddTextfield(GetLocalString("Group Name"), null, true);  
+       if(GroupPath == null) {
+         response.AddLink(GetLocalString("Back"), "Servers.cs", "cancel");
+       } else {
+         response.AddLink(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(GroupPath), "cancel");
+       }
+       response.AddSubmit(GetLocalString("Add"));
+       return response;
+     }
+ 
+     
+     private XmlForm GetAddServerForm() {
+       XmlForm response = new XmlForm(GetLocalString("Add Server"));
+       string group = Request.QueryString["grp"];
+       if(Request.QueryString["addserver"] != null) {
+         response.AddTextfield(GetLocalString("Hostname or IP"), Request.QueryString["addserver"], true);
+       } else {
+         response.AddTextfield(GetLocalString("Hostname or IP"), null, true);
+       }
+ 
+       response.AddLink(GetLocalString("Browse Network"), "?command=browse" + (group == null ? "" : "&grp=" + UrlEncode(group)));
+       if(group == null) {
+         response.AddLink(GetLocalString("Back"), "Servers.cs", "cancel");
+       } else {
+         response.AddLink(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(group), "cancel");
+       }
+       response.AddSubmit(GetLocalString("Add"));
+ 
+       return response;
+     }
+ 
+     private void DoAddServer(string server) {
+       ManagedServerGroup group = CurrentUserInfo.Servers;
+       string groupPath = Request.QueryString["grp"];
+       if(groupPath != null) {
+         string[] groups = groupPath.Split('|');
+         for(int i=0; i<groups.Length; i++) {
+           group = group[groups[i]];
+         }
+       }
+       IList allServers = ServerSettings.Instance.GetManagedServerNames(LoginUsername);
+       
+       XmlPopup popup = null;
+       
+       if(group.ContainsServer(server)) {
+           popup = new XmlPopup(string.Format(GetLocalString("Server Exists Error"), server), "Servers.cs");
+           popup.WriteResponse(Response);          
+           return;
+       }
+       
+       ManagedServerInfo serverInfo = ServerSettings.Instance.GetServerInfo(server);
+ 
+       if(serverInfo == null) {
+       
+         if (server.Length > 255) {
+           Response.StatusCode = 400;
+           popup = new XmlPopup(GetLocalString("Hostname Too Long", server));
+           popup.WriteResponse(Response);
+           return;
+         } 
+ 
+         if(!ManagedServerInfo.IsValidHostOrIP(server)) {
+           popup = new XmlPopup(GetLocalString("Invalid Host Or IP", server), (groupPath == null ? "Servers.cs" : "?command=group&grp=" + UrlEncode(groupPath)));
+         }
+ 
+         serverInfo = new ManagedServerInfo(server);
+         serverInfo.Default = false;
+         serverInfo.ServerType = 1;
+         if (!ServerSettings.Instance.SetServerInfo(serverInfo)) {
+           Response.StatusCode = 400;
+           popup = new XmlPopup(GetLocalString("License Limit Text", Settings.LicensedServers));
+           popup.WriteResponse(Response);
+           return;
+         }
+       }
+       
+       group.AddServer(server);
+       ServerSettings.Instance.SetUserInfo(CurrentUserInfo);
+       
+       if(popup == null) {
+         popup = new XmlPopup(string.Format(GetLocalString("Added Server"), server), (groupPath == null ? "Servers.cs" : "?command=group&grp=" + UrlEncode(groupPath)));
+       }
+       MultipartDocument resp = new MultipartDocument();
+       resp.AddDocument(popup, "text/xml", null);
+       if(groupPath != null) {
+         resp.AddDocument(DisplayGroup(), "text/xml", "?command=group&grp=" + UrlEncode(groupPath));
+       } else {
+         resp.AddDocument(GetServersList(), "text/xml", "Servers.cs");
+       }
+       resp.WriteResponse(Response);
+     }
+     
+     private void DisplayAddServerFind() {
+       string search = Request.Form[GetLocalString("Hostname or IP")];
+       System.Collections.IList servers = ServerSettings.Instance.GetAllServers(LoginUsername);
+       XmlList results =new XmlList(GetLocalString("Find Results"), true, Request, 40, false, "?command=addfind&search=" + UrlEncode(search));
+       foreach(ManagedServerInfo info in servers) {
+         if(info.Managed) {
+           continue;
+         }
+         if(info.Hostname.ToLower() == search.ToLower()) {
+           DoAddServer(info.Hostname);
+           return;
+         } else if(info.Hostname.ToLower().IndexOf(search.ToLower()) >= 0) {
+           results.AddItem(info.Hostname, null, "srv.png");
+         }
+       }
+       
+       if(results.Count == 0) {
+         XmlForm response = new XmlForm(GetLocalString("Find Results"));
+         response.AddLink(GetLocalString("Back"), "?command=add&addserver=" + UrlEncode(search), "cancel");
+         response.AddLabel(GetLocalString("No Results"));
+         response.WriteResponse(Response);
+         return;
+       } else {        
+         results.AddSubmit(GetLocalString("Add"));
+       }
+       results.AddLink(GetLocalString("Back"), "?command=add&addserver=" + UrlEncode(search), "cancel");
+       results.WriteResponse(Response);
+     }
+ 
+     private XmlDocumentBase DisplayGroup() 
+     {
+       String group = Request.QueryString["grp"];
+ 
+       return DisplayGroupImpl(group);
+     }
+ 
+     private XmlDocumentBase DisplayGroupImpl(String groupPath) 
+     {
+ 
+      String[] groups = groupPath.Split('|');
+      ManagedServerGroup current = CurrentUserInfo.Servers;
+      for(int i=0; i<groups.Length; i++) 
+      {
+        current = current[groups[i]];
+      }
+      
+      XmlList list = new XmlList(current.Name, true, Request, 40, true);
+ 
+      foreach(ManagedServerGroup g in current.ServerGroups) 
+      {
+        list.AddItem(g.Name, "?command=group&grp=" + UrlEncode(groupPath + "|" + g.UID), "folder.png");
+      }
+      
+      foreach(string server in current.Servers) 
+      {
+        ManagedServerInfo info = ServerSettings.Instance.GetServerInfo(server);
+        if(info != null) 
         {
-            public char Min;
-            public char Max;
-            public char Selectable;
-            public char Alphanumeric;
-            [MarshalAs( UnmanagedType.ByValTStr, SizeConst = 18 )]
-            public string System;
+          String s = (info.Name == null ?  info.Hostname : info.Name + " [" + info.Hostname + "]");
+          list.AddItem(s, "?server=" + UrlEncode(groupPath + "|" + info.Hostname), "comp.png");
         }
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Init( ref Int32 SdiHandle );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Lock( Int32 SdiHandle, String username );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Check( Int32 SdiHandle, String passcode, String username );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_ClientCheck( Int32 SdiHandle, String passcode, String username, long client_addr );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Pin( Int32 SdiHandle, String pin );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Next( Int32 SdiHandle, String next );
-
-        [DllImport( "aceclnt.dll", CharSet = CharSet.Ansi )]
-        private static extern int SD_Close( Int32 SdiHandle );
-
-        public struct AceResults
+      }
+      
+      if (groupPath.IndexOf("|") < 0) 
+      {
+        list.AddBack(GetLocalString("Back"), "Servers.cs");
+      } 
+      else 
+      {
+        list.AddBack(GetLocalString("Back"), "?command=group&grp=" + UrlEncode(groupPath.Substring(0, groupPath.LastIndexOf("|"))));
+      }
+      
+      if (CurrentUserInfo.HasRight("AddRemoveServers")) 
+      {
+        if (list.Count > 0) 
         {
-            public const int ACE_SUCCESS = 1;
-            public const int ACE_ERR_START = 100;
-            public const int ACE_ERR_INVALID_HANDLE = 101;
-            public const int ACE_ERR_NOT_INITIALIZED = 102;
-            public const int ACE_PROCESSING = 150;
-            public const int ACE_START = 200;
-            public const int ACE_CFGFILE_NOT_FOUND = 201;
-            public const int ACE_CFGFILE_READ_FAIL = 202;
-            public const int ACE_EVENT_CREATE_FAIL = 203;
-            public const int ACE_SEMAPHORE_CREATE_FAIL = 204;
-            public const int ACE_THREAD_CREATE_FAIL = 205;
-            public const int ACE_SOCKET_LIB_NOT_FOUND = 206;
-            public const int ACE_PTHREAD_FAIL = 207;
-            public const int ACE_PTHREAD_CREATE_FAIL = 208;
-            public const int ACE_PTHREADATTR_FAIL = 209;
-            public const int ACE_PTHREADATTR_CREATE_FAIL = 210;
-            public const int ACE_PTHREADCONDVAR_CREATE_FAIL = 211;
-            public const int ACE_PTHREADMUTEX_CREATE_FAIL = 212;
-            public const int ACE_NET_START = 300;
-            public const int ACE_NET_SEND_PACKET_FAIL = 301;
-            public const int ACE_NET_WAITING_TIMEOUT = 302;
-            public const int ACE_INIT_START = 400;
-            public const int ACE_INIT_NO_RESOURCE = 402;
-            public const int ACE_INIT_SOCKET_FAIL = 403;
-            public const int ACE_INIT_SYNCRONIZE_FAIL = 404;
-            public const int ACE_CHECK_START = 500;
-            public const int ACE_CHECK_PIN_REQ_NOT_KNOWN = 502;
-            public const int ACE_TOO_MANY_CALLERS = 700;
-            public const int ACE_NOT_ENOUGH_STORAGE = 750;
-            public const int ACE_INVALID_ARG = 800;
-            public const int ACE_UNDEFINED = 900;
-            public const int ACE_UNDEFINED_USERNAME = 901;
-            public const int ACE_UNDEFINED_PASSCODE = 902;
-            public const int ACE_UNDEFINED_NEXT_PASSCODE = 903;
-            public const int ACE_UNDEFINED_PIN = 904;
-            public const int ACE_UNDEFINED_CLIENTADDR = 905;
+          list.AddPost(GetLocalString("Remove"), null, "command=remove", GetLocalString("Confirm Remove Server"), "delete");
         }
-
-        public struct AceResponse
-        {
-            public const int ACM_OK = 0;
-            public const int ACM_ACCESS_DENIED = 1;
-            public const int ACM_NEXT_CODE_REQUIRED = 2;
-            public const int ACM_NEXT_CODE_BAD = 4;
-            public const int ACM_NEW_PIN_REQUIRED = 5;
-            public const int ACM_NEW_PIN_ACCEPTED = 6;
-            public const int ACM_NEW_PIN_REJECTED = 7;
-            public const int ACM_SHELL_OK = 8;
-            public const int ACM_SHELL_BAD = 9;
-            public const int ACM_TIME_OK = 10;
-            public const int ACM_SUSPECT_ACK = 13;
-            public const int ACM_LOG_ACK = 16;
-            public const int ACM_NO_SERVER = 23;
-            public const int ACM_INVALID_SERVER = 24;
-            public const int ACM_OK_2 = 25;
-            public const int ACM_DOWNGRADE = 26;
-            public const int ACM_ACK_NAMELOCK = 27;
-            public const int ACM_ENTRY_ERR = -1;
-        }
-
-
-        public RSALoginModule( LoginModule module ) :
-            base( module )
-        {
-        }
-        public override string ModuleID
-        {
-            get
-            {
-                return "ACE";
-            }
-        }
-
-        private void doSecurIDNewPIN( HttpRequest request, HttpResponse response )
-        {
-            try
-            {
-                int handle = int.Parse( request.QueryString["handle"] );
-                String pin = request.Form[GetLocalString( "PIN:" )];
-                string confirm = request.Form[GetLocalString( "Confirm:" )];
-                String login = request.QueryString["login"];
-                SD_PIN pininfo = getPinInfo( handle );
-
-                if( pin.CompareTo( confirm ) != 0 )
-                {
-                    popupError( response, GetLocalString( "ConfirmPINNoMatch" ), "?auth=displaySecurIDNewPIN&handle=" + handle + "&login=" + login );
-                    return;
-                }
-                else if( pin.Length < pininfo.Min || pin.Length > pininfo.Max )
-                {
-                    popupError( response,
-                        String.Format( GetLocalString( "InvalidPINLength" ), ((int)pininfo.Min).ToString(), ((int)pininfo.Max).ToString() ),
-                        "?auth=displaySecurIDNewPIN&handle=" + handle + "&login=" + login );
-                    return;
-                }
-
-                int retval = SD_Pin( handle, pin );
-
-                switch( retval )
-                {
-                    case RSALoginModule.AceResults.ACE_ERR_INVALID_HANDLE:
-                        popupError( response, GetLocalString( "Invalid handle." ) );
-                        SD_Close( handle );
-                        break;
-                    case RSALoginModule.AceResponse.ACM_NEW_PIN_ACCEPTED:
-                        popupError( response, GetLocalString( "New PIN accepted." ), "?auth=displaySecurIDLogin&login=" + login );
-                        SD_Close( handle );
-                        break;
-                    case RSALoginModule.AceResponse.ACM_NEW_PIN_REJECTED:
-                        popupError( response, GetLocalString( "New PIN rejected." ) );
-                        SD_Close( handle );
-                        break;
-                    case RSALoginModule.AceResults.ACE_INVALID_ARG:
-                        popupError( response, GetLocalString( "Invalid arguments." ), "?auth=displaySecurIDNewPIN&handle=" + handle + "&login=" + login );
-                        break;
-                    default:
-                        popupError( response, String.Format( GetLocalString( "AceUnexpectedError" ), retval ) );
-                        SD_Close( handle );
-                        break;
-                }
-            }
-            catch( DllNotFoundException )
-            {
-                popupError( response, GetLocalString( "AceAgentNotFound" ) );
-            }
-        }
-
-        private void doSecurIDGeneratePIN( HttpRequest request, HttpResponse response )
-        {
-            try
-            {
-                String login = request.QueryString["login"];
-                int handle = int.Parse( request.QueryString["handle"] );
-                SD_PIN pininfo = getPinInfo( handle );
-                int retval = SD_Pin( handle, pininfo.System );
-
-                switch( retval )
-                {
-                    case RSALoginModule.AceResults.ACE_ERR_INVALID_HANDLE:
-                        popupError( response, GetLocalString( "Invalid handle." ) );
-                        break;
-                    case RSALoginModule.AceResponse.ACM_NEW_PIN_ACCEPTED:
-                        popupError( response, string.Format( GetLocalString( "NewPINValue" ), pininfo.System ), "?auth=displaySecurIDLogin&login=" + login );
-                        break;
-                    case RSALoginModule.AceResponse.ACM_NEW_PIN_REJECTED:
-                        popupError( response, GetLocalString( "New PIN rejected." ) );
-                        break;
-                    case RSALoginModule.AceResults.ACE_INVALID_ARG:
-                        popupError( response, GetLocalString( "Invalid arguments." ), "?auth=displaySecurIDNewPIN&handle=" + handle + "&login=" + login );
-                        break;
-                    default:
-                        popupError( response, String.Format( GetLocalString( "AceUnexpectedError" ), retval ) );
-                        break;
-                }
-                SD_Close( handle );
-            }
-            catch( DllNotFoundException )
-            {
-                popupError( response, GetLocalString( "AceAgentNotFound" ) );
-            }
-            catch( Exception e )
-            {
-                popupError( response, string.Format( GetLocalString( "Error:" ), e.Message ) );
-            }
-        }
-
-        public override bool Authenticate()
-        {
-            string username = GetSessionIDCredentials();
-            if( username == null )
-            {
-                switch( context.Request.QueryString["auth"] )
-                {
-                    case "displaySecurIDNewPIN":
-                        int handle = int.Parse( context.Request.QueryString["handle"] );
-                        displaySecurIDNewPIN( context.Response, handle, context.Request.QueryString["login"] );
-                        break;
-                    case "loginSecurID":
-                        doSecurIDLogin( context.Request, context.Response );
-                        break;
-                    case "securIDNextToken":
-                        doSecurIDNextToken( context.Request, context.Response );
-                        break;
-                    case "securIDNewPIN":
-                        doSecurIDNewPIN( context.Request, context.Response );
-                        break;
-                    case "securIDGeneratePIN":
-                        doSecurIDGeneratePIN( context.Request, context.Response );
-                        break;
-                    default:
-                        displaySecurIDLogin( context.Response, context.Request.QueryString["login"] );
-                        break;
-                }
-                return SubAuthenticate( false );
-            }
-            else
-            {
-                UserIDs[ModuleID] = username;
-                return SubAuthenticate( true );
-            }
-        }
-
-        private void doSecurIDNextToken( HttpRequest request, HttpResponse response )
-        {
-            try
-            {
-                int handle = int.Parse( request.QueryString["handle"] );
-                Object passcode = request.Form[GetLocalString( "EnterNextToken" )];
-                Object login = request.QueryString["login"];
-                int retval = SD_Next( handle, passcode as string );
-
-                switch( retval )
-                {
-                    case RSALoginModule.AceResponse.ACM_OK:
-                        SD_Close( handle );
-                        response.StatusCode = 400;
-                        XmlPopup loginOk = new XmlPopup( GetLocalString( "PASSCODE Accepted." ), "?auth=displayWindowsLogin&login=" + login );
-                        SetSessionIDCredentials( login as string );
-                        loginOk.WriteResponse( response );
-                        break;
-                    case RSALoginModule.AceResults.ACE_UNDEFINED_NEXT_PASSCODE:
-                        popupError( response, GetLocalString( "Invalid Size" ) );
-                        break;
-                    case RSALoginModule.AceResults.ACE_ERR_INVALID_HANDLE:
-                        popupError( response, GetLocalString( "Invalid handle." ) );
-                        break;
-                    case RSALoginModule.AceResponse.ACM_ACCESS_DENIED:
-                        popupError( response, GetLocalString( "Access denied." ) );
-                        break;
-                    default:
-                        popupError( response, String.Format( GetLocalString( "AceUnexpectedError" ), retval ) );
-                        break;
-                }
-            }
-            catch( DllNotFoundException )
-            {
-                popupError( response, GetLocalString( "AceAgentNotFound" ) );
-            }
-        }
-
-        private void displaySecurIDNextToken( HttpResponse response, int handle, string username )
-        {
-            response.StatusCode = 400;
-            XmlForm loginForm = new XmlForm( GetLocalString( "Quamelor Mobile Admin" ) );
-            loginForm.AddImage(null, null, "securid.png");
-            loginForm.AddPassword( GetLocalString( "EnterNextToken" ), "", true );
-            loginForm.AddSubmit( GetLocalString( "Login" ), "Servers.cs?auth=securIDNextToken&handle=" + handle + "&login=" + username, GetLocalString( "Verifying PASSCODE..." ) );
-            loginForm.WriteResponse( response );
-        }
-
-        private void displaySecurIDLogin( HttpResponse response, string login )
-        {
-            response.StatusCode = 400;
-            XmlForm loginForm = new XmlForm( GetLocalString( "Quamelor Mobile Admin" ) );
-            loginForm.AddImage(null, null, "securid.png");
-            loginForm.AddTextfield( GetLocalString( "Enter USERNAME:" ), login, true );
-            loginForm.AddPassword( GetLocalString( "Enter PASSCODE:" ), "", true );
-            loginForm.AddSubmit( GetLocalString( "Login" ), "Servers.cs?auth=loginSecurID", GetLocalString( "Verifying PASSCODE..." ) );
-            loginForm.WriteResponse( response );
-        }
-
-        private SD_PIN getPinInfo(int handle)
-        {
-            IntPtr ptr = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( SD_PIN ) ) );
-            AceGetPinParams( handle, ptr );
-            SD_PIN pininfo = (SD_PIN)Marshal.PtrToStructure( ptr, typeof( SD_PIN ) );
-            Marshal.FreeHGlobal( ptr );
-            return pininfo;
-        }
-
-        private void displaySecurIDNewPIN( HttpResponse response, int handle, string username )
-        {
-            SD_PIN pininfo = getPinInfo( handle );
-
-            response.StatusCode = 400;
-
-            XmlForm loginForm = new XmlForm( GetLocalString( "Quamelor Mobile Admin" ) );
-            loginForm.AddImage(null, null, "securid.png");
-            switch( (int)pininfo.Selectable )
-            {
-                case 0:   // System picks PIN
-                    loginForm.AddLabel( GetLocalString( "PromptCannotChoosePIN" ), "" );
-                    loginForm.AddPost( GetLocalString( "Generate PIN" ), "?auth=securIDGeneratePIN&handle=" + handle + "&login=" + username, "", GetLocalString( "ConfirmGeneratePIN" ) );
-                    break;
-                case 1:   // Prompt no require
-                    if( pininfo.Min == pininfo.Max )
-                        loginForm.AddLabel( string.Format( GetLocalString( "PromptChoosePINFixed" ), ((int)pininfo.Min).ToString() ), "" );
-                    else
-                        loginForm.AddLabel( string.Format( GetLocalString( "PromptChoosePIN" ), ((int)pininfo.Min).ToString(), ((int)pininfo.Max).ToString() ), "" );
-                    loginForm.AddPassword( GetLocalString( "PIN:" ), "", false );
-                    loginForm.AddPassword( GetLocalString( "Confirm:" ), "", false );
-                    loginForm.AddPost( GetLocalString( "Generate PIN" ), "?auth=securIDGeneratePIN&handle=" + handle + "&login=" + username, "", GetLocalString( "ConfirmGeneratePIN" ) );
-                    loginForm.AddSubmit( GetLocalString( "Save" ), "Servers.cs?auth=securIDNewPIN&handle=" + handle + "&login=" + username, GetLocalString( "Saving new PIN..." ) );
-                    break;
-                case 2:   // Prompt required, cannot generate
-                    if( pininfo.Min == pininfo.Max )
-                        loginForm.AddLabel( string.Format( GetLocalString( "PromptMustChoosePINFixed" ), ((int)pininfo.Min).ToString() ), "" );
-                    else
-                        loginForm.AddLabel( string.Format( GetLocalString( "PromptMustChoosePIN" ), ((int)pininfo.Min).ToString(), ((int)pininfo.Max).ToString() ), "" );
-                    loginForm.AddPassword( GetLocalString( "PIN:" ), "", false );
-                    loginForm.AddPassword( GetLocalString( "Confirm:" ), "", false );
-                    loginForm.AddSubmit( GetLocalString( "Save" ), "Servers.cs?auth=securIDNewPIN&handle=" + handle + "&login=" + username, GetLocalString( "Saving new PIN..." ) );
-                    break;
-            }
-            loginForm.WriteResponse( response );
-        }
-
-        private void doSecurIDLogin( HttpRequest request, HttpResponse response )
-        {
-            int retval = 0;
-            try
-            {
-                Int32 handle = 0;
-                retval = SD_Init( ref handle );
-
-                if( retval == AceResponse.ACM_NO_SERVER )
-                    popupError( response, GetLocalString( "AceCannotContactServer" ) );
-                else if( retval != AceResponse.ACM_OK )
-                    popupError( response, String.Format( GetLocalString( "AceErrorInitializing" ), retval ) );
-                else
-                {
-                    string username = request.Form[GetLocalString( "Enter USERNAME:" )];
-                    retval = SD_Lock( handle, username );
-                    if( retval == AceResponse.ACM_ACCESS_DENIED )
-                        popupError( response, GetLocalString( "AceCannotContactServer" ) );
-                    else if( retval != AceResponse.ACM_OK )
-                        popupError( response, String.Format( GetLocalString( "AceNameLockFailed" ), retval ) );
-                    else
-                    {
-                        string passcode = request.Form[GetLocalString( "Enter PASSCODE:" )];
-                        retval = SD_Check( handle, passcode, username );
-                        switch( retval )
-                        {
-                            case RSALoginModule.AceResponse.ACM_OK:
-                                SD_Close( handle );
-                                response.StatusCode = 400;
-                                XmlPopup loginOk;
-                                loginOk = new XmlPopup( GetLocalString( "PASSCODE Accepted." ), "Servers.cs" );
-                                SetSessionIDCredentials( username );
-                                loginOk.WriteResponse( response );
-                                break;
-                            case RSALoginModule.AceResponse.ACM_ACCESS_DENIED:
-                                SD_Close( handle );
-                                popupError( response, GetLocalString( "Access denied." ) );
-                                AuditLog.LogEvent( 0, "Authentication", "SecurID logon failed for user {0}", username);
-                                break;
-                            case RSALoginModule.AceResponse.ACM_INVALID_SERVER:
-                                SD_Close( handle );
-                                popupError( response, GetLocalString( "Invalid server." ) );
-                                break;
-                            case RSALoginModule.AceResponse.ACM_NEXT_CODE_REQUIRED:
-                                displaySecurIDNextToken( response, handle, username );
-                                break;
-                            case RSALoginModule.AceResponse.ACM_NEW_PIN_REQUIRED:
-                                displaySecurIDNewPIN( response, handle, username );
-                                break;
-                            default:
-                                SD_Close( handle );
-                                popupError( response, String.Format( GetLocalString( "AceUnexpectedError" ), retval ) );
-                                AuditLog.LogEvent( 0, "Authentication", "SecurID unexpected error for user {0}.  Error {1}", username, retval );
-                                break;
-                        }
-                    }
-                }
-            }
-            catch( DllNotFoundException )
-            {
-                popupError( response, GetLocalString( "AceAgentNotFound" ) );
-            }
-        }
+        
+        list.AddLink(GetLocalString("Add Group"), "?command=addgroup&grp=" + UrlEncode(groupPath));
+        list.AddLink(GetLocalString("Add Server"), "?command=add&grp=" + UrlEncode(groupPath));
+      }
+      return list;
     }
-
-    public class RunProgram : WMIPage
-    {
-        protected override MobileAdminDocument DisplayServiceHomePage()
-        {
-            string commandError = Request.QueryString["command"];
-
-            XmlForm f = new XmlForm( string.Format( GetLocalString( "Title" ), this.ServerName ) );
-            f.AddLabel( GetLocalString( "Directions" ) );
-            f.AddLabel( GetLocalString( "Program Not Visible" ) );
-            f.AddTextfield( GetLocalString( "Program Name" ), "", true );
-            f.AddLink( GetLocalString( "Back" ), ServerHomePage, "cancel" );
-            f.AddSubmit(
-                GetLocalString( "Run" ),
-                CreateUrl( new MobileAdminCommand( Run ) ),
-                GetLocalString( "Running program" ) );
-            return f;
-        }
-
-        protected MobileAdminDocument Run()
-        {
-            string command = Request.Form[GetLocalString( "Program Name" )];
-            MobileAdminDocument document;
-            try
-            {
-                int processid = createProcess( command, null, null );
-                string str = "Ran program '{0}' PID: {1}";
-                string[] strArray1 = new string[] { command, processid.ToString() };
-                this.LogAudit( str, strArray1 );
-                document = new XmlPopup( string.Format( GetLocalString( "Success" ), command, processid ) );
-            }
-            catch( WMIPageException )
-            {
-                throw;
-            }
-            catch( Exception ex )
-            {
-                document = new XmlPopup( ex.Message );
-            }
-            return document;
-        }
-    }
-}
+ 
+ 
+     private XmlDocumentBase GetServersList() 
+     {
+       XmlList list = new XmlList(GetLocalString("Title"), true, Request, 40, true, "Servers.cs");
+       
+       foreach(ManagedServerGroup current in CurrentUserInfo.Servers.ServerGroups) 
+       {
+         list.AddItem(current.Name, "?command=group&grp=" + UrlEncode(current.UID), "folder.png");
+       }
+       
+       foreach(string server in CurrentUserInfo.Servers.Servers) 
+       {
+         ManagedServerInfo info = ServerSettings.Instance.GetServerInfo(server);
+         if(info != null) 
+         {
+           String s = (info.Name == null ?  info.Hostname : info.Name + " [" + info.Hostname + "]");
+           list.AddItem(s, "?server=" + UrlEncode(info.Hostname), "comp.png");
+         }
+       }
+       if (list == null) 
+       {
+         XmlForm form = new XmlForm(GetLocalString("Title"));
+         form.AddLabel(GetLocalString("Invalid User"));
+         return form;
+       }
+ 
+       list.AddLink(GetLocalString("Credentials"), "?command=globalcreds");
+       
+       if (CurrentUserInfo.HasRight("AddRemoveServers")) 
+       {
+         if (list.Count > 0) 
+         {
+           list.AddPost(GetLocalString("Remove"), null, "command=remove", GetLocalString("Confirm Remove Server"), "delete");
+         }
+ 
+         list.AddLink(GetLocalString("Add Group"), "?command=addgroup");
+         list.AddLink(GetLocalString("Add Server"), "?command=add");
+       }
+       
+       return list;
+ 
+ 
+     }
+   }
+ }
