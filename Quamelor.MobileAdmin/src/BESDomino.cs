@@ -97,7 +97,7 @@ namespace Quamelor.MobileAdmin
                             XmlPopup accessDeniedDocument = new XmlPopup(GetLocalString("Domino.Invalid username or password"), CreateNotesUrl(new MobileAdminCommand(DisplayLogin)));
                             accessDeniedDocument.WriteResponse(Response);
                         }
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else if (comException.ErrorCode == -2147217321)
                     {
@@ -105,7 +105,7 @@ namespace Quamelor.MobileAdmin
                         XmlPopup invalidPrivelegesDocument = new XmlPopup(GetLocalString("Domino.Error: Unrestricted methods and operations", Domino.FormatDN(notesSession.ServerName), Domino.FormatDN(notesSession.UserName)));
                         invalidPrivelegesDocument.WriteResponse(Response);
                         
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else if (comException.ErrorCode == -2147217504)
                     {
@@ -115,7 +115,7 @@ namespace Quamelor.MobileAdmin
                             XmlPopup notAdminDocument = new XmlPopup(GetLocalString("Domino.Error: Server not Administrator", Domino.FormatDN(notesSession.ServerName), NotesServerName));
                             notAdminDocument.WriteResponse(Response);
 
-                            LogAudit(comException.ToString(), 4);
+                            LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                         }
                         else
                         {
@@ -123,7 +123,7 @@ namespace Quamelor.MobileAdmin
                             XmlPopup notAdminDocument = new XmlPopup(comException.Message);
                             notAdminDocument.WriteResponse(Response);
 
-                            LogAudit(comException.ToString(), 4);
+                            LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                         }
                     }
                     else if (comException.ErrorCode == -2147221164 || comException.ErrorCode == -2147217015 || comException.ErrorCode == -2147216891)
@@ -132,7 +132,7 @@ namespace Quamelor.MobileAdmin
                         XmlPopup notlocalServerDocument = new XmlPopup(GetLocalString("Domino.Error: No Local Domino Server"));
                         notlocalServerDocument.WriteResponse(Response);
 
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else if (comException.ErrorCode == -2147216872)
                     {
@@ -140,7 +140,7 @@ namespace Quamelor.MobileAdmin
                         XmlPopup notDominoServerDocument = new XmlPopup(GetLocalString("Domino.Error: Domino client"));
                         notDominoServerDocument.WriteResponse(Response);
 
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else if (comException.ErrorCode == -2147217340)
                     {
@@ -148,7 +148,7 @@ namespace Quamelor.MobileAdmin
                         XmlPopup notDominoServerDocument = new XmlPopup(GetLocalString("Domino.Error: Domino server must be trusted", Domino.FormatDN(notesSession.ServerName), NotesServerName));
                         notDominoServerDocument.WriteResponse(Response);
 
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else if (comException.ErrorCode == -2147217444)
                     {
@@ -156,7 +156,7 @@ namespace Quamelor.MobileAdmin
                         XmlPopup notDominoServerDocument = new XmlPopup(GetLocalString("Domino.Error:", comException.Message));
                         notDominoServerDocument.WriteResponse(Response);
 
-                        LogAudit(comException.ToString(), 4);
+                        LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
                     }
                     else
                     {

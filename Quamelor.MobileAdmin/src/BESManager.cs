@@ -1436,7 +1436,7 @@ public class BESManager : WMIPage
 		string toBesName = Request.Form[GetLocalString("To BES")];
 		
 		string output = RunUserAdminClient4("-move -b \"" + RemoveQuotes(bes) + "\" -t \"" + RemoveQuotes(toBesName) + "\" -u \"" + RemoveQuotes(user) + "\" -pin \"" + RemoveQuotes(pin) + "\"", true);
-		LogAudit(String.Format("Move BES user: {0} from BES: {1} to BES: {2}, result: \"{3}\"", user, bes, toBesName, output), 4);
+		LogAudit(String.Format("Move BES user: {0} from BES: {1} to BES: {2}, result: \"{3}\"", user, bes, toBesName, output), MobileAdminSettings.LogLevelEnum.Verbose);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1710,7 +1710,7 @@ public class BESManager : WMIPage
 			int postBRKDataLen, BRKUserNameLen, temp, BRKDataStart;
 			string BRKUserData;
 			string BRKUserName;
-			LogAudit("SNMP user list request being made", 5);
+			LogAudit("SNMP user list request being made", MobileAdminSettings.LogLevelEnum.Debug);
 
 			byte[] recvmsg=new byte[1024];
 
@@ -1720,7 +1720,7 @@ public class BESManager : WMIPage
 			sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
 
 			string GETNextMIBOID="1.3.6.1.4.1.3530.5.30.1.3.1";
-			LogAudit("Requesting GET-NEXT on MIB:" + GETNextMIBOID + ", community:" + communityName, 5);
+			LogAudit("Requesting GET-NEXT on MIB:" + GETNextMIBOID + ", community:" + communityName, MobileAdminSettings.LogLevelEnum.Debug);
 			recvmsg=SNMPGet(sock,"get-next", hostEntries, communityName, GETNextMIBOID);
 			while (recvmsg[0]!=255) //255 is the read timeout value, if a timeout is detected, we are done
 			{
@@ -1740,7 +1740,7 @@ public class BESManager : WMIPage
 				// if this isn't a BRK server entry listing then stop
 				if ((CurrentMIB==GETNextMIBOID)||(splitMIB[10]!="3")||(recvmsg[0]==255))
 				{
-					LogAudit("Finished GET-NEXT, last MIB: " + CurrentMIB, 5);
+					LogAudit("Finished GET-NEXT, last MIB: " + CurrentMIB, MobileAdminSettings.LogLevelEnum.Debug);
 					break;
 				}
 
@@ -1757,7 +1757,7 @@ public class BESManager : WMIPage
 					BRKUserName = BRKUserData;
 				}
 				
-				LogAudit("MIB:" + CurrentMIB + ", value:" + BRKUserData + ", BRKUserName:" + BRKUserName, 5);
+				LogAudit("MIB:" + CurrentMIB + ", value:" + BRKUserData + ", BRKUserName:" + BRKUserName, MobileAdminSettings.LogLevelEnum.Debug);
 
 				list.AddItem(BRKUserData, CreateUrl(new MobileAdminCommand(DisplayBES4User), "bes", besName, "user", BRKUserName, "command", "list"), "bes_usr.png");
 
@@ -1768,7 +1768,7 @@ public class BESManager : WMIPage
 		}
 
 		if ( list.Count == 0 ) {
-			LogAudit("Using BRK to get user list", 5);
+			LogAudit("Using BRK to get user list", MobileAdminSettings.LogLevelEnum.Debug);
 			SearchBES4Users(list, string.Empty, besName);
 		}
 		return list;
@@ -2011,7 +2011,7 @@ public class BESManager : WMIPage
 		try {
 			sock.ReceiveFrom(sndmsg,ref ep);
 		} catch (SocketException e) {
-			LogAudit("SNMP SocketException: " + e.Message, 5);
+			LogAudit("SNMP SocketException: " + e.Message, MobileAdminSettings.LogLevelEnum.Debug);
 			// set to 255 to signifiy "never" recieved
 			sndmsg[0]=255;
 		}
@@ -2057,7 +2057,7 @@ public class BESManager : WMIPage
 			}
 			catch(Exception e)
 			{
-				LogAudit("Failed to decode OID value: " + e.Message, 5);
+				LogAudit("Failed to decode OID value: " + e.Message, MobileAdminSettings.LogLevelEnum.Debug);
 			}
 		}
 		return s;

@@ -98,7 +98,7 @@ namespace Quamelor.MobileAdmin {
 				else if (e is InvalidOperationException || e.InnerException is InvalidOperationException){
 					XmlPopup popup = new XmlPopup("Invalid Operation Exception",CreateUrl(DisplayServiceHomePage));
 					popup.WriteResponse(Response);
-					LogAudit("Invalid Operation Exception " + e.ToString(), 5);
+					LogAudit("Invalid Operation Exception " + e.ToString(), MobileAdminSettings.LogLevelEnum.Debug);
 				}
 				else {
 					throw e;
@@ -409,7 +409,7 @@ namespace Quamelor.MobileAdmin {
 			}
 			// The password value is replaced with **** before the connection string goes into the
 			// audit log.
-			LogAudit("connectionString:'" + Regex.Replace(connectionString, "Password=\"[^\"]*\"", "Password=\"****\"") + "'", 5);
+			LogAudit("connectionString:'" + Regex.Replace(connectionString, "Password=\"[^\"]*\"", "Password=\"****\"") + "'", MobileAdminSettings.LogLevelEnum.Debug);
 			
 			return connectionString;
 		}
@@ -426,7 +426,7 @@ namespace Quamelor.MobileAdmin {
 		/// and the connection is closed at the end of DispatchMethod.
 		/// </summary>
 		private SqlDataReader doQuery (string strQuery, string databaseName, string instanceName, params object[] values) {
-			LogAudit(String.Format("doQuery({0},{1},{2})",strQuery,databaseName,instanceName), 5);
+			LogAudit(String.Format("doQuery({0},{1},{2})",strQuery,databaseName,instanceName), MobileAdminSettings.LogLevelEnum.Debug);
 
 			//connect to SQL Server Database		
 			connection = new SqlConnection(GetConnectionString(databaseName, instanceName));

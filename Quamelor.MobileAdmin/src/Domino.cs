@@ -133,7 +133,7 @@ namespace Quamelor.MobileAdmin
 						XmlPopup popup = new XmlPopup( 
 							GetLocalString("COM Error: Try again") );
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region -2147217321  Unrestricted Operation
@@ -145,7 +145,7 @@ namespace Quamelor.MobileAdmin
 							FormatDN(notesSession.ServerName), 
 							FormatDN(notesSession.UserName)) );
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region -2147217504 && Message contains "not authorized"  Server admin Error
@@ -157,7 +157,7 @@ namespace Quamelor.MobileAdmin
 							FormatDN(notesSession.ServerName),
 							NotesServerName));
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region else if (-2147217504)  Error: not authorized.. for sendconsolecommand
@@ -166,7 +166,7 @@ namespace Quamelor.MobileAdmin
 						Response.StatusCode = 400; // Bad Request
 						XmlPopup popup = new XmlPopup(comException.Message);
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region else if ( -2147221164 || -2147217015 || -2147216891 ) ERR_SERVER_NOT_RUNNING
@@ -178,7 +178,7 @@ namespace Quamelor.MobileAdmin
 						XmlPopup popup = new XmlPopup( 
 							GetLocalString("Error: No Local Domino Server"));
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region else if ( -2147216872 )  Notes Client
@@ -188,7 +188,7 @@ namespace Quamelor.MobileAdmin
 						XmlPopup popup = new XmlPopup( 
 							GetLocalString("Error: Domino client"));
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region else if (-2147217016) Server not responding
@@ -197,7 +197,7 @@ namespace Quamelor.MobileAdmin
 						Response.StatusCode = 400; // Bad Request
 						XmlPopup popup = new XmlPopup( comException.Message);
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 					#region  else if (-2147217340) unable to invoke sendconsolecommand on the specified server
@@ -209,7 +209,7 @@ namespace Quamelor.MobileAdmin
 							FormatDN(notesSession.ServerName),
 							NotesServerName));
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion
 
@@ -220,7 +220,7 @@ namespace Quamelor.MobileAdmin
 						XmlPopup popup = new XmlPopup( 
 							GetLocalString("Error:", comException.Message) );
 						popup.WriteResponse(Response);
-						LogAudit(comException.ToString(), 4);
+						LogAudit(comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					}
 						#endregion 
 

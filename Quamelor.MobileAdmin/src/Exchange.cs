@@ -1075,7 +1075,7 @@ namespace Quamelor.MobileAdmin
 				}
 				catch(Exception)
 				{
-					LogAudit(string.Format("Mailboxes, could not get display Name for '{0}'", obj.ToString()), 5);
+					LogAudit(string.Format("Mailboxes, could not get display Name for '{0}'", obj.ToString()), MobileAdminSettings.LogLevelEnum.Debug);
 					// couldn't get the display name, so don't add it
 				}
 			}
@@ -1136,7 +1136,7 @@ namespace Quamelor.MobileAdmin
 				}
 				catch(Exception)
 				{
-					LogAudit(string.Format("Could not get display Name for '{0}'", obj.ToString()), 5);
+					LogAudit(string.Format("Could not get display Name for '{0}'", obj.ToString()), MobileAdminSettings.LogLevelEnum.Debug);
 					// couldn't get the display name, so don't add it
 				}
 			}

@@ -22,7 +22,7 @@ namespace Quamelor.MobileAdmin
             {
                 if (_sslClient == null)
                 {
-                    LogAudit("Establishing ssl", 5);
+                    LogAudit("Establishing ssl", MobileAdminSettings.LogLevelEnum.Debug);
 
                     SecureProtocol protocol = (SecureProtocol)(SecureProtocol.Tls1);
                     SecurityOptions options = new SecurityOptions(protocol);
@@ -33,7 +33,7 @@ namespace Quamelor.MobileAdmin
                     options.Flags = SecurityFlags.Default;
                     options.AllowedAlgorithms = SslAlgorithms.ALL;
                     _sslClient = new Org.Mentalis.Security.Ssl.SecureTcpClient(ServerName, 443, options);
-                    LogAudit("Done establishing ssl", 5);
+                    LogAudit("Done establishing ssl", MobileAdminSettings.LogLevelEnum.Debug);
                 }
                 return _sslClient;
             }
@@ -53,7 +53,7 @@ namespace Quamelor.MobileAdmin
                 logData += String.Format("ops[0]:{0}, ops[1]:{1} ", ops[0], ops[1]);
             }
             logData += String.Format("resultName:{0}", resultName);
-            LogAudit(logData, 5);
+            LogAudit(logData, MobileAdminSettings.LogLevelEnum.Debug);
 
             string iLOCredent = CurrentUserInfo.GetProperty(ServerName, "iLOLogin", true);
             if (iLOCredent == null)
@@ -86,7 +86,7 @@ namespace Quamelor.MobileAdmin
             }
             String result = sslReader.ReadToEnd();
             sslClient = null;
-            LogAudit(String.Format("iLOQuery result:{0}", result), 5);
+            LogAudit(String.Format("iLOQuery result:{0}", result), MobileAdminSettings.LogLevelEnum.Debug);
             string[] results = result.Split(new char[] { '/', '>' });
             for (int i = 0; i < results.Length; i++)
             {
@@ -159,7 +159,7 @@ namespace Quamelor.MobileAdmin
                     CurrentUserInfo.Save();
                 }
                 xmlMessage.WriteResponse(Response);
-                LogAudit("iLO Exception " + e.ToString(), 5);
+                LogAudit("iLO Exception " + e.ToString(), MobileAdminSettings.LogLevelEnum.Debug);
             }
             finally
             {
@@ -172,7 +172,7 @@ namespace Quamelor.MobileAdmin
             string iLOCredent = CurrentUserInfo.GetProperty(ServerName, "iLOLogin", true);
             if (iLOCredent == null)
             {
-                LogAudit("No iLO Credentials", 5);
+                LogAudit("No iLO Credentials", MobileAdminSettings.LogLevelEnum.Debug);
                 return DisplayLogin();
             }
             XmlForm form = new XmlForm(GetLocalString("iLO {0}", ServerName), "ilo.png");
@@ -187,7 +187,7 @@ namespace Quamelor.MobileAdmin
             {
                 if (result.IndexOf("User login name was not found") != -1)
                 {
-                    LogAudit("Repeating login attempt", 5);
+                    LogAudit("Repeating login attempt", MobileAdminSettings.LogLevelEnum.Debug);
                     result = iLOQuery("SERVER_INFO", "GET_HOST_POWER_STATUS", null, "GET_HOST_POWER");
                 }
                 form.AddLabel(GetLocalString("User Authentication error"));
@@ -305,7 +305,7 @@ namespace Quamelor.MobileAdmin
             {
                 if (e is IndexOutOfRangeException)
                 {
-                    LogAudit(String.Format("iMan Log Entry Construct error, info:{0}", Request.QueryString["info"]), 5);
+                    LogAudit(String.Format("iMan Log Entry Construct error, info:{0}", Request.QueryString["info"]), MobileAdminSettings.LogLevelEnum.Debug);
                 }
                 else
                 {
@@ -349,7 +349,7 @@ namespace Quamelor.MobileAdmin
             {
                 if (e is IndexOutOfRangeException)
                 {
-                    LogAudit(String.Format("iMan Log Entry Construct error, info:{0}", Request.QueryString["info"]), 5);
+                    LogAudit(String.Format("iMan Log Entry Construct error, info:{0}", Request.QueryString["info"]), MobileAdminSettings.LogLevelEnum.Debug);
                 }
                 else
                 {

@@ -181,13 +181,13 @@ namespace Quamelor.MobileAdmin
 				}
 				catch (COMException e)
 				{
-					LogAudit(e.ToString(), 4);
+					LogAudit(e.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					StatusCode = 400;
 					return new XmlPopup(e.Message);
 				}
 				catch (UnauthorizedAccessException e)
 				{
-					LogAudit(e.ToString(), 4);
+					LogAudit(e.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					StatusCode = 400;
 					return new XmlPopup(string.Format(GetLocalString("Save Permission"), entry.Name));
 				}
@@ -534,7 +534,7 @@ namespace Quamelor.MobileAdmin
 				}
 				catch (TargetInvocationException e) 
 				{
-					LogAudit(e.ToString(), 4);
+					LogAudit(e.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					if (e.InnerException is COMException) {
 						if (((COMException) e.InnerException).ErrorCode == -2147022651) {
 							return new XmlPopup(e.InnerException.Message);
@@ -834,7 +834,7 @@ namespace Quamelor.MobileAdmin
 				group.Name), true, QueryString, RequestUrl, 40, false);
 
 			Boolean isWinXP = false;
-			LogAudit("Listing Group Members for " + group.Name, 5);
+			LogAudit("Listing Group Members for " + group.Name, MobileAdminSettings.LogLevelEnum.Debug);
 
 			// Operating system versions 5.x are queried through WMI
 			ManagementObject system = GetManagementObject("Win32_OperatingSystem");
@@ -893,7 +893,7 @@ namespace Quamelor.MobileAdmin
 								(isLocalServer ? "" : domain + "\\") + name, 
 								CreateUrl(new MobileAdminCommand(this.GroupMembersRemove), "object", "WinNT://" + domain + "/" + name), 
 								"grp.png");
-							LogAudit("Found member group: " + name, 5);
+							LogAudit("Found member group: " + name, MobileAdminSettings.LogLevelEnum.Debug);
 						}
 						else
 						{
@@ -901,7 +901,7 @@ namespace Quamelor.MobileAdmin
 								(isLocalServer ? "" : domain + "\\") + name, 
 								CreateUrl(new MobileAdminCommand(this.GroupMembersRemove), "object", "WinNT://" + domain + "/" + name), 
 								"usr.png");
-							LogAudit("Found member user: " + name, 5);
+							LogAudit("Found member user: " + name, MobileAdminSettings.LogLevelEnum.Debug);
 						}
 					}
 				}
@@ -923,7 +923,7 @@ namespace Quamelor.MobileAdmin
 							CreateUrl(new MobileAdminCommand(this.GroupMembersRemove), 
 							"object", grp.ADsPath), 
 							"grp.png");
-						LogAudit("Found member group: " + grp.Name, 5);
+						LogAudit("Found member group: " + grp.Name, MobileAdminSettings.LogLevelEnum.Debug);
 						continue;
 					}
 					if (member is ActiveDs.IADsUser) 
@@ -938,7 +938,7 @@ namespace Quamelor.MobileAdmin
 								CreateUrl(new MobileAdminCommand(this.GroupMembersRemove), 
 								"object", user.ADsPath), 
 								"usr.png");
-							LogAudit("Found member user: " + user.Name, 5);
+							LogAudit("Found member user: " + user.Name, MobileAdminSettings.LogLevelEnum.Debug);
 							continue;
 						} 
 						else 
@@ -948,7 +948,7 @@ namespace Quamelor.MobileAdmin
 								CreateUrl(new MobileAdminCommand(this.GroupMembersRemove), 
 								"object", user.ADsPath), 
 								"usr.png");
-							LogAudit("Found member user: " + strDisplayName, 5);
+							LogAudit("Found member user: " + strDisplayName, MobileAdminSettings.LogLevelEnum.Debug);
 							continue;
 						}
 					}
@@ -1323,7 +1323,7 @@ namespace Quamelor.MobileAdmin
 					return multipart;
 
 				} catch(COMException e) {
-					LogAudit(e.ToString(), 4);
+					LogAudit(e.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					StatusCode = 400;
 					return new XmlPopup(e.Message);
 				}
@@ -1365,7 +1365,7 @@ namespace Quamelor.MobileAdmin
 					return multipart;
 
 				} catch(COMException e) {
-					LogAudit(e.ToString(), 4);
+					LogAudit(e.ToString(), MobileAdminSettings.LogLevelEnum.Verbose);
 					StatusCode = 400;
 					return new XmlPopup(e.Message);
 				}

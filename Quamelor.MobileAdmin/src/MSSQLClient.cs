@@ -1656,7 +1656,7 @@ private string GetFieldValue(SqlDataReader reader, string column) {
 	} catch (Exception e) {
 		// A missing column or a read error is logged and returns null, just like a DBNull value.
 		// Callers that call methods on the result, such as Equals or Length, will throw on null.
-		LogAudit("Exception GetFieldVaue: " + column + ", " + e.Message + e.StackTrace, 5);
+		LogAudit("Exception GetFieldVaue: " + column + ", " + e.Message + e.StackTrace, MobileAdminSettings.LogLevelEnum.Debug);
 		return null;
 	}
 }

@@ -49,7 +49,7 @@ namespace Quamelor.MobileAdmin
 						}
 						catch (Exception exc)
 						{
-							LogAudit(GetLocalString("could not clear text bind ", new object[] {}) + exc.Message, 4);
+							LogAudit(GetLocalString("could not clear text bind ", new object[] {}) + exc.Message, MobileAdminSettings.LogLevelEnum.Verbose);
 							if(exc is LdapException && ((LdapException) exc).ResultCode == LdapException.CONFIDENTIALITY_REQUIRED)
 							{
 								_connection.Disconnect();
@@ -1188,7 +1188,7 @@ namespace Quamelor.MobileAdmin
 
 			XmlList list = new XmlList(GetLocalString("Find results", new object[0]), true, Request, 40, true, ServiceHomePage + "&command=DoFind&query=" + UrlEncode(name) + "&entryDN=" + UrlEncode(entryDN));
 			
-			LogAudit("ldap DoFind query " + search + " in " + entryDN, 5);
+			LogAudit("ldap DoFind query " + search + " in " + entryDN, MobileAdminSettings.LogLevelEnum.Debug);
 			LdapSearchResults resultset = connection.Search(entryDN, LdapConnection.SCOPE_SUB, search, null, false, cons);
 			
 			while (resultset.hasMore())
