@@ -158,7 +158,7 @@ public class BESManager : WMIPage
 		
 		XmlForm form = new XmlForm(String.Format(GetLocalString("BES Title"), bes, ServerName));
 		
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -i");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(bes) + "\" -i");
 		if (output != null) {
 			StringReader reader = new StringReader(output);
 			string input = reader.ReadLine();
@@ -413,7 +413,7 @@ public class BESManager : WMIPage
 			true, Request, 40, true, null, "bes.png"
 			);
 
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -l");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(bes) + "\" -l");
 		if (output != null) {
 			StringReader reader = new StringReader(output);
 			string input = reader.ReadLine();
@@ -541,7 +541,7 @@ public class BESManager : WMIPage
 
 			string legacyExchangeDN = usr.Properties["legacyExchangeDN"][0].ToString();
 
-			string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -a \"" + legacyExchangeDN + "\"");
+			string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(bes) + "\" -a \"" + legacyExchangeDN + "\"");
 
 			if (output.IndexOf("Error Code:") == -1) 
 			{
@@ -582,7 +582,7 @@ public class BESManager : WMIPage
 			return null;
 		}
 
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -u");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(bes) + "\" -u");
 		if (output != null) 
 		{
 			StringReader reader = new StringReader(output);
@@ -636,7 +636,7 @@ public class BESManager : WMIPage
 	{
 		// operation only works with DN, so get DN for user
 		string userDN = GetBES35UserDN(besName, userName, userPin);
-		string cmd = "-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -me \"" + userDN + "\"";
+		string cmd = "-n " + ServerName + " -s \"" + StripQuotes(besName) + "\" -me \"" + userDN + "\"";
 		
 		string output = RunUserAdminClient35(cmd);
 		if (output.IndexOf("Usage:") >= 0)
@@ -655,7 +655,7 @@ public class BESManager : WMIPage
 	}
 	private MobileAdminDocument DoBES35DisableMDS(string besName, string userName, string userPin)
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -md \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(besName) + "\" -md \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
 
 		if (output.IndexOf("Usage:") >= 0)
 			return new XmlPopup(GetLocalString("BBUserAdminClient does not support mds"));
@@ -681,7 +681,7 @@ public class BESManager : WMIPage
 		
 	private MobileAdminDocument DoBES35DeleteUser(string besName, string userName, string userPin)
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(besName) + "\" -d \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(besName) + "\" -d \"" + GetBES35UserDN(besName, userName, userPin) + "\"");
 
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -697,7 +697,7 @@ public class BESManager : WMIPage
 
 	private string GetBES35UserDN(string bes, string strUser, string strPin) 
 	{
-		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + RemoveQuotes(bes) + "\" -l");
+		string output = RunUserAdminClient35("-n " + ServerName + " -s \"" + StripQuotes(bes) + "\" -l");
 		if (output != null) 
 		{
 			StringReader reader = new StringReader(output);
@@ -723,10 +723,6 @@ public class BESManager : WMIPage
 	}
 	private string GetItemValue(string line) {
 		return line == null ? "" : line.Substring(line.IndexOf(':')+2);
-	}
-	private static string RemoveQuotes(string s)
-	{
-		return s == null ? null : s.Replace("\"", "");
 	}
 	private BES35Status[] getBESStatus35()
 	{
@@ -922,7 +918,7 @@ public class BESManager : WMIPage
 
 		XmlForm form = new XmlForm(String.Format(GetLocalString("BES Title"), bes, ServerName), "bes_srv.png");
 
-		string output = RunUserAdminClient4("-stats -b \"" + RemoveQuotes(bes) + "\"", true);
+		string output = RunUserAdminClient4("-stats -b \"" + StripQuotes(bes) + "\"", true);
 		if (output.IndexOf("Error Code: -55") >= 0 || output.ToLower().IndexOf("Unable to determine client role".ToLower()) >= 0 ) {
 			Response.StatusCode = 400;
 			return new XmlPopup(GetLocalString("must assign user role"), ServerHomePage);
@@ -1170,7 +1166,7 @@ public class BESManager : WMIPage
 		string bes = Request.QueryString["bes"];
 		string searchUser = Request.Form[GetLocalString("User name")].Replace("\n", "").Replace("\r", "");
 		
-		string output = RunUserAdminClient4( "-find -u \"" + RemoveQuotes(searchUser) + "\"", true ) ;
+		string output = RunUserAdminClient4( "-find -u \"" + StripQuotes(searchUser) + "\"", true ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;
@@ -1232,9 +1228,9 @@ public class BESManager : WMIPage
 		string searchPIN;
 		string output;
 		if ( Request.QueryString["command"] == "list" ) {
-			output = RunUserAdminClient4( "-find -u \"" + RemoveQuotes(searchUser) + "\"", false ) ;
+			output = RunUserAdminClient4( "-find -u \"" + StripQuotes(searchUser) + "\"", false ) ;
 		} else {
-			output = RunUserAdminClient4("-stats -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(searchUser) + "\"", false);
+			output = RunUserAdminClient4("-stats -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(searchUser) + "\"", false);
 		}
 		
 		string[] lines = output.Split('\n');
@@ -1358,8 +1354,8 @@ public class BESManager : WMIPage
 		string ownerName = Request.Form[GetLocalString("Owner name")];
 		string ownerInfo = Request.Form[GetLocalString("Owner information")];
 
-		string output = RunUserAdminClient4("-set_owner_info -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -name \"" + RemoveQuotes(ownerName) + 
-			"\" -info \"" + RemoveQuotes(ownerInfo) + "\"", true);
+		string output = RunUserAdminClient4("-set_owner_info -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -name \"" + StripQuotes(ownerName) + 
+			"\" -info \"" + StripQuotes(ownerInfo) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1401,7 +1397,7 @@ public class BESManager : WMIPage
 			return new XmlPopup(GetLocalString("Password too short"));
 		}
 
-		string output = RunUserAdminClient4("-b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -set_password \"" + RemoveQuotes(password1) + "\"", true);
+		string output = RunUserAdminClient4("-b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -set_password \"" + StripQuotes(password1) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1435,7 +1431,7 @@ public class BESManager : WMIPage
 		string pin = Request.QueryString["PIN"];
 		string toBesName = Request.Form[GetLocalString("To BES")];
 		
-		string output = RunUserAdminClient4("-move -b \"" + RemoveQuotes(bes) + "\" -t \"" + RemoveQuotes(toBesName) + "\" -u \"" + RemoveQuotes(user) + "\" -pin \"" + RemoveQuotes(pin) + "\"", true);
+		string output = RunUserAdminClient4("-move -b \"" + StripQuotes(bes) + "\" -t \"" + StripQuotes(toBesName) + "\" -u \"" + StripQuotes(user) + "\" -pin \"" + StripQuotes(pin) + "\"", true);
 		LogAudit(String.Format("Move BES user: {0} from BES: {1} to BES: {2}, result: \"{3}\"", user, bes, toBesName, output), MobileAdminSettings.LogLevelEnum.Verbose);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
@@ -1454,7 +1450,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -cs", true);
+		string output = RunUserAdminClient4("-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -cs", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1475,7 +1471,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4("-kill_handheld -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"", true);
+		string output = RunUserAdminClient4("-kill_handheld -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\"", true);
 		if (output.IndexOf("Invalid argument") >= 0)
 		{
 			Response.StatusCode = 400;
@@ -1512,12 +1508,12 @@ public class BESManager : WMIPage
 		
 		string output;
 		if ( expiryTime == "" || expiryTime == "48" ) {
-			output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -w \"" + RemoveQuotes(password) + "\"", true);
+			output = RunUserAdminClient4("-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -w \"" + StripQuotes(password) + "\"", true);
 		} else {
 			try {
 				int time = Int32.Parse(expiryTime);
 				if ( time >= 1 && time <= 720 ) {
-					output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -w \"" + RemoveQuotes(password) + "\" -wt \"" + RemoveQuotes(expiryTime) + "\"", true);
+					output = RunUserAdminClient4("-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -w \"" + StripQuotes(password) + "\" -wt \"" + StripQuotes(expiryTime) + "\"", true);
 				} else {
 					throw new FormatException();
 				}
@@ -1551,7 +1547,7 @@ public class BESManager : WMIPage
 		string user = Request.QueryString["user"];
 		string policyName = Request.Form[GetLocalString("IT Policy Name")];
 
-		string output = RunUserAdminClient4("-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -it_policy \"" + RemoveQuotes(policyName) + "\"", true);
+		string output = RunUserAdminClient4("-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -it_policy \"" + StripQuotes(policyName) + "\"", true);
 		if (output.IndexOf("Error Code") < 0 && output.IndexOf("does not exist") < 0) 
 		{
 			LogAudit("IT Policy set for user: " + user + " to: " + policyName);
@@ -1589,12 +1585,12 @@ public class BESManager : WMIPage
 		string password = Request.Form[GetLocalString("Activation Password")];
 				
 		String cmd;
-		cmd ="-add -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"";
+		cmd ="-add -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\"";
 		if ( pin != null && pin.Length > 0 ) {
-			cmd=cmd + " -pin \"" + RemoveQuotes(pin) + "\"";
+			cmd=cmd + " -pin \"" + StripQuotes(pin) + "\"";
 		}
 		if ( password != null && password.Length > 0 ) {
-			cmd=cmd + " -w \"" + RemoveQuotes(password) + "\"";
+			cmd=cmd + " -w \"" + StripQuotes(password) + "\"";
 		}
 		
 		string output = RunUserAdminClient4( cmd, true );
@@ -1640,7 +1636,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -em", true );
+		string output = RunUserAdminClient4( "-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -em", true );
 			
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -1658,7 +1654,7 @@ public class BESManager : WMIPage
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
 
-		string output = RunUserAdminClient4("-resend_service_book -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\"", true);
+		string output = RunUserAdminClient4("-resend_service_book -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\"", true);
 		if (output.IndexOf("Error Code:") == -1) 
 		{
 			LogAudit("Resend Service Book for user: " + user);
@@ -1674,7 +1670,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-change -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -dm", true );
+		string output = RunUserAdminClient4( "-change -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -dm", true );
 			
 		if (output.IndexOf("Error Code:") == -1) 
 		{
@@ -1690,7 +1686,7 @@ public class BESManager : WMIPage
 	{
 		string bes = Request.QueryString["bes"];
 		string user = Request.QueryString["user"];
-		string output = RunUserAdminClient4( "-delete -b \"" + RemoveQuotes(bes) + "\" -u \"" + RemoveQuotes(user) + "\" -f -hard", true);
+		string output = RunUserAdminClient4( "-delete -b \"" + StripQuotes(bes) + "\" -u \"" + StripQuotes(user) + "\" -f -hard", true);
 		if (output.IndexOf("Error Code:") == -1) 
 		{
 			LogAudit("Deleted user: " + user);
@@ -1776,7 +1772,7 @@ public class BESManager : WMIPage
 	
 	private XmlList SearchBES4Users(XmlList list, string searchTerm, string besName) 
 	{
-		string output = RunUserAdminClient4( "-stats -b \"" + RemoveQuotes(besName) + "\" -users", false ) ;
+		string output = RunUserAdminClient4( "-stats -b \"" + StripQuotes(besName) + "\" -users", false ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;
@@ -1815,7 +1811,7 @@ public class BESManager : WMIPage
 	
 	private XmlList FindBES4Users(XmlList list, string searchTerm, string besName) 
 	{
-		string output = RunUserAdminClient4( "-stats -b \"" + RemoveQuotes(besName) + "\" -users", false ) ;
+		string output = RunUserAdminClient4( "-stats -b \"" + StripQuotes(besName) + "\" -users", false ) ;
 		int startPos = 0;
 		int endPos = -1;
 		string line;

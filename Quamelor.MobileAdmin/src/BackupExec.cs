@@ -464,13 +464,6 @@ namespace Quamelor.MobileAdmin {
 		#region Run Backup Exec Administrative CLI methods
 		
 			/// <summary>
-			/// Removes double quotes so the value cannot close the quoted bemcmd argument it is
-			/// placed in. Null stays null.
-			/// </summary>
-			private static string QuotedArg(string value) {
-				return value == null ? null : value.Replace("\"", "");
-			}
-			/// <summary>
 			/// Keeps only ASCII letters, digits and hyphens. For example, "{1A-2B}" becomes
 			/// "1A-2B", which is why callers add the braces around job and alert ids themselves.
 			/// </summary>
@@ -923,7 +916,7 @@ namespace Quamelor.MobileAdmin {
 		
 		protected MobileAdminDocument DoDeviceInventory () {
 			string driveName = Request.QueryString ["dn"];
-			string cmdResponse= RunBEMCMD("-o117 -d\"" + QuotedArg(driveName) + "\"");
+			string cmdResponse= RunBEMCMD("-o117 -d\"" + StripQuotes(driveName) + "\"");
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Inventory Job Started On {0}",driveName));
 			}
@@ -934,7 +927,7 @@ namespace Quamelor.MobileAdmin {
 		
 		protected MobileAdminDocument DoDeviceEject () {
 			string driveName = Request.QueryString ["dn"];
-			string cmdResponse= RunBEMCMD("-o115 -d\"" + QuotedArg(driveName) + "\"");
+			string cmdResponse= RunBEMCMD("-o115 -d\"" + StripQuotes(driveName) + "\"");
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Eject Job Started On {0}",driveName));
 			}
@@ -946,7 +939,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DoDriveEraseMedia () {
 			string driveName = Request.QueryString ["dn"];
 			// -e1 is passed to bemcmd together with the erase operation.
-			string cmdResponse= RunBEMCMD("-o111 -e1 -d\"" + QuotedArg(driveName) + "\"");
+			string cmdResponse= RunBEMCMD("-o111 -e1 -d\"" + StripQuotes(driveName) + "\"");
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Erase Media Job Started on {0}",driveName));
 			}
@@ -1070,7 +1063,7 @@ namespace Quamelor.MobileAdmin {
 			
 			// The slot number is reduced to letters, digits and hyphens, and the label has its
 			// quotes removed, before they go on the command line.
-			string cmdResponse= RunBEMCMD("-o113 -d\"" + QuotedArg(changerName) + "\" -e1 -s" + PlainArg(slotNumber) +" -m\"" + QuotedArg(label) + "\"");
+			string cmdResponse= RunBEMCMD("-o113 -d\"" + StripQuotes(changerName) + "\" -e1 -s" + PlainArg(slotNumber) +" -m\"" + StripQuotes(label) + "\"");
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Slot Label Job Started On {0}",changerName));
 			}
@@ -1099,7 +1092,7 @@ namespace Quamelor.MobileAdmin {
 			// This must use the same localized field label as the text field in DisplaySlotErase.
 			string slotNumber = Request.Form[GetLocalString("Slot Number")];
 
-			string cmdResponse= RunBEMCMD("-o111 -d\"" + QuotedArg(changerName) + "\" -e1 -s" + PlainArg(slotNumber));
+			string cmdResponse= RunBEMCMD("-o111 -d\"" + StripQuotes(changerName) + "\" -e1 -s" + PlainArg(slotNumber));
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Slot Erase Job Started On {0}",changerName));
 			}
@@ -1158,7 +1151,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DoRoboticLibraryUnl () {
 			string drivename = Request.QueryString["dN"];
 			
-			string cmdResponse = RunBEMCMD("-o105 -pr:Highest -a\""+QuotedArg(drivename)+"\"");
+			string cmdResponse = RunBEMCMD("-o105 -pr:Highest -a\""+StripQuotes(drivename)+"\"");
 			
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Unlock Job Started On {0}",drivename));
@@ -1171,7 +1164,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DoRoboticLibraryCl () {
 			string drivename = Request.QueryString["dN"];
 			
-			string cmdResponse = RunBEMCMD("-o100 -d\""+QuotedArg(drivename)+"\"");
+			string cmdResponse = RunBEMCMD("-o100 -d\""+StripQuotes(drivename)+"\"");
 			
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Clean Drive Job Started On {0}",drivename));
@@ -1184,7 +1177,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DoRoboticLibraryEj () {
 			string drivename = Request.QueryString["dN"];
 			
-			string cmdResponse = RunBEMCMD("-o115 -d\""+QuotedArg(drivename)+"\"");
+			string cmdResponse = RunBEMCMD("-o115 -d\""+StripQuotes(drivename)+"\"");
 			
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Eject Job Started On {0}",drivename));
@@ -1197,7 +1190,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DoRoboticLibraryInv () {
 			string drivename = Request.QueryString["dN"];
 			
-			string cmdResponse = RunBEMCMD("-o103 -a\""+QuotedArg(drivename)+"\"");
+			string cmdResponse = RunBEMCMD("-o103 -a\""+StripQuotes(drivename)+"\"");
 			
 			if (cmdResponse == "1"){
 				return new XmlPopup(GetLocalString("Inventory Job Started On {0}",drivename));
@@ -1706,7 +1699,7 @@ namespace Quamelor.MobileAdmin {
 			reader.Read();
 
 			if (reader.HasRows && reader.GetValue(0).ToString().Trim() != "") {
-				RunBEMCMD("-o31 -f\"" + QuotedArg(reader.GetValue(0).ToString().Trim()) + "\"");
+				RunBEMCMD("-o31 -f\"" + StripQuotes(reader.GetValue(0).ToString().Trim()) + "\"");
 				// Runs of = and - are shortened to single characters, which makes the separator
 				// lines in the log shorter for the page.
 				cmdResponseStr = cmdResponseStr.Replace("====","=");
@@ -1917,7 +1910,7 @@ namespace Quamelor.MobileAdmin {
 			string[] nameStrs = scriptNames.Split(',');
 			
 			for (int i = 0; i < nameStrs.Length ; i++) {
-				RunBEMCMD("-o507 -s\"" + QuotedArg(nameStrs[i]) + "\"");
+				RunBEMCMD("-o507 -s\"" + StripQuotes(nameStrs[i]) + "\"");
 				
 				string scrType =cmdResponseNVGet("SCRIPT TYPE").Trim();
 				string description =cmdResponseNVGet("DESCRIPTION").Trim();	
@@ -1941,7 +1934,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DisplayJobSetupPropSelsList() {
 			string scriptName= Request.QueryString ["scriptName"];
 
-			RunBEMCMD("-o507 -s\"" + QuotedArg(scriptName) + "\"");
+			RunBEMCMD("-o507 -s\"" + StripQuotes(scriptName) + "\"");
 			
 			XmlForm ret = new XmlForm (GetLocalString("Selection List: {0}",scriptName),
 				"be.png");
@@ -2074,7 +2067,7 @@ namespace Quamelor.MobileAdmin {
 			
 			string scriptName= Request.QueryString ["scriptName"];
 
-			RunBEMCMD("-o506 -d3 -j\""+QuotedArg(scriptName)+"\"");
+			RunBEMCMD("-o506 -d3 -j\""+StripQuotes(scriptName)+"\"");
 			// Output before the SCHEDULE ID line is cut off so the page starts at the schedule.
 			cmdResponseStr= cmdResponseStr.Substring (cmdResponseStr.IndexOf ("SCHEDULE ID"));
 			
@@ -2089,7 +2082,7 @@ namespace Quamelor.MobileAdmin {
 		protected MobileAdminDocument DisplayJobSetupAllInfo() {
 			string scriptName= Request.QueryString ["scriptName"];
 
-			RunBEMCMD("-o506 -j\""+QuotedArg(scriptName)+"\"");
+			RunBEMCMD("-o506 -j\""+StripQuotes(scriptName)+"\"");
 			cmdResponseStr= cmdResponseStr.Replace("====","=");
 			cmdResponseStr= cmdResponseStr.Replace("----","-");
 			
@@ -2104,7 +2097,7 @@ namespace Quamelor.MobileAdmin {
 			
 			string scriptName= Request.QueryString ["scriptName"];
 
-			RunBEMCMD("-o506 -d2 -j\"" + QuotedArg(scriptName) + "\"");
+			RunBEMCMD("-o506 -d2 -j\"" + StripQuotes(scriptName) + "\"");
 			// Output before the SCRIPT ID line is cut off so the page starts at the selections.
 			int scriptIdIndex = cmdResponseStr.IndexOf ("SCRIPT ID");
 			if (scriptIdIndex >= 0) {
@@ -2127,10 +2120,10 @@ namespace Quamelor.MobileAdmin {
 			// Backup jobs run with -o1 and restore jobs with -o7. Any other type is refused before
 			// bemcmd is called.
 			if (scriptType == "Backup") {
-				cmd= "-o1 -j\"" + QuotedArg(scriptName) + "\"";
+				cmd= "-o1 -j\"" + StripQuotes(scriptName) + "\"";
 			}
 			else if (scriptType == "Restore") {
-				cmd= "-o7 -j\"" + QuotedArg(scriptName) + "\"";
+				cmd= "-o7 -j\"" + StripQuotes(scriptName) + "\"";
 			} 
 			else {
 				return new XmlPopup (GetLocalString("Job {0} Is Wrong Type For Run Now Operation",scriptName));

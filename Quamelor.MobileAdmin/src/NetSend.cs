@@ -124,14 +124,5 @@ namespace Quamelor.MobileAdmin
                 return false;
             }
         }
-
-        /// <summary>
-        /// Quotes are removed so the server name and message cannot end the quoted arguments of the
-        /// "net send" command line early.
-        /// </summary>
-        private static string StripQuotes(string value)
-        {
-            return value == null ? null : value.Replace("\"", "");
-        }
     }
 }

@@ -665,15 +665,6 @@ namespace Quamelor.MobileAdmin
             return false;
         }
 
-        private static string StripQuotes(string value)
-        {
-            if (value==null)
-            {
-                return null;
-            }
-            return value.Replace("\"","");
-        }
-
         private static string StripShellChars(string value)
         {
             if (value==null)

@@ -639,6 +639,16 @@ namespace Quamelor.MobileAdmin
 
 
 		/// <summary>
+		/// Removes double quotes so a value cannot end the quoted argument of a command line that it is
+		/// placed in early. Null stays null.
+		/// </summary>
+		protected static string StripQuotes(string value)
+		{
+			return value == null ? null : value.Replace("\"", "");
+		}
+
+
+		/// <summary>
 		/// Executes a local command and returns the stdout and stderr output
 		/// </summary>
 		/// <param name="strCommand"></param>
