@@ -681,6 +681,18 @@ namespace Quamelor
 		{
 			document = new XmlDocument ();
 		}
+		/// <summary>
+		/// Removes the "item" children that an earlier ToString appended, so the items are not written twice.
+		/// </summary>
+		protected void RemoveItems ()
+		{
+			XmlNodeList nodeList = body.SelectNodes("item");
+			if (nodeList.Count > 0) {
+				foreach (XmlNode xNode in nodeList) {
+					body.RemoveChild(xNode);
+				}
+			}
+		}
 		public void AddLink (string label, string url)
 		{
 			AddLink (label, url, null);

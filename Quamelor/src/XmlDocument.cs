@@ -298,12 +298,7 @@ namespace Quamelor
 			}
 			int index = 0;
 			//Clear the item list before refreshing it
-			XmlNodeList nodeList = body.SelectNodes("item");
-			if (nodeList.Count > 0) {
-				foreach (XmlNode xNode in nodeList) {
-					body.RemoveChild(xNode);
-				}
-			}
+			RemoveItems();
 
 			foreach (XmlListItem item in itemList) {
 				// Only items with indexes from start to start+length-1 are written; a negative
@@ -521,12 +516,7 @@ namespace Quamelor
 		///Print the xml, with extra information about the next 'start'.
 		///</summary>
 		public override string ToString() {
-			XmlNodeList nodeList = body.SelectNodes("item");
-			if (nodeList.Count > 0) {
-				foreach (XmlNode xNode in nodeList) {
-					body.RemoveChild(xNode);
-				}
-			}
+			RemoveItems();
 			foreach (XmlListItem item in itemList) {
 				body.AppendChild(item.CreateElement(document));
 			}
@@ -631,12 +621,7 @@ namespace Quamelor
 			if (sorted) {
 				itemList.Sort();
 			}
-			XmlNodeList nodeList = body.SelectNodes("item");
-			if (nodeList.Count > 0) {
-				foreach (XmlNode xNode in nodeList) {
-					body.RemoveChild(xNode);
-				}
-			}
+			RemoveItems();
 			
 			foreach (XmlListItem item in itemList) {
 				body.AppendChild(item.CreateElement(document));
