@@ -1078,7 +1078,7 @@ namespace telnorio
         /// replaced first, so the entities added by the later replacements are not escaped again.
         /// Example: "a&amp;&lt;b" becomes "a&amp;amp;&amp;lt;b". null becomes "".
         /// </summary>
-        private static string textoxml(string texto)
+        internal static string textoxml(string texto)
         {
             if (texto == null)
             {

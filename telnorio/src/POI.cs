@@ -346,16 +346,11 @@ namespace telnorio
                 // <t>A</t><rmc>X</rmc><Name>B</Name><Desc>C</Desc>. A null nmeavalid becomes an
                 // empty rmc element through string concatenation. This needs principal.formulario1
                 // to be set, which Main does before the loop runs.
-                principal.formulario1.winsock.poi("<t>" + esc(this.type.Text) + "</t><rmc>" + this.nmeavalid + "</rmc><Name>" + esc(this.name.Text) + "</Name><Desc>" + esc(this.desc.Text) + "</Desc>");
+                principal.formulario1.winsock.poi("<t>" + Cliente.textoxml(this.type.Text) + "</t><rmc>" + this.nmeavalid + "</rmc><Name>" + Cliente.textoxml(this.name.Text) + "</Name><Desc>" + Cliente.textoxml(this.desc.Text) + "</Desc>");
                 // Fields are cleared only after the call returns; if poi throws, they keep their
                 // text.
                 borra();
             }
-        }
-
-        private static string esc(string s)
-        {
-            return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         /// <summary>
