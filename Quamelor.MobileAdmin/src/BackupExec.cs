@@ -29,7 +29,6 @@ namespace Quamelor.MobileAdmin {
 		private string[] cmdResponseStrA;
 		private string _localDir= null;
 
-		private SqlConnection connection = null;
 		private List<SqlConnection> openConnections = new List<SqlConnection>();
 		#endregion
 				
@@ -106,9 +105,6 @@ namespace Quamelor.MobileAdmin {
 			}
 			finally {
 				// Every connection opened by doQuery during the request is closed here.
-				if (connection != null && connection.State== System.Data.ConnectionState.Open){
-					connection.Close();
-				}
 				foreach (SqlConnection openConnection in openConnections) {
 					if (openConnection.State== System.Data.ConnectionState.Open){
 						openConnection.Close();
@@ -429,7 +425,7 @@ namespace Quamelor.MobileAdmin {
 			LogAudit(String.Format("doQuery({0},{1},{2})",strQuery,databaseName,instanceName), MobileAdminSettings.LogLevelEnum.Debug);
 
 			//connect to SQL Server Database		
-			connection = new SqlConnection(GetConnectionString(databaseName, instanceName));
+			SqlConnection connection = new SqlConnection(GetConnectionString(databaseName, instanceName));
 			openConnections.Add(connection);
 
 			//setup and query database
