@@ -884,7 +884,7 @@ public class BESManager : WMIPage
 		}
 		catch (Exception e)
 		{
-			LogAudit("Exception:" + e.Message + e.StackTrace, 5 );
+			LogAudit("Exception:" + e.Message + e.StackTrace, MobileAdminSettings.LogLevelEnum.Debug );
 			Response.StatusCode = 400;
 			return new XmlPopup(e.Message + e.StackTrace, ServerHomePage);
 		}

@@ -445,11 +445,11 @@ namespace Quamelor.MobileAdmin {
 			// HasRows is checked only for the audit log. The reader is handed back unread.
 			if(reader.HasRows)
 			{
-				LogAudit("doQuery result has rows",5);
+				LogAudit("doQuery result has rows",MobileAdminSettings.LogLevelEnum.Debug);
 			}
 			else
 			{
-				LogAudit("doQuery result has no rows",5);
+				LogAudit("doQuery result has no rows",MobileAdminSettings.LogLevelEnum.Debug);
 			}			
 			
 			return reader;

@@ -42,7 +42,7 @@ namespace Quamelor.MobileAdmin
 						string[] login2 = login.Split( new char[] { ':' } );
 						_notesSession.InitializeUsingNotesUserName( login2[0], login2[1] );
 					}
-					LogAudit( "Authenticated as: " + _notesSession.UserName, 4 );
+					LogAudit( "Authenticated as: " + _notesSession.UserName, MobileAdminSettings.LogLevelEnum.Verbose );
 				}
 				return _notesSession;
 			}
@@ -123,7 +123,7 @@ namespace Quamelor.MobileAdmin
 								CreateNotesUrl(new MobileAdminCommand(DisplayLogin)) );
 							popup.WriteResponse(Response);
 						}
-						LogAudit( comException.ToString(), 4 );
+						LogAudit( comException.ToString(), MobileAdminSettings.LogLevelEnum.Verbose );
 					}
 						#endregion
 					#region else if error == -2147467259 // Server error returned from COM  Display Try again alert
@@ -269,7 +269,7 @@ namespace Quamelor.MobileAdmin
 
 			for ( int i = 0; i < itemNames.Length; i++ )
 			{
-				LogAudit( string.Format( "ServerDoc {0} entries for {1}", docNum, itemNames[i] ), 5 );
+				LogAudit( string.Format( "ServerDoc {0} entries for {1}", docNum, itemNames[i] ), MobileAdminSettings.LogLevelEnum.Debug );
 				object[] values = serverDoc.GetItemValue( itemNames[i] ) as object[];
 
 				if ( values != null )
@@ -280,7 +280,7 @@ namespace Quamelor.MobileAdmin
 							LogAudit( string.Format( "{0} entry {1}: {2}", 
 								itemNames[i],
 								j+1, 
-								values[j].ToString() ), 5 );
+								values[j].ToString() ), MobileAdminSettings.LogLevelEnum.Debug );
 					}
 				}
 			}
@@ -345,11 +345,11 @@ namespace Quamelor.MobileAdmin
 					if ( IsServerDocAddress( serverDoc, ServerName ) )
 					{
 						addDoc = true;
-						LogAudit( string.Format( "doc {0} IsServerDocAddress matchs ServerName:{1}", DocNum, ServerName ), 5 );
+						LogAudit( string.Format( "doc {0} IsServerDocAddress matchs ServerName:{1}", DocNum, ServerName ), MobileAdminSettings.LogLevelEnum.Debug );
 					}
 					else
 					{
-						LogAudit( string.Format( "doc {0} IsServerDocAddress does not match ServerName:{1}", DocNum, ServerName ), 5 );
+						LogAudit( string.Format( "doc {0} IsServerDocAddress does not match ServerName:{1}", DocNum, ServerName ), MobileAdminSettings.LogLevelEnum.Debug );
 					}
 
 					if ( !addDoc )
@@ -357,11 +357,11 @@ namespace Quamelor.MobileAdmin
 						if ( IsServerDocAddress( serverDoc, hostEntry.HostName ) )
 						{
 							addDoc = true;
-							LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.HostName:{1}", DocNum, hostEntry.HostName ), 5 );
+							LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.HostName:{1}", DocNum, hostEntry.HostName ), MobileAdminSettings.LogLevelEnum.Debug );
 						}
 						else
 						{
-							LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.HostName:{1}", DocNum, hostEntry.HostName ), 5 );
+							LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.HostName:{1}", DocNum, hostEntry.HostName ), MobileAdminSettings.LogLevelEnum.Debug );
 						}
 					}
 
@@ -372,12 +372,12 @@ namespace Quamelor.MobileAdmin
 							if ( IsServerDocAddress( serverDoc, ad.ToString() ) )
 							{
 								addDoc = true;
-								LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.AddressList ip:{1}", DocNum, ad.ToString() ), 5 );
+								LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.AddressList ip:{1}", DocNum, ad.ToString() ), MobileAdminSettings.LogLevelEnum.Debug );
 								break;
 							}
 							else
 							{
-								LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.AddressList ip:{1}", DocNum, ad.ToString() ), 5 );
+								LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.AddressList ip:{1}", DocNum, ad.ToString() ), MobileAdminSettings.LogLevelEnum.Debug );
 							}
 						}
 					}
@@ -389,12 +389,12 @@ namespace Quamelor.MobileAdmin
 							if ( IsServerDocAddress( serverDoc, alias ) )
 							{
 								addDoc = true;
-								LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.Aliases alias ip:{1}", DocNum, alias ), 5 );
+								LogAudit( string.Format( "doc {0} IsServerDocAddress matchs hostEntry.Aliases alias ip:{1}", DocNum, alias ), MobileAdminSettings.LogLevelEnum.Debug );
 								break;
 							}
 							else
 							{
-								LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.Aliases alias ip:{1}", DocNum, alias ), 5 );
+								LogAudit( string.Format( "doc {0} IsServerDocAddress does not match hostEntry.Aliases alias ip:{1}", DocNum, alias ), MobileAdminSettings.LogLevelEnum.Debug );
 							}
 						}
 					}
@@ -406,7 +406,7 @@ namespace Quamelor.MobileAdmin
 				}
 				else
 				{
-					LogAudit( string.Format( "doc {0} contains $Conflict", DocNum ), 5 );
+					LogAudit( string.Format( "doc {0} contains $Conflict", DocNum ), MobileAdminSettings.LogLevelEnum.Debug );
 				}
 
 				serverDoc = serverDocs.GetNextDocument(serverDoc);
@@ -3436,7 +3436,7 @@ namespace Quamelor.MobileAdmin
 
 			if ( doc == null )
 			{
-				LogAudit( "DisplayMessaging: ServerConfig did not open", 5 );
+				LogAudit( "DisplayMessaging: ServerConfig did not open", MobileAdminSettings.LogLevelEnum.Debug );
 				this.StatusCode = 400;
 				return new XmlPopup( GetLocalString("Could not find ServerConfig") );
 			}
@@ -3450,18 +3450,18 @@ namespace Quamelor.MobileAdmin
 				if ( arrayResult.Length > 0 && arrayResult[0].ToString().Length > 0 )
 				{
 					boxes = int.Parse(arrayResult[0].ToString());
-					LogAudit( String.Format("DisplayMessaging: ServerConfig Mail_Number_Of_Mailboxes:{0}", boxes ), 5 );
+					LogAudit( String.Format("DisplayMessaging: ServerConfig Mail_Number_Of_Mailboxes:{0}", boxes ), MobileAdminSettings.LogLevelEnum.Debug );
 				}
 				else
 				{
 					try
 					{
-						LogAudit( String.Format("Could not parse Mail_Number_Of_Mailboxes, aobject.length:{0}, aobject[0].ToString().Length:{1}", arrayResult.Length, arrayResult[0].ToString().Length ), 5 );
-						LogAudit( String.Format("aobject[0].ToString():'{0}'", arrayResult[0].ToString() ), 5 );
+						LogAudit( String.Format("Could not parse Mail_Number_Of_Mailboxes, aobject.length:{0}, aobject[0].ToString().Length:{1}", arrayResult.Length, arrayResult[0].ToString().Length ), MobileAdminSettings.LogLevelEnum.Debug );
+						LogAudit( String.Format("aobject[0].ToString():'{0}'", arrayResult[0].ToString() ), MobileAdminSettings.LogLevelEnum.Debug );
 					}
 					catch(Exception e)
 					{
-						LogAudit( String.Format("DisplayMessaging: Exception:{0}", e.Message), 5 );
+						LogAudit( String.Format("DisplayMessaging: Exception:{0}", e.Message), MobileAdminSettings.LogLevelEnum.Debug );
 					}
 				}
 			}
@@ -3470,7 +3470,7 @@ namespace Quamelor.MobileAdmin
 				LogAudit( "DisplayMessaging: could not GetItemValue Mail_Number_Of_Mailboxes" );
 			}
 
-			LogAudit( String.Format("DisplayMessaging: ServerConfig Mail_Number_Of_Mailboxes:{0}", boxes), 5 );
+			LogAudit( String.Format("DisplayMessaging: ServerConfig Mail_Number_Of_Mailboxes:{0}", boxes), MobileAdminSettings.LogLevelEnum.Debug );
 
 			XmlList document = new XmlList(GetLocalString("Messaging..."), false, Request, 40, true, null, "dom_messaging.png");
 

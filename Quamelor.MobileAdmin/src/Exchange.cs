@@ -168,12 +168,12 @@ namespace Quamelor.MobileAdmin
 			}
 
 			// directory server found
-			this.LogAudit("Exchange connecting to directory server: " + directoryServer,  4);
+			this.LogAudit("Exchange connecting to directory server: " + directoryServer,  MobileAdminSettings.LogLevelEnum.Verbose);
 
 			// connect to directory server
 			DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + directoryServer + "/RootDSE",this.ConnectAsUsername,this.ConnectAsPassword,AuthenticationTypes.Secure|AuthenticationTypes.ServerBind);
 			string rootName = rootEntry.Name; // Mono reads the root DSE's attributes only on this first call
-			this.LogAudit("Found configuration naming context: " + rootEntry.Properties["configurationNamingContext"][0].ToString(),  4);
+			this.LogAudit("Found configuration naming context: " + rootEntry.Properties["configurationNamingContext"][0].ToString(),  MobileAdminSettings.LogLevelEnum.Verbose);
 			DirectoryEntry entry = new DirectoryEntry("LDAP://" + directoryServer + "/CN=Microsoft Exchange,CN=Services," +
 				rootEntry.Properties["configurationNamingContext"][0].ToString(),this.ConnectAsUsername,this.ConnectAsPassword,AuthenticationTypes.Secure|AuthenticationTypes.ServerBind);
 

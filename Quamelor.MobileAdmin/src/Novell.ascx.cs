@@ -108,7 +108,7 @@ namespace Quamelor.MobileAdmin
 			}
 			catch (Exception rexc)
 			{
-				LogAudit(rexc.ToString(),4);
+				LogAudit(rexc.ToString(),MobileAdminSettings.LogLevelEnum.Verbose);
 				LdapException exc = null;
 				if (rexc is LdapException)
 				{
@@ -121,7 +121,7 @@ namespace Quamelor.MobileAdmin
 
 				if (exc != null)
 				{
-					LogAudit(string.Format("Novell LDAP error: {0}",exc.Message),4);	
+					LogAudit(string.Format("Novell LDAP error: {0}",exc.Message),MobileAdminSettings.LogLevelEnum.Verbose);	
 					if (	exc.ResultCode == LdapException.INVALID_DN_SYNTAX ||
 							exc.ResultCode == LdapException.NO_SUCH_OBJECT ||
 							exc.ResultCode == LdapException.INVALID_CREDENTIALS ||
