@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Net;
-using System.Net.Sockets;
 using System.Configuration.Install;
 using System.Runtime.InteropServices;
 using Domino;
@@ -226,23 +225,7 @@ namespace Quamelor.MobileAdmin
         /// This is needed because sometimes, administrators will setup a host without using it's IP address
         private string FindNotesServerName()
         {
-            IPHostEntry hostEntry = null;
-
-            try
-            {
-                hostEntry = Dns.GetHostByAddress(IPAddress.Parse(ServerName));
-            }
-            catch (FormatException)
-            {
-                hostEntry = Dns.GetHostByName(ServerName);
-            }
-            catch (SocketException)
-            {
-                hostEntry = new IPHostEntry();
-                hostEntry.HostName = ServerName;
-                hostEntry.AddressList = new IPAddress[] { IPAddress.Parse(ServerName) };
-                hostEntry.Aliases = new string[0];
-            }
+            IPHostEntry hostEntry = Domino.GetHostEntry(ServerName);
 
 		    NotesDatabase names = notesSession.GetDatabase("", "names.nsf", false);
             NotesDocumentCollection coll = names.Search("Form = \"Server\"", null, 0);

@@ -306,6 +306,33 @@ namespace Quamelor.MobileAdmin
 			return false;
 		}
 
+		/// <summary>
+		/// Resolves a server given by IP address or by name. An address without a reverse DNS record
+		/// gives an entry that holds just that address.
+		/// </summary>
+		public static System.Net.IPHostEntry GetHostEntry( string serverName )
+		{
+			// First try resolving as an IP So that we don't have to prepend the 
+			// domain argument when attempting to resolve by ip.
+			System.Net.IPHostEntry hostEntry = null;
+			try
+			{
+				hostEntry = System.Net.Dns.GetHostByAddress( System.Net.IPAddress.Parse(serverName) );
+			}
+			catch ( FormatException )
+			{
+				hostEntry = System.Net.Dns.GetHostByName( serverName );
+			}
+			catch ( System.Net.Sockets.SocketException )
+			{
+				hostEntry = new System.Net.IPHostEntry();
+				hostEntry.HostName = serverName;
+				hostEntry.AddressList = new System.Net.IPAddress[] { System.Net.IPAddress.Parse(serverName) };
+				hostEntry.Aliases = new string[0];
+			}
+			return hostEntry;
+		}
+
 		#region -  ServerHomePage
 		protected override MobileAdminDocument DisplayServiceHomePage()
 		{
@@ -314,24 +341,7 @@ namespace Quamelor.MobileAdmin
 			NotesDocumentCollection serverDocs = namesDB.Search("Form = \"Server\"", null, 0); 
 			NotesDocument serverDoc = serverDocs.GetFirstDocument();
 
-			// First try resolving as an IP So that we don't have to prepend the 
-			// domain argument when attempting to resolve by ip.
-			System.Net.IPHostEntry hostEntry = null;
-			try
-			{
-				hostEntry = System.Net.Dns.GetHostByAddress( System.Net.IPAddress.Parse(ServerName) );
-			}
-			catch ( FormatException )
-			{
-				hostEntry = System.Net.Dns.GetHostByName( ServerName );
-			}
-			catch ( System.Net.Sockets.SocketException )
-			{
-				hostEntry = new System.Net.IPHostEntry();
-				hostEntry.HostName = ServerName;
-				hostEntry.AddressList = new System.Net.IPAddress[] { System.Net.IPAddress.Parse(ServerName) };
-				hostEntry.Aliases = new string[0];
-			}
+			System.Net.IPHostEntry hostEntry = GetHostEntry( ServerName );
 			int DocNum = 1;
 			while (serverDoc != null) 
 			{
