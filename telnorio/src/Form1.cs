@@ -2070,15 +2070,24 @@ namespace telnorio
             this.GpsReceiver.AutomaticReconnectionTimeoutPerAttempt = 10000;
             if (this.conf.cg_time)
             {
-                double milliseconds = Math.Round(Conversion.Val(this.conf.cg_fre) * 1000.0);
-                if (milliseconds >= 1 && milliseconds <= int.MaxValue)
-                {
-                    this.timergps.Interval = (int)milliseconds;
-                }
+                this.intervalogps(this.conf.cg_fre);
                 this.timergps.Enabled = true;
                 return;
             }
             this.timergps.Enabled = false;
+        }
+
+        /// <summary>
+        /// Sets the report timer to frecuencia seconds; a value that rounds below 1 ms or past
+        /// int.MaxValue leaves the interval as it is.
+        /// </summary>
+        internal void intervalogps(string frecuencia)
+        {
+            double milliseconds = Math.Round(Conversion.Val(frecuencia) * 1000.0);
+            if (milliseconds >= 1 && milliseconds <= int.MaxValue)
+            {
+                this.timergps.Interval = (int)milliseconds;
+            }
         }
 
         /// <summary>

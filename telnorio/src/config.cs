@@ -1963,11 +1963,7 @@ namespace telnorio
 			//
 			// AQUI LOS DELEGADOS, COSAS QUE DEBEN HACERSE UNA VEZ APLICAOD.
 			//
-			double milliseconds = Math.Round(Conversion.Val(this.cg_fre)*1000);
-			if (milliseconds >= 1 && milliseconds <= int.MaxValue)
-			{
-				principal.formulario1.timergps.Interval = System.Convert.ToInt32(milliseconds);
-			}
+			principal.formulario1.intervalogps(this.cg_fre);
 		}
 
 		/// <summary>
