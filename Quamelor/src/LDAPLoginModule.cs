@@ -13,6 +13,8 @@ namespace Quamelor
 			string ldapUserID;
 			
 			ldapUserID = GetSessionIDCredentials();
+			if (ldapUserID != null && !CanBind(ldapUserID))
+				ldapUserID = null;
 			if (ldapUserID == null)
 			{
 				string str2;
@@ -30,7 +32,7 @@ namespace Quamelor
 				displayLoginLDAP(context.Request, context.Response);
 				return SubAuthenticate(false);
 			}
-			UserIDs[this.ModuleID] = ldapUserID;
+			UserIDs[this.ModuleID] = ldapUserID.Substring(0, ldapUserID.IndexOf(":"));
 
 			return SubAuthenticate(true);
 		}
@@ -106,8 +108,35 @@ namespace Quamelor
 			{
 				dir.Dispose();
 			}
-			SetSessionIDCredentials(username);
+			SetSessionIDCredentials(username + ":" + password);
 			popupError(response, string.Format(GetLocalString("Logged in!"), Server));	
+		}
+
+		/// <summary>
+		/// The session carries "user:password" as the login bound it; it is bound again on each request, so
+		/// a session stands only for a user who can log in. An empty password would bind anonymously.
+		/// </summary>
+		private static bool CanBind(string credentials)
+		{
+			int colon = credentials.IndexOf(":");
+			if (colon <= 0 || colon == credentials.Length - 1)
+				return false;
+
+			DirectoryEntry dir = new DirectoryEntry("LDAP://" + Server + ":" + Port, credentials.Substring(0, colon), credentials.Substring(colon + 1),
+				Secure ? AuthenticationTypes.Secure : AuthenticationTypes.ServerBind);
+			try
+			{
+				dir.Name.ToString();
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+			finally
+			{
+				dir.Dispose();
+			}
 		}
 
 		private void displayLoginLDAP(HttpRequest request, HttpResponse response)

@@ -55,7 +55,7 @@ namespace Login.Tests
 
 		private static string LdapSession()
 		{
-			return "LDAP:" + new LDAPLoginModule(null).Encode(Alice);
+			return "LDAP:" + new LDAPLoginModule(null).Encode(Alice + ":secret");
 		}
 
 		[Fact]
@@ -72,6 +72,11 @@ namespace Login.Tests
 			Send(chain, "", right.ResponseHeaders["X-SessionID"], null, out authenticated);
 			Assert.True(authenticated);
 			Assert.Equal(Alice, chain.UserIDs[LoginModule.LDAP]);
+
+			// a session header that only names the user, as anyone can write it, is no login
+			TestRequest forged = Send(new LDAPLoginModule(null), "", "LDAP:" + chain.Encode(Alice), null, out authenticated);
+			Assert.False(authenticated);
+			Assert.Contains("LDAP Login", forged.Body.ToString());
 		}
 
 		[Fact]
