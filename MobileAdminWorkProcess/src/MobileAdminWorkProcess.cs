@@ -20,7 +20,7 @@ namespace MobileAdminWorkProcess
 		private const uint SEM_NOOPENFILEERRORBOX =     0x8000;
 
 		[DllImport("kernel32.dll")]
-		private static extern string GetCommandLine(); 
+		private static extern IntPtr GetCommandLine(); 
 
 		[DllImport("kernel32.dll")]
 		private static extern uint SetErrorMode(uint uMode);
@@ -131,9 +131,10 @@ namespace MobileAdminWorkProcess
 
 							handlerResponse = handlerInstance.ExecuteWorkProcessRequest(physicalPath, queryString, siteRoot, httpRequest);
 						}
-						catch (WMIPageException)
+						catch (WMIPageException e)
 						{
-							// Not a page for the work process
+							// Not a page for the work process: there is no page to send, so the server gets the failure
+							exception = e.ToString();
 						}
 						catch (Exception e)
 						{
