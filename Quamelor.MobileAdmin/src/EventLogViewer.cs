@@ -141,7 +141,8 @@ namespace Quamelor.MobileAdmin
 				// An empty log is treated as already cleared without invoking the method, so the
 				// audit entry and confirmation still appear. Any nonzero result counts as a
 				// failure.
-				uint error = (uint) log["NumberOfRecords"] == 0 ? 0 : (uint) log.InvokeMethod("ClearEventLog", null);
+				// NumberOfRecords is a uint64 in WMI.
+				uint error = Convert.ToUInt64(log["NumberOfRecords"]) == 0 ? 0 : (uint) log.InvokeMethod("ClearEventLog", null);
 						
 				if (error==0)
 				{
