@@ -1535,12 +1535,12 @@ namespace Quamelor.MobileAdmin
 			// Figure out what the user wants to name the users name (i.e. FirstName LastName or LastName, FirstName)
 			DirectoryEntry rootDSE = getDirectoryEntry( "LDAP://" + ServerName + "/RootDSE");
 			// The naming pattern comes from the createDialog attribute of this display specifier
-			// in the configuration partition. A missing value makes the ToString call throw.
+			// in the configuration partition; unset, which is the default, it is empty.
 			string configUserPath = "LDAP://" + ServerName + "/CN=user-Display,CN=409,CN=DisplaySpecifiers," + rootDSE.Properties["ConfigurationNamingContext"][0].ToString();
 			rootDSE.Close();
 			DirectoryEntry configUType = getDirectoryEntry(configUserPath);
 			PropertyValueCollection createDialogPvc = configUType.Properties["createDialog"];
-			string createDialog = createDialogPvc.Value.ToString();
+			string createDialog = Convert.ToString(createDialogPvc.Value);
 			configUType.Close();
 
 			LogAudit("CN=user-Display,CN=409,CN=DisplaySpecifiers createDialog Property: " + createDialog);
