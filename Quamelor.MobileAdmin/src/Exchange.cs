@@ -1303,13 +1303,17 @@ namespace Quamelor.MobileAdmin
 				ManagementObject mobj = GetManagementObject("select * from Exchange_Mailbox where LegacyDN='" + firstProp(entry,"legacyExchangeDN") + "'");
 
 				XmlForm form = new XmlForm(getDisplayName(entry));
-				form.AddLabel(GetLocalString("LastLoginBy"), GetString(mobj["LastLoggedOnUserAccount"]));
-				form.AddLabel(GetLocalString("MailboxSize"),GetString(mobj["Size"]));
-				form.AddLabel(GetLocalString("TotalItems"),GetString(mobj["TotalItems"]));
-				if (mobj["LastLogonTime"] != null)
-					form.AddLabel(GetLocalString("LastLogin"),WMIPage.WMIDateStringToDateTime(mobj["LastLogonTime"].ToString()).ToString());
-				if (mobj["LastLogoffTime"] != null)
-					form.AddLabel(GetLocalString("LastLogoff"),WMIPage.WMIDateStringToDateTime(mobj["LastLogoffTime"].ToString()).ToString());
+				// A mailbox that was never logged on to has no instance, and so no figures to show.
+				if (mobj != null)
+				{
+					form.AddLabel(GetLocalString("LastLoginBy"), GetString(mobj["LastLoggedOnUserAccount"]));
+					form.AddLabel(GetLocalString("MailboxSize"),GetString(mobj["Size"]));
+					form.AddLabel(GetLocalString("TotalItems"),GetString(mobj["TotalItems"]));
+					if (mobj["LastLogonTime"] != null)
+						form.AddLabel(GetLocalString("LastLogin"),WMIPage.WMIDateStringToDateTime(mobj["LastLogonTime"].ToString()).ToString());
+					if (mobj["LastLogoffTime"] != null)
+						form.AddLabel(GetLocalString("LastLogoff"),WMIPage.WMIDateStringToDateTime(mobj["LastLogoffTime"].ToString()).ToString());
+				}
 				
 				string parentPath = entry.Path.Substring(0,entry.Path.IndexOf('/',7) + 1);
 				form.AddLink(this.GetLocalString("Back"),

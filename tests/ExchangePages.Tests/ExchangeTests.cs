@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text.RegularExpressions;
 using Quamelor.MobileAdmin;
 using Xunit;
 
@@ -96,6 +98,11 @@ namespace ExchangePages.Tests
 			Assert.Contains("AD\\asmith", box);
 			Assert.Contains("52480", box);
 			Assert.Contains("value=\"1024\"", Ex("Mailbox", "cn=Carl Young,cn=Users,dc=ad,dc=quamelor,dc=test"));
+			// a mailbox never logged on to has no instance in WMI: the page without its figures
+			File.WriteAllText(Path.Combine(Home, "EXCH01.xml"), Regex.Replace(Wmi, "<instance LegacyDN=\"[^\"]*cn=cyoung\"[^>]*>", ""));
+			string none = Ex("Mailbox", "cn=Carl Young,cn=Users,dc=ad,dc=quamelor,dc=test");
+			Assert.Contains("Carl Young", none);
+			Assert.DoesNotContain(L("MailboxSize"), none);
 		}
 
 		[Fact]
