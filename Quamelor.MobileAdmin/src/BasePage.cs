@@ -735,7 +735,7 @@ namespace Quamelor.MobileAdmin
 
         protected XmlPopup VerifyPermission( string permission )
         {
-            if ( !CurrentServerInfo.Policy.HasPermission( CurrentUserInfo, permission ) )
+            if ( CurrentServerInfo.Policy != null && !CurrentServerInfo.Policy.HasPermission( CurrentUserInfo, permission ) )
             {
                 XmlPopup result = new XmlPopup( String.Format( "Missing required permission {0} ({1})", permission, ServerSettings.Instance.GetPermissionDescription( permission ) ) );
                 return result;
