@@ -14,6 +14,8 @@ namespace Quamelor.MobileAdmin
 		private WMIPage manager;
 		private volatile bool success = false;
 		private volatile bool done = false;
+		// The service is polled every 3 seconds for as long as the callers wait at most (90 seconds).
+		private const int MaxPolls = 30;
 		public ServiceRestarter(string serviceName, WMIPage manager)
 		{
 			this.serviceName = serviceName;
@@ -63,9 +65,8 @@ namespace Quamelor.MobileAdmin
 						{
 							Thread.Sleep(3000);
 							started = (bool) service["Started"];
-							// Polls every 3 seconds with no time limit, so a service that never
-							// stops keeps this thread alive indefinitely.
-							while (started)
+							// A service still running after the last poll is then refused the start.
+							for (int polls = 0; started && polls < MaxPolls; polls++)
 							{
 								Thread.Sleep(3000);
 								service = manager.GetManagementObject("select * from Win32_Service where Name = '"+ServiceManager.EscapeWql(this.serviceName)+"'");
@@ -82,15 +83,15 @@ namespace Quamelor.MobileAdmin
 					{
 						Thread.Sleep(3000);
 						started = (bool) service["Started"];
-						// Success is set only after the re-fetched object reports Started; as with
-						// the stop loop there is no time limit.
-						while (!(started))
+						// Success is set only after the re-fetched object reports Started within
+						// the polls.
+						for (int polls = 0; !started && polls < MaxPolls; polls++)
 						{
 							Thread.Sleep(3000);
 							service = manager.GetManagementObject("select * from Win32_Service where Name = '"+ServiceManager.EscapeWql(this.serviceName)+"'");
 							started = (bool) service["Started"];
 						}
-						success = true;
+						success = started;
 						return;
 					}
 				}
