@@ -114,9 +114,11 @@ namespace Quamelor
 
         public static bool SetDeviceIDs(params string[] deviceIDs)
         {
-            foreach (XmlNode deviceNode in devicesDoc.DocumentElement.SelectNodes("device"))
+            // The list is read whole (Count) before the nodes are removed from under it.
+            XmlNodeList oldNodes = devicesDoc.DocumentElement.SelectNodes("device");
+            for (int i = oldNodes.Count - 1; i >= 0; i--)
             {
-                devicesDoc.DocumentElement.RemoveChild(deviceNode);
+                devicesDoc.DocumentElement.RemoveChild(oldNodes[i]);
             }
 
             foreach (string deviceID in deviceIDs)
