@@ -37,6 +37,28 @@ namespace Quamelor.MobileAdmin
                 // Set the method of the request
                 myHttpWebRequest.Method = context.Request.Form["method"];
 
+                // Each line "Name: value" of the headers field is a header; those that .NET keeps to
+                // itself, but the content type, are left to it.
+                foreach (string header in (context.Request.Form["headers"] ?? "").Split('\n'))
+                {
+                    string[] field = header.Split(new char[] { ':' }, 2);
+                    if (field.Length < 2)
+                        continue;
+                    if (field[0].Trim().ToLower() == "content-type")
+                        myHttpWebRequest.ContentType = field[1].Trim();
+                    else if (!WebHeaderCollection.IsRestricted(field[0].Trim()))
+                        myHttpWebRequest.Headers.Add(field[0].Trim(), field[1].Trim());
+                }
+
+                // The body is sent with a method that carries one.
+                string body = context.Request.Form["body"];
+                if (body != null && body.Length > 0 && myHttpWebRequest.Method != "GET" && myHttpWebRequest.Method != "HEAD")
+                {
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                    using (Stream stream = myHttpWebRequest.GetRequestStream())
+                        stream.Write(bytes, 0, bytes.Length);
+                }
+
                 // Get the HttpWebResponse
                 HttpWebResponse myHttpWebResponse =
                    (HttpWebResponse)myHttpWebRequest.GetResponse();

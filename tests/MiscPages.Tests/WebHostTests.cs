@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Specialized;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using MobileAdmin.Tests;
 using Xunit;
 
@@ -70,6 +72,31 @@ namespace MiscPages.Tests
 			string answer = host.Send("Http.cs", "url", "http://127.0.0.1:" + host.Port + "/quamelor/Default.aspx", "method", "GET");
 			Assert.Contains("name=method value=\"GET\"", answer);
 			Assert.EndsWith("<br/>OK OK", answer);
+		}
+
+		[Fact]
+		public void HttpTesterSendsTheHeadersAndBodyEntered()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			using (HttpListener target = new HttpListener())
+			{
+				target.Prefixes.Add("http://127.0.0.1:" + port + "/");
+				target.Start();
+				string seen = null;
+				Task answered = Task.Run(delegate
+				{
+					HttpListenerContext request = target.GetContext();
+					seen = request.Request.Headers["X-Test"] + " " + request.Request.ContentType + " " + new StreamReader(request.Request.InputStream).ReadToEnd();
+					request.Response.Close();
+				});
+				string answer = host.Send("Http.cs", "url", "http://127.0.0.1:" + port + "/", "method", "POST", "headers", "X-Test: 1\r\nContent-Type: text/plain", "body", "a=b");
+				answered.Wait();
+				Assert.Equal("1 text/plain a=b", seen);
+				Assert.EndsWith("<br/>OK OK", answer);
+			}
 		}
 
 		[Fact]
