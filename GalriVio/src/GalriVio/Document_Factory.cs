@@ -256,6 +256,8 @@ namespace GalriVio
                         // Connection was closed during stream reading phase.
                         MessageBox.Show("Error: Connection failed to server '" + Session.Server + "': " + se.Message, "GalriVio", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                         DocumentFactory.ShowLastForm(visibleDocument);
+                        rs.response.Close();
+                        return null;
                     }
 
 					Cache.Remove(url);

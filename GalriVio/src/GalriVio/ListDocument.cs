@@ -120,9 +120,9 @@ namespace GalriVio
 							{
 								largeImageList.Images.Add(imgLrg);
 								
-								// Load small icon from imgs attribute
+								// Load small icon from imgs attribute; without one the large icon is shown small
 								string imgs = XmlUtil.Attribute(child, "imgs");
-								imgSml = null;
+								imgSml = imgLrg;
 								if (imgs != null)
 									imgSml = new Bitmap(
 										Assembly.GetExecutingAssembly().GetManifestResourceStream(
@@ -210,6 +210,8 @@ namespace GalriVio
 			}
 				
 			list.Activation = ItemActivation.OneClick;
+			// More results render again on the same list, which holds the handler already.
+			list.ItemActivate -= new EventHandler(Select);
 			list.ItemActivate += new EventHandler(Select);
 
 			form.Controls.Add(list);
