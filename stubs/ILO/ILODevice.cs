@@ -82,6 +82,10 @@ namespace ILODevice
 			catch (ObjectDisposedException)
 			{
 			}
+			catch (InvalidOperationException)
+			{
+				// stopped before the first accept
+			}
 		}
 
 		private void Serve(TcpClient client)

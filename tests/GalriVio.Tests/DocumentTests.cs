@@ -118,6 +118,17 @@ namespace GalriVio.Tests
 			Assert.Contains("Exit", form.Menu.MenuItems[0].MenuItems.Cast<MenuItem>().Select(m => m.Text));
 		}
 
+		[Fact]
+		public void IconListItemWithoutASmallIconShowsItsLargeOneSmall()
+		{
+			XmlIconList tools = new XmlIconList("Tools", false, null);
+			tools.AddItem("Logo", "Logo.cs", "logo1.png", null);
+			Serve("Tools.cs", tools);
+			ListView view = Find<ListView>(Open("Tools.cs"));
+			Assert.Equal(0, view.Items[0].ImageIndex);
+			Assert.Equal(1, view.SmallImageList.Images.Count);
+		}
+
 		static XmlForm UserForm()
 		{
 			XmlForm form = new XmlForm("New user");
