@@ -17,10 +17,7 @@ namespace MiscPages.Tests
 
 		public WebHost()
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			Port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
+			Port = FreePort();
 			try
 			{
 				ServerStartTests.Run(Home, "start", Port.ToString());
@@ -33,6 +30,16 @@ namespace MiscPages.Tests
 		}
 
 		public string HomeFolder { get { return Home; } }
+
+		/// <summary>A loopback port that nothing listens on now.</summary>
+		public static int FreePort()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			return port;
+		}
 
 		/// <summary>GET, or POST of the form given as name, value pairs, to a path under /quamelor/.</summary>
 		public string Send(string path, params string[] form)
@@ -77,10 +84,7 @@ namespace MiscPages.Tests
 		[Fact]
 		public void HttpTesterSendsTheHeadersAndBodyEntered()
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			int port = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
+			int port = WebHost.FreePort();
 			using (HttpListener target = new HttpListener())
 			{
 				target.Prefixes.Add("http://127.0.0.1:" + port + "/");
