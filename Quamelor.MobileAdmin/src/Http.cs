@@ -44,10 +44,11 @@ namespace Quamelor.MobileAdmin
                     string[] field = header.Split(new char[] { ':' }, 2);
                     if (field.Length < 2)
                         continue;
-                    if (field[0].Trim().ToLower() == "content-type")
+                    string name = field[0].Trim();
+                    if (name.ToLower() == "content-type")
                         myHttpWebRequest.ContentType = field[1].Trim();
-                    else if (!WebHeaderCollection.IsRestricted(field[0].Trim()))
-                        myHttpWebRequest.Headers.Add(field[0].Trim(), field[1].Trim());
+                    else if (!WebHeaderCollection.IsRestricted(name))
+                        myHttpWebRequest.Headers.Add(name, field[1].Trim());
                 }
 
                 // The body is sent with a method that carries one.
