@@ -1759,10 +1759,9 @@ namespace Quamelor.MobileAdmin
 				// Change permissions
 				if (hasPermissionToResetPass != p2) {
 					if (p2) { // deny the right to change password
-						// A single ACE object is reused for both trustees, and only the Trustee
-						// field changes between the two AddAce calls.
-						IADsAccessControlEntry addACE = new AccessControlEntryClass();
+						// Each trustee gets an ACE object of its own.
 						foreach(string strPerm in reflectPermissions) {
+							IADsAccessControlEntry addACE = new AccessControlEntryClass();
 							addACE.Trustee = strPerm;
 							addACE.AceFlags = 0;
 							addACE.AceType = (int) ActiveDs.ADS_ACETYPE_ENUM.ADS_ACETYPE_ACCESS_DENIED_OBJECT;

@@ -1737,7 +1737,7 @@ namespace Quamelor.MobileAdmin
 					"(Form=\"Person\" & " +
 					"@Like(@LowerCase(FullName);\"%" + formulaStr + "%\")) | " +
 					"(Form=\"Server\" & " +
-					"@Like(@LowerCase(NotesServerName);\"%" + formulaStr + "%\")) | " +
+					"@Like(@LowerCase(ServerName);\"%" + formulaStr + "%\")) | " +
 					"(Form=\"Database\" & " +
 					"@Like(@LowerCase(FullName);\"%" + formulaStr + "%\"))", null, 40 ); 
 

@@ -60,9 +60,16 @@ namespace Quamelor.MobileAdmin
                         stream.Write(bytes, 0, bytes.Length);
                 }
 
-                // Get the HttpWebResponse
-                HttpWebResponse myHttpWebResponse =
-                   (HttpWebResponse)myHttpWebRequest.GetResponse();
+                // Get the HttpWebResponse; an error status comes as the response of a WebException.
+                HttpWebResponse myHttpWebResponse;
+                try
+                {
+                    myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
+                }
+                catch (WebException e) when (e.Response != null)
+                {
+                    myHttpWebResponse = (HttpWebResponse)e.Response;
+                }
 
                 context.Response.Write("<br/>");
                 context.Response.Write(HttpUtility.HtmlEncode(myHttpWebResponse.StatusCode + " " + myHttpWebResponse.StatusDescription));

@@ -426,7 +426,11 @@ namespace Quamelor.MobileAdmin
             {
                 newState = "On";
             }
-            iLOQuery("SERVER_INFO", "UID_CONTROL", ops, "No error");
+            string result = iLOQuery("SERVER_INFO", "UID_CONTROL", ops, "No error");
+            if (result.IndexOf("No error") == -1)
+            {
+                return new XmlPopup(FormatQueryResponse(result), CreateUrl(DisplayUIDControl));
+            }
 
             XmlPopup popup = new XmlPopup(String.Format(GetLocalString("iLO UID turned {0}", newState) + " {0}", ServerName), CreateUrl(DisplayUIDControl));
             popup.AddClearCache(CreateUrl(DisplayUIDControl));
@@ -476,7 +480,12 @@ namespace Quamelor.MobileAdmin
             {
                 newState = "On";
             }
-            iLOQuery("SERVER_INFO", "SET_HOST_POWER", ops, "No error");
+            // A refusal comes back as the response whose STATUS is not 0, without "No error".
+            string result = iLOQuery("SERVER_INFO", "SET_HOST_POWER", ops, "No error");
+            if (result.IndexOf("No error") == -1)
+            {
+                return new XmlPopup(FormatQueryResponse(result), CreateUrl(DisplayPowerControl));
+            }
 
             XmlPopup popup = new XmlPopup("Host Power turned " + newState, CreateUrl(DisplayPowerControl));
             popup.AddClearCache(CreateUrl(DisplayPowerControl));

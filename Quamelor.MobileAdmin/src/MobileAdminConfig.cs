@@ -824,8 +824,7 @@ namespace Quamelor.MobileAdmin
 				string policy = FormGetString("Policy");
 				if (policy != msi.PolicyName)
 				{
-					// "Policy None" and the form's "None Policy" option share one localized text.
-					if (policy == GetLocalString("Policy None"))
+					if (policy == GetLocalString("None Policy"))
 						msi.PolicyName = null;
 					else
 						msi.PolicyName = policy;

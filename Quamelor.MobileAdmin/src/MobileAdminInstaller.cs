@@ -258,7 +258,7 @@ namespace Quamelor.MobileAdmin
 				}
 				else
 				{
-					settings.SecurID = false;
+					settings.SecurID = true;
 				}
 			}
 

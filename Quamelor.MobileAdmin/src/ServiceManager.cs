@@ -18,13 +18,13 @@ namespace Quamelor.MobileAdmin
 	public class ServiceManager : WMIPage
 	{
 		[DllImport("advapi32.dll", CharSet=CharSet.Unicode)]
-		private static extern uint OpenService(uint hSCManager, string serviceName, uint desiredAccess);
+		private static extern IntPtr OpenService(IntPtr hSCManager, string serviceName, uint desiredAccess);
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Unicode)]
-		private static extern uint OpenSCManager(string machineName, string databaseName, uint desiredAccess);
+		private static extern IntPtr OpenSCManager(string machineName, string databaseName, uint desiredAccess);
 
 		[DllImport("advapi32.dll", CharSet=CharSet.Unicode)]
-		private static extern bool StartService(uint hService, uint dwNumServiceArgs, string[] lpServiceArgVectors);
+		private static extern bool StartService(IntPtr hService, uint dwNumServiceArgs, string[] lpServiceArgVectors);
 
   		/// <summary>
   		/// Windows access masks passed unchanged to the Service Control Manager calls below.
@@ -376,8 +376,8 @@ namespace Quamelor.MobileAdmin
             bool success;
             try
             {
-                uint scManager = OpenSCManager(this.ServerName,null, SC_MANAGER_ALL_ACCESS);
-                uint service = ServiceManager.OpenService(scManager, serviceName, SERVICE_ALL_ACCESS);
+                IntPtr scManager = OpenSCManager(this.ServerName,null, SC_MANAGER_ALL_ACCESS);
+                IntPtr service = ServiceManager.OpenService(scManager, serviceName, SERVICE_ALL_ACCESS);
                 string[] sParms = {parameters};
                 // Exactly one argument string is passed, so the count stays 1.
                 success = ServiceManager.StartService(service,1,sParms);

@@ -26,6 +26,10 @@ namespace Quamelor
                     }
                     catch (Exception)
                     {
+                        // A devices file that is there but cannot be read is not replaced by an empty list.
+                        _devicesDoc = null;
+                        if (File.Exists(Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config")))
+                            throw;
                         _devicesDoc = new XmlDocument();
                         _devicesDoc.LoadXml("<devices></devices>");
                     }
@@ -143,15 +147,21 @@ namespace Quamelor
                 return false;
         }
                 
+        private static readonly object devicesLock = new object();
+
         public override bool Authenticate()
         {
-            _devicesDoc = null; //reload
-            
             // check for DeviceID header
             string deviceID = context.Request.Headers["id"];
             if (deviceID != null)
             {
-                if (IsValidDeviceID(deviceID) || AddDeviceID(deviceID))
+                bool known;
+                lock (devicesLock)
+                {
+                    _devicesDoc = null; //reload
+                    known = IsValidDeviceID(deviceID) || AddDeviceID(deviceID);
+                }
+                if (known)
                 {
                     UserIDs[ModuleID] = deviceID;
                     return SubAuthenticate(true);

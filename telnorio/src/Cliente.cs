@@ -834,7 +834,7 @@ namespace telnorio
         }
         /// <summary>
         /// When launch is set and the device has no non-loopback address, this issues a web request
-        /// to the loopback address; the response is only closed, so the request is made for its
+        /// to the server's host, which brings up the network; the response is only closed, so the request is made for its
         /// side effect. Failures are only logged: conectar goes on to conectarsocket whatever
         /// happens here. The "network connect OK" message is also logged when the device already
         /// had an address.
@@ -849,7 +849,7 @@ namespace telnorio
                     consola("launch network");
                     if (!IsDeviceCradled())
                     {
-                        WebRequest a = WebRequest.Create("http://127.0.0.1");
+                        WebRequest a = WebRequest.Create("http://" + IPDelHost);
                         // Open a request to the HostName
                         WebResponse Response = a.GetResponse();
                         // Close the response.

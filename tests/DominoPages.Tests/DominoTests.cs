@@ -102,6 +102,7 @@ namespace DominoPages.Tests
 		public void GroupMembersAreAddedByPartialNameAndRemoved()
 		{
 			Assert.Contains(L("Added Member", "CN=Carol Chen/O=Example", "LocalDomainAdmins"), Page("method=DoAddMember&noteid=916", L("Name"), "Carol"));
+			Assert.Contains(L("Added Member", "CN=Hub02/O=Example", "LocalDomainAdmins"), Page("method=DoAddMember&noteid=916", L("Name"), "hub"));
 			string choices = Page("method=DoAddMember&noteid=916", L("Name"), "a");
 			Assert.Contains("Sales", choices);
 			Assert.Contains("Bob Baker/Example", choices);

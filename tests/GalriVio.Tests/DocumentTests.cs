@@ -17,6 +17,7 @@ namespace GalriVio.Tests
 			list.AddItem("älpha", "Menu.cs?s=alpha");
 			list.AddItem("beta", "Menu.cs?s=beta");
 			list.AddLink("About", "About.cs");
+			list.AddSubmit("Add");
 			Serve("Servers.cs", list);
 			XmlText menu = new XmlText("Menu", "beta's menu", false);
 			Serve("Menu.cs", menu);
@@ -30,6 +31,12 @@ namespace GalriVio.Tests
 			Activate(view, 1);
 			Assert.Equal("Menu.cs?s=beta", Requests.Last());
 			Assert.Equal("beta's menu", Find<TextBox>(Shown()).Text);
+
+			// The submit posts the item selected under the list's title.
+			form = Open("Servers.cs");
+			Find<ListView>(form).Items[0].Selected = true;
+			Click(form, "Add");
+			Assert.Equal("application/x-www-form-urlencoded Servers=älpha", Posts.Single());
 		}
 
 		[Fact]
@@ -75,7 +82,7 @@ namespace GalriVio.Tests
 			files.Header.AddColumn("Name");
 			files.Header.AddColumn("Size");
 			files.Rows.Add("a.txt", "2");
-			files.Rows.Add("b.txt", "1");
+			files.Rows.Add("b & c.txt", "1");
 			files.MenuItems.AddSelect("Open", "File.cs?name={c0}&size={c1}", null);
 			Serve("Files.cs", files);
 			Serve("File.cs", new XmlText("File", "content", false));
@@ -83,9 +90,9 @@ namespace GalriVio.Tests
 			DocumentFactory.Get(Url("Servers.cs"), Url("Files.cs"), null, true, null);
 			ListView view = Find<ListView>(Shown());
 			Assert.Equal(new[] { "Name", "Size" }, view.Columns.Cast<ColumnHeader>().Select(c => c.Text));
-			Assert.Equal(new[] { "a.txt", "b.txt" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
+			Assert.Equal(new[] { "a.txt", "b & c.txt" }, view.Items.Cast<ListViewItem>().Select(i => i.Text));
 			Activate(view, 1);
-			Assert.Equal("File.cs?name=b.txt&size=1", Requests.Last());
+			Assert.Equal("File.cs?name=b+%26+c.txt&size=1", Requests.Last());
 		}
 
 		[Fact]

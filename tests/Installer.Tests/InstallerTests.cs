@@ -69,8 +69,16 @@ namespace Installer.Tests
 				OldMobileAdminSettings legacy = new OldMobileAdminSettings(home);
 				legacy.SMTPServer = "smtp.example";
 				legacy.ProxyURI = "http://proxy.example:8080/";
+				// SecurID on, with the agent's configuration file in place
+				string sdconf = Path.Combine(Environment.SystemDirectory, "sdconf.rec");
+				File.WriteAllText(sdconf, "");
+				settings.SecurID = true;
 
 				Assert.Equal(0, EvdeTia.EvdeTia.Main(new string[] { assembly }));
+				File.Delete(sdconf);
+				bool securID = settings.SecurID;
+				settings.SecurID = false;
+				Assert.True(securID);
 				Assert.True(File.Exists(assembly + ".InstallState"));
 				Assert.False(File.Exists(Path.Combine(home, "MobileAdmin.config")));
 				Assert.Equal(home, settings.Path);

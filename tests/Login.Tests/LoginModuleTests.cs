@@ -153,6 +153,11 @@ namespace Login.Tests
 			Send(new DeviceIDLoginModule(new LDAPLoginModule(null)), "", LdapSession(), null, out authenticated, "PPC-2");
 			Assert.True(authenticated);
 			Assert.Contains("PPC-2", File.ReadAllText(Path.Combine(Home, "Devices.config")));
+
+			// A devices file caught half written is not replaced by a list of the one device added.
+			File.WriteAllText(Path.Combine(Home, "Devices.config"), "<devices><device id=\"PPC-1\"/>");
+			Assert.ThrowsAny<Exception>(() => Send(new DeviceIDLoginModule(new LDAPLoginModule(null)), "", LdapSession(), null, out authenticated, "PPC-3"));
+			Assert.Contains("PPC-1", File.ReadAllText(Path.Combine(Home, "Devices.config")));
 		}
 
 		/// <summary>

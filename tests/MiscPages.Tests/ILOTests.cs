@@ -128,6 +128,10 @@ namespace MiscPages.Tests
 			Assert.Contains("Host Power turned Off", Page("method=DoPowerToggle&newState=No"));
 			Assert.Equal("OFF", device["//GET_HOST_POWER/@HOST_POWER"]);
 			Assert.Contains(L("Server Power Status: ") + "Off", Page(""));
+			// A refusal by the controller is shown, not reported as done.
+			Login("Administrator", "wrong");
+			Assert.Contains("User login name was not found", Page("method=DoPowerToggle&newState=Yes"));
+			Assert.Equal("OFF", device["//GET_HOST_POWER/@HOST_POWER"]);
 		}
 	}
 }

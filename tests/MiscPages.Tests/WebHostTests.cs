@@ -79,6 +79,7 @@ namespace MiscPages.Tests
 			string answer = host.Send("Http.cs", "url", "http://127.0.0.1:" + host.Port + "/quamelor/Default.aspx", "method", "GET");
 			Assert.Contains("name=method value=\"GET\"", answer);
 			Assert.EndsWith("<br/>OK OK", answer);
+			Assert.EndsWith("<br/>NotFound Not Found", host.Send("Http.cs", "url", "http://127.0.0.1:" + host.Port + "/quamelor/Missing.html", "method", "GET"));
 		}
 
 		[Fact]

@@ -349,7 +349,7 @@ namespace GalriVio
 			// Write the body to the request
 			if (postData != null && postData != "")
 			{
-				Byte[] byteArray = Encoding.ASCII.GetBytes(postData);
+				Byte[] byteArray = Encoding.UTF8.GetBytes(postData);
 				request.AllowWriteStreamBuffering = true;
 				Stream newStream = request.GetRequestStream();  
 				newStream.Write(byteArray, 0, byteArray.Length);  

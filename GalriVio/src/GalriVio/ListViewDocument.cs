@@ -504,14 +504,14 @@ namespace GalriVio
 				if(cmd.Url == null)
 					SwitchServer(obj, args);
 				else
-					DocumentFactory.Get(url, HttpUtility.GetUri(url, ReplaceMarkers(cmd.Url)), ReplaceMarkers(cmd.Status), false, this);		 
+					DocumentFactory.Get(url, HttpUtility.GetUri(url, ReplaceMarkers(cmd.Url, true)), ReplaceMarkers(cmd.Status), false, this);		 
 			}
 			else
 			{
 				if(cmd.Url == null)
-					DocumentFactory.Post(url, url, ReplaceMarkers(cmd.PostData), ReplaceMarkers(cmd.Status), this);
+					DocumentFactory.Post(url, url, ReplaceMarkers(cmd.PostData, true), ReplaceMarkers(cmd.Status), this);
 				else				
-					DocumentFactory.Post(url, HttpUtility.GetUri(url, ReplaceMarkers(cmd.Url)), ReplaceMarkers(cmd.PostData), ReplaceMarkers(cmd.Status), this);
+					DocumentFactory.Post(url, HttpUtility.GetUri(url, ReplaceMarkers(cmd.Url, true)), ReplaceMarkers(cmd.PostData, true), ReplaceMarkers(cmd.Status), this);
 			}
 
 			Enable(true);
@@ -536,7 +536,8 @@ namespace GalriVio
 			return false;
 		}
 
-		protected string ReplaceMarkers(string strOrig)
+		// A URL or post data (encode) takes the row's values URL-encoded.
+		protected string ReplaceMarkers(string strOrig, bool encode = false)
 		{
 			if(strOrig == null)
 				return null;
@@ -563,7 +564,7 @@ namespace GalriVio
 					strTemp = "";
 			}
 
-			strOrig = strOrig.Replace("{value}", strTemp);
+			strOrig = strOrig.Replace("{value}", encode ? HttpUtility.UrlEncode(strTemp) : strTemp);
 
 			for(int index = 0; index < list.Columns.Count; index++)
 			{
@@ -577,11 +578,11 @@ namespace GalriVio
 
 				if(index == 0)
 				{
-					strOrig = strOrig.Replace(strTemp, list.Items[rowIndex].Text);
+					strOrig = strOrig.Replace(strTemp, encode ? HttpUtility.UrlEncode(list.Items[rowIndex].Text) : list.Items[rowIndex].Text);
 				}
 				else if(list.Items[rowIndex].SubItems.Count > index)
 				{
-					strOrig = strOrig.Replace(strTemp, list.Items[rowIndex].SubItems[index].Text);
+					strOrig = strOrig.Replace(strTemp, encode ? HttpUtility.UrlEncode(list.Items[rowIndex].SubItems[index].Text) : list.Items[rowIndex].SubItems[index].Text);
 				}
 			}   
 
