@@ -19,16 +19,18 @@ namespace Quamelor
             {
                 if (_devicesDoc == null)
                 {
+                    string path = null;
                     try
                     {
                         _devicesDoc = new XmlDocument();
-                        _devicesDoc.Load(Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config"));
+                        path = Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config");
+                        _devicesDoc.Load(path);
                     }
                     catch (Exception)
                     {
                         // A devices file that is there but cannot be read is not replaced by an empty list.
                         _devicesDoc = null;
-                        if (File.Exists(Path.Combine(MobileAdminSettings.Instance.Path, "Devices.config")))
+                        if (File.Exists(path))
                             throw;
                         _devicesDoc = new XmlDocument();
                         _devicesDoc.LoadXml("<devices></devices>");

@@ -834,8 +834,8 @@ namespace telnorio
         }
         /// <summary>
         /// When launch is set and the device has no non-loopback address, this issues a web request
-        /// to the server's host, which brings up the network; the response is only closed, so the request is made for its
-        /// side effect. Failures are only logged: conectar goes on to conectarsocket whatever
+        /// to the server's host, which brings up the network; the response is only closed, so the
+        /// request is made for its side effect. Failures are only logged: conectar goes on to conectarsocket whatever
         /// happens here. The "network connect OK" message is also logged when the device already
         /// had an address.
         /// </summary>
